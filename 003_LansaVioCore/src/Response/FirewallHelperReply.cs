@@ -1,0 +1,36 @@
+using System.Text;
+using System.Text.Json;
+
+namespace LansaVio.Core.Response;
+
+/// <summary>
+/// One reply from the firewall helper, with a <b>closed</b> vocabulary (decisions15 D1). The
+/// deliberate narrowness is the point of this type: it is the only thing the agent ever reads off
+/// the helper's socket, and a refusal — or anything we did not expect — is the same
+/// <c>(Ok=false, Detail=reason)</c> to the agent, so a compromised agent can lose the whole feature
+/// but cannot learn <i>which</i> check refused it or what the helper's standing was.
+/// </summary>
+public sealed record FirewallHelperReply(bool Ok, string Detail)
+{
+    /// <summary>The largest reply the agent will read. A helper that answers more is itself the
+    /// thing being refused. Detail is cut well before this.</summary>
+    public const int MaxBytes = 4096;
+
+    /// <summary>The wire form: one canonical JSON object with a trailing newline.</summary>
+    public byte[] ToLine()
+    {
+        // Detail is cut to 3000 chars so the whole line stays under MaxBytes even when JSON
+        // escaping grows it; a non-ASCII char can take up to 3 UTF-8 bytes, so this bound is
+        // loose, not exact.
+        var detail = Detail.Length <= 3000 ? Detail : Detail[..3000];
+        // Ordinal sorted keys make the object come out in one fixed order, "detail" before "ok",
+        // so equal replies are byte-identical.
+        var fields = new SortedDictionary<string, object?>(StringComparer.Ordinal)
+        {
+            ["ok"] = Ok,
+            ["detail"] = detail,
+        };
+        // The newline frames the reply, so the reader can stop at the first line.
+        return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields) + "\n");
+    }
+}
