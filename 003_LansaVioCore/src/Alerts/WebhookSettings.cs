@@ -12,7 +12,7 @@ public sealed record WebhookSettings(
     /// Destination, ordinarily an https:// URL.
     Uri Url,
     /// Slack, Teams, Discord, Telegram, ntfy, Pushover, or json.
-    string Format = Slack,
+    string Format = WebhookSettings.Slack,
     /// Optional HTTP header naming the destination's shared secret, with the value read from a
     /// credentials file. The value never appears in the URL.
     string? HeaderName = null,

@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using LansaVio.Core.Detection;
 
 namespace LansaVio.Core.Response;
 

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using LansaVio.Core.Integrations;
-using LansaVio.Core.Privileged;
 
 namespace LansaVio.Core.Response;
 

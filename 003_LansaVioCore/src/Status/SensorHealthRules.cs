@@ -6,12 +6,6 @@ namespace LansaVio.Core.Status;
 // The "is it running?" answer, read from the sensor's own public status file:
 // health level plus summary and detail lines, decided here rather than in the
 // shell so the rules can be tested without touching Windows state.
-public enum HealthLevel { Unknown, Ok, Warning, Error }
-
-public sealed record SensorHealth(HealthLevel Level, string Summary, IReadOnlyList<string> Detail);
-
-public sealed record PublicFinding(DateTimeOffset Utc, string Severity, string Summary);
-
 public static class SensorHealthRules
 {
     public const string Schema = "lansavio.public-status.v1";

@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using LansaVio.Core.Licensing;
-using LansaVio.Core.Packaging;
 
 namespace LansaVio.Core.Upgrade;
 
