@@ -158,12 +158,12 @@ public sealed partial class CertificateRenewer
     /// <summary>
     /// Put an interrupted swap back before anything else looks at the files, and log it when there was one to find.
     /// </summary>
-    public static CertificateSwapRecovery Recover(CorrelationSettings settings, AgentLog? log)
+    public static CertificateSwapRecovery Recover(CorrelationSettings settings, AgentLog? log = null)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        // Only an outcome other than Clean is logged. The result is returned either way.
+        // Only an outcome other than None is logged. The result is returned either way.
         var result = CertificateFiles.Recover(settings.TlsCertFile, settings.TlsKeyFile);
-        if (result != CertificateSwapRecovery.Clean)
+        if (result != CertificateSwapRecovery.None)
         {
             log?.Write("certificate swap interrupted earlier: " + result.ToString().ToLowerInvariant());
         }

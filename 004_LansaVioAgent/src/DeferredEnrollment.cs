@@ -359,7 +359,7 @@ public sealed partial class DeferredEnrollment
         SaveStatus();
         var server = copy.Server is { } text && Uri.TryCreate(text, UriKind.Absolute, out var uri)
             ? uri.Host + ":" + uri.Port.ToString(CultureInfo.InvariantCulture) : "(unknown)";
-        return new Detection(FindingCategory, Severity.Warning,
+        return new Detection(FindingCategory, Severity.Medium,
             "LansaVio could not enroll this sensor" + (copy.SensorId == null ? "" : " (" + copy.SensorId + ")") +
             " with the LansaVio server " + server + ": " + (copy.LastError ?? "no reason given") +
             ". It will not try again; make a new enrollment code and enroll this sensor again (lansavio-agent enroll).", null,

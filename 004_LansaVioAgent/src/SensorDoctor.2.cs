@@ -900,7 +900,7 @@ public static class SensorDoctor
                         + use + ".", fix);
                 }
                 break;
-            case LicenseState.Lapsed:
+            case LicenseState.Grace:
                 report.Warn("licence", "The licence " + status.Detail + ".", fix);
                 break;
             default:
@@ -1004,7 +1004,7 @@ public static class SensorDoctor
     // Windows, so the lines are found by their GUID cell and the setting
     // is read as the number at the end of the line, or else as the text
     // after the GUID cell.
-    private static readonly (string Guid, string Name, bool Failures)[] AuditSubcategories =
+    internal static readonly (string Guid, string Name, bool Failures)[] AuditSubcategories =
     [
         ("{0CCE9227-69AE-11D9-BED3-505054503030}", "Other Object Access Events (scheduled tasks)", false),
         ("{0CCE9235-69AE-11D9-BED3-505054503030}", "User Account Management", false),

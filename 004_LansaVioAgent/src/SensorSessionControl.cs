@@ -54,7 +54,7 @@ public sealed class SensorSessionControl : ISessionControl
         // session control.
         if (helper is null) return windows.SessionOf(processId);
         // A helper failure means the session is unknown, so it returns null instead of throwing.
-        try { return helper.SessionsAsync(processId).GetAwaiter().GetResult().Session; }
+        try { return helper.SessionsAsync(processId, CancellationToken.None).GetAwaiter().GetResult().Reached; }
         catch (BlockExecutorException) { return null; }
     }
 
@@ -62,7 +62,7 @@ public sealed class SensorSessionControl : ISessionControl
     {
         // Raw sessions carry no tray idle times; Sessions() overlays those.
         if (helper is null) return windows.Sessions();
-        try { return helper.SessionsAsync().GetAwaiter().GetResult().Sessions; }
+        try { return helper.SessionsAsync(null, CancellationToken.None).GetAwaiter().GetResult().Sessions; }
         catch (BlockExecutorException e) { throw new InvalidOperationException($"the firewall helper could not read the sessions: {e.Message}", e); }
     }
 
