@@ -41,9 +41,10 @@ public sealed partial class CertificateRenewer
                     key.ExportPkcs8PrivateKeyPem());
                 tls.ReloadCertificate(this.settings.TlsCertFile, this.settings.TlsKeyFile);
                 var current = tls.Certificate;
+                var stamp = this.Stamp();
                 lock (this.gate)
                 {
-                    this.seenFile = this.Stamp();
+                    this.seenFile = stamp;
                     this.notBefore = new DateTimeOffset(current.NotBefore.ToUniversalTime(), TimeSpan.Zero);
                     this.notAfter = new DateTimeOffset(current.NotAfter.ToUniversalTime(), TimeSpan.Zero);
                     this.upgradePending = AegisUpgrade.CarriesAegisIdentity(current);

@@ -98,15 +98,9 @@ public static class WindowsInstaller
 
         var privateDirectory = Path.GetFullPath(privateDir ?? DeferredEnrollment.PrivateDirectory(configPath));
         // The configuration's folder is only locked down when it is the installer's own.
-        var folders = new List<string>();
-        if (string.Equals(Path.GetDirectoryName(configPath), data, StringComparison.OrdinalIgnoreCase))
-        {
-            folders.Add(data);
-        }
-
-        folders.Add(configuration.StateDirectory);
-        folders.Add(privateDirectory);
-        ProtectFoldersAsync(runner, folders,
+        ProtectFoldersAsync(runner,
+            string.Equals(Path.GetDirectoryName(configPath), data, StringComparison.OrdinalIgnoreCase) ? data : null,
+            [configuration.StateDirectory, privateDirectory],
             Path.GetDirectoryName(SensorLoop.PublicStatusPath(configuration.StateDirectory))!, steps, token)
             .GetAwaiter().GetResult();
         RegisterEventLog(steps);
@@ -221,18 +215,30 @@ public static class WindowsInstaller
 
     /// <summary>
     /// Each folder gets a fixed, protected access list that what is below it inherits: SYSTEM and the Administrators with
-    /// full control, the sensor service with modify, nobody else. The public folder is then opened to the Users for reading.
+    /// full control, the sensor service with modify, nobody else. The state and private folders are reset first, so every
+    /// file in them takes that list, also one written before the service's account existed; what the data folder holds
+    /// keeps its own (the isolation policy's folder has a list of its own). The public folder is then opened to the Users
+    /// for reading.
     /// </summary>
-    internal static async Task ProtectFoldersAsync(ICommandRunner runner, IReadOnlyList<string> folders, string publicFolder,
-        List<string> steps, CancellationToken token)
+    internal static async Task ProtectFoldersAsync(ICommandRunner runner, string? dataFolder, IReadOnlyList<string> folders,
+        string publicFolder, List<string> steps, CancellationToken token)
     {
         var icacls = SupportFacts.WindowsProgram("icacls.exe");
         var service = "*" + WindowsServiceSid.For(AgentService.Name);
-        foreach (var folder in folders.Distinct(StringComparer.OrdinalIgnoreCase))
+        var all = folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (dataFolder is not null)
+        {
+            all.Insert(0, dataFolder);
+        }
+
+        foreach (var folder in all)
         {
             Directory.CreateDirectory(folder);
-            // The reset makes everything below inherit; the grants then replace what the folder itself inherited.
-            await RequireAsync(runner, icacls, [folder, "/reset", "/t", "/c", "/q"], token).ConfigureAwait(false);
+            if (!ReferenceEquals(folder, dataFolder))
+            {
+                await RequireAsync(runner, icacls, [folder, "/reset", "/t", "/c", "/q"], token).ConfigureAwait(false);
+            }
+
             await RequireAsync(runner, icacls,
                 [folder, "/inheritance:r", "/grant:r", "*" + LocalSystemSid + ":(OI)(CI)F", "*" + AdministratorsSid + ":(OI)(CI)F",
                  service + ":(OI)(CI)M", "/q"], token).ConfigureAwait(false);
