@@ -121,7 +121,7 @@ public sealed record AlertMessage(string Kind, Severity Severity, string Title, 
 
         // The combined alert takes the highest severity and the latest time of its parts.
         return new AlertMessage(AlertKinds.Combined, severity, title,
-            AlertText.CombinedBody(parts, rule: null), hostList,
+            AlertText.CombinedBody(parts, zone: null), hostList,
             parts.Max(message => message.At), key) { Parts = parts };
     }
 }

@@ -619,9 +619,9 @@ public sealed class AlertRouter
         string title = AlertText.Clip(AlertText.OneLine(message.Title), 200);
         string body = AlertText.CleanBody(message.Body);
         string host = AlertText.Clip(AlertText.OneLine(message.Host), 100);
-        // An undefined enum value from a caller or from the file becomes Warning rather than
+        // An undefined enum value from a caller or from the file becomes Medium rather than
         // passing through unchecked.
-        Severity severity = Enum.IsDefined(message.Severity) ? message.Severity : Severity.Warning;
+        Severity severity = Enum.IsDefined(message.Severity) ? message.Severity : Severity.Medium;
         DateTimeOffset at = message.At.ToUniversalTime();
         string key = AlertText.OneLine(message.Key);
         if (key.Length == 0)
@@ -640,7 +640,7 @@ public sealed class AlertRouter
         return new AlertMessage(kind, severity, title.Length > 0 ? title : kind, body,
             host.Length > 0 ? host : "unknown host", at, key)
         {
-            Disposition = Enum.IsDefined(message.Disposition) ? message.Disposition : NotificationDisposition.Immediate,
+            Disposition = Enum.IsDefined(message.Disposition) ? message.Disposition : NotificationDisposition.Urgent,
             Category = AlertText.Clip(AlertText.OneLine(message.Category), 96),
         };
     }

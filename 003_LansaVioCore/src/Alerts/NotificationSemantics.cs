@@ -72,16 +72,15 @@ public static class NotificationSemantics
         if (category is null) return null;
 
         return new Detection(
-            Category: category,
-            Severity: decision.Executed ? Severity.Warning : Severity.High,
-            Summary: (decision.Executed ? "Temporary network protection applied: " : "Network response was not confirmed: ") + decision.Reason,
-            Host: decision.Address,
-            Evidence: new Dictionary<string, object?>
+            category: category,
+            severity: decision.Executed ? Severity.Medium : Severity.High,
+            summary: (decision.Executed ? "Temporary network protection applied: " : "Network response was not confirmed: ") + decision.Reason,
+            source: decision.Address,
+            evidence: new Dictionary<string, object?>
             {
                 ["response_outcome"] = decision.Executed ? "applied" : decision.Code,
                 ["response_expires_at"] = decision.Expires?.ToString("o"),
             },
-            Timestamp: Detection.FormatTimestamp(now),
-            Authored: false);
+            observedAt: Detection.FormatTimestamp(now));
     }
 }

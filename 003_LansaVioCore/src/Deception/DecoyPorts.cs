@@ -326,9 +326,7 @@ public sealed class DecoyPorts : IDisposable
 				"A program on this machine connected to decoy port " + where + ". Nothing real" +
 				" listens there, so something here is scanning ports.",
 				evidence: evidence,
-				timestamp: Detection.FormatTimestamp(at),
-				sourceCorroborated: false,
-				sensorOriginated: true);
+				observedAt: Detection.FormatTimestamp(at));
 		}
 
 		// Two scopes: internet / localnet. Most of what opens a port from the internet is a
@@ -347,9 +345,7 @@ public sealed class DecoyPorts : IDisposable
 			text,
 			source: source,
 			evidence: evidence,
-			timestamp: Detection.FormatTimestamp(at),
-			sourceCorroborated: true,
-			sensorOriginated: false);
+			observedAt: Detection.FormatTimestamp(at));
 	}
 
 	/// <summary>A login taken at a port that accepts nothing, so no honest program ever
@@ -379,9 +375,7 @@ public sealed class DecoyPorts : IDisposable
 					+ " here read the saved logins and tried one. Nothing legitimate knows that login"
 					+ " exists, so treat this machine as compromised.",
 				evidence: evidence,
-				timestamp: Detection.FormatTimestamp(at),
-				sourceCorroborated: false,
-				sensorOriginated: true);
+				observedAt: Detection.FormatTimestamp(at));
 		}
 
 		return new Detection(
@@ -391,9 +385,7 @@ public sealed class DecoyPorts : IDisposable
 				+ " copied the saved logins from this " + "machine and is trying them: treat this machine as compromised and check " + source + ".",
 			source: source,
 			evidence: evidence,
-			timestamp: Detection.FormatTimestamp(at),
-			sourceCorroborated: true,
-			sensorOriginated: false);
+			observedAt: Detection.FormatTimestamp(at));
 	}
 
 	/// <summary>Where the ports are, what answers them, and what they have seen.</summary>

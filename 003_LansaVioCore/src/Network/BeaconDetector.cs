@@ -150,6 +150,6 @@ public sealed class BeaconDetector
                 ["interval_seconds"] = Math.Round(mean, 1),
                 ["variation"] = Math.Round(deviation / mean, 3),
             },
-            timestamp: Detection.FormatTimestamp(at));
+            observedAt: Detection.FormatTimestamp(at));
     }
 }

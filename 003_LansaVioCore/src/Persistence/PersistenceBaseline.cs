@@ -212,7 +212,7 @@ public sealed class PersistenceBaseline
             ["vendor"] = entry.Vendor,
         };
         return new Detection(previous is null ? NewCategory : ChangedCategory, severity, summary,
-            evidence: evidence, timestamp: Detection.FormatTimestamp(at));
+            evidence: evidence, observedAt: Detection.FormatTimestamp(at));
     }
 
     public IReadOnlyDictionary<string, object?> Status() => new SortedDictionary<string, object?>(StringComparer.Ordinal)

@@ -369,10 +369,10 @@ public static class AegisUpgrade {
     /// moved and what is already written stays written.
     /// </summary>
     /// <param name="moves">The folders that move.</param>
-    /// <param name="windows">Compare case-insensitively, across both kinds of separator.</param>
+    /// <param name="windows">Compare case-insensitively, across both kinds of separator (false: the Linux sensor's folders).</param>
     /// <param name="renameServerId">Rename the control plane's identity with the rewrite.</param>
     /// <returns>What was done, in order.</returns>
-    public static UpgradeResult MoveAndRewrite(IReadOnlyList<FolderMove> moves, bool windows, bool renameServerId = true)
+    public static UpgradeResult MoveAndRewrite(IReadOnlyList<FolderMove> moves, bool windows = false, bool renameServerId = true)
     {
         ArgumentNullException.ThrowIfNull(moves);
 
