@@ -7,8 +7,8 @@ using LansaVio.Core.Alerts;
 /// <summary>Doctor checks whose inputs come from the operating system.</summary>
 public static class DoctorChecks
 {
-    /// <summary>Fails below <paramref name="failBelow"/> bytes, warns below <paramref name="warnBelow"/>.</summary>
-    public static void Disk(DoctorReport report, string directory, long failBelow, long warnBelow)
+    /// <summary>Fails below <paramref name="failBelow"/> bytes (100 MiB unless given), warns below <paramref name="warnBelow"/> (1 GiB).</summary>
+    public static void Disk(DoctorReport report, string directory, long failBelow = 100L * 1024 * 1024, long warnBelow = 1024L * 1024 * 1024)
     {
         ArgumentNullException.ThrowIfNull(report);
 
