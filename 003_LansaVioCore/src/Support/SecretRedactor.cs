@@ -197,7 +197,7 @@ public static class SecretRedactor
     private static string Marker(int length) =>
         "[redacted: " + length.ToString(CultureInfo.InvariantCulture) + " chars]";
 
-    private static bool IsMarker(string value) => value.TrimStart('"', '\'').StartsWith("[redacted: ", StringComparison.Ordinal);
+    private static bool IsMarker(string value) => value.TrimStart('"', '\'').StartsWith("[redacted:", StringComparison.Ordinal);
 
     // A quoted value keeps its quotes and counts only what is between them.
     private static string Quoted(string value) =>
