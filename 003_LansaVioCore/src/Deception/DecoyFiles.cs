@@ -153,7 +153,7 @@ public sealed class DecoyFiles
     public Detection? Observe(DecoyFileAccess access)
     {
         string path = access.Path;
-        if (!path.StartsWith(directory + Path.DirectorySeparatorChar, comparison))
+        if (!path.StartsWith(Path.EndsInDirectorySeparator(directory) ? directory : directory + Path.DirectorySeparatorChar, comparison))
         {
             return null;
         }
