@@ -25,6 +25,12 @@ public sealed class ListenerMetrics
     internal void Accepted() => Interlocked.Increment(ref accepted);
     internal void Rejected() => Interlocked.Increment(ref rejected);
     internal void TlsError() => Interlocked.Increment(ref tlsErrors);
+    internal void ThreatList() => Interlocked.Increment(ref threatListsAccepted);
+    internal void ThreatListRefusal() => Interlocked.Increment(ref threatListsRejected);
+    internal void Renewal() => Interlocked.Increment(ref renewals);
+    internal void RenewalRefusal() => Interlocked.Increment(ref renewalsRefused);
+    internal void Sync() => Interlocked.Increment(ref syncs);
+    internal void SyncRefusal() => Interlocked.Increment(ref syncsRefused);
 
     public IReadOnlyDictionary<string, long> AsDictionary() =>
         new SortedDictionary<string, long>(StringComparer.Ordinal)
@@ -278,12 +284,12 @@ public sealed class CorrelationListener : IAsyncDisposable
 				Metrics.Request();
 				if (listStatus is 200) Metrics.ThreatList(); else Metrics.ThreatListRefusal();
 				var bodyText = CorrelationSigning.HttpJson(listStatus);
-				await ssl.WriteAsync(new ReadOnlyMemory<byte>(Encoding.ASCII.GetBytes($"HTTP/1.0 {listStatus} {Phrase(listStatus)}\r\nContent-Type: application/json\r\nContent-Length: {bodyText.Length}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n{bodyText}")), token).ConfigureAwait(false);
+				await ssl.WriteAsync(new ReadOnlyMemory<byte>(Encoding.ASCII.GetBytes($"HTTP/1.0 {listStatus} {Phrase(listStatus)}\r\nContent-Type: application/json\r\nContent-Length: {bodyText.Length}\r\nX-LansaVio-Sensor-ID: {settings.SensorId}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n{bodyText}")), token).ConfigureAwait(false);
 				await ssl.FlushAsync(token).ConfigureAwait(false);
 				return;
 			}
 
-			if (Syncs is not null && head.Target == LansaVio.Core.Enrollment.SensorSyncRequest.Target)
+			if (Syncs is not null && head.Target.Split('?', 2)[0] == LansaVio.Core.Enrollment.SensorSync.Path)
 			{
 				// Sync requests are not counted under requests, accepted or rejected; they have
 				// only their own sync counters.
@@ -298,7 +304,7 @@ public sealed class CorrelationListener : IAsyncDisposable
 				return;
 			}
 
-			if (renewals is not null && head.Target == LansaVio.Core.Enrollment.CertificateRenewalRequest.Target)
+			if (renewals is not null && head.Target == LansaVio.Core.Enrollment.CertificateRenewal.Path)
 			{
 				Metrics.Request();
 				var answer = await ReceiveRenewalAsync(ssl, head, ((IPEndPoint)client.RemoteEndPoint!).Address.ToString(), token).ConfigureAwait(false);
@@ -324,7 +330,9 @@ public sealed class CorrelationListener : IAsyncDisposable
 			}
 			// Every correlation that fails verification is answered 403, whatever the reason it
 			// was refused.
-			if (receiver.Receive(body, out var payload, CorrelationSigning.Content(head.Headers)) is not AcceptanceResult.Accepted)
+			ICorrelationPayload payload;
+			try { payload = receiver.Receive(body, CorrelationTls.AsCertificate2(ssl.RemoteCertificate ?? throw new PeerIdentityException("peer certificate missing")), clock()); }
+			catch (CorrelationException)
 			{
 				Metrics.Rejected();
 				await RespondAsync(ssl, 403, false, token).ConfigureAwait(false);
@@ -336,6 +344,7 @@ public sealed class CorrelationListener : IAsyncDisposable
 			// value is echoed back in the answer only if it passes IsSignal.
 			if (LansaVio.Core.Enrollment.SensorSync.IsSignal(signal)) ContactFrom?.Invoke(payload!, ((IPEndPoint)client.RemoteEndPoint!).Address);
 			Metrics.Accepted();
+			accepted?.Invoke(payload, string.Join(", ", head.Values("User-Agent")));
 			await RespondAsync(ssl, 200, true, token, signal).ConfigureAwait(false);
 		}
 	}

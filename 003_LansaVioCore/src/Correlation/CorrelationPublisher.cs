@@ -258,7 +258,7 @@ public sealed class CorrelationPublisher : IAsyncDisposable
             {
                 var authenticatedPeerId =
                     await SendAsync(current, value.body, current.SensorId, stopping.Token).ConfigureAwait(false);
-                Metrics.SentOk();
+                Metrics.SentOk(value.exempt);
                 lock (gate)
                 {
                     if (value.exempt) pendingExempt--; else pendingResponseable--;

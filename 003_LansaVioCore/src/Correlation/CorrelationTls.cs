@@ -130,7 +130,11 @@ public sealed class CorrelationTls : IDisposable
             && Trusts(AsCertificate2(certificate), clientRole: false),
     };
 
-    public SslServerAuthenticationOptions ServerOptions() => new()
+    /// <summary>
+    /// The listener's side: a client certificate is required and must chain to the CA in the client role; one
+    /// signed with MD5 or SHA-1 is refused unless <paramref name="allowWeakHash"/>.
+    /// </summary>
+    public SslServerAuthenticationOptions ServerOptions(bool allowWeakHash = false) => new()
     {
         ServerCertificate = Certificate,
         ClientCertificateRequired = true,
@@ -139,7 +143,14 @@ public sealed class CorrelationTls : IDisposable
         RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
             certificate != null
             && (errors & SslPolicyErrors.RemoteCertificateNotAvailable) == 0
-            && Trusts(AsCertificate2(certificate), clientRole: true),
+            && Trusts(AsCertificate2(certificate), clientRole: true)
+            && (allowWeakHash || !WeakSignatures.Contains(AsCertificate2(certificate).SignatureAlgorithm.Value ?? "")),
+    };
+
+    // md5WithRSAEncryption, sha1WithRSAEncryption, ecdsa-with-SHA1 and dsa-with-sha1.
+    private static readonly HashSet<string> WeakSignatures = new(StringComparer.Ordinal)
+    {
+        "1.2.840.113549.1.1.4", "1.2.840.113549.1.1.5", "1.2.840.10045.4.1", "1.2.840.10040.4.3",
     };
 
     public static X509Certificate2 AsCertificate2(X509Certificate certificate)

@@ -124,6 +124,10 @@ internal static class HttpWire
         internal List<KeyValuePair<string, string>> Headers { get; }
         internal byte[] Leftover { get; }
 
+        /// <summary>The request target of a request's start line (<c>POST /v1/correlation HTTP/1.1</c>), query
+        /// included; empty when the line has not three parts.</summary>
+        internal string Target => StartLine.Split(' ') is [_, var target, _] ? target : "";
+
         internal List<string> Values(string name) =>
             Headers.Where(header => string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
                 .Select(header => header.Value).ToList();

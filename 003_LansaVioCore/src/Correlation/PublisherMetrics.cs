@@ -28,6 +28,17 @@ public sealed class PublisherMetrics
     private long responseExemptRejectedByPeer;
     private long droppedStale;
     private long responseExemptDroppedStale;
+    // A payload that failed with too little of its window left to retry, dropped after its failure was counted.
+    private long droppedParked;
+    private long responseExemptDroppedParked;
+
+    internal void Enqueued(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptEnqueued : ref enqueued);
+    internal void DroppedQueueFull(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptDroppedQueueFull : ref droppedQueueFull);
+    internal void SentOk(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptDelivered : ref delivered);
+    internal void DroppedRejected(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptRejectedByPeer : ref rejectedByPeer);
+    internal void Failed(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptFailed : ref failed);
+    internal void DroppedParked(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptDroppedParked : ref droppedParked);
+    internal void DroppedStale(bool exempt) => Interlocked.Increment(ref exempt ? ref responseExemptDroppedStale : ref droppedStale);
 
     public IReadOnlyDictionary<string, long> AsDictionary() =>
         new SortedDictionary<string, long>(StringComparer.Ordinal)
@@ -45,5 +56,7 @@ public sealed class PublisherMetrics
             ["response_exempt_rejected_by_peer"] = Interlocked.Read(ref responseExemptRejectedByPeer),
             ["dropped_stale"] = Interlocked.Read(ref droppedStale),
             ["response_exempt_dropped_stale"] = Interlocked.Read(ref responseExemptDroppedStale),
+            ["dropped_parked"] = Interlocked.Read(ref droppedParked),
+            ["response_exempt_dropped_parked"] = Interlocked.Read(ref responseExemptDroppedParked),
         };
 }

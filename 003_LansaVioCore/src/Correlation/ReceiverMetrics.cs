@@ -54,6 +54,13 @@ public sealed class ReceiverMetrics
         Interlocked.Increment(ref rejectedDuplicateInterval);
     }
 
+    internal void ReplayEviction(bool exempt)
+    {
+        Interlocked.Increment(ref replayEvictions);
+        // A subtotal, as in Accepted: every eviction counts, an exempt one also apart.
+        if (exempt) Interlocked.Increment(ref responseExemptReplayEvictions);
+    }
+
     internal void RemoteObservationSeen()
     {
         Interlocked.Increment(ref remoteObservationsSeen);

@@ -145,7 +145,7 @@ public static class ThreatListPushClient
             RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
                 certificate is not null
                 && (errors & SslPolicyErrors.RemoteCertificateNotAvailable) == 0
-                && tls.Trusts(CorrelationTls.AsCertificate2(certificate), requireServerEku: false),
+                && tls.Trusts(CorrelationTls.AsCertificate2(certificate), clientRole: false),
         };
 
     private static byte[] Request(PeerEndpoint endpoint, string name, byte[] body, string userAgent)

@@ -118,7 +118,7 @@ public static class SensorSync
             {
                 exchange = await SensorPortExchange.RunAsync(
                     endpoint, peerSensorId, settings.SensorId, tls,
-                    "GET", target, body: null, userAgent, MaxAnswerBytes, Timeout, "sync", token)
+                    "GET", target, jsonBody: null, userAgent, MaxAnswerBytes, Timeout, "sync", token)
                     .ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is IOException or SocketException or AuthenticationException
@@ -148,7 +148,7 @@ public static class SensorSync
             // compared ordinally. Parse checks server_id against the same peer id again.
             if (!string.Equals(exchange.Identity, exchange.PeerId, StringComparison.Ordinal))
                 throw new SensorSyncException(
-                    "the sync answer's identity does not match the server certificate", statusCode: null, retryAfter: null);
+                    "the sync answer's identity does not match the server certificate", status: null, retryAfter: null);
 
             return Parse(exchange.Body, endpoint.Url, exchange.PeerId);
         }
@@ -161,7 +161,7 @@ public static class SensorSync
         throw new SensorSyncException(
             "no configured peer offers sync (" + string.Join(", ", notOffered)
             + "): a LansaVio Server older than this sensor pushes its address list instead, and a peer that is not a LansaVio Server has none",
-            statusCode: 404);
+            status: 404);
     }
 
     // The answer's wire shape. A malformed answer, a malformed address_list inside it included, is refused whole.

@@ -35,6 +35,11 @@ public sealed class CorrelationSettings
     public long MaxEvents { get; init; } = 10_000;
     public long ClockSkewSeconds { get; init; } = 30;
     public bool RecordRemoteObservations { get; init; } = true;
+    /// <summary>
+    /// Whether the listener admits a client certificate signed with a weak hash (MD5 or SHA-1). Not a file
+    /// setting: off unless a caller builds its settings with it.
+    /// </summary>
+    public bool AllowWeakHash { get; init; }
     public IReadOnlyList<PeerEndpoint> Endpoints { get; private set; } = [];
 
     public static CorrelationSettings FromJson(JsonElement values)
@@ -117,6 +122,7 @@ public sealed class CorrelationSettings
             throw new ArgumentException("correlation.peer_sensor_ids must be unique");
         if (SensorId.Length != 0 && expectedSensorIds.Contains(SensorId, StringComparer.Ordinal))
             throw new ArgumentException("correlation peer identity cannot equal the local sensor_id");
+        for (var index = 0; index < endpoints.Count; index++) endpoints[index].SensorId = expectedSensorIds[index];
         if (Enabled)
         {
             if (SensorId.Length == 0) throw new ArgumentException("enabled correlation requires sensor_id");
@@ -209,6 +215,8 @@ public sealed class PeerEndpoint
     public string Url { get; }
     public string Host { get; }
     public int Port { get; }
+    /// <summary>The sensor id pinned for this peer: the peer_sensor_ids entry at its position.</summary>
+    public string SensorId { get; internal set; } = "";
     public string RequestTarget => "/v1/correlation";
     public static PeerEndpoint Parse(string value)
     {
