@@ -279,13 +279,13 @@ public sealed record SensorSyncResult(DateTimeOffset ServerTimeUtc, string Serve
 	public bool LicenseNotModified { get; init; }
 
 	/// <summary>The public threat lists that came with the answer.</summary>
-	public IReadOnlyList<RelayedList> PublicLists { get; init; }
+	public IReadOnlyList<RelayedList> PublicLists { get; init; } = [];
 
 	/// <summary>The session lock policy, nil when none came with the answer.</summary>
 	public SessionLockPolicy? SessionLock { get; init; }
 
 	/// <summary>The fleet's addresses.</summary>
-	public IReadOnlyList<string> FleetAddresses { get; init; }
+	public IReadOnlyList<string> FleetAddresses { get; init; } = [];
 
 	/// <summary>Until when the server is said to refuse the sensor, nil when it answered normally.</summary>
 	public DateTimeOffset? QuarantineUntil { get; init; }
