@@ -88,7 +88,7 @@ public static class WindowsInstaller
         UpgradeFromAegis(runner, data, steps, token);
         CopyProgram(programDirectory, steps);
         var configuration = Configure(configPath, threatFeeds, steps);
-        // The enrollment is checked and parked before any service changes, so a refused one leaves them as they were.
+        // The enrollment is checked and parked before the services are set up, so a refused one sets up nothing.
         if (enrollment is not null)
         {
             var deferred = DeferredEnrollment.Defer(enrollment, configPath, DateTimeOffset.UtcNow);
@@ -234,6 +234,7 @@ public static class WindowsInstaller
         foreach (var folder in all)
         {
             Directory.CreateDirectory(folder);
+            // The data folder's own entries keep their lists: only the grants reach what inherits.
             if (!ReferenceEquals(folder, dataFolder))
             {
                 await RequireAsync(runner, icacls, [folder, "/reset", "/t", "/c", "/q"], token).ConfigureAwait(false);
