@@ -5,6 +5,12 @@ using System.Runtime.Versioning;
 namespace LansaVio.Platform.Windows;
 
 /// <summary>
+/// One failed sign-in (Security 4625): when, the remote address as the event wrote it, the logon
+/// type and the account name that was tried.
+/// </summary>
+public readonly record struct LogonFailure(DateTimeOffset At, string? Source, int LogonType, string Account);
+
+/// <summary>
 /// Reads failed logons (Security 4625) out of the Security channel that Windows writes.
 /// </summary>
 public static class LogonFailureEvents

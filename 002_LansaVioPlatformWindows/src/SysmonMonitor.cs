@@ -127,7 +127,7 @@ public sealed class SysmonMonitor
             // Only a listed address becomes the detection's remote target; a listed domain from a
             // DNS lookup falls through to the local form with no address.
             return new Detection(finding.Category, finding.Severity, finding.Summary, listed, fields,
-                Detection.FormatTimestamp(record.CreatedUtc), Remote: true);
+                Detection.FormatTimestamp(record.CreatedUtc));
         }
         return new Detection(finding.Category, finding.Severity, finding.Summary, null, fields,
             Detection.FormatTimestamp(record.CreatedUtc), null, false, true);

@@ -122,7 +122,7 @@ public sealed class WindowsSessionControl : ISessionControl
 
     public Task<BannerResult> ShowBannerAsync(int sessionId, string message, TimeSpan duration,
         Func<string, bool> verifyPin, CancellationToken token)
-        => Task.FromResult(new BannerResult(BannerOutcome.NoViewer, null));
+        => Task.FromResult(new BannerResult(BannerOutcome.Unavailable, null));
 
     private static string QueryString(int session, WtsInfoClass kind)
     {
