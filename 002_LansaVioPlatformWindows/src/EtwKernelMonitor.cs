@@ -22,10 +22,10 @@ namespace LansaVio.Platform.Windows;
 public sealed class EtwKernelMonitor : IDisposable
 {
     /// <summary>The session's name, as logman and the sensor's log show it.</summary>
-    public const string SessionName = "LansaVio Kernel";
+    private const string SessionName = "LansaVio Kernel";
 
     /// <summary>Past this many undrained events new ones are dropped and counted.</summary>
-    public const int MaxQueued = 20_000;
+    private const int MaxQueued = 20_000;
 
     /// <summary>Microsoft-Windows-Kernel-Process: event 1 is a process start (keyword WINEVENT_KEYWORD_PROCESS).</summary>
     private static readonly Guid KernelProcess = new("22FB2CD6-0E7B-422B-A0C7-2FAD1FD0E716");
@@ -67,9 +67,6 @@ public sealed class EtwKernelMonitor : IDisposable
 
     /// <summary>Events taken from the session, including those dropped on a full queue.</summary>
     public long Received => Interlocked.Read(ref received);
-
-    /// <summary>Events dropped because the queue was full.</summary>
-    public long Dropped => Interlocked.Read(ref dropped);
 
     /// <summary>Opens the session, enables the providers and starts reading; false when the session
     /// cannot be opened, with State saying why.</summary>
@@ -142,7 +139,7 @@ public sealed class EtwKernelMonitor : IDisposable
 
     public IReadOnlyDictionary<string, object?> Status() => new SortedDictionary<string, object?>(StringComparer.Ordinal)
     {
-        ["state"] = State, ["events"] = Received, ["dropped"] = Dropped, ["session"] = SessionName,
+        ["state"] = State, ["events"] = Received, ["dropped"] = Interlocked.Read(ref dropped), ["session"] = SessionName,
         ["providers"] = providers.ToArray(),
     };
 

@@ -20,7 +20,7 @@ public static class WindowsEventSource
     /// The most records one read returns, as in the logon and Sysmon readers; the rest arrive on
     /// the next read.
     /// </summary>
-    public const int MaxPerRead = 2000;
+    private const int MaxPerRead = 2000;
 
     /// <summary>
     /// The number of the newest record in the channel, or -1 for an empty one.
