@@ -18,7 +18,7 @@ public interface ICommandRunner
     /// Arguments go as a list, so none is reinterpreted by a shell; the standard input is passed as
     /// given.
     /// </summary>
-    Task<CommandResult> RunAsync(string program, IReadOnlyList<string> arguments, string standardInput, CancellationToken token);
+    Task<CommandResult> RunAsync(string program, IReadOnlyList<string> arguments, string? standardInput, CancellationToken token);
 }
 
 /// <summary>The firewall implementation that blocks and unblocks one address.</summary>

@@ -33,4 +33,46 @@ public sealed record FirewallHelperReply(bool Ok, string Detail)
         // The newline frames the reply, so the reader can stop at the first line.
         return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields) + "\n");
     }
+
+    /// <summary>
+    /// Reads one reply line, its newline optional: exactly <c>ok</c> (true or false) and
+    /// <c>detail</c> (text), nothing else and nothing nested, at most <see cref="MaxBytes"/>.
+    /// Anything else is a <see cref="FormatException"/>.
+    /// </summary>
+    public static FirewallHelperReply Parse(ReadOnlySpan<byte> line)
+    {
+        if (line.Length > 0 && line[^1] == (byte)'\n') line = line[..^1];
+        if (line.Length == 0 || line.Length > MaxBytes)
+            throw new FormatException("the firewall helper's reply is not one line of at most " + MaxBytes + " bytes");
+        try
+        {
+            using var document = JsonDocument.Parse(line.ToArray(), new JsonDocumentOptions { MaxDepth = 1 });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+                throw new FormatException("the firewall helper's reply is not a JSON object");
+            bool? ok = null;
+            string? detail = null;
+            foreach (var property in root.EnumerateObject())
+            {
+                switch (property.Name)
+                {
+                    case "ok" when ok is null && property.Value.ValueKind is JsonValueKind.True or JsonValueKind.False:
+                        ok = property.Value.GetBoolean();
+                        break;
+                    case "detail" when detail is null && property.Value.ValueKind == JsonValueKind.String:
+                        detail = property.Value.GetString()!;
+                        break;
+                    default:
+                        throw new FormatException("the firewall helper's reply holds an unexpected or repeated key");
+                }
+            }
+            if (ok is null || detail is null)
+                throw new FormatException("the firewall helper's reply lacks ok or detail");
+            return new FirewallHelperReply(ok.Value, detail);
+        }
+        catch (JsonException)
+        {
+            throw new FormatException("the firewall helper's reply is not JSON");
+        }
+    }
 }

@@ -287,16 +287,16 @@ public sealed partial class SessionLockEngine : IDisposable
             banner = new BannerResult(BannerOutcome.Unavailable, null);
         }
 
-        // Cancelled is checked before Shown, because the owner cancelling through the banner must
+        // Cancelled is checked before Elapsed, because the owner cancelling through the banner must
         // end the attempt without a lock.
         if (banner.Outcome == BannerOutcome.Cancelled)
         {
             return Done(now, "lock_cancelled", "cancelled", "the lock was cancelled at the console by " + Printable(banner.CancelledBy ?? "unknown", 104), trigger, session, false, banner.CancelledBy);
         }
 
-        // Any outcome other than Shown, including the Unavailable set by the catch above, refuses
-        // the lock.
-        if (banner.Outcome != BannerOutcome.Shown)
+        // Any outcome other than Elapsed (the banner stood its full time uncancelled), including
+        // the Unavailable set by the catch above, refuses the lock.
+        if (banner.Outcome != BannerOutcome.Elapsed)
         {
             return Refuse(now, "banner_unavailable", "the warning banner could not be shown, so the console is not locked blind; the server is alerted", trigger, session);
         }
