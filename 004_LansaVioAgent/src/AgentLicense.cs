@@ -90,7 +90,7 @@ public static class AgentLicense
                 var result = Adopt(licenseFile, stateDirectory, offered, publicKeyPem, time.GetUtcNow());
                 // Unchanged deliveries stay silent, since the server can push the same copy every
                 // cycle and would otherwise fill the log.
-                if (result.Outcome is not LicenseAdoption.Unchanged)
+                if (result.Outcome is not LicenseAdoption.NotNewer)
                 {
                     log?.Write($"licence from the LansaVio server: {result}");
                 }

@@ -98,8 +98,8 @@ public sealed partial class SensorLoop
             ? null
             : new ThreatFeeds(
                 configuration.StateDirectory, log,
-                full: configuration.ThreatFeeds == ThreatFeedMode.Full,
-                hasUplink: correlation is not null);
+                downloads: configuration.ThreatFeeds == ThreatFeedMode.Full,
+                viaServer: correlation is not null);
         // The server's addresses are stored beside the threat lists and re-stored on every feed refresh.
         var serverAddresses = feeds is null
             ? null

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using LansaVio.Core.Correlation;
 using LansaVio.Core.Enrollment;
+using LansaVio.Core.Feeds;
 using LansaVio.Core.Licensing;
 using LansaVio.Core.Protocol;
 using LansaVio.Core.Response;
@@ -260,18 +261,18 @@ public sealed partial class ServerSync
 
         // The licence is handled before the gate block so its file work runs outside the lock.
         if (result.License is not null)
-            Offer(result.License, result.ServerLicenseId, time.GetUtcNow());
+            Offer(result.License, result.LicenseId, time.GetUtcNow());
 
-        var clock = result.Received is { } received
+        var clock = result.ServerTimeUtc is { } received
             ? (DateTimeOffset?)received
             : null;
         var watch = PublicLists;
         if (watch is not null)
-            foreach (var wire in result.Lists)
+            foreach (var wire in result.PublicLists ?? [])
                 switch (watch.ApplyServer(wire, time.GetUtcNow()))
                 {
                     case ThreatFeedResult.Applied applied:
-                        log?.Write($"{applied.Kind.ToWire()} list {applied.Version} from the LansaVio server (sync)");
+                        log?.Write($"{PublicThreatLists.TierName(applied.Kind)} list {applied.Version} from the LansaVio server (sync)");
                         break;
                     case ThreatFeedResult.Rejected rejected:
                         log?.Write("server-carried threat list refused: " + rejected.Reason);
@@ -288,18 +289,17 @@ public sealed partial class ServerSync
             lastError = null;
             lastOk = started;
             syncs++;
-            // Only a signal that passes SafeSignal replaces the stored one; otherwise the previous
+            // Only a signal that passes IsSignal replaces the stored one; otherwise the previous
             // signal is kept for comparison in Tick.
-            if (USiteChange.SafeSignal(result.Signal) is { } change)
-                serverSignal = change;
+            if (SensorSync.IsSignal(result.Signal))
+                serverSignal = result.Signal;
             serverListVersion = result.ListVersion;
             // A sync that names no rung keeps the one the last sync set.
-            if (result.SelfSessionLock is not null)
-                sessionLock = result.SelfSessionLock;
+            if (result.SessionLock is not null)
+                sessionLock = result.SessionLock;
             // A server that has not said asks as it did; one that said keeps
             // asking until the window it set closes, then stops.
-            quarantineUntil = result.QuarantineUntil
-                ?? (result.Quarantine ? null : quarantineUntil);
+            quarantineUntil = result.QuarantineUntil ?? quarantineUntil;
             if (clock is not null)
             {
                 serverTime = clock;
@@ -310,7 +310,7 @@ public sealed partial class ServerSync
         }
         SaveState();
         // Asked last, so every field and list above is already current.
-        ApplyServerControl(started);
+        ApplyServerControl(result, started);
         return true;
     }
 
@@ -391,12 +391,12 @@ public sealed partial class ServerSync
             : LicenseVerifier.VerifyContent(
                 System.Text.Encoding.UTF8.GetBytes(offered), vendorKeyPem, now).License;
         var outcome = AgentLicense.Adopt(licenseFile, stateDirectory, offered, vendorKeyPem, now);
-        if (outcome.Outcome != LicenseAdoption.Unchanged)
+        if (outcome.Outcome != LicenseAdoption.NotNewer)
             log?.Write("licence from the LansaVio server (sync): " + outcome);
         // An offer that verifies names the agent only once it is installed;
         // one that does not verify leaves the server's own id.
         var adopted = outcome.Outcome
-            is LicenseAdoption.Installed or LicenseAdoption.Replaced
+            is LicenseAdoption.Saved
             || license is null;
         lock (gate)
         {

@@ -8,8 +8,8 @@ public sealed record ServerWatchSettings(
     IReadOnlyList<string> InternetChecks,
     TimeSpan Every,
     TimeSpan AlertAfter,
-    string TextCredentials,
-    string TextTo)
+    string? TextCredentials,
+    string? TextTo)
 {
     /// <summary>
     /// Used when the settings name no internet checks of their own: one plain HTTP probe and one

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using LansaVio.Core.Enrollment;
 using LansaVio.Core.Feeds;
 
 namespace LansaVio.Agent;
@@ -197,7 +198,7 @@ public sealed class ThreatFeeds
 
                 // Hosting-tier lists go to the flag-only set, and every other tier blocks.
                 int accepted = (
-                    source.Tier == ThreatListTier.Hosting ? flag : block
+                    source.Tier == ThreatListTier.Flag ? flag : block
                 )
                     .Add(source.MatchLabel, text)
                     .Accepted;
@@ -443,6 +444,109 @@ public sealed class ThreatFeeds
                 "addresses" +
                 (error is null ? "" : $"; kept the last good copy for {error}")
         );
+    }
+
+    /// <summary>
+    /// Takes one public list the server relayed in a sync. A list with its text replaces the held
+    /// copy once its version matches the text and the text passes the list's own checks; a list
+    /// marked not modified is one this agent holds at that version already. Either way the server
+    /// stays the source of the lists (<see cref="ServerRelays"/>). Returns null for a list held
+    /// already, so nothing is logged for it.
+    /// </summary>
+    public ThreatFeedResult? ApplyServer(RelayedList list, DateTimeOffset now)
+    {
+        ArgumentNullException.ThrowIfNull(list);
+        ThreatListSource? source = LansaVio.Core.Feeds.PublicThreatLists.Find(list.Name);
+        string? refusal =
+            !this.Downloads ? "the public lists are off on this sensor"
+            : !this.ViaServer ? "this sensor downloads the public lists itself"
+            : source is null ? $"{list.Name} is not a public list this sensor knows"
+            : list.Tier != source.TierName ? $"{list.Name} is a {source.TierName} list, not {list.Tier}"
+            : list.Text is null
+                ? this.downloads.Read(source) is { } held && LansaVio.Core.Feeds.PublicThreatLists.Version(held) == list.Version
+                    ? null : $"{list.Name} {list.Version} is not modified, but this sensor does not hold that version"
+            : LansaVio.Core.Feeds.PublicThreatLists.Version(list.Text) != list.Version
+                ? $"{list.Name} does not match its version {list.Version}"
+            : null;
+        if (refusal is null && list.Text is not null)
+        {
+            try
+            {
+                // Stored and loaded under Load's lock, as StoreServerList does, so a load never
+                // reads a half-written file; a page that fails the checks keeps the held copy.
+                lock (this.loadGate)
+                {
+                    this.downloads.Store(source!, list.Text);
+                    this.Load();
+                }
+            }
+            catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException)
+            {
+                refusal = $"{list.Name}: {exception.Message}";
+            }
+        }
+        lock (this.relayGate)
+        {
+            if (refusal is not null)
+            {
+                // Only a known list's error is shown on the status page, under its name.
+                if (source is not null) this.relayErrors[source.Name] = refusal;
+                return new ThreatFeedResult.Rejected(refusal);
+            }
+            this.relayErrors.Remove(source!.Name);
+            this.relayedUtc = now;
+            this.serverOffersNone = false;
+        }
+        this.SaveRelayState();
+        return list.Text is null ? null : new ThreatFeedResult.Applied(source.Tier, list.Version);
+    }
+
+    /// <summary>
+    /// Takes a whole relay: each list through <see cref="ApplyServer"/>. Null is a server that
+    /// does not distribute the lists (it answered the sync with 404): what its relay sent stops
+    /// counting, and the agent goes to the publishers itself at once.
+    /// </summary>
+    public void ApplyRelay(IReadOnlyList<RelayedList>? lists)
+    {
+        if (lists is not null)
+        {
+            foreach (RelayedList list in lists)
+                this.ApplyServer(list, this.time.GetUtcNow());
+            return;
+        }
+        lock (this.relayGate)
+        {
+            this.relayedUtc = null;
+            this.serverOffersNone = true;
+            this.relayErrors = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        }
+        this.SaveRelayState();
+    }
+
+    /// <summary>Keeps when the last relay arrived across restarts; no relay removes the file.</summary>
+    private void SaveRelayState()
+    {
+        DateTimeOffset? relayed;
+        lock (this.relayGate)
+            relayed = this.relayedUtc;
+        try
+        {
+            if (relayed is not { } at)
+            {
+                File.Delete(this.RelayStatePath);
+                return;
+            }
+            string temporary = this.RelayStatePath + ".tmp";
+            File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(new SortedDictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["relayed_utc"] = at.ToString("o", CultureInfo.InvariantCulture),
+            }));
+            File.Move(temporary, this.RelayStatePath, overwrite: true);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            this.log.Write("threat list relay state not written: " + error.GetType().Name);
+        }
     }
 
     private string RelayStatePath => Path.Combine(this.directory, RelayStateFileName);

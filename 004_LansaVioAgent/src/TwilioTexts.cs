@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
-using ServerWatch;
 
 namespace LansaVio.Agent;
 
