@@ -173,7 +173,7 @@ public static class AgentLicense
                 {
                     // The check runs on the exact bytes that will be written, so what is verified
                     // and what lands on disk cannot differ.
-                    LicenseFiles.CheckInstall(bytes, publicKeyPem, time.GetUtcNow());
+                    LicenseFiles.CheckInstall(bytes, publicKeyPem, time.GetUtcNow(), null);
                 }
                 catch (LicenseInstallException exception)
                 {

@@ -14,7 +14,7 @@ public sealed class AgentLog
     private readonly TextWriter? console;
     private readonly object gate = new();
 
-    public AgentLog(string? directory, TextWriter? console)
+    public AgentLog(string? directory, TextWriter? console = null)
     {
         this.console = console;
         if (directory is not null)

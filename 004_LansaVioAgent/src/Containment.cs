@@ -154,7 +154,7 @@ public sealed class Containment(
             return new Detection(QuarantineCategory, Severity.High,
                 "LansaVio tried to isolate this machine from the network and could not: " +
                 Clip(exception.Message, 200),
-                Properties: new Dictionary<string, object>(StringComparer.Ordinal)
+                evidence: new Dictionary<string, object>(StringComparer.Ordinal)
                 {
                     ["reason"] = Clip(reason, 300),
                     ["by"] = by
@@ -170,7 +170,7 @@ public sealed class Containment(
             " (" + by + "). Only " + string.Join(", ", allowed) +
             " stay reachable. Why: " + Clip(reason, 300) + " Lift it early with: lansavio-agent quarantine " +
             "release --config <file>.",
-            Properties: new Dictionary<string, object>(StringComparer.Ordinal)
+            evidence: new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["until_utc"] = until.ToString("o"),
                 ["allowed"] = allowed.Select(address => address.ToString()).ToList(),
@@ -268,7 +268,7 @@ public sealed class Containment(
             $"LansaVio froze {(name.Length > 0 ? name : "a program")} (process {pid}) because it opened a bait " +
             $"file. It is suspended, not ended, so its memory can be inspected. Resume it with: " +
             $"lansavio-agent resume --pid {pid} (or end it in Task Manager).",
-            Properties: new Dictionary<string, object>(StringComparer.Ordinal)
+            evidence: new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["pid"] = pid, ["program"] = access.Program, ["bait"] = access.Path
             });

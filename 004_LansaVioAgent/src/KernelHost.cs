@@ -121,11 +121,11 @@ public sealed class KernelHost : IDisposable
             // name it sent.
             evidence["collected_by"] = "firewall helper";
             findings.Add(new Detection(
-                Category: item.GetProperty("category").GetString()!,
-                Severity: SeverityNames.Parse(item.GetProperty("severity").GetString()!),
-                Summary: item.GetProperty("summary").GetString()!,
-                Evidence: evidence,
-                ObservedAt: item.GetProperty("observed_at").GetString()!));
+                category: item.GetProperty("category").GetString()!,
+                severity: SeverityNames.Parse(item.GetProperty("severity").GetString()!),
+                summary: item.GetProperty("summary").GetString()!,
+                evidence: evidence,
+                observedAt: item.GetProperty("observed_at").GetString()!));
         }
         // A null "state" string passes through as null despite the null-forgiving operator.
         return (root.GetProperty("state").GetString()!, root.GetProperty("events").GetInt64(), findings);

@@ -65,7 +65,7 @@ public sealed class LocalFindingsLog
         // an entry, otherwise the one just rolled over.
         var head = FindingsChain.Head(path) ?? FindingsChain.Head(previousPath) ?? (0, FindingsChain.Genesis);
         chainSeq = head.Seq;
-        chainHead = head.Head;
+        chainHead = head.Hash;
     }
 
     /// <summary>The last chain entry recorded here: its sequence number and hash.</summary>
@@ -191,8 +191,8 @@ public sealed class LocalFindingsLog
 
         try
         {
-            // Lifecycle notes use Severity.Note and leave Failures and Ready untouched.
-            writeEvent(eventId, Severity.Note, message);
+            // Lifecycle notes use Severity.Info and leave Failures and Ready untouched.
+            writeEvent(eventId, Severity.Info, message);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {

@@ -297,7 +297,7 @@ internal static class Program
                     new ApplicationIsolationStore(),
                     new WindowsApplicationIsolation(ProcessCommandRunner.Default), log);
                 FirewallHelperServer server = new(helperConfiguration, log, helperExecutor,
-                    isolation: isolation, session: new WindowsSessionControl());
+                    isolation: isolation, sessions: new WindowsSessionControl());
                 // --console runs the helper in the foreground until Ctrl+C. Without it, the
                 // process hosts the helper as a Windows service.
                 if (options.ContainsKey("--console"))
@@ -450,13 +450,13 @@ internal static class Program
         int expected = 0;
         for (int index = 0; index < count; index++)
             if (publisher.Publish(CorrelationEnvelope.FromDetection(settings.SensorId,
-                new Detection("sensor.heartbeat", Severity.Informational,
-                    "Authenticated monitoring peer is alive; not a security incident.", IsTest: true),
+                new Detection("sensor.heartbeat", Severity.Info,
+                    "Authenticated monitoring peer is alive; not a security incident."),
                 "127.0.0.1")))
                 expected++;
         if (withObservation && publisher.Publish(CorrelationEnvelope.FromDetection(settings.SensorId,
-            new Detection("host.service_change", Severity.Elevated,
-                "Interoperability probe; not a security event.", IsTest: true), configuration.HostIp)))
+            new Detection("host.service_change", Severity.High,
+                "Interoperability probe; not a security event."), configuration.HostIp)))
             expected++;
         Stopwatch limit = Stopwatch.StartNew();
         // The probe always waits the full --seconds, even if every delivery has already finished.
@@ -518,7 +518,7 @@ internal static class Program
         EnrollmentClient client = new(new Uri(server), fingerprint);
         // Enrollment happens before anything is written. If the server rejects the request, no
         // key, certificate or configuration file is created or changed.
-        EnrollmentResult result = await client.EnrollAsync(sensorId, code, key).ConfigureAwait(false);
+        EnrollmentResult result = await client.EnrollAsync(sensorId, code, key, CancellationToken.None).ConfigureAwait(false);
         File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem());
         // The private key is limited to mode 0600 on Unix. On Windows it keeps the permissions it
         // inherits from its folder.

@@ -171,20 +171,19 @@ public sealed class RestartNotices
                 if (windowReportedFor != openedOn)
                 {
                     Add(new Detection(
-                        WindowCategory, Severity.Advisory,
+                        WindowCategory, Severity.Low,
                         windowsInterrupted
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window ({state.Window}) is open until {closingHour}. An automatic restart may occur, but no scheduled restart time was confirmed. Save your work and check Windows Update.")
                             : string.Create(CultureInfo.InvariantCulture,
                                 $"Windows servicing reports a restart is required. The outside-active-hours window ({state.Window}) is open until {closingHour}; this does not confirm that Windows has scheduled a restart. Save your work and check the current restart status."),
-                        Evidence: new Dictionary<string, object>(StringComparer.Ordinal)
+                        evidence: new Dictionary<string, object>(StringComparer.Ordinal)
                         {
                             ["flags"] = string.Join(",", state.Flags),
                             ["window"] = state.Window,
                             ["platform"] = "windows",
                             ["restart_schedule_confirmed"] = false,
-                        },
-                        Retryable: true), WindowCategory, openedOn);
+                        }), WindowCategory, openedOn);
                     windowReportedFor = openedOn;
                     // Once a window notice has been issued, the pending notice is treated as
                     // covered, so a pending state with the window already open produces only the
@@ -205,40 +204,38 @@ public sealed class RestartNotices
                 if (leadMinutes > 0 && minutesToOpening <= leadMinutes && soonReportedFor != openingDate)
                 {
                     Add(new Detection(
-                        SoonCategory, Severity.Advisory,
+                        SoonCategory, Severity.Low,
                         windowsInterrupted
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window opens at {openingHour} (in about {minutesToOpening} minutes; {state.Window}). An automatic restart may occur, but no scheduled restart time was confirmed. Save your work or choose a restart time.")
                             : string.Create(CultureInfo.InvariantCulture,
                                 $"Windows servicing reports a restart is required. The outside-active-hours window opens at {openingHour} (in about {minutesToOpening} minutes; {state.Window}); this does not confirm that Windows has scheduled a restart. Save your work and check the current restart status."),
-                        Evidence: new Dictionary<string, object>(StringComparer.Ordinal)
+                        evidence: new Dictionary<string, object>(StringComparer.Ordinal)
                         {
                             ["flags"] = string.Join(",", state.Flags),
                             ["window"] = state.Window,
                             ["platform"] = "windows",
                             ["restart_schedule_confirmed"] = false,
-                        },
-                        Retryable: true), SoonCategory, openingDate);
+                        }), SoonCategory, openingDate);
                     soonReportedFor = openingDate;
                     pendingReported = true;
                 }
                 else if (!pendingReported)
                 {
                     Add(new Detection(
-                        PendingCategory, Severity.Advisory,
+                        PendingCategory, Severity.Low,
                         windowsInterrupted
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window is {openingHour} to {closingHour}. An automatic restart may occur, but no scheduled restart time was confirmed. Save your work or choose a restart time.")
                             : string.Create(CultureInfo.InvariantCulture,
                                 $"Windows servicing reports a restart is required. The outside-active-hours window is {openingHour} to {closingHour}; this does not confirm that Windows has scheduled a restart. Save your work and check the current restart status."),
-                        Evidence: new Dictionary<string, object>(StringComparer.Ordinal)
+                        evidence: new Dictionary<string, object>(StringComparer.Ordinal)
                         {
                             ["flags"] = string.Join(",", state.Flags),
                             ["window"] = state.Window,
                             ["platform"] = "windows",
                             ["restart_schedule_confirmed"] = false,
-                        },
-                        Retryable: true), PendingCategory, "pending");
+                        }), PendingCategory, "pending");
                     pendingReported = true;
                 }
             }

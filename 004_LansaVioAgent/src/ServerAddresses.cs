@@ -240,7 +240,7 @@ public sealed class ServerAddresses
                                                     !listed.ContainsKey(block.Address)))
         {
             var decision = await response.UnblockAsync(block.Address, now, token).ConfigureAwait(false);
-            if (decision.Allowed)
+            if (decision.Executed)
                 Interlocked.Increment(ref lifted);
         }
         // These are all blocks the engine holds, not only the application's own. An address
@@ -319,7 +319,7 @@ public sealed class ServerAddresses
             var decision = await response.ConsiderAsync(request with { Duration = entry.ExpiresUtc is { } until
                 ? until - now : Longest }, now, token).ConfigureAwait(false);
             lock (gate)
-                if (decision.Allowed)
+                if (decision.Executed)
                 {
                     requested++;
                     // Only a new block takes a slot. A renewal replaces a block that active
