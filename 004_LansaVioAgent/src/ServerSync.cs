@@ -268,7 +268,7 @@ public sealed partial class ServerSync
             : null;
         var watch = PublicLists;
         if (watch is not null)
-            foreach (var wire in result.PublicLists ?? [])
+            foreach (var wire in result.PublicLists)
                 switch (watch.ApplyServer(wire, time.GetUtcNow()))
                 {
                     case ThreatFeedResult.Applied applied:
