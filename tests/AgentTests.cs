@@ -100,8 +100,8 @@ public sealed class AgentTests
         Assert.Equal("local", AgentConfiguration.Load(path).Mode);
 
         Directory.CreateDirectory(state);
-        File.WriteAllText(Path.Combine(state, DeferredEnrollment.EnrolledFileName), $$"""
-            {"schema": "{{DeferredEnrollment.EnrolledSchema}}", "correlation": {"enabled": true, "sensor_id": "s1",
+        File.WriteAllText(Path.Combine(state, DeferredEnrollment.EnrolledFileName), """
+            {"schema": "lansavio.enrolled-correlation.v1", "correlation": {"enabled": true, "sensor_id": "s1",
              "peers": ["https://127.0.0.1:8443"], "peer_sensor_ids": ["server-1"],
              "tls_ca_file": "/p/ca.pem", "tls_cert_file": "/p/s1-cert.pem", "tls_key_file": "/p/s1-key.pem"}}
             """);
