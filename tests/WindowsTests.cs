@@ -63,6 +63,15 @@ public sealed class WindowsTests
         var detection = SysmonMonitor.ToDetection(found[0].Record, found[0].Finding);
         Assert.Equal(("host.credential_access", (string?)null, true), (detection.Category, detection.Source, detection.ResponseExempt));
         Assert.Equal("lsass_read", detection.Evidence["rule"]);
+
+        // A listed destination names its address as the detection's source; the main list wins over the flag list.
+        var listed = new ThreatIndicators();
+        listed.Add("test list", "203.0.113.0/24\nevil.example");
+        var connect = new SysmonRecord(3, 20, T0, F(("Initiated", "true"), ("DestinationIp", "203.0.113.9"), ("Image", @"C:\x\a.exe")));
+        var (record, finding) = Assert.Single(monitor.Evaluate([connect], listed, flagged: listed));
+        Assert.Equal(("listed_destination", "203.0.113.9"), (finding.Rule, SysmonMonitor.ToDetection(record, finding).Source));
+        Assert.Null(SysmonRules.Evaluate(3, new Dictionary<string, string>(connect.Fields) { ["Initiated"] = "false" }, listed));
+        Assert.Equal("listed_domain", SysmonRules.Evaluate(22, F(("QueryName", "www.Evil.Example.")), listed)?.Rule);
     }
 
     [Fact]
