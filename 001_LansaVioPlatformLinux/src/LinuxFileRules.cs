@@ -72,7 +72,7 @@ public static class LinuxFileRules
                     path, at),
                 "preload" => file.Entries is > 0 ? Finding("ld_preload", "host.critical_file_changed", Severity.Critical,
                     $"Preload: /etc/ld.so.preload now makes every program load {LinuxText.Count(file.Entries.Value, "extra library", "extra libraries")}; many Linux rootkits hide this way.", path, at) : null,
-                "sshd_config" => Finding("sshd_config", "host.critical_file_changed", Severity.Moderate,
+                "sshd_config" => Finding("sshd_config", "host.critical_file_changed", Severity.Medium,
                     old == null ? $"SSH: a new SSH server configuration file {LinuxText.PathText(path)} appeared." : $"SSH: the SSH server configuration {LinuxText.PathText(path)} changed.",
                     path, at),
                 "startup" => StartupChange(path, old, ownerOf, at),
@@ -111,7 +111,7 @@ public static class LinuxFileRules
         if (folder.EndsWith(".d", StringComparison.Ordinal))
         {
             var unit = LinuxText.Name(folder[..^2]);
-            return Finding("systemd_dropin", "host.service_change", Severity.Moderate,
+            return Finding("systemd_dropin", "host.service_change", Severity.Medium,
                 previous == null ? $"systemd: a new drop-in {fileName} now changes the unit {unit}." : $"systemd: the drop-in {fileName} of the unit {unit} changed.", path, at);
         }
 
@@ -120,7 +120,7 @@ public static class LinuxFileRules
             // A link to /dev/null is how systemd masks a unit; it is reported whatever folder
             // holds it.
             case "/dev/null":
-                return Finding("systemd_masked", "host.service_change", Severity.Moderate,
+                return Finding("systemd_masked", "host.service_change", Severity.Medium,
                     $"systemd: the unit {fileName} was masked, so it can no longer start.", path, at);
             // Only links count as enabling; a plain file in a ".wants" folder falls through to the
             // unit wording below.
@@ -128,7 +128,7 @@ public static class LinuxFileRules
                 // Cutting at the last dot turns "multi-user.target.wants" into
                 // "multi-user.target".
                 var wants = LinuxText.Name(folder[..folder.LastIndexOf('.')]);
-                return Finding("systemd_enabled", "host.service_change", Severity.Moderate,
+                return Finding("systemd_enabled", "host.service_change", Severity.Medium,
                     $"systemd: the unit {fileName} was set to start with {wants}.", path, at);
         }
 
@@ -145,8 +145,8 @@ public static class LinuxFileRules
         }
 
         return timer
-            ? Finding("systemd_timer", "host.scheduled_task_change", Severity.Moderate, $"systemd: the timer {fileName} in {where} changed.", path, at)
-            : Finding("systemd_unit", "host.service_change", Severity.Moderate, $"systemd: the unit {fileName} in {where} changed.", path, at);
+            ? Finding("systemd_timer", "host.scheduled_task_change", Severity.Medium, $"systemd: the timer {fileName} in {where} changed.", path, at)
+            : Finding("systemd_unit", "host.service_change", Severity.Medium, $"systemd: the unit {fileName} in {where} changed.", path, at);
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public static class LinuxFileRules
         // exactly 20 each still gets its own High finding.
         if (configs.Count > WebBurst)
         {
-            findings.Add(Finding("web_script_many", "host.web_file_added", Severity.Moderate,
+            findings.Add(Finding("web_script_many", "host.web_file_added", Severity.Medium,
                 $"Web folders: {configs.Count} new script files appeared at once, the first {LinuxText.PathText(configs[0])}. That many at once is usually a site update; if nobody updated the site, look at them.",
                 "web", at, new Dictionary<string, object>(StringComparer.Ordinal) { ["added"] = configs.Count }));
         }
@@ -213,7 +213,7 @@ public static class LinuxFileRules
     {
         var where = LinuxText.PathText(path);
         var category = previous == null ? "host.persistence_added" : "host.persistence_changed";
-        var severity = previous == null ? Severity.High : Severity.Moderate;
+        var severity = previous == null ? Severity.High : Severity.Medium;
         var appeared = previous == null ? "appeared" : "changed";
         // The order matters: the first matching prefix wins, and anything not matched is taken as
         // a shell start-up file in an account's home.
@@ -257,7 +257,7 @@ public static class LinuxFileRules
         // matched by the shorter "/var/spool/at".
         if (AtSpools.Any(spool => path.StartsWith(spool + "/", StringComparison.Ordinal)))
         {
-            return Finding("at_job", "host.scheduled_task_change", Severity.Moderate,
+            return Finding("at_job", "host.scheduled_task_change", Severity.Medium,
                 "at: a job was queued to run later; jobs that run once can also start malware.", path, at);
         }
 
@@ -268,7 +268,7 @@ public static class LinuxFileRules
             var relative = path["/var/spool/cron/".Length..];
             if (relative.StartsWith("atjobs/", StringComparison.Ordinal) || relative.StartsWith("atspool/", StringComparison.Ordinal))
             {
-                return Finding("at_job", "host.scheduled_task_change", Severity.Moderate,
+                return Finding("at_job", "host.scheduled_task_change", Severity.Medium,
                     "at: a job was queued to run later; jobs that run once can also start malware.", path, at);
             }
 
@@ -276,13 +276,13 @@ public static class LinuxFileRules
             // "/var/spool/cron/crontabs/ann".
             var owner = LinuxText.Account(relative[(relative.LastIndexOf('/') + 1)..]);
             return previous != null
-                ? Finding("cron", "host.cron_changed", Severity.Moderate, $"cron: the crontab of {owner} changed.", path, at)
+                ? Finding("cron", "host.cron_changed", Severity.Medium, $"cron: the crontab of {owner} changed.", path, at)
                 : Finding("cron", "host.cron_changed", Severity.High, $"cron: a crontab for {owner} was created; cron runs it on a schedule, {Persistence}.", path, at);
         }
 
         var where = LinuxText.PathText(path);
         return previous != null
-            ? Finding("cron", "host.cron_changed", Severity.Moderate, $"cron: {where} changed.", path, at)
+            ? Finding("cron", "host.cron_changed", Severity.Medium, $"cron: {where} changed.", path, at)
             : Finding("cron", "host.cron_changed", Severity.High, $"cron: a new cron file {where} appeared; cron runs it on a schedule, {Persistence}.", path, at);
     }
 
@@ -318,9 +318,9 @@ public static class LinuxFileRules
         }
 
         return removed > 0
-            ? Finding("authorized_keys", "host.ssh_keys_changed", Severity.Moderate,
+            ? Finding("authorized_keys", "host.ssh_keys_changed", Severity.Medium,
                 $"SSH keys: {LinuxText.Count(removed, "key was", "keys were")} removed from the keys that can log in as {account}.", path, at, details)
-            : Finding("authorized_keys", "host.ssh_keys_changed", Severity.Moderate,
+            : Finding("authorized_keys", "host.ssh_keys_changed", Severity.Medium,
                 $"SSH keys: the key file of {account} changed (options or comments; no key was added).", path, at, details);
     }
 

@@ -69,8 +69,8 @@ public sealed record LinuxFinding(string Rule, string Category, Severity Severit
         // Only a finding with a Source becomes a live detection carrying its response
         // authorization. A sweep finding is always informational, and response is never authorized
         // for it.
-        return Source is not null ? new Detection(Category, Severity, Summary, Source, evidence, Detection.FormatTimestamp(At), ResponseAuthorized: ResponseAuthorized)
-            : new Detection(Category, Severity, Summary, Evidence: evidence, Timestamp: Detection.FormatTimestamp(At), ResponseAuthorized: false, Informational: true);
+        return Source is not null ? new Detection(Category, Severity, Summary, Source, evidence, Detection.FormatTimestamp(At), responseAuthorized: ResponseAuthorized)
+            : new Detection(Category, Severity, Summary, evidence: evidence, observedAt: Detection.FormatTimestamp(At), responseAuthorized: false);
     }
 }
 

@@ -373,7 +373,7 @@ public sealed class LinuxKernelTracer : IDisposable {
                     : Integer(raw, fields, "family") == 10 ? Bytes(raw, fields, "daddr_v6", 16) : null;
                 if (address is null) return null;
                 var remotePort = (int)Integer(raw, fields, "dport");
-                return new KernelEvent(KernelEventKind.NetworkConnect, now, pid, Program(pid, out var owner)) { RemoteAddress = new IPAddress(address).ToString(), RemotePort = remotePort };
+                return new KernelEvent(KernelEventKind.Connect, now, pid, Program(pid, out var owner)) { RemoteAddress = new IPAddress(address).ToString(), RemotePort = remotePort };
             }
             case Kind.Ptrace: {
                 var request = Integer(raw, fields, "request");

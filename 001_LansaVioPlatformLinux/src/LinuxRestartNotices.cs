@@ -29,6 +29,9 @@ public sealed class LinuxRestartNotices
     /// <summary>When the current episode began, or null when no restart is pending.</summary>
     public DateTimeOffset? PendingSince => episode.PendingSince;
 
+    /// <summary>Whether the last check saw a restart pending.</summary>
+    public bool Pending => episode.PendingSince is not null;
+
     /// <summary>Reports a pending restart the first time its episode is seen; null otherwise, including the checks that see it continuing.</summary>
     public Detection? Evaluate(bool pending, IReadOnlyList<string> packages, DateTimeOffset now, string flag = Flag)
     {
@@ -63,18 +66,17 @@ public sealed class LinuxRestartNotices
             };
             detection = new Detection(
                 PendingCategory,
-                Severity.Warning,
+                Severity.Medium,
                 "A restart is needed to finish installing updates" + which + ". LansaVio did not schedule a restart and has not checked "
                 + "the system's automatic-reboot policy. Check the current restart status and choose a suitable restart time.",
-                Metadata: new Dictionary<string, object?>(StringComparer.Ordinal)
+                evidence: new Dictionary<string, object?>(StringComparer.Ordinal)
                 {
                     ["flags"] = flag,
                     ["packages"] = names.Count,
                     ["platform"] = "linux",
                     ["restart_schedule_confirmed"] = false
                 },
-                ObservedAt: Detection.FormatTimestamp(now),
-                Important: true);
+                observedAt: Detection.FormatTimestamp(now));
             // Reported stays set until a check sees no restart pending, which is the only way a
             // second notice can be sent.
             episode.Reported = true;

@@ -6,8 +6,6 @@ using LansaVio.Core.Feeds;
 using LansaVio.Core.Model;
 using LansaVio.Core.Network;
 using LansaVio.Core.Response;
-using LansaVio.Core.Rules;
-using LansaVio.Core.Tamper;
 
 namespace LansaVio.Platform.Linux;
 

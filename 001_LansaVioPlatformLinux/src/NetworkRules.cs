@@ -230,7 +230,7 @@ public sealed class NetworkRules
                     port, at)
                 {
                     Origin = "proc",
-                    Evidence = new(StringComparer.Ordinal) { ["listener"] = key, ["uid"] = socket.Uid },
+                    Evidence = new Dictionary<string, object?>(StringComparer.Ordinal) { ["listener"] = key, ["uid"] = socket.Uid },
                 });
             }
         }
@@ -303,7 +303,7 @@ public sealed class NetworkRules
                 Origin = "proc",
                 Source = socket.RemoteAddress.ToString(),
                 ResponseAuthorized = true,
-                Evidence = new(StringComparer.Ordinal)
+                Evidence = new Dictionary<string, object?>(StringComparer.Ordinal)
                 {
                     ["indicator"] = socket.RemoteAddress, ["list"] = matched,
                     ["remote_port"] = socket.RemotePort, ["uid"] = socket.Uid,
@@ -329,12 +329,12 @@ public sealed class NetworkRules
         var program = programOf(socket.Inode) is { } named ? LinuxText.Name(named, 32) : "a program";
         var account = accountOf(socket.Uid);
         var port = socket.RemotePort.ToString(CultureInfo.InvariantCulture);
-        return new LinuxFinding("flagged_destination", "reputation.flagged", Severity.Notice,
+        return new LinuxFinding("flagged_destination", "reputation.flagged", Severity.Low,
             $"Network: {program} (running as {account}) connected to {socket.RemoteAddress} port {port}, {flag}; recorded only, never blocked.",
             socket.RemoteAddress.ToString(), at)
         {
             Origin = "proc",
-            Evidence = new(StringComparer.Ordinal)
+            Evidence = new Dictionary<string, object?>(StringComparer.Ordinal)
             {
                 ["indicator"] = socket.RemoteAddress, ["list"] = flag, ["tier"] = "flag",
                 ["remote_port"] = socket.RemotePort, ["uid"] = socket.Uid,

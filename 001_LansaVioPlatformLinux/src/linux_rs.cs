@@ -5,15 +5,6 @@ using System.Linq;
 using System.Text.Json;
 namespace LansaVio.Platform.Linux
 {
-    /// <summary>How a Linux host's activity is read.</summary>
-    public enum LinuxLogMode
-    {
-        Auto,
-        Journal,
-        Files,
-        Off
-    }
-
     /// <summary>The <c>linux</c> section of a configuration file.</summary>
     public sealed record LinuxSourceSettings(LinuxLogMode Logs, string? Journalctl,
         IReadOnlyList<string> AuthLogs, int SshFailures, TimeSpan SshWindow, bool SshNewSources,
