@@ -134,7 +134,7 @@ public static class LinuxFileRules
 
         var timer = fileName.EndsWith(".timer", StringComparison.Ordinal);
         // A new unit or timer is High and says it can restart malware; a changed one is only
-        // Moderate.
+        // Medium.
         if (previous == null)
         {
             return timer
@@ -171,7 +171,7 @@ public static class LinuxFileRules
         var configs = added.Where(path => LinuxFileScan.IsWebScript(path) || LinuxFileScan.IsWebConfig(path)).ToList();
         var loose = added.Except(configs, StringComparer.Ordinal).ToList();
         var findings = new List<LinuxFinding>();
-        // Above WebBurst, for example 21 new scripts, one Moderate finding stands for them all; at
+        // Above WebBurst, for example 21 new scripts, one Medium finding stands for them all; at
         // exactly 20 each still gets its own High finding.
         if (configs.Count > WebBurst)
         {
@@ -309,7 +309,7 @@ public static class LinuxFileRules
         var removed = old.Except(keys, StringComparer.Ordinal).Count();
         var details = new Dictionary<string, object>(StringComparer.Ordinal) { ["added"] = added, ["removed"] = removed };
         // Any added key makes the finding High, even when as many were removed; removals alone
-        // stay Moderate.
+        // stay Medium.
         if (added > 0)
         {
             var removedNote = removed > 0 ? $" ({LinuxText.Count(removed, "key", "keys")} removed)" : "";
