@@ -35,7 +35,9 @@ internal static class Program
         catch (Exception exception) when (
             exception is ArgumentException or IOException or System.Text.Json.JsonException
             or CorrelationException or CryptographicException or UnauthorizedAccessException
-            or FormatException or EnrollmentException)
+            or FormatException or EnrollmentException
+            // Refusals of the elevated jobs: a pid with no process or past int, nft or systemctl refusing or absent.
+            or InvalidOperationException or OverflowException or BlockExecutorException or System.ComponentModel.Win32Exception)
         {
             await Console.Error.WriteLineAsync($"lansavio-agent: {exception.Message}")
                 .ConfigureAwait(false);
