@@ -8,9 +8,9 @@ public sealed class ResponseEnvironment
 {
     public static ResponseEnvironment Default { get; } = new();
 
-    public Func<IReadOnlyCollection<string>> AdminSessions { get; init; } = () => [];
+    public Func<IReadOnlyCollection<string>> AdminSessions { get; init; } = HostAddresses.AdminSessions;
 
     public Func<IReadOnlyCollection<string>> FleetAddresses { get; init; } = () => [];
 
-    public Func<IReadOnlyCollection<string>> LocalAddresses { get; init; } = () => [];
+    public Func<IReadOnlyCollection<string>> LocalAddresses { get; init; } = HostAddresses.Local;
 }
