@@ -406,7 +406,7 @@ public sealed class FirewallHelperServer
 
                     // Address holds a comma-separated list of addresses kept reachable during
                     // quarantine; a malformed entry throws FormatException out of AnswerAsync.
-                    var protect = request.Address!.Split(',')
+                    var protect = request.Address!.Split(',', StringSplitOptions.RemoveEmptyEntries)
                         .Select(System.Net.IPAddress.Parse).ToList();
                     var done = await quarantine.QuarantineAsync(protect, token).ConfigureAwait(false);
                     return Done(request, done);

@@ -35,7 +35,7 @@ internal static class Program
         catch (Exception exception) when (
             exception is ArgumentException or IOException or System.Text.Json.JsonException
             or CorrelationException or CryptographicException or UnauthorizedAccessException
-            or FormatException or EnrollmentException)
+            or FormatException or EnrollmentException or BlockExecutorException)
         {
             await Console.Error.WriteLineAsync($"lansavio-agent: {exception.Message}")
                 .ConfigureAwait(false);

@@ -603,7 +603,7 @@ public sealed partial class SensorLoop
                                 }
                                 eventSourceErrors[channel] = null;
                             }
-                            catch (Exception exception) when (exception is EventLogException or UnauthorizedAccessException or IOException)
+                            catch (Exception exception) when (exception is EventLogException or UnauthorizedAccessException or IOException or ArgumentException)
                             {
                                 eventSourceErrors[channel] = exception.GetType().Name;
                             }
