@@ -510,7 +510,6 @@ internal static class Program
         // The id is validated before it becomes part of any file name under the private folder.
         CorrelationConstants.SafeSensorIdPublic(sensorId);
         string privateDirectory = Path.Combine(directory, "private");
-        Directory.CreateDirectory(privateDirectory);
         string keyPath = Path.Combine(privateDirectory, sensorId + "-key.pem");
         string certificatePath = Path.Combine(privateDirectory, sensorId + "-cert.pem");
         string caPath = Path.Combine(privateDirectory, "server-ca.pem");
@@ -519,6 +518,7 @@ internal static class Program
         // Enrollment happens before anything is written. If the server rejects the request, no
         // key, certificate or configuration file is created or changed.
         EnrollmentResult result = await client.EnrollAsync(sensorId, code, key, CancellationToken.None).ConfigureAwait(false);
+        Directory.CreateDirectory(privateDirectory);
         File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem());
         // The private key is limited to mode 0600 on Unix. On Windows it keeps the permissions it
         // inherits from its folder.
@@ -549,6 +549,8 @@ internal static class Program
             ["server"] = result.ListenerUrl,
             ["configuration"] = configurationPath,
             ["key"] = keyPath,
+            ["certificate"] = certificatePath,
+            ["ca"] = caPath,
             ["license"] = licenseResult.ToString(),
             ["next"] = OperatingSystem.IsWindows() ? "Restart-Service LansaVio" : "systemctl restart lansavio-sensor",
         }));

@@ -60,7 +60,7 @@ public sealed class StandInServer : IAsyncDisposable
             File.WriteAllText(FilePath("ca-cert.pem"), root.ExportCertificatePem());
         }
         caKey.ImportFromPem(File.ReadAllText(FilePath("ca-key.pem")));
-        ca = X509Certificate2.CreateFromPemFile(FilePath("ca-cert.pem"));
+        ca = X509Certificate2.CreateFromPem(File.ReadAllText(FilePath("ca-cert.pem")));
         if (!File.Exists(FilePath("server-cert.pem")))
         {
             using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -272,7 +272,7 @@ public sealed class StandInServer : IAsyncDisposable
         {
             relayed = [];
             var lists = FilePath("public-lists");
-            foreach (var file in Directory.Exists(lists) ? Directory.GetFiles(lists, "*.txt").Order(StringComparer.Ordinal) : [])
+            foreach (var file in (Directory.Exists(lists) ? Directory.GetFiles(lists, "*.txt") : []).Order(StringComparer.Ordinal))
             {
                 if (PublicThreatLists.Find(Path.GetFileNameWithoutExtension(file)) is not { } source) continue;
                 var text = File.ReadAllText(file);

@@ -282,7 +282,7 @@ public sealed class CorrelationListener : IAsyncDisposable
 				// The request is counted only after the list has been read and judged, so a
 				// connection that fails during the read is not counted at all.
 				Metrics.Request();
-				if (listStatus is 200) Metrics.ThreatList(); else Metrics.ThreatListRefusal();
+				if (listStatus is 200 or 202) Metrics.ThreatList(); else Metrics.ThreatListRefusal();
 				var bodyText = CorrelationSigning.HttpJson(listStatus);
 				await ssl.WriteAsync(new ReadOnlyMemory<byte>(Encoding.ASCII.GetBytes($"HTTP/1.0 {listStatus} {Phrase(listStatus)}\r\nContent-Type: application/json\r\nContent-Length: {bodyText.Length}\r\nX-LansaVio-Sensor-ID: {settings.SensorId}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n{bodyText}")), token).ConfigureAwait(false);
 				await ssl.FlushAsync(token).ConfigureAwait(false);
