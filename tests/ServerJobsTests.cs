@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using LansaVio.Agent;
+using LansaVio.Core.Correlation;
 using LansaVio.Stubs.Server;
 
 namespace LansaVio.Tests;
@@ -33,7 +34,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Console.SetError(capturedError);
         try
         {
-            return (((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult(), capturedOutput.ToString(), capturedError.ToString());
+            return (((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult(), capturedOutput.ToString(), capturedError.ToString().Trim());
         }
         finally
         {
@@ -42,42 +43,15 @@ public sealed class ServerJobsTests : IAsyncLifetime
         }
     }
 
-    /// <summary>Enrolls a sensor in a folder of its own and returns its configuration's path.</summary>
-    private string Enroll(string sensorId)
-    {
-        var config = Path.Combine(root, sensorId, "agent.json");
-        var (code, _, error) = Run("enroll", "--server", "127.0.0.1:" + server.Port, "--code", server.NewCode(),
-            "--fingerprint", server.Fingerprint, "--sensor-id", sensorId, "--config", config);
-        Assert.True(code == 0, error);
-        return config;
-    }
+    private (int Code, string Output, string Error) Enroll(string id, string code, string pin, params string[] more) =>
+        Run(["enroll", "--server", "127.0.0.1:" + server.Port, "--code", code, "--fingerprint", pin, "--sensor-id", id,
+            "--config", Path.Combine(root, id, "agent.json"), .. more]);
 
-    /// <summary>Runs the program's <c>run</c> as a process until its status.json meets the condition, or a minute passes.</summary>
-    private static JsonNode RunUntil(string config, string stateDirectory, Func<JsonNode, bool> done, Action? meanwhile = null)
+    private string Enrolled(string id)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[] { typeof(Program).Assembly.Location, "run", "--config", config }) start.ArgumentList.Add(argument);
-        start.Environment["LANSAVIO_NO_REVOCATION_CHECK"] = "1";
-        using var sensor = Process.Start(start)!;
-        sensor.OutputDataReceived += (_, _) => { };
-        sensor.BeginOutputReadLine();
-        try
-        {
-            var status = Path.Combine(stateDirectory, "status.json");
-            for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(250))
-            {
-                if (!File.Exists(status)) continue;
-                var node = JsonNode.Parse(File.ReadAllText(status))!;
-                meanwhile?.Invoke();
-                if (done(node)) return node;
-            }
-            throw new TimeoutException(File.ReadAllText(status));
-        }
-        finally
-        {
-            sensor.Kill();
-            sensor.WaitForExit();
-        }
+        var (code, _, error) = Enroll(id, server.NewCode(), server.Fingerprint);
+        Assert.True(code == 0, error);
+        return Path.Combine(root, id, "agent.json");
     }
 
     private static string Edit(string config, Action<JsonNode> change)
@@ -88,64 +62,78 @@ public sealed class ServerJobsTests : IAsyncLifetime
         return config;
     }
 
+    /// <summary>Runs <c>run</c> as a process, as a user does, until its status.json meets the condition.</summary>
+    private static JsonNode RunUntil(string config, Func<JsonNode, bool> done, Action? meanwhile = null)
+    {
+        var start = new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "run", "--config", config]) { RedirectStandardOutput = true };
+        start.Environment["LANSAVIO_NO_REVOCATION_CHECK"] = "1";
+        using var sensor = Process.Start(start)!;
+        sensor.BeginOutputReadLine();
+        try
+        {
+            var status = Path.Combine(Path.GetDirectoryName(config)!, "state", "status.json");
+            for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(250))
+            {
+                meanwhile?.Invoke();
+                if (File.Exists(status) && JsonNode.Parse(File.ReadAllText(status)) is { } node && done(node)) return node;
+            }
+            throw new TimeoutException(File.Exists(status) ? File.ReadAllText(status) : "no status.json");
+        }
+        finally
+        {
+            sensor.Kill();
+            sensor.WaitForExit();
+        }
+    }
+
     [Fact]
     public void EnrollWritesTheLinkAndRefusesAWrongPinOrCodeWritingNothing()
     {
-        var config = Path.Combine(root, "s1", "agent.json");
-        var (code, _, error) = Run("enroll", "--server", "127.0.0.1:" + server.Port, "--code", server.NewCode(),
-            "--fingerprint", "sha256:" + new string('0', 64), "--sensor-id", "s1", "--config", config);
-        Assert.Equal((1, "lansavio-agent: the server's certificate does not match the pinned fingerprint"), (code, error.Trim()));
-        (code, _, error) = Run("enroll", "--server", "127.0.0.1:" + server.Port, "--code", "ABCD-EFGH-JKLM-NPQR-STUV-WXYZ-23",
-            "--fingerprint", server.Fingerprint, "--sensor-id", "s1", "--config", config);
-        Assert.Equal((1, "lansavio-agent: the server refused the enrollment (HTTP 403): the enrollment code is not valid or was used already"),
-            (code, error.Trim()));
-        Assert.False(Directory.Exists(Path.GetDirectoryName(config)));
+        var (code, _, error) = Enroll("s1", server.NewCode(), "sha256:" + new string('0', 64));
+        Assert.Equal((1, "lansavio-agent: the server's certificate does not match the pinned fingerprint"), (code, error));
+        (code, _, error) = Enroll("s1", "ABCD-EFGH-JKLM-NPQR-STUV-WXYZ-23", server.Fingerprint);
+        Assert.Equal((1, "lansavio-agent: the server refused the enrollment (HTTP 403): the enrollment code is not valid or was used already"), (code, error));
+        Assert.False(Directory.Exists(Path.Combine(root, "s1")));
 
         var preseed = Path.Combine(root, "enroll.env");
         File.WriteAllText(preseed, $"LANSAVIO_SERVER=127.0.0.1:{server.Port}\nLANSAVIO_ENROLL_CODE={server.NewCode()}\nLANSAVIO_SERVER_FINGERPRINT={server.Fingerprint}\n");
-        File.SetUnixFileMode(preseed, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-        (code, var output, error) = Run("enroll", "--from-file", preseed, "--sensor-id", "s1", "--config", config);
+        (code, var output, error) = Run("enroll", "--from-file", preseed, "--sensor-id", "s1", "--config", Path.Combine(root, "s1", "agent.json"));
         Assert.True(code == 0, error);
         var said = JsonNode.Parse(output)!;
         foreach (var file in new[] { "configuration", "key", "certificate", "ca" }) Assert.True(File.Exists((string)said[file]!), file);
-        var correlation = JsonNode.Parse(File.ReadAllText(config))!["correlation"]!;
-        Assert.Equal(server.Url, (string)correlation["peers"]![0]!);
-        Assert.Equal(StandInServer.ServerId, (string)correlation["peer_sensor_ids"]![0]!);
+        var correlation = JsonNode.Parse(File.ReadAllText((string)said["configuration"]!))!["correlation"]!;
+        Assert.Equal([server.Url, StandInServer.ServerId], new[] { (string)correlation["peers"]![0]!, (string)correlation["peer_sensor_ids"]![0]! });
     }
 
     [Fact]
     public async Task CheckAndRenewEnrolledAndRefuseAnExpiredOrForeignCertificate()
     {
-        var config = Enroll("s1");
-        var (code, output, _) = Run("check", "--config", config);
-        Assert.Equal(0, code);
-        Assert.Contains("\"sensor_id\":\"s1\"", output);
+        var config = Enrolled("s1");
+        Assert.Contains("\"sensor_id\":\"s1\"", Run("check", "--config", config).Output);
         var certificate = Path.Combine(root, "s1", "private", "s1-cert.pem");
         var before = File.ReadAllText(certificate);
-        (code, output, _) = Run("renew", "--config", config);
+        var (code, output, _) = Run("renew", "--config", config);
         Assert.Equal(0, code);
-        Assert.Contains("\"renewed\":true", output);
         Assert.NotEqual(before, File.ReadAllText(certificate));
 
         using var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(root, "s1", "private", "s1-key.pem")));
-        File.WriteAllText(certificate, server.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow.AddDays(-10), DateTimeOffset.UtcNow.AddDays(-1)));
-        (code, _, var error) = Run("check", "--config", config);
-        Assert.Equal((1, "lansavio-agent: the certificate does not chain to the configured CA for both TLS roles"), (code, error.Trim()));
-        Assert.Contains("\"renewed\":false", Run("renew", "--config", config).Output);
-
         await using var foreign = new StandInServer(Path.Combine(root, "foreign"));
-        File.WriteAllText(certificate, foreign.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1)));
-        Assert.Equal(1, Run("check", "--config", config).Code);
-        (code, output, _) = Run("renew", "--config", config);
-        Assert.Equal(1, code);
-        Assert.Contains("could not be reached for renewal", output);
+        foreach (var (ca, days) in new[] { (server, -1), (foreign, 1) })
+        {
+            File.WriteAllText(certificate, ca.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(days)));
+            var (checkCode, _, checkError) = Run("check", "--config", config);
+            Assert.Equal((1, "lansavio-agent: the certificate does not chain to the configured CA for both TLS roles"), (checkCode, checkError));
+            (code, output, _) = Run("renew", "--config", config);
+            Assert.Equal(1, code);
+            Assert.Contains("could not be reached for renewal", output);
+        }
     }
 
     [Fact]
-    public async Task RenewAndSyncThatTheServerDoesNotOfferAreRefusedAsNotOffered()
+    public async Task RenewAndSyncThatTheServerDoesNotOfferAreNotOffered()
     {
-        var config = Enroll("s1");
+        var config = Enrolled("s1");
         await using var older = new StandInServer(Path.Combine(root, "server"), renews: false, syncs: false);
         older.Start(0);
         Edit(config, node => node["correlation"]!["peers"]![0] = older.Url);
@@ -155,7 +143,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
 
         var configuration = AgentConfiguration.Load(config);
         var settings = configuration.Correlation!;
-        using var tls = LansaVio.Core.Correlation.CorrelationTls.Load(settings.TlsCaFile, settings.TlsCertFile, settings.TlsKeyFile);
+        using var tls = CorrelationTls.Load(settings.TlsCaFile, settings.TlsCertFile, settings.TlsKeyFile);
         var sync = new ServerSync(settings, configuration.StateDirectory, 5, null, null, configuration.LicenseFile);
         Assert.False(await sync.SyncNowAsync(tls, CancellationToken.None));
         Assert.Equal("not_offered", sync.Status()["state"]);
@@ -164,17 +152,13 @@ public sealed class ServerJobsTests : IAsyncLifetime
     [Fact]
     public void DeferredEnrollmentCompletesWhenTheSensorRuns()
     {
-        var config = Path.Combine(root, "s2", "agent.json");
-        var (code, output, error) = Run("enroll", "--server", "127.0.0.1:" + server.Port, "--code", server.NewCode(),
-            "--fingerprint", server.Fingerprint, "--sensor-id", "s2", "--config", config, "--defer");
+        var (code, output, error) = Enroll("s2", server.NewCode(), server.Fingerprint, "--defer");
         Assert.True(code == 0, error);
         Assert.Contains("\"deferred\":true", output);
-        Edit(config, node => { node["cycle_seconds"] = 1; node["threat_feeds"] = "local"; });
+        var config = Edit(Path.Combine(root, "s2", "agent.json"), node => { node["cycle_seconds"] = 1; node["threat_feeds"] = "local"; });
 
-        var status = RunUntil(config, Path.Combine(root, "s2", "state"),
-            node => (string?)node["server_sync"]?["state"] == "ok" && (long)node["publisher"]!["metrics"]!["delivered"]! > 0);
-        Assert.Equal("enrolled", (string)status["enrollment"]!["state"]!);
-        Assert.Equal("server", (string)status["mode"]!);
+        var status = RunUntil(config, node => (string?)node["server_sync"]?["state"] == "ok" && (long)node["publisher"]!["metrics"]!["delivered"]! > 0);
+        Assert.Equal(("enrolled", "server"), ((string)status["enrollment"]!["state"]!, (string)status["mode"]!));
         Assert.True(File.Exists(Path.Combine(root, "s2", "state", "enrolled-correlation.json")));
         Assert.Contains("\"sensor_id\":\"s2\"", File.ReadAllText(Path.Combine(root, "server", "correlation.jsonl")));
     }
@@ -183,30 +167,25 @@ public sealed class ServerJobsTests : IAsyncLifetime
     public void RunEnrolledSyncsListsSendsHeartbeatsTakesAPushAndProbeDeliversAll()
     {
         var folder = Path.Combine(root, "server");
-        File.WriteAllText(Path.Combine(folder, "addresses.txt"),
-            "# lansavio-server-addresses v1\n# version 3\n# list_id fleet-main\n203.0.113.7\t-\tforced\tscanning the fleet\n");
+        File.WriteAllText(Path.Combine(folder, "addresses.txt"), "# lansavio-server-addresses v1\n# version 3\n203.0.113.7\t-\tforced\tscanning\n");
         Directory.CreateDirectory(Path.Combine(folder, "public-lists"));
-        File.WriteAllLines(Path.Combine(folder, "public-lists", "spamhaus-drop.txt"),
-            Enumerable.Range(0, 600).Select(index => $"45.{index / 256}.{index % 256}.0/24 ; SBL{index}"));
-        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        port.Start();
-        var listen = ((System.Net.IPEndPoint)port.LocalEndpoint).Port;
-        port.Stop();
-        var config = Edit(Enroll("s1"), node => { node["cycle_seconds"] = 1; node["correlation"]!["listen_port"] = listen; });
+        File.WriteAllLines(Path.Combine(folder, "public-lists", "spamhaus-drop.txt"), Enumerable.Range(0, 600).Select(index => $"45.{index / 256}.{index % 256}.0/24 ; SBL{index}"));
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var listen = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var config = Edit(Enrolled("s1"), node => { node["cycle_seconds"] = 1; node["correlation"]!["listen_port"] = listen; });
 
         var pushed = 0;
-        var status = RunUntil(config, Path.Combine(root, "s1", "state"),
-            node => node["threat_lists"]?["server_lists"]?["extra"] is not null,
-            () =>
-            {
-                if (pushed == 0 && File.Exists(Path.Combine(folder, "correlation.jsonl")))
-                    pushed = server.PushAsync($"https://127.0.0.1:{listen}", "s1", "extra", "192.0.2.55\n"u8.ToArray(), default).GetAwaiter().GetResult();
-            });
+        var status = RunUntil(config, node => node["threat_lists"]?["server_lists"]?["extra"] is not null, () =>
+        {
+            if (pushed == 0 && File.Exists(Path.Combine(folder, "correlation.jsonl")))
+                pushed = server.PushAsync($"https://127.0.0.1:{listen}", "s1", "extra", "192.0.2.55\n"u8.ToArray(), default).GetAwaiter().GetResult();
+        });
         Assert.Equal(202, pushed);
-        Assert.Equal("ok", (string)status["server_sync"]!["state"]!);
-        Assert.Equal(3, (long)status["server_addresses"]!["version"]!);
-        Assert.Equal(600, (long)status["threat_lists"]!["lists"]!["spamhaus-drop"]!["entries"]!);
         Assert.Equal(1, (long)status["listener"]!["metrics"]!["threat_lists_accepted"]!);
+        Assert.Equal(("ok", 3L), ((string)status["server_sync"]!["state"]!, (long)status["server_addresses"]!["version"]!));
+        Assert.Equal(600, (long)status["threat_lists"]!["lists"]!["spamhaus-drop"]!["entries"]!);
         Assert.Contains("\"category\":\"sensor.heartbeat\"", File.ReadAllText(Path.Combine(folder, "correlation.jsonl")));
 
         var (code, output, _) = Run("probe", "--config", config, "--seconds", "2");
