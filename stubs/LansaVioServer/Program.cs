@@ -25,12 +25,14 @@ internal static class Program
     {
         try
         {
+            if (args is not ["serve" or "code" or "push", ..])
+                throw new ArgumentException("usage: serve|code|push --dir <folder> ... (see the top of stubs/LansaVioServer/Program.cs)");
             var options = new Dictionary<string, string>(StringComparer.Ordinal);
             for (var index = 1; index < args.Length; index++)
                 options[args[index]] = args[index] is "--no-renew" or "--no-sync" ? ""
                     : index + 1 < args.Length ? args[++index] : throw new ArgumentException(args[index] + " needs a value");
             var folder = options.GetValueOrDefault("--dir") ?? throw new ArgumentException("--dir is required");
-            switch (args.FirstOrDefault())
+            switch (args[0])
             {
                 case "serve":
                 {
@@ -54,7 +56,7 @@ internal static class Program
                     Console.WriteLine(server.NewCode());
                     return 0;
                 }
-                case "push":
+                default: // push
                 {
                     await using var server = new StandInServer(folder);
                     var status = await server.PushAsync(Required(options, "--to"), Required(options, "--sensor"), Required(options, "--name"),
@@ -62,12 +64,10 @@ internal static class Program
                     Console.WriteLine($"push: HTTP {status}");
                     return status is >= 200 and < 300 ? 0 : 1;
                 }
-                default:
-                    throw new ArgumentException("usage: serve|code|push --dir <folder> (see the top of stubs/LansaVioServer/Program.cs)");
             }
         }
         catch (Exception exception) when (exception is ArgumentException or IOException or CryptographicException
-            or CorrelationException or FormatException or TimeoutException)
+            or CorrelationException or FormatException or TimeoutException or System.Net.Sockets.SocketException)
         {
             Console.Error.WriteLine("lansavio-server-standin: " + exception.Message);
             return 1;
