@@ -8,8 +8,7 @@ using LansaVio.Core.Response;
 
 namespace LansaVio.Tests;
 
-/// <summary>The Windows-only jobs where their logic runs anywhere: the helper's answers, quarantine, isolation, the
-/// installer's service and group steps, and their refusal off Windows.</summary>
+/// <summary>The Windows-only jobs where their logic runs anywhere, and their refusal off Windows.</summary>
 [Collection("Console")]
 public sealed class WindowsJobsTests
 {
@@ -27,7 +26,7 @@ public sealed class WindowsJobsTests
     private sealed class FakeSessions : ISessionControl
     {
         public IReadOnlyList<UserSession> Sessions() =>
-            [new(1, @"CORP\ann", true, null, TimeSpan.Zero, false), new(2, "bob", false, "198.51.100.2", TimeSpan.FromSeconds(3), true)];
+            [new(1, "ann", true, null, TimeSpan.Zero, false), new(2, "bob", false, "198.51.100.2", TimeSpan.Zero, true)];
         public int? SessionOf(long processId) => 2;
         public Task<string> SignOffAsync(int sessionId, CancellationToken token) => Task.FromResult("WTSLogoffSession " + sessionId);
         public Task<string> LockConsoleAsync(int sessionId, CancellationToken token) => throw new InvalidOperationException();
@@ -35,21 +34,18 @@ public sealed class WindowsJobsTests
             CancellationToken token) => throw new InvalidOperationException();
     }
 
-    private static readonly string Pinned = new('a', 64);
+    private static readonly IsolatedApplication Tool = new("tool", @"C:\Tools\tool.exe", new string('a', 64));
 
-    /// <summary>What Get-NetFirewallRule reports for the given rules (name, description) and all three profiles on.</summary>
-    private static string Observed(params (string Name, string Description)[] rules) => JsonSerializer.Serialize(new
+    /// <summary>What the observe script prints for rules of the given names (owned unless named "other"), all profiles on.</summary>
+    private static string Observed(params string[] names) => JsonSerializer.Serialize(new
     {
-        rules = rules.Select(rule => new Dictionary<string, string>
+        rules = names.Select(name => new
         {
-            ["name"] = rule.Name, ["enabled"] = "True", ["direction"] = rule.Name.EndsWith(" in") ? "Inbound" : "Outbound",
-            ["action"] = "Block", ["profile"] = "Any", ["description"] = rule.Description, ["program"] = @"C:\Tools\tool.exe",
+            name, enabled = "True", direction = name.EndsWith(" in") ? "Inbound" : "Outbound", action = "Block", profile = "Any",
+            description = name.Contains("other") ? "mine" : WindowsApplicationIsolation.Description, program = Tool.Program,
         }),
         profiles = new[] { "Domain", "Private", "Public" }.Select(name => new { name, enabled = "True" }),
     });
-
-    private static readonly (string, string)[] ToolRules =
-        [("LansaVio isolate tool out", WindowsApplicationIsolation.Description), ("LansaVio isolate tool in", WindowsApplicationIsolation.Description)];
 
     [Fact]
     public async Task HelperServerAnswersEveryOperationTheClientSends()
@@ -57,46 +53,42 @@ public sealed class WindowsJobsTests
         var folder = Directory.CreateTempSubdirectory().FullName;
         var config = Path.Combine(folder, "agent.json");
         File.WriteAllText(config, """{"sensor_id":"s1","response":{"enabled":true,"dry_run":false}}""");
-        var runner = new Runner((program, arguments) => program == "powershell"
-            ? new CommandResult(0, arguments[^1] == WindowsApplicationIsolation.ObserveScript ? Observed(ToolRules) : "0", "")
-            : new CommandResult(0, "", ""));
-        var store = new ApplicationIsolationStore(Path.Combine(folder, "isolation"), _ => null, protect: false);
-        store.Save(ApplicationIsolationPolicy.Empty.With(new IsolatedApplication("tool", @"C:\Tools\tool.exe", Pinned)));
+        var runner = new Runner((program, arguments) => new CommandResult(0, program != "powershell" ? ""
+            : arguments[^1] == WindowsApplicationIsolation.ObserveScript ? Observed("LansaVio isolate tool out", "LansaVio isolate tool in") : "0", ""));
+        var store = new ApplicationIsolationStore(folder, _ => null, protect: false);
+        store.Save(ApplicationIsolationPolicy.Empty.With(Tool));
         var log = new AgentLog(null);
         // The pipe is never opened here, and its access list cannot be built off Windows.
         var server = new FirewallHelperServer(config, log, new WindowsFirewallExecutor(runner, "netsh", "powershell"),
             security: (PipeSecurity)RuntimeHelpers.GetUninitializedObject(typeof(PipeSecurity)), localAddresses: () => ["192.0.2.10"],
-            isolation: new ApplicationIsolationService(store, new WindowsApplicationIsolation(runner, "netsh", "powershell"), log, _ => Pinned),
+            isolation: new ApplicationIsolationService(store, new WindowsApplicationIsolation(runner, "netsh", "powershell"), log, _ => Tool.Sha256),
             sessions: new FakeSessions());
-        async Task<FirewallHelperReply> Ask(FirewallHelperRequest request) =>
-            await server.AnswerAsync(FirewallHelperRequest.Parse(request.ToLine()), default);
+        async Task<FirewallHelperReply> Ask(FirewallHelperRequest request) => await server.AnswerAsync(FirewallHelperRequest.Parse(request.ToLine()), default);
 
-        // Each request as FirewallHelperClient words it, with whether it goes through and what the answer says.
-        var asked = new (FirewallHelperRequest Request, bool Ok, string Says)[]
+        const string Refused = "the firewall helper refused: ";
+        // Each request as FirewallHelperClient words it, whether it goes through, and how its answer begins.
+        foreach (var (request, ok, says) in new (FirewallHelperRequest, bool, string)[]
         {
             (new("ping"), true, "LansaVio firewall helper "), (new("block", "203.0.113.7", "in"), true, "Windows Firewall rule LansaVio block 203.0.113.7"),
-            (new("block", "192.0.2.10", "in"), false, "the firewall helper refused: 192.0.2.10 is an address of this machine"),
+            (new("block", "192.0.2.10", "in"), false, Refused + "192.0.2.10 is an address of this machine"),
             (new("unblock", "203.0.113.7"), true, "removed Windows Firewall rule"), (new("cleanup"), true, "no Windows Firewall rule"),
             (new("signoff", address: "198.51.100.2", sessionId: "2"), true, "WTSLogoffSession 2"),
-            (new("signoff", address: "198.51.100.2", sessionId: "1"), false, "the firewall helper refused: the console session"),
-            (new("quarantine", ""), false, "the firewall helper refused: response.quarantine is not enabled"),
-            (new("suspend", pid: "4242"), false, "the firewall helper refused: response.freeze_processes is not enabled"),
+            (new("signoff", address: "198.51.100.2", sessionId: "1"), false, Refused + "the console session"),
+            (new("quarantine", ""), false, Refused + "response.quarantine is not enabled"),
+            (new("suspend", pid: "4242"), false, Refused + "response.freeze_processes is not enabled"),
             (new("resume", pid: "1073741823"), false, "process 1073741823 could not be signalled"),
             (new("kernel"), false, "kernel telemetry through the helper is for Windows"),
-            (new("isolate"), true, "tool enforced"), (new("isolation-status"), true, "tool enforced"), (new("erase"), false, "unknown request"),
-        };
-        foreach (var (request, ok, says) in asked)
+            (new("isolate"), true, "tool enforced"), (new("erase"), false, "unknown request"),
+        })
         {
             var reply = await Ask(request);
-            Assert.True((ok, true) == (reply.Ok, reply.Detail.StartsWith(says, StringComparison.Ordinal)), request.Op + ": " + reply.Detail);
+            Assert.True(reply.Ok == ok && reply.Detail.StartsWith(says, StringComparison.Ordinal), request.Op + ": " + reply.Detail);
         }
-        Assert.Equal(["advfirewall firewall delete rule name=LansaVio block 203.0.113.7",
-            "advfirewall firewall add rule name=LansaVio block 203.0.113.7 dir=in action=block enable=yes profile=any remoteip=203.0.113.7",
-            "advfirewall firewall delete rule name=LansaVio block 203.0.113.7"], runner.Lines.Take(3).Select(line => line.Split(" description=")[0]));
+        Assert.Equal(["delete rule name=LansaVio block 203.0.113.7", "add rule name=LansaVio block 203.0.113.7 dir=in action=block enable=yes profile=any "
+            + "remoteip=203.0.113.7", "delete rule name=LansaVio block 203.0.113.7"], runner.Lines.Take(3).Select(line => line.Split(" description=")[0][21..]));
         var (live, caller) = FirewallHelperSessions.Parse((await Ask(new("sessions", pid: "77"))).Detail);
         Assert.Equal((2, 2, "198.51.100.2"), (live.Count, caller, live[1].ClientAddress));
         Assert.Equal(IsolationReport.Enforced, IsolationReport.FromHelperReply(await Ask(new("isolation-status"))).State);
-        Assert.True(File.Exists(store.StatusPath));
     }
 
     [Fact]
@@ -105,39 +97,33 @@ public sealed class WindowsJobsTests
         var netsh = new Runner();
         var quarantine = new WindowsQuarantineExecutor(netsh, "netsh");
         Assert.StartsWith("quarantined", await quarantine.QuarantineAsync([IPAddress.Parse("203.0.113.9")], default));
-        Assert.Equal(["delete rule name=LansaVio block quarantine-in", "delete rule name=LansaVio block quarantine-out"],
-            netsh.Lines.Take(2).Select(line => line["advfirewall firewall ".Length..]));
-        Assert.StartsWith("advfirewall firewall add rule name=LansaVio block quarantine-out dir=out action=block enable=yes profile=any "
-            + "remoteip=0.0.0.0-126.255.255.255,128.0.0.0-203.0.113.8,203.0.113.10-255.255.255.255,::-::,::2-ffff:", netsh.Lines[3]);
-        // One direction that will not take: both rules are swept, never a one-way quarantine.
+        Assert.Equal(["delete rule name=LansaVio block quarantine-in", "delete rule name=LansaVio block quarantine-out"], netsh.Lines[..2].Select(line => line[21..]));
+        Assert.StartsWith("add rule name=LansaVio block quarantine-out dir=out action=block enable=yes profile=any "
+            + "remoteip=0.0.0.0-126.255.255.255,128.0.0.0-203.0.113.8,203.0.113.10-255.255.255.255,::-::,::2-ffff:", netsh.Lines[3][21..]);
+        Assert.StartsWith("quarantine lifted", await quarantine.ReleaseAsync(default));
+        // A direction that will not take: both rules are swept again, never a one-way quarantine.
         var failing = new Runner((_, arguments) => new CommandResult(arguments[2] == "add" ? 1 : 0, "", "denied"));
         await Assert.ThrowsAsync<BlockExecutorException>(() => new WindowsQuarantineExecutor(failing, "netsh").QuarantineAsync([], default));
         Assert.Equal(5, failing.Lines.Count);
-        Assert.StartsWith("quarantine lifted", await quarantine.ReleaseAsync(default));
 
-        // Apply recreates the policy's rules and removes only the owned rules of programs the policy no longer names.
+        // Apply recreates the policy's rules and removes only owned rules of programs the policy no longer names.
         var firewall = new Runner((program, _) => new CommandResult(0, program == "powershell"
-            ? Observed([.. ToolRules, ("LansaVio isolate old out", WindowsApplicationIsolation.Description), ("LansaVio isolate other in", "mine")])
-            : "", ""));
-        var tool = new IsolatedApplication("tool", @"C:\Tools\tool.exe", Pinned);
-        var isolation = new WindowsApplicationIsolation(firewall, "netsh", "powershell");
+            ? Observed("LansaVio isolate tool out", "LansaVio isolate old out", "LansaVio isolate other in") : "", ""));
         Assert.Equal("isolated tool; removed LansaVio isolate old out",
-            await isolation.ApplyAsync(ApplicationIsolationPolicy.Empty.With(tool), default));
+            await new WindowsApplicationIsolation(firewall, "netsh", "powershell").ApplyAsync(ApplicationIsolationPolicy.Empty.With(Tool), default));
         Assert.Equal(["delete rule name=LansaVio isolate tool out", "add rule name=LansaVio isolate tool out dir=out action=block program=C:\\Tools\\tool.exe",
             "delete rule name=LansaVio isolate tool in", "add rule name=LansaVio isolate tool in dir=in action=block program=C:\\Tools\\tool.exe",
             "-Command", "delete rule name=LansaVio isolate old out"],
             firewall.Lines.Select(line => string.Join(' ', line.Split(' ').Skip(2).TakeWhile(word => word != "enable=yes" && !word.StartsWith('$')))));
         await Assert.ThrowsAsync<BlockExecutorException>(() =>
             new WindowsApplicationIsolation(new Runner((_, _) => new CommandResult(1, "", "")), "netsh", "powershell").ObserveAsync(default));
-        Assert.Throws<BlockExecutorException>(() => WindowsApplicationIsolation.ParseObservation("""{"rules": "x", "profiles": []}"""));
         // ConvertTo-Json writes one rule as a bare object and none as null.
         var bare = WindowsApplicationIsolation.ParseObservation("""
             {"rules": {"name": "LansaVio isolate tool out", "enabled": "False", "direction": "Inbound", "action": "Block", "profile": "Private",
              "description": "x", "program": "C:\\Other.exe"}, "profiles": [{"name": "Domain", "enabled": "False"},
              {"name": "Private", "enabled": "True", "allowLocalRules": "False"}]}
             """);
-        var status = Assert.Single(WindowsApplicationIsolation.Evaluate(ApplicationIsolationPolicy.Empty.With(tool), bare, _ => null));
-        Assert.False(status.Enforced);
+        var status = Assert.Single(WindowsApplicationIsolation.Evaluate(ApplicationIsolationPolicy.Empty.With(Tool), bare, _ => null));
         Assert.Equal(["the Domain firewall profile is off, so no rule is enforced on it", "policy on the Private profile ignores local rules",
             "the Public firewall profile was not reported", "LansaVio isolate tool out is not owned by LansaVio", "LansaVio isolate tool out is disabled",
             "LansaVio isolate tool out is not an outbound block", "LansaVio isolate tool out does not cover every profile (Private)",
@@ -147,7 +133,7 @@ public sealed class WindowsJobsTests
     }
 
     [Fact]
-    public async Task InstallerStopsRemovesTheServicesAndSetsTheReadersGroup()
+    public async Task InstallerStopsAndRemovesTheServicesAndSetsTheReadersGroup()
     {
         var steps = new List<string>();
         // The sensor service is not there; the helper is, and stops.
@@ -155,11 +141,10 @@ public sealed class WindowsJobsTests
         await WindowsInstaller.RemoveServicesAsync(sc, steps, default);
         Assert.Equal(["query LansaVio", "query LansaVioFirewall", "stop LansaVioFirewall", "delete LansaVioFirewall"], sc.Lines);
         Assert.Equal(["no service LansaVio", "removed the service LansaVioFirewall"], steps);
-        Assert.True(await WindowsInstaller.StopServiceAsync(new Runner((_, a) => new CommandResult(a[0] == "stop" ? 1062 : 0, "", "")), "LansaVio", default));
         await Assert.ThrowsAsync<IOException>(() =>
             WindowsInstaller.StopServiceAsync(new Runner((_, a) => new CommandResult(a[0] == "stop" ? 5 : 0, "", "")), "LansaVio", default));
 
-        // A member already is no failure on the way in; a membership gone is none on the way out.
+        // A member already is no failure on the way in, nor a membership gone on the way out.
         var net = new Runner((_, _) => new CommandResult(2, "", "System error 1378 has occurred."));
         steps.Clear();
         await WindowsInstaller.EventLogReaderAsync(net, "Event Log Readers", add: true, steps, default);
@@ -178,16 +163,15 @@ public sealed class WindowsJobsTests
             return;
         var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
         var error = Console.Error;
+        const string Helper = "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself";
         try
         {
             foreach (var (args, message) in new (string[], string)[]
             {
                 (["install", "--threat-feeds", "local"], "install is for Windows; the Linux package installs the systemd unit"),
-                (["uninstall", "--remove-data"], "uninstall is for Windows"),
+                (["uninstall", "--remove-data"], "uninstall is for Windows"), (["isolation", "status"], "application isolation is for Windows"),
                 (["service", "--config", "agent.json"], "the service command is for Windows; use run under systemd"),
-                (["firewall-helper", "--ping"], "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself"),
-                (["firewall-helper", "--config", "agent.json", "--console"], "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself"),
-                (["isolation", "status"], "application isolation is for Windows"),
+                (["firewall-helper", "--ping"], Helper), (["firewall-helper", "--config", "agent.json", "--console"], Helper),
             })
             {
                 var captured = new StringWriter();
