@@ -11,7 +11,7 @@ namespace LansaVio.Platform.Linux;
 /// drains the names each cycle and gives them to the DNS rules. Needs root (CAP_NET_RAW) and the machine's own
 /// network, which is why it runs only on the live host.
 /// </summary>
-public sealed class LinuxDnsWatch
+public sealed class LinuxDnsWatch : IDisposable
 {
     /// <summary>The most names held between two cycles; past it, names are counted as dropped.</summary>
     private const int MaxQueued = 16_384;
@@ -58,6 +58,9 @@ public sealed class LinuxDnsWatch
             ? "unavailable: " + string.Join("; ", failures)
             : "raw socket (" + string.Join(", ", sockets.Select(socket => socket.AddressFamily == AddressFamily.InterNetwork ? "ipv4" : "ipv6")) + ")";
     }
+
+    /// <summary>Closes the sockets, which ends their readers.</summary>
+    public void Dispose() => sockets.ForEach(socket => socket.Dispose());
 
     /// <summary>The names seen since the last drain, oldest first, at most <paramref name="max" />.</summary>
     public IReadOnlyList<string> Drain(int max)

@@ -9,7 +9,7 @@ using LansaVio.Core.Response;
 
 namespace LansaVio.Platform.Linux;
 
-public sealed class LinuxSources
+public sealed class LinuxSources : IDisposable
 {
     private readonly LinuxSourceSettings settings;
     private readonly string directory;
@@ -67,6 +67,9 @@ public sealed class LinuxSources
         if (baseline.Modules is not null)
             modulesSeen.UnionWith(baseline.Modules);
     }
+
+    /// <summary>Stops the change watch and the DNS watch, so a sensor built anew does not leave them running.</summary>
+    public void Dispose() { Watch?.Dispose(); dnsWatch?.Dispose(); }
 
     public LansaVio.Core.Deception.DecoyAccounts Decoys { get => logRules.Decoys; set => logRules.Decoys = value; }
 

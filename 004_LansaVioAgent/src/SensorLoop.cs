@@ -227,7 +227,7 @@ public sealed partial class SensorLoop
             var sysmonMonitor = new SysmonMonitor { IsMicrosoftSigned = OperatingSystem.IsWindows() ? AuthenticodeSignature.IsMicrosoft : null };
             var sysmonState = configuration.Sysmon ? "starting" : "off";
             var bursts = new LansaVio.Platform.Windows.LogonBursts();
-            var linux = OperatingSystem.IsLinux()
+            using var linux = OperatingSystem.IsLinux()
                 ? new LansaVio.Platform.Linux.LinuxSources(
                     configuration.Linux ?? LansaVio.Platform.Linux.LinuxSourceSettings.Default, configuration.StateDirectory, ThreatIndicators.Empty)
                 : null;
@@ -979,6 +979,7 @@ public sealed partial class SensorLoop
                         },
                         ["response"] = response.Status(),
                         ["session_lock"] = sessionLock?.Status(),
+                        ["snapshots"] = snapshots.Status(),
                         ["intrusion_correlation"] = intrusions is null ? null : new SortedDictionary<string, object?>(StringComparer.Ordinal)
                         {
                             ["known_sources"] = intrusions.Known,
