@@ -177,6 +177,7 @@ public sealed class LinuxSources : IDisposable
         ["dns_lookups_dropped"] = dnsWatch?.Dropped ?? 0L,
         ["change_watch"] = Watch is null ? "off" : Watch.Watching > 0 ? "on" : "scan only",
         ["change_watch_directories"] = Watch?.Watching ?? 0,
+        ["change_watch_events"] = Watch?.Events ?? 0L,
         ["change_watch_note"] = Watch?.Note,
         ["changes_undone_between_scans"] = transientChanges,
         ["ld_so_preload"] = preload,
