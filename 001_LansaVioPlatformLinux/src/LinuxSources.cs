@@ -71,7 +71,7 @@ public sealed class LinuxSources : IDisposable
     /// <summary>Stops the change watch and the DNS watch, so a sensor built anew does not leave them running.</summary>
     public void Dispose() { Watch?.Dispose(); dnsWatch?.Dispose(); }
 
-    public LansaVio.Core.Deception.DecoyAccounts Decoys { get => logRules.Decoys; set => logRules.Decoys = value; }
+    public LansaVio.Core.Deception.DecoyAccounts? Decoys { get => logRules.Decoys; set => logRules.Decoys = value; }
 
     /// <summary>Host names looked up since the last cycle.</summary>
     public Func<IReadOnlyList<string>>? DnsNames { get; set; }
