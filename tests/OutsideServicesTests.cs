@@ -99,6 +99,7 @@ public sealed class OutsideServicesTests(OutsideServicesTests.Services services)
                 process.Kill();
                 process.WaitForExit();
             }
+            Directory.Delete(Root, true);
         }
     }
 
@@ -256,6 +257,7 @@ public sealed class OutsideServicesTests(OutsideServicesTests.Services services)
         Assert.Equal("not received yet", lists["lists"]!["et-compromised"]!["state"]!.GetValue<string>());
         Assert.Equal("InvalidDataException", lists["lists"]!["et-compromised"]!["last_error"]!.GetValue<string>());
         Assert.Equal((1820, 254), (lists["networks"]!.GetValue<int>(), lists["flag_only_addresses"]!.GetValue<int>()));
+        Assert.Equal(5, services.Lines("https/requests.log", " GET /").Count(line => line.EndsWith(" 200")));
 
         var requests = File.ReadAllLines(Path.Combine(services.Https, "requests.log")).Length;
         var local = Feeds("feeds-local", "\"local\"");
