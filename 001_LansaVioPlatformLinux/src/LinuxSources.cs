@@ -9,7 +9,7 @@ using LansaVio.Core.Response;
 
 namespace LansaVio.Platform.Linux;
 
-public sealed class LinuxSources
+public sealed class LinuxSources : IDisposable
 {
     private readonly LinuxSourceSettings settings;
     private readonly string directory;
@@ -68,7 +68,10 @@ public sealed class LinuxSources
             modulesSeen.UnionWith(baseline.Modules);
     }
 
-    public LansaVio.Core.Deception.DecoyAccounts Decoys { get => logRules.Decoys; set => logRules.Decoys = value; }
+    /// <summary>Stops the change watch and the DNS watch, so a sensor built anew does not leave them running.</summary>
+    public void Dispose() { Watch?.Dispose(); dnsWatch?.Dispose(); }
+
+    public LansaVio.Core.Deception.DecoyAccounts? Decoys { get => logRules.Decoys; set => logRules.Decoys = value; }
 
     /// <summary>Host names looked up since the last cycle.</summary>
     public Func<IReadOnlyList<string>>? DnsNames { get; set; }
@@ -174,6 +177,7 @@ public sealed class LinuxSources
         ["dns_lookups_dropped"] = dnsWatch?.Dropped ?? 0L,
         ["change_watch"] = Watch is null ? "off" : Watch.Watching > 0 ? "on" : "scan only",
         ["change_watch_directories"] = Watch?.Watching ?? 0,
+        ["change_watch_events"] = Watch?.Events ?? 0L,
         ["change_watch_note"] = Watch?.Note,
         ["changes_undone_between_scans"] = transientChanges,
         ["ld_so_preload"] = preload,

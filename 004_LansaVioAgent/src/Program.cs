@@ -35,9 +35,9 @@ internal static class Program
         catch (Exception exception) when (
             exception is ArgumentException or IOException or System.Text.Json.JsonException
             or CorrelationException or CryptographicException or UnauthorizedAccessException
-            or FormatException or EnrollmentException
-            // Refusals of the elevated jobs: a pid with no process or past int, nft or systemctl refusing or absent.
-            or InvalidOperationException or OverflowException or BlockExecutorException or System.ComponentModel.Win32Exception)
+            or FormatException or EnrollmentException or BlockExecutorException
+            // Refusals of the elevated jobs: a pid with no process or past int, nft or systemctl absent.
+            or InvalidOperationException or OverflowException or System.ComponentModel.Win32Exception)
         {
             await Console.Error.WriteLineAsync($"lansavio-agent: {exception.Message}")
                 .ConfigureAwait(false);
@@ -512,7 +512,6 @@ internal static class Program
         // The id is validated before it becomes part of any file name under the private folder.
         CorrelationConstants.SafeSensorIdPublic(sensorId);
         string privateDirectory = Path.Combine(directory, "private");
-        Directory.CreateDirectory(privateDirectory);
         string keyPath = Path.Combine(privateDirectory, sensorId + "-key.pem");
         string certificatePath = Path.Combine(privateDirectory, sensorId + "-cert.pem");
         string caPath = Path.Combine(privateDirectory, "server-ca.pem");
@@ -521,6 +520,7 @@ internal static class Program
         // Enrollment happens before anything is written. If the server rejects the request, no
         // key, certificate or configuration file is created or changed.
         EnrollmentResult result = await client.EnrollAsync(sensorId, code, key, CancellationToken.None).ConfigureAwait(false);
+        Directory.CreateDirectory(privateDirectory);
         File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem());
         // The private key is limited to mode 0600 on Unix. On Windows it keeps the permissions it
         // inherits from its folder.
@@ -551,6 +551,8 @@ internal static class Program
             ["server"] = result.ListenerUrl,
             ["configuration"] = configurationPath,
             ["key"] = keyPath,
+            ["certificate"] = certificatePath,
+            ["ca"] = caPath,
             ["license"] = licenseResult.ToString(),
             ["next"] = OperatingSystem.IsWindows() ? "Restart-Service LansaVio" : "systemctl restart lansavio-sensor",
         }));
