@@ -84,7 +84,7 @@ public sealed class SupportTests
             ? new CommandResult(0, "SERVICE_NAME: LansaVio\n        START_TYPE         : 2   AUTO_START\n        SERVICE_START_NAME : LocalSystem\n", "")
             : new CommandResult(0, "SERVICE_NAME: LansaVio\n        STATE              : 4  RUNNING\n", ""));
         ServiceFacts service = await SupportFacts.WindowsServiceAsync(sc, "LansaVio", CancellationToken.None);
-        Assert.Equal((true, "running", "auto_start", "LocalSystem"), (service.Installed, service.State, service.StartType, service.Account));
+        Assert.Equal((true, "running", "automatic", "LocalSystem"), (service.Installed, service.State, service.StartType, service.Account));
         var absent = await SupportFacts.WindowsServiceAsync(new Runner((_, _) => new CommandResult(1060, "not exist", "")), "LansaVio", CancellationToken.None);
         Assert.False(absent.Installed);
 

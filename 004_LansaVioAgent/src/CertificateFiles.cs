@@ -14,10 +14,10 @@ namespace LansaVio.Agent;
 public static class CertificateFiles
 {
     /// <summary>The suffix of a new file waiting to replace its old one.</summary>
-    public const string NewSuffix = ".new";
+    internal const string NewSuffix = ".new";
 
     /// <summary>The suffix of the marker, beside the certificate, that says the new pair is whole.</summary>
-    public const string SwapSuffix = ".swap";
+    internal const string SwapSuffix = ".swap";
 
     /// <summary>Replace the pair with the given certificate and key, as one.</summary>
     public static void Commit(string certificatePath, string keyPath, string certificatePem, string privateKeyPem)

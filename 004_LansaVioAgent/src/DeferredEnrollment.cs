@@ -196,9 +196,8 @@ public sealed partial class DeferredEnrollment
                 " has a correlation section); to enroll it again, run lansavio-agent enroll without --defer");
         }
         // state_dir is read from the raw JSON, before loading, so that a link left by an earlier
-        // service enrollment can refuse the request; without one, the state folder is where Load puts it.
-        var enrolledAlready = !node.ContainsKey("state_dir") ? DefaultStateDirectory(path)
-            : Text(node["state_dir"]) ?? throw new ArgumentException("state_dir must be a non-empty string");
+        // service enrollment can refuse the request.
+        var enrolledAlready = Text(node["state_dir"]) ?? throw new ArgumentException("state_dir must be a non-empty string");
         if (!Path.IsPathFullyQualified(enrolledAlready))
         {
             throw new ArgumentException("state_dir must be an absolute path");

@@ -18,11 +18,11 @@ public sealed record HeartbeatNotice(string EventId, string Category, string Sev
 /// </summary>
 public sealed class HeartbeatSender
 {
-    public const string StateFileName = "heartbeat.json";
-    public const string StateSchema = "lansavio.heartbeat.v1";
+    private const string StateFileName = "heartbeat.json";
+    private const string StateSchema = "lansavio.heartbeat.v1";
 
     /// <summary>The most notices kept waiting; the oldest go first.</summary>
-    public const int MaxQueued = 64;
+    private const int MaxQueued = 64;
 
     private static readonly JsonSerializerOptions Compact = new() { WriteIndented = false };
 

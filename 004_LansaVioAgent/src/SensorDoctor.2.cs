@@ -159,7 +159,7 @@ public static class SensorDoctor
                         + " and the System event log."
                     : "systemctl start lansavio-sensor. If it stops again, journalctl -u lansavio-sensor -n 50 says why.");
         }
-        else if (windows ? !(service.StartType?.StartsWith("auto_start", StringComparison.Ordinal) is true)
+        else if (windows ? !(service.StartType?.StartsWith("automatic", StringComparison.Ordinal) is true)
             : service.StartType != "enabled")
         {
             report.Warn("service", "The service runs but does not start with the machine (start type "

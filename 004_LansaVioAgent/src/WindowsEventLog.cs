@@ -12,18 +12,13 @@ namespace LansaVio.Agent;
 public sealed class WindowsEventLog : IDisposable
 {
     /// <summary>The most characters Windows takes in one event's text.</summary>
-    public const int MaxMessageLength = 31839;
+    private const int MaxMessageLength = 31839;
 
     private readonly EventLog events;
 
     /// <summary>Opens the log; a log that is not registered throws, so the caller keeps findings in the file only.</summary>
     public WindowsEventLog()
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("the Windows event log is for Windows");
-        }
-
         if (!EventLog.Exists(LocalFindingsLog.EventLogName))
         {
             // ERROR_FILE_NOT_FOUND, as the event log service reports a log it does not have.

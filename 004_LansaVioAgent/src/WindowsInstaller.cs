@@ -20,13 +20,13 @@ namespace LansaVio.Agent;
 public static class WindowsInstaller
 {
     /// <summary>The program's file name in its folder.</summary>
-    public const string ProgramFileName = "lansavio-agent.exe";
+    private const string ProgramFileName = "lansavio-agent.exe";
 
     /// <summary>The program folder's and the data folder's name.</summary>
-    public const string FolderName = "LansaVio";
+    private const string FolderName = "LansaVio";
 
     /// <summary>The sensor service's account: its virtual account, which exists once the service does.</summary>
-    public const string SensorAccount = PrivateFiles.ServiceAccount;
+    private const string SensorAccount = PrivateFiles.ServiceAccount;
 
     /// <summary>What sc.exe answers for a service that does not exist (ERROR_SERVICE_DOES_NOT_EXIST).</summary>
     private const int NoSuchService = 1060;

@@ -21,13 +21,13 @@ using LansaVio.Core.Model;
 public sealed class DecoyFiles
 {
     /// <summary>The category of an open of a bait file.</summary>
-    public const string Category = "deception.decoy_file";
+    internal const string Category = "deception.decoy_file";
 
     /// <summary>The category of a change to a bait file, or its deletion.</summary>
-    public const string ChangedCategory = "deception.decoy_file_changed";
+    internal const string ChangedCategory = "deception.decoy_file_changed";
 
     /// <summary>How long the same finding is left alone after it was reported.</summary>
-    public static readonly TimeSpan RepeatAfter = TimeSpan.FromMinutes(30);
+    internal static readonly TimeSpan RepeatAfter = TimeSpan.FromMinutes(30);
 
     private const string StateSchema = "lansavio.decoy-files.v1";
 

@@ -18,16 +18,16 @@ namespace LansaVio.Core.Kernel;
 public sealed class KernelRules
 {
     /// <summary>A program started by an unlikely parent, or from a temporary folder.</summary>
-    public const string SuspiciousProcess = "host.suspicious_process";
+    internal const string SuspiciousProcess = "host.suspicious_process";
 
     /// <summary>A program reached into another's memory or threads.</summary>
-    public const string ProcessInjection = "host.process_injection";
+    internal const string ProcessInjection = "host.process_injection";
 
     /// <summary>A program reached into a process that holds passwords.</summary>
-    public const string CredentialAccess = "host.credential_access";
+    internal const string CredentialAccess = "host.credential_access";
 
     /// <summary>How long one finding is left alone after it was reported.</summary>
-    public static readonly TimeSpan RepeatAfter = TimeSpan.FromMinutes(30);
+    internal static readonly TimeSpan RepeatAfter = TimeSpan.FromMinutes(30);
 
     private const int MaxRemembered = 4096;
 
