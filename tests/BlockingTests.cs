@@ -46,19 +46,23 @@ public sealed class BlockingTests
         private readonly Process holder = Process.Start("unshare", ["-n", "sleep", "600"]);
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         public readonly string Nft;
+        private readonly string space;
 
         public Namespace()
         {
             var own = new FileInfo("/proc/self/ns/net").LinkTarget;
-            while (new FileInfo($"/proc/{holder.Id}/ns/net").LinkTarget == own) Thread.Sleep(10);
+            while (new FileInfo($"/proc/{holder.Id}/ns/net").LinkTarget == own && !holder.HasExited) Thread.Sleep(10);
+            // Every entry checks that the holder's pid still names this namespace, never the machine's own.
+            space = new FileInfo($"/proc/{holder.Id}/ns/net").LinkTarget ?? throw new InvalidOperationException("unshare -n ended");
             Nft = Path.Combine(Folder, "nft");
-            File.WriteAllText(Nft, $"#!/bin/sh\nexec nsenter --net=/proc/{holder.Id}/ns/net -- nft \"$@\"\n");
+            File.WriteAllText(Nft, $"#!/bin/sh\n[ \"$(readlink /proc/{holder.Id}/ns/net)\" = '{space}' ] || exit 99\nexec nsenter --net=/proc/{holder.Id}/ns/net -- nft \"$@\"\n");
             File.SetUnixFileMode(Nft, (UnixFileMode)0b111_101_101);
         }
 
         /// <summary>Runs a program in the namespace, with the systemctl stand-in first on PATH; exit code and both streams.</summary>
         public (int Code, string Output) Run(string program, params string[] args)
         {
+            if (new FileInfo($"/proc/{holder.Id}/ns/net").LinkTarget != space) throw new InvalidOperationException("the namespace is gone");
             var start = new ProcessStartInfo("nsenter", [$"--net=/proc/{holder.Id}/ns/net", "--", program, .. args])
                 { RedirectStandardOutput = true, RedirectStandardError = true };
             start.Environment["PATH"] = Path.Combine(Repository(), "stubs", "systemctl") + ":" + Environment.GetEnvironmentVariable("PATH");

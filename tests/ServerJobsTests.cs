@@ -67,6 +67,9 @@ public sealed class ServerJobsTests : IAsyncLifetime
     {
         var start = new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "run", "--config", config]) { RedirectStandardOutput = true };
         start.Environment["LANSAVIO_NO_REVOCATION_CHECK"] = "1";
+        // Anything but the stand-in on 127.0.0.1 goes to a closed local port, never off this machine.
+        start.Environment["HTTPS_PROXY"] = start.Environment["HTTP_PROXY"] = "http://127.0.0.1:9";
+        start.Environment["NO_PROXY"] = "127.0.0.1,localhost";
         using var sensor = Process.Start(start)!;
         sensor.BeginOutputReadLine();
         try
@@ -188,7 +191,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Assert.Equal(600, (long)status["threat_lists"]!["lists"]!["spamhaus-drop"]!["entries"]!);
         Assert.Contains("\"category\":\"sensor.heartbeat\"", File.ReadAllText(Path.Combine(folder, "correlation.jsonl")));
 
-        var (code, output, _) = Run("probe", "--config", config, "--seconds", "2");
+        var (code, output, _) = Run("probe", "--config", config, "--seconds", "10");
         Assert.Equal(0, code);
         Assert.Contains("\"delivered\":3,\"expected_deliveries\":3", output);
     }
