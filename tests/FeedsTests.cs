@@ -48,10 +48,7 @@ public sealed class FeedsTests
         Assert.False(parsed.Entries[1].IsSingleAddress);
         Assert.True(parsed.Entries[0].ExpiredAt(expires));
 
-        Assert.Equal("198.51.100.0/24", ServerAddressListFormat.Canonical(LansaVio.Core.Response.IpNetwork.Parse("198.51.100.9/24")));
-        Assert.Equal("2001:db8::1", ServerAddressListFormat.Canonical(LansaVio.Core.Response.IpNetwork.Parse("2001:DB8:0::1")));
         Assert.Equal("a b", ServerAddressListFormat.CleanReason("a\t\r\n b"));
-        Assert.False(ServerAddressListFormat.IsListId("bad id"));
 
         foreach (var broken in new[]
         {

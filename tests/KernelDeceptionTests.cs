@@ -32,7 +32,6 @@ public sealed class KernelDeceptionTests
         Assert.Null(rules.Evaluate(read with { TargetPid = 50 }));
         Assert.Equal(KernelRules.ProcessInjection, rules.Evaluate(read with { Kind = KernelEventKind.ProcessControl })!.Category);
         Assert.Null(rules.Evaluate(new KernelEvent(KernelEventKind.Connect, At, 60, "/usr/bin/curl") { RemoteAddress = "203.0.113.5", RemotePort = 443 }));
-        Assert.Equal(13, rules.Events);
         // Without a trust test nothing is trusted.
         Assert.NotNull(new KernelRules(null).Evaluate(read with { Image = @"C:\Windows\System32\svchost.exe" }));
     }

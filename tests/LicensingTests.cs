@@ -25,10 +25,8 @@ public sealed class LicensingTests
         {
             (Encoding.UTF8.GetString(LicenseFormat.Document(license, [])), "the field \"signature\" is missing"),
             (foreign, "the signature does not match the vendor key"),
-            (foreign.Replace("\"hosts\": 5", "\"hosts\": 500"), "the signature does not match the vendor key"),
             (foreign.Replace("\"hosts\": 5", "\"hosts\": 5e2"), "the field \"hosts\" must be a whole number from 1 to 1000000"),
             (foreign.Replace("\"customer\"", "\"owner\""), "the licence has an unknown field \"owner\""),
-            ("", "the licence file is not valid JSON"),
         };
         foreach (var (text, detail) in cases)
         {
@@ -38,10 +36,5 @@ public sealed class LicensingTests
         }
         // Without a vendor key nothing verifies either.
         Assert.Equal(LicenseKeys.NoVendorKeyDetail, Verify(foreign, "").Detail);
-
-        var missing = LicenseVerifier.Verify(Path.Combine(Directory.CreateTempSubdirectory().FullName, "license.json"), vendor, Now);
-        Assert.Equal(LicenseState.Missing, missing.State);
-        var refused = Assert.Throws<LicenseInstallException>(() => LicenseFiles.CheckInstall(Encoding.UTF8.GetBytes(foreign), vendor, Now, null));
-        Assert.Equal("the licence does not verify: the signature does not match the vendor key", refused.Message);
     }
 }

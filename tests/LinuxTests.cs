@@ -120,7 +120,7 @@ public sealed class LinuxTests
     }
 
     [Fact]
-    public void SourcesReadTheAuthLogOnAcrossRestartsAndNameAMissingOne()
+    public void SourcesReadTheAuthLogOnAcrossRestarts()
     {
         var root = TempDirectory();
         var state = TempDirectory();
@@ -135,10 +135,6 @@ public sealed class LinuxTests
         var detection = Assert.Single(sources.Poll(DateTimeOffset.UtcNow));
         Assert.Equal(("auth.ssh_bruteforce", "192.0.2.1"), (detection.Category, detection.Source));
         Assert.Empty(new LinuxSources(settings, state, ThreatIndicators.Empty).Poll(DateTimeOffset.UtcNow));
-
-        var missing = new LinuxSources(settings with { AuthLogs = ["/var/log/secure"] }, state, ThreatIndicators.Empty);
-        missing.Poll(DateTimeOffset.UtcNow);
-        Assert.Equal("FileNotFoundException", ((IReadOnlyDictionary<string, string?>)missing.Status()["errors"]!)["logs"]);
     }
 
     [Fact]

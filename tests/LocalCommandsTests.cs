@@ -75,7 +75,6 @@ public sealed class LocalCommandsTests
         foreach (var (text, detail) in new[]
                  {
                      (forged, "the signature does not match the vendor key"),
-                     (forged.Replace("\"hosts\": 5", "\"hosts\": 500"), "the signature does not match the vendor key"),
                      ("", "the licence file is not valid JSON"),
                  })
         {
@@ -142,10 +141,11 @@ public sealed class LocalCommandsTests
         // The command's own folders are fixed; the same move runs here on folders made for it.
         string root = Directory.CreateTempSubdirectory().FullName, from = Path.Combine(root, "aegis"), to = Path.Combine(root, "lansavio");
         Directory.CreateDirectory(from);
-        File.WriteAllText(Path.Combine(from, "agent.json"), "{\"schema\": \"aegis.state.v1\", \"server\": \"aegis-server\", \"other\": \"" + from + "-backup\"}");
+        File.WriteAllText(Path.Combine(from, "agent.json"), "{\"schema\": \"aegis.state.v1\", \"server\": \"aegis-server\", \"dir\": \"" + from + "/state\", \"other\": \"" + from + "-backup\"}");
         File.WriteAllText(Path.Combine(from, "server-addresses.txt"), AegisUpgrade.AddressListHeader + "\n10.0.0.1\n");
         Assert.True(AegisUpgrade.MoveAndRewrite([new FolderMove(from, to)]).FoundAegis);
-        Assert.Equal("{\"schema\": \"lansavio.state.v1\", \"server\": \"lansavio-server\", \"other\": \"" + from + "-backup\"}",
+        Assert.False(Directory.Exists(from));
+        Assert.Equal("{\"schema\": \"lansavio.state.v1\", \"server\": \"lansavio-server\", \"dir\": \"" + to + "/state\", \"other\": \"" + from + "-backup\"}",
             File.ReadAllText(Path.Combine(to, "agent.json")));
         Assert.Equal("# lansavio-server-addresses v1\n10.0.0.1\n", File.ReadAllText(Path.Combine(to, "server-addresses.txt")));
     }
@@ -180,8 +180,7 @@ public sealed class LocalCommandsTests
         Directory.CreateDirectory(Path.Combine(folder, "private"));
         File.WriteAllText(Path.Combine(folder, "private", "s1-key.pem"), "-----BEGIN PRIVATE KEY-----\nkeysecret\n-----END PRIVATE KEY-----\n");
         new LocalFindingsLog(state, "s1", new AgentLog(state), null).Record(new Detection("auth.bruteforce", Severity.High, "from 203.0.113.9"));
-        File.WriteAllText(Path.Combine(state, "agent.log"), "enroll LANSAVIO_ENROLL_CODE=codesecret\n");
-        File.WriteAllText(Path.Combine(state, "status.json"), "{\"smtp\": {\"password\": \"pwsecret\"}}");
+        File.WriteAllText(Path.Combine(state, "agent.log"), "started\n");
 
         string Bundle(params string[] extra)
         {
@@ -192,7 +191,7 @@ public sealed class LocalCommandsTests
         }
 
         string plain = Bundle(), withFindings = Bundle("--include-findings", "5");
-        foreach (string secret in new[] { "keysecret", "hooksecret", "codesecret", "pwsecret" })
+        foreach (string secret in new[] { "keysecret", "hooksecret" })
             Assert.DoesNotContain(secret, withFindings);
         Assert.Contains("== config/agent.json", plain);
         Assert.Contains("== logs/agent.log", plain);

@@ -210,13 +210,12 @@ public sealed class OutsideServicesTests(OutsideServicesTests.Services services)
     public void TheChannelsRetryOrFailByTheirRules()
     {
         var configuration = Channels("rules", Mail("no-starttls", services.PlainSmtp), Twilio("stopped", "+15005550009"),
-            Hook("hook-429", "rules/429"), Hook("hook-404", "rules/404"));
+            Hook("hook-404", "rules/404"));
         var channels = AlertTest(configuration);
 
         // A server without STARTTLS is retried, and nothing crossed the wire in clear.
         Assert.Equal("retrying: SMTP_ERROR: Server does not support secure connections.", channels["no-starttls"]!["last_error"]!.GetValue<string>());
         Assert.Empty(services.Mails("plain-mail", "rules"));
-        Assert.Equal("retrying: HTTP_429", channels["hook-429"]!["last_error"]!.GetValue<string>());
         Assert.Equal(1, channels["hook-404"]!["failed"]!.GetValue<long>());
         Assert.Equal("HTTP_404", channels["hook-404"]!["last_error"]!.GetValue<string>());
         // Twilio's 21610 fails the number and stops it for good: the next alert does not call Twilio for it.

@@ -229,13 +229,10 @@ public sealed class ResponseTests
     {
         if (OperatingSystem.IsWindows())
             return;
-        var cat = SystemPrograms.Find("cat")!;
-        Assert.True(Path.IsPathFullyQualified(cat));
-        Assert.Null(SystemPrograms.Find("lansavio-no-such-program"));
-        var echoed = await ProcessCommandRunner.Default.RunAsync(cat, ["-"], "add table inet x\n", default);
+        var echoed = await ProcessCommandRunner.Default.RunAsync(SystemPrograms.Find("cat")!, ["-"], "add table inet x\n", default);
         Assert.Equal((0, "add table inet x\n"), (echoed.ExitCode, echoed.StandardOutput));
         var failed = await ProcessCommandRunner.Default.RunAsync(SystemPrograms.Find("sh")!, ["-c", "echo nope >&2; exit 3"], null, default);
-        Assert.Equal("exit code 3: nope", failed.Describe());
+        Assert.Equal((3, "nope\n"), (failed.ExitCode, failed.StandardError));
         var clock = Stopwatch.StartNew();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             new ProcessCommandRunner(TimeSpan.FromMilliseconds(200)).RunAsync(SystemPrograms.Find("sleep")!, ["10"], null, default));

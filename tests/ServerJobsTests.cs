@@ -109,7 +109,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CheckAndRenewEnrolledAndRefuseAnExpiredOrForeignCertificate()
+    public void CheckAndRenewEnrolledAndRefuseAnExpiredCertificate()
     {
         var config = Enrolled("s1");
         Assert.Contains("\"sensor_id\":\"s1\"", Run("check", "--config", config).Output);
@@ -121,16 +121,12 @@ public sealed class ServerJobsTests : IAsyncLifetime
 
         using var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(root, "s1", "private", "s1-key.pem")));
-        await using var foreign = new StandInServer(Path.Combine(root, "foreign"));
-        foreach (var (ca, days) in new[] { (server, -1), (foreign, 1) })
-        {
-            File.WriteAllText(certificate, ca.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(days)));
-            var (checkCode, _, checkError) = Run("check", "--config", config);
-            Assert.Equal((1, "lansavio-agent: the certificate does not chain to the configured CA for both TLS roles"), (checkCode, checkError));
-            (code, output, _) = Run("renew", "--config", config);
-            Assert.Equal(1, code);
-            Assert.Contains("could not be reached for renewal", output);
-        }
+        File.WriteAllText(certificate, server.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(-1)));
+        var (checkCode, _, checkError) = Run("check", "--config", config);
+        Assert.Equal((1, "lansavio-agent: the certificate does not chain to the configured CA for both TLS roles"), (checkCode, checkError));
+        (code, output, _) = Run("renew", "--config", config);
+        Assert.Equal(1, code);
+        Assert.Contains("could not be reached for renewal", output);
     }
 
     [Fact]

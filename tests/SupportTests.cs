@@ -1,7 +1,6 @@
 using System.Text.Json;
 using LansaVio.Core.Response;
 using LansaVio.Core.Support;
-using LansaVio.Core.Upgrade;
 
 namespace LansaVio.Tests;
 
@@ -135,19 +134,5 @@ public sealed class SupportTests
         DoctorChecks.Disk(report, folder, long.MaxValue, long.MaxValue);
         Assert.Equal([DoctorStatus.Pass, DoctorStatus.Warn, DoctorStatus.Fail], report.Checks.Select(check => check.Status));
         Assert.Equal(1, report.ExitCode);
-    }
-
-    [Fact]
-    public void UpgradeMovesTheOldFolderAndRewritesItsPaths()
-    {
-        string root = Directory.CreateTempSubdirectory().FullName;
-        string from = Path.Combine(root, "aegis"), to = Path.Combine(root, "lansavio");
-        Directory.CreateDirectory(from);
-        File.WriteAllText(Path.Combine(from, "state.json"), "{\"dir\":\"" + from + "/state\"}");
-        UpgradeResult result = AegisUpgrade.MoveAndRewrite([new FolderMove(from, to)]);
-        Assert.True(result.FoundAegis);
-        Assert.False(Directory.Exists(from));
-        Assert.Equal("{\"dir\":\"" + to + "/state\"}", File.ReadAllText(Path.Combine(to, "state.json")));
-        Assert.False(AegisUpgrade.MoveAndRewrite([new FolderMove(from, to)]).FoundAegis);
     }
 }

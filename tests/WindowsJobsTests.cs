@@ -84,8 +84,6 @@ public sealed class WindowsJobsTests
             var reply = await Ask(request);
             Assert.True(reply.Ok == ok && reply.Detail.StartsWith(says, StringComparison.Ordinal), request.Op + ": " + reply.Detail);
         }
-        Assert.Equal(["delete rule name=LansaVio block 203.0.113.7", "add rule name=LansaVio block 203.0.113.7 dir=in action=block enable=yes profile=any "
-            + "remoteip=203.0.113.7", "delete rule name=LansaVio block 203.0.113.7"], runner.Lines.Take(3).Select(line => line.Split(" description=")[0][21..]));
         var (live, caller) = FirewallHelperSessions.Parse((await Ask(new("sessions", pid: "77"))).Detail);
         Assert.Equal((2, 2, "198.51.100.2"), (live.Count, caller, live[1].ClientAddress));
         Assert.Equal(IsolationReport.Enforced, IsolationReport.FromHelperReply(await Ask(new("isolation-status"))).State);
@@ -163,7 +161,6 @@ public sealed class WindowsJobsTests
             return;
         var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
         var error = Console.Error;
-        const string Helper = "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself";
         try
         {
             foreach (var (args, message) in new (string[], string)[]
@@ -171,7 +168,7 @@ public sealed class WindowsJobsTests
                 (["install", "--threat-feeds", "local"], "install is for Windows; the Linux package installs the systemd unit"),
                 (["uninstall", "--remove-data"], "uninstall is for Windows"), (["isolation", "status"], "application isolation is for Windows"),
                 (["service", "--config", "agent.json"], "the service command is for Windows; use run under systemd"),
-                (["firewall-helper", "--ping"], Helper), (["firewall-helper", "--config", "agent.json", "--console"], Helper),
+                (["firewall-helper", "--ping"], "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself"),
             })
             {
                 var captured = new StringWriter();

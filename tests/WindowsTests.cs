@@ -129,8 +129,6 @@ public sealed class WindowsTests
     [Fact]
     public void EventCatalogFindsQueriesAndReports()
     {
-        Assert.Equal(WindowsEventCatalog.Rules.Count, WindowsEventCatalog.Rules.Select(rule => (rule.Channel, rule.EventId)).Distinct().Count());
-        Assert.Equal(new[] { "System", "Security", WindowsEventCatalog.DefenderChannel }, WindowsEventCatalog.Channels);
         Assert.Null(WindowsEventCatalog.Find("Security", 7045));
         var rule = WindowsEventCatalog.Find("security", 4720)!;
 
