@@ -547,6 +547,10 @@ public sealed partial class SensorLoop
                 long lastDelivered = 0;
                 DateTimeOffset? lastDeliveryAt = null;
 
+                // A cancellation in the middle of a cycle ends the loop as one during the wait does, so the
+                // shutdown steps below still run.
+                try
+                {
                 while (!token.IsCancellationRequested)
                 {
                     tunnel?.Ensure();
@@ -1252,6 +1256,8 @@ public sealed partial class SensorLoop
                     try { await Task.Delay(TimeSpan.FromSeconds(configuration.CycleSeconds), token).ConfigureAwait(false); }
                     catch (OperationCanceledException) { break; }
                 }
+                }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { }
 
                 // Waits for a running feed refresh so it does not write lists during shutdown;
                 // cancellation is expected here.
