@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using LansaVio.Agent;
@@ -13,26 +12,6 @@ public sealed class AgentTests
 
     private static string Example => Path.Combine(Repository(), "004_LansaVioAgent", "agent.json");
 
-    /// <summary>Runs Program.Main with the console captured.</summary>
-    private static (int Code, string Output, string Error) Run(params string[] args)
-    {
-        var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!;
-        TextWriter output = Console.Out, error = Console.Error;
-        StringWriter capturedOutput = new(), capturedError = new();
-        Console.SetOut(capturedOutput);
-        Console.SetError(capturedError);
-        try
-        {
-            var code = ((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult();
-            return (code, capturedOutput.ToString(), capturedError.ToString());
-        }
-        finally
-        {
-            Console.SetOut(output);
-            Console.SetError(error);
-        }
-    }
-
     private static string Write(string json)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent.json");
@@ -43,11 +22,11 @@ public sealed class AgentTests
     [Fact]
     public void HelpPrintsTheUsageAndNoArgumentsIsAUsageError()
     {
-        var (code, output, _) = Run("help");
+        var (code, output, _) = ProgramEntry.Run("help");
         Assert.Equal(0, code);
         Assert.StartsWith("usage: lansavio-agent run|service|check --config <file>", output);
         Assert.Contains("lansavio-agent version", output);
-        Assert.Equal(2, Run().Code);
+        Assert.Equal(2, ProgramEntry.Run().Code);
     }
 
     [Fact]
@@ -55,7 +34,7 @@ public sealed class AgentTests
     {
         var project = File.ReadAllText(Path.Combine(Repository(), "004_LansaVioAgent", "LansaVio.Agent.csproj"));
         var version = Regex.Match(project, "<Version>([^<]+)</Version>").Groups[1].Value;
-        var (code, output, _) = Run("version");
+        var (code, output, _) = ProgramEntry.Run("version");
         Assert.Equal(0, code);
         Assert.Equal($"lansavio-agent {version}", output.Trim());
     }
@@ -63,14 +42,14 @@ public sealed class AgentTests
     [Fact]
     public void CheckPassesTheExampleAndRefusesABadKey()
     {
-        var (code, output, _) = Run("check", "--config", Example);
+        var (code, output, _) = ProgramEntry.Run("check", "--config", Example);
         Assert.Equal(0, code);
         Assert.Contains("\"ok\":true", output);
         Assert.Contains("\"mode\":\"local\"", output);
         Assert.Contains("\"threat_feeds\":\"LocalOnly\"", output);
 
         var bad = Write(File.ReadAllText(Example).Replace("\"local_findings\"", "\"local_finding\""));
-        (code, _, var error) = Run("check", "--config", bad);
+        (code, _, var error) = ProgramEntry.Run("check", "--config", bad);
         Assert.Equal(1, code);
         Assert.Equal("lansavio-agent: local_finding is not a known setting", error.Trim());
     }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using LansaVio.Agent;
@@ -90,24 +89,6 @@ public sealed class BlockingTests
         var path = Path.Combine(folder, "agent.json");
         File.WriteAllText(path, $$"""{"sensor_id": "block-test", "host_ip": "127.0.0.1", "threat_feeds": false, "response": {{response}}}""");
         return path;
-    }
-
-    private static (int Code, string Output, string Error) Main(params string[] args)
-    {
-        var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
-        TextWriter output = Console.Out, error = Console.Error;
-        StringWriter capturedOutput = new(), capturedError = new();
-        Console.SetOut(capturedOutput);
-        Console.SetError(capturedError);
-        try
-        {
-            return (((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult(), capturedOutput.ToString(), capturedError.ToString());
-        }
-        finally
-        {
-            Console.SetOut(output);
-            Console.SetError(error);
-        }
     }
 
     [NamespaceFact]
@@ -200,8 +181,8 @@ public sealed class BlockingTests
     public async Task ModeRefusesTyposUnelevatedCallsAndDocumentsTheSensorWouldReject()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        Assert.Equal((1, "lansavio-agent: mode takes status, active, monitor or off\n"),
-            Main("mode", "actve") is var (code, _, error) ? (code, error) : default);
+        Assert.Equal((1, "lansavio-agent: mode takes status, active, monitor or off"),
+            ProgramEntry.Run("mode", "actve") is var (code, _, error) ? (code, error) : default);
         var services = new Services();
         var config = Configuration(folder, """{"enabled": false, "block_private": true}""");
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
@@ -232,7 +213,7 @@ public sealed class BlockingTests
             Assert.Null(ProcessFreezer.Refusal(sleeper.Id, "/usr/bin/sleep"));
             ProcessFreezer.Suspend(sleeper.Id);
             Assert.True(SpinWait.SpinUntil(() => State() == "T", 5000));
-            Assert.Equal((0, $"process {sleeper.Id} running again\n"), Main("resume", "--pid", sleeper.Id.ToString()) is var (code, output, _) ? (code, output) : default);
+            Assert.Equal((0, $"process {sleeper.Id} running again\n"), ProgramEntry.Run("resume", "--pid", sleeper.Id.ToString()) is var (code, output, _) ? (code, output) : default);
             Assert.True(SpinWait.SpinUntil(() => State() != "T", 5000));
         }
         finally
@@ -240,7 +221,7 @@ public sealed class BlockingTests
             sleeper.Kill();
         }
         foreach (var bad in new[] { "-1", "x", "2147483647", "99999999999" })
-            Assert.Equal(1, Main("resume", "--pid", bad).Code);
+            Assert.Equal(1, ProgramEntry.Run("resume", "--pid", bad).Code);
 
         Assert.Equal("a system process or the sensor itself", ProcessFreezer.Refusal(4, "/usr/bin/x"));
         Assert.Equal("a system process or the sensor itself", ProcessFreezer.Refusal(Environment.ProcessId, "/usr/bin/x"));

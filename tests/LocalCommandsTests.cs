@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -14,24 +13,6 @@ namespace LansaVio.Tests;
 [Collection("Console")]
 public sealed class LocalCommandsTests
 {
-    private static (int Code, string Output, string Error) Run(params string[] args)
-    {
-        var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
-        TextWriter output = Console.Out, error = Console.Error;
-        StringWriter capturedOutput = new(), capturedError = new();
-        Console.SetOut(capturedOutput);
-        Console.SetError(capturedError);
-        try
-        {
-            return (((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult(), capturedOutput.ToString(), capturedError.ToString());
-        }
-        finally
-        {
-            Console.SetOut(output);
-            Console.SetError(error);
-        }
-    }
-
     /// <summary>A configuration in a new folder, its state under state/ beside it.</summary>
     private static (string Config, string State) Sensor(string extra = "")
     {
@@ -45,7 +26,7 @@ public sealed class LocalCommandsTests
     public void EnrollWritesAKeyAndARequestOnceOnly()
     {
         string directory = Path.Combine(Directory.CreateTempSubdirectory().FullName, "keys");
-        Assert.Equal(0, Run("enroll", "--sensor-id", "s1", "--dir", directory).Code);
+        Assert.Equal(0, ProgramEntry.Run("enroll", "--sensor-id", "s1", "--dir", directory).Code);
         var request = CertificateRequest.LoadSigningRequestPem(File.ReadAllText(Path.Combine(directory, "s1.csr")), HashAlgorithmName.SHA256,
             CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
         var names = new X509SubjectAlternativeNameExtension(request.CertificateExtensions.Single(extension => extension.Oid!.Value == "2.5.29.17").RawData);
@@ -53,7 +34,7 @@ public sealed class LocalCommandsTests
         Assert.Equal([System.Net.IPAddress.Loopback], names.EnumerateIPAddresses());
 
         string key = File.ReadAllText(Path.Combine(directory, "s1-key.pem"));
-        var (code, _, error) = Run("enroll", "--sensor-id", "s1", "--dir", directory);
+        var (code, _, error) = ProgramEntry.Run("enroll", "--sensor-id", "s1", "--dir", directory);
         Assert.Equal(1, code);
         Assert.Contains("a key already exists", error);
         Assert.Equal(key, File.ReadAllText(Path.Combine(directory, "s1-key.pem")));
@@ -63,7 +44,7 @@ public sealed class LocalCommandsTests
     public void LicenseShowsItMissingAndInstallRefusesWhatTheVendorDidNotSign()
     {
         var (config, _) = Sensor();
-        var (code, output, _) = Run("license", "show", "--config", config);
+        var (code, output, _) = ProgramEntry.Run("license", "show", "--config", config);
         Assert.Equal(1, code);
         Assert.Contains("\"state\": \"missing\"", output);
 
@@ -80,12 +61,12 @@ public sealed class LocalCommandsTests
         {
             string file = Path.Combine(Path.GetDirectoryName(config)!, "offered.json");
             File.WriteAllText(file, text);
-            (code, _, var error) = Run("license", "install", file, "--config", config);
+            (code, _, var error) = ProgramEntry.Run("license", "install", file, "--config", config);
             Assert.Equal(1, code);
             Assert.Contains(detail, error);
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(config)!, "license.json")));
         }
-        Assert.Contains("needs the licence file", Run("license", "install", "--config", config).Error);
+        Assert.Contains("needs the licence file", ProgramEntry.Run("license", "install", "--config", config).Error);
     }
 
     [Fact]
@@ -96,14 +77,14 @@ public sealed class LocalCommandsTests
         for (int index = 0; index < 3; index++)
             log.Record(new Detection("auth.bruteforce", Severity.High, $"failed logins <{index}> & ünï", "203.0.113.9",
                 new Dictionary<string, object> { ["count"] = index, ["ratio"] = 0.1 * index }));
-        var (code, output, _) = Run("verify-log", "--config", config);
+        var (code, output, _) = ProgramEntry.Run("verify-log", "--config", config);
         Assert.Equal((0, "findings log intact: 3 chained lines verified"), (code, output.Trim()));
 
         string file = Path.Combine(state, "findings", "findings.jsonl");
         File.WriteAllText(file, File.ReadAllText(file).Replace("\"count\":1", "\"count\":7"));
-        (code, output, _) = Run("verify-log", "--config", config);
+        (code, output, _) = ProgramEntry.Run("verify-log", "--config", config);
         Assert.Equal((1, "findings log BROKEN at findings.jsonl line 2 (seq 2): its content does not match its hash"), (code, output.Trim()));
-        Assert.Contains("--config is required", Run("verify-log").Error);
+        Assert.Contains("--config is required", ProgramEntry.Run("verify-log").Error);
     }
 
     [Fact]
@@ -111,7 +92,7 @@ public sealed class LocalCommandsTests
     {
         var (config, state) = Sensor();
         var (file, _) = new IncidentSnapshot(state).Take(new Detection("auth.bruteforce", Severity.High, "x"), DateTimeOffset.UtcNow);
-        var (code, output, _) = Run("snapshots", "--config", config);
+        var (code, output, _) = ProgramEntry.Run("snapshots", "--config", config);
         Assert.Equal(0, code);
         Assert.Equal([Path.Combine(state, "snapshots"), "  " + file], output.TrimEnd().Split(Environment.NewLine));
     }
@@ -121,11 +102,11 @@ public sealed class LocalCommandsTests
     {
         string bait = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bait");
         Directory.CreateDirectory(bait, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var (code, output, _) = Run("prepare-decoys", "--config", Sensor($$""", "decoys": {"files": true, "file_directory": "{{bait}}"}""").Config);
+        var (code, output, _) = ProgramEntry.Run("prepare-decoys", "--config", Sensor($$""", "decoys": {"files": true, "file_directory": "{{bait}}"}""").Config);
         Assert.Equal((0, $"prepare-decoys: bait folder {bait}"), (code, output.Trim()));
         Assert.Equal((UnixFileMode)0b111_101_101, File.GetUnixFileMode(bait));
-        Assert.Contains("nothing to prepare (bait files are off)", Run("prepare-decoys", "--config", Sensor().Config).Output);
-        Assert.Contains("decoys.file_directory must be an absolute path", Run("prepare-decoys", "--config",
+        Assert.Contains("nothing to prepare (bait files are off)", ProgramEntry.Run("prepare-decoys", "--config", Sensor().Config).Output);
+        Assert.Contains("decoys.file_directory must be an absolute path", ProgramEntry.Run("prepare-decoys", "--config",
             Sensor(""", "decoys": {"files": true, "file_directory": "bait"}""").Config).Error);
     }
 
@@ -134,7 +115,7 @@ public sealed class LocalCommandsTests
     {
         if (!AegisUpgrade.LinuxSensorFolders.Any(move => Directory.Exists(move.From)))
         {
-            var (code, output, _) = Run("upgrade-from-aegis");
+            var (code, output, _) = ProgramEntry.Run("upgrade-from-aegis");
             Assert.Equal((0, "{\"steps\":[],\"upgraded_from_aegis\":false}"), (code, output.Trim()));
         }
 
@@ -153,7 +134,7 @@ public sealed class LocalCommandsTests
     [Fact]
     public void DoctorFailsAMissingConfigurationAndReadableKeys()
     {
-        var (code, output, _) = Run("doctor", "--config", Path.Combine(Directory.CreateTempSubdirectory().FullName, "none.json"));
+        var (code, output, _) = ProgramEntry.Run("doctor", "--config", Path.Combine(Directory.CreateTempSubdirectory().FullName, "none.json"));
         Assert.Equal(1, code);
         Assert.Contains("FAIL  configuration      No configuration: no configuration file at", output);
 
@@ -162,14 +143,14 @@ public sealed class LocalCommandsTests
         Directory.CreateDirectory(keys, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(Path.Combine(keys, "s1-key.pem"), "key");
         File.SetUnixFileMode(Path.Combine(keys, "s1-key.pem"), UnixFileMode.UserRead | UnixFileMode.OtherRead);
-        (code, output, _) = Run("doctor", "--config", config, "--json");
+        (code, output, _) = ProgramEntry.Run("doctor", "--config", config, "--json");
         Assert.Equal(1, code);
         Assert.Contains("\"message\": \"Keys or credentials can be read by other users: " + keys + "/s1-key.pem (others).\"", output);
         Assert.Contains("\"message\": \"The configuration " + config + " is valid (sensor s1, local).\"", output);
 
         File.SetUnixFileMode(Path.Combine(keys, "s1-key.pem"), UnixFileMode.UserRead);
-        Assert.DoesNotContain("FAIL  permissions", Run("doctor", "--config", config).Output);
-        Assert.Contains("the server fingerprint must be sha256:", Run("doctor", "--config", config, "--fingerprint", "sha256:ab").Error);
+        Assert.DoesNotContain("FAIL  permissions", ProgramEntry.Run("doctor", "--config", config).Output);
+        Assert.Contains("the server fingerprint must be sha256:", ProgramEntry.Run("doctor", "--config", config, "--fingerprint", "sha256:ab").Error);
     }
 
     [Fact]
@@ -185,7 +166,7 @@ public sealed class LocalCommandsTests
         string Bundle(params string[] extra)
         {
             string zip = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".zip");
-            Assert.Equal(0, Run(["support-bundle", "--config", config, "--out", zip, .. extra]).Code);
+            Assert.Equal(0, ProgramEntry.Run(["support-bundle", "--config", config, "--out", zip, .. extra]).Code);
             using var archive = ZipFile.OpenRead(zip);
             return string.Join("\n", archive.Entries.Select(entry => $"== {entry.FullName}\n{new StreamReader(entry.Open()).ReadToEnd()}"));
         }
@@ -198,6 +179,6 @@ public sealed class LocalCommandsTests
         Assert.DoesNotContain("203.0.113.9", plain);
         Assert.Contains("== findings/latest.jsonl", withFindings);
         Assert.Contains("from 203.0.113.9", withFindings);
-        Assert.Contains("--include-findings must be a number from 1 to 10000", Run("support-bundle", "--config", config, "--include-findings", "0").Error);
+        Assert.Contains("--include-findings must be a number from 1 to 10000", ProgramEntry.Run("support-bundle", "--config", config, "--include-findings", "0").Error);
     }
 }

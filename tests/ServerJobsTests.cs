@@ -25,26 +25,8 @@ public sealed class ServerJobsTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await server.DisposeAsync();
 
-    private static (int Code, string Output, string Error) Run(params string[] args)
-    {
-        var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
-        TextWriter output = Console.Out, error = Console.Error;
-        StringWriter capturedOutput = new(), capturedError = new();
-        Console.SetOut(capturedOutput);
-        Console.SetError(capturedError);
-        try
-        {
-            return (((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult(), capturedOutput.ToString(), capturedError.ToString().Trim());
-        }
-        finally
-        {
-            Console.SetOut(output);
-            Console.SetError(error);
-        }
-    }
-
     private (int Code, string Output, string Error) Enroll(string id, string code, string pin, params string[] more) =>
-        Run(["enroll", "--server", "127.0.0.1:" + server.Port, "--code", code, "--fingerprint", pin, "--sensor-id", id,
+        ProgramEntry.Run(["enroll", "--server", "127.0.0.1:" + server.Port, "--code", code, "--fingerprint", pin, "--sensor-id", id,
             "--config", Path.Combine(root, id, "agent.json"), .. more]);
 
     private string Enrolled(string id)
@@ -100,7 +82,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
 
         var preseed = Path.Combine(root, "enroll.env");
         File.WriteAllText(preseed, $"LANSAVIO_SERVER=127.0.0.1:{server.Port}\nLANSAVIO_ENROLL_CODE={server.NewCode()}\nLANSAVIO_SERVER_FINGERPRINT={server.Fingerprint}\n");
-        (code, var output, error) = Run("enroll", "--from-file", preseed, "--sensor-id", "s1", "--config", Path.Combine(root, "s1", "agent.json"));
+        (code, var output, error) = ProgramEntry.Run("enroll", "--from-file", preseed, "--sensor-id", "s1", "--config", Path.Combine(root, "s1", "agent.json"));
         Assert.True(code == 0, error);
         var said = JsonNode.Parse(output)!;
         foreach (var file in new[] { "configuration", "key", "certificate", "ca" }) Assert.True(File.Exists((string)said[file]!), file);
@@ -112,19 +94,19 @@ public sealed class ServerJobsTests : IAsyncLifetime
     public void CheckAndRenewEnrolledAndRefuseAnExpiredCertificate()
     {
         var config = Enrolled("s1");
-        Assert.Contains("\"sensor_id\":\"s1\"", Run("check", "--config", config).Output);
+        Assert.Contains("\"sensor_id\":\"s1\"", ProgramEntry.Run("check", "--config", config).Output);
         var certificate = Path.Combine(root, "s1", "private", "s1-cert.pem");
         var before = File.ReadAllText(certificate);
-        var (code, output, _) = Run("renew", "--config", config);
+        var (code, output, _) = ProgramEntry.Run("renew", "--config", config);
         Assert.Equal(0, code);
         Assert.NotEqual(before, File.ReadAllText(certificate));
 
         using var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(root, "s1", "private", "s1-key.pem")));
         File.WriteAllText(certificate, server.Issue(new PublicKey(key), "s1", DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(-1)));
-        var (checkCode, _, checkError) = Run("check", "--config", config);
+        var (checkCode, _, checkError) = ProgramEntry.Run("check", "--config", config);
         Assert.Equal((1, "lansavio-agent: the certificate does not chain to the configured CA for both TLS roles"), (checkCode, checkError));
-        (code, output, _) = Run("renew", "--config", config);
+        (code, output, _) = ProgramEntry.Run("renew", "--config", config);
         Assert.Equal(1, code);
         Assert.Contains("could not be reached for renewal", output);
     }
@@ -136,7 +118,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
         await using var older = new StandInServer(Path.Combine(root, "server"), renews: false, syncs: false);
         older.Start(0);
         Edit(config, node => node["correlation"]!["peers"]![0] = older.Url);
-        var (code, output, _) = Run("renew", "--config", config);
+        var (code, output, _) = ProgramEntry.Run("renew", "--config", config);
         Assert.Equal(1, code);
         Assert.Contains("no configured peer offers certificate renewal", output);
 
@@ -187,7 +169,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Assert.Equal(600, (long)status["threat_lists"]!["lists"]!["spamhaus-drop"]!["entries"]!);
         Assert.Contains("\"category\":\"sensor.heartbeat\"", File.ReadAllText(Path.Combine(folder, "correlation.jsonl")));
 
-        var (code, output, _) = Run("probe", "--config", config, "--seconds", "10");
+        var (code, output, _) = ProgramEntry.Run("probe", "--config", config, "--seconds", "10");
         Assert.Equal(0, code);
         Assert.Contains("\"delivered\":3,\"expected_deliveries\":3", output);
     }

@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Net;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using LansaVio.Agent;
@@ -159,27 +158,16 @@ public sealed class WindowsJobsTests
     {
         if (OperatingSystem.IsWindows())
             return;
-        var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
-        var error = Console.Error;
-        try
+        foreach (var (args, message) in new (string[], string)[]
         {
-            foreach (var (args, message) in new (string[], string)[]
-            {
-                (["install", "--threat-feeds", "local"], "install is for Windows; the Linux package installs the systemd unit"),
-                (["uninstall", "--remove-data"], "uninstall is for Windows"), (["isolation", "status"], "application isolation is for Windows"),
-                (["service", "--config", "agent.json"], "the service command is for Windows; use run under systemd"),
-                (["firewall-helper", "--ping"], "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself"),
-            })
-            {
-                var captured = new StringWriter();
-                Console.SetError(captured);
-                Assert.Equal(1, ((Task<int>)main.Invoke(null, [args])!).GetAwaiter().GetResult());
-                Assert.Equal("lansavio-agent: " + message, captured.ToString().Trim());
-            }
-        }
-        finally
+            (["install", "--threat-feeds", "local"], "install is for Windows; the Linux package installs the systemd unit"),
+            (["uninstall", "--remove-data"], "uninstall is for Windows"), (["isolation", "status"], "application isolation is for Windows"),
+            (["service", "--config", "agent.json"], "the service command is for Windows; use run under systemd"),
+            (["firewall-helper", "--ping"], "the firewall helper is for Windows; Linux blocks through nftables from the sensor itself"),
+        })
         {
-            Console.SetError(error);
+            var (code, _, error) = ProgramEntry.Run(args);
+            Assert.Equal((1, "lansavio-agent: " + message), (code, error));
         }
     }
 }
