@@ -157,6 +157,8 @@ public sealed class BlockingTests
         // Running, but no licence: the engine's settings are off, so the sensor reports no blocking.
         Assert.Contains("\"blocking\":\"off\"", File.ReadAllText(status));
         Assert.Equal((0, "{\"mode\":\"monitor\",\"sensor_running\":true}\n"), space.Run(Agent, "mode", "status", "--config", config));
+        // The doctor reads the unit through the stand-in's show: running, then dead once stopped.
+        Assert.Contains("The lansavio-sensor unit is running", space.Run(Agent, "doctor", "--config", config).Output);
 
         space.Run("nft", "add", "table", "inet", "lansavio");
         var (code, output) = space.Run(Agent, "mode", "off", "--config", config);
@@ -164,6 +166,9 @@ public sealed class BlockingTests
         Assert.Contains("deleted table inet lansavio", output);
         Assert.Equal("", space.Tables());
         Assert.Equal((3, ""), space.Run("systemctl", "is-active", "--quiet", "lansavio-sensor"));
+        var doctor = space.Run(Agent, "doctor", "--config", config);
+        Assert.Equal(1, doctor.Code);
+        Assert.Contains("The lansavio-sensor unit is dead", doctor.Output);
         Assert.Equal((0, "{\"mode\":\"off\",\"sensor_running\":false}\n"), space.Run(Agent, "mode", "status", "--config", config));
     }
 
