@@ -169,8 +169,18 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Assert.Equal(600, (long)status["threat_lists"]!["lists"]!["spamhaus-drop"]!["entries"]!);
         Assert.Contains("\"category\":\"sensor.heartbeat\"", File.ReadAllText(Path.Combine(folder, "correlation.jsonl")));
 
+        // Two peers, the server first: each envelope is delivered once, to one peer; with every peer down, exit 2.
+        Peers(config, "https://127.0.0.1:" + server.Port, "https://127.0.0.1:9");
         var (code, output, _) = ProgramEntry.Run("probe", "--config", config, "--seconds", "10");
         Assert.Equal(0, code);
         Assert.Contains("\"delivered\":3,\"expected_deliveries\":3", output);
+        Peers(config, "https://127.0.0.1:9", "https://127.0.0.2:9");
+        Assert.Equal(2, ProgramEntry.Run("probe", "--config", config, "--seconds", "1").Code);
     }
+
+    private static void Peers(string config, string server, string second) => Edit(config, node =>
+    {
+        node["correlation"]!["peers"] = new JsonArray(server, second);
+        node["correlation"]!["peer_sensor_ids"] = new JsonArray("lansavio-server", "s2");
+    });
 }

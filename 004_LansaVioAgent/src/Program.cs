@@ -448,7 +448,7 @@ internal static class Program
         listener.Start();
         publisher.Start();
         // expected counts only the envelopes the publisher accepted for queueing. Each accepted
-        // envelope should then be delivered once per peer.
+        // envelope should then be delivered once, to one peer.
         int expected = 0;
         for (int index = 0; index < count; index++)
             if (publisher.Publish(CorrelationEnvelope.FromDetection(settings.SensorId,
@@ -471,16 +471,16 @@ internal static class Program
         long delivered = sent["delivered"] + sent["response_exempt_delivered"];
         Console.WriteLine(JsonSerializer.Serialize(new SortedDictionary<string, object?>(StringComparer.Ordinal)
         {
-            ["expected_deliveries"] = (long)expected * settings.Peers.Count,
+            ["expected_deliveries"] = (long)expected,
             ["delivered"] = delivered,
             ["publisher"] = publisher.Status(),
             ["listener"] = listener.Status(),
             ["receiver"] = probeReceiver.Metrics.AsDictionary(),
             ["remote_sensors_last_seen"] = probeReceiver.RemoteSensorsLastSeen,
         }));
-        // With 3 heartbeats, the test observation, and 2 peers, 4 × 2 = 8 deliveries are needed.
-        // Any other total exits with 2.
-        return delivered == (long)expected * settings.Peers.Count ? 0 : 2;
+        // With 3 heartbeats and the test observation, 4 deliveries are needed, whatever the
+        // number of peers. Any other total exits with 2.
+        return delivered == expected ? 0 : 2;
     }
 
     private static string DefaultConfigurationPath()
