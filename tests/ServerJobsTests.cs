@@ -170,7 +170,7 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Assert.Contains("\"category\":\"sensor.heartbeat\"", File.ReadAllText(Path.Combine(folder, "correlation.jsonl")));
 
         // Two peers, the server first: each envelope is delivered once, to one peer; with every peer down, exit 2.
-        Peers(config, "https://127.0.0.1:" + server.Port, "https://127.0.0.1:9");
+        Peers(config, server.Url, "https://127.0.0.1:9");
         var (code, output, _) = ProgramEntry.Run("probe", "--config", config, "--seconds", "10");
         Assert.Equal(0, code);
         Assert.Contains("\"delivered\":3,\"expected_deliveries\":3", output);
@@ -181,6 +181,6 @@ public sealed class ServerJobsTests : IAsyncLifetime
     private static void Peers(string config, string server, string second) => Edit(config, node =>
     {
         node["correlation"]!["peers"] = new JsonArray(server, second);
-        node["correlation"]!["peer_sensor_ids"] = new JsonArray("lansavio-server", "s2");
+        node["correlation"]!["peer_sensor_ids"] = new JsonArray(StandInServer.ServerId, "s2");
     });
 }
