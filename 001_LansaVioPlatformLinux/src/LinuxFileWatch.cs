@@ -119,8 +119,16 @@ public sealed class LinuxFileWatch : IDisposable
         {
             foreach (var (linuxDirectory, recursive) in desired)
             {
+                if (watching.TryGetValue(linuxDirectory, out var existing))
+                {
+                    // A watched directory that has gone is dropped, so a Refresh after it is
+                    // recreated watches it again.
+                    if (Directory.Exists(existing.Path)) continue;
+                    existing.Dispose();
+                    watching.Remove(linuxDirectory);
+                }
                 // No more than 256 directories are watched at once.
-                if (watching.ContainsKey(linuxDirectory) || watching.Count >= 256) continue;
+                if (watching.Count >= 256) continue;
                 var hostDirectory = settings.HostPath(linuxDirectory);
                 try
                 {
