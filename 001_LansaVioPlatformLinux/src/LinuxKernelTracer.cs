@@ -229,7 +229,7 @@ public sealed class LinuxKernelTracer : IDisposable {
             // expose it there.
             var base_ = new[] { "/sys/kernel/tracing", "/sys/kernel/debug/tracing" }.FirstOrDefault(Directory.Exists)
                 ?? throw new InvalidOperationException("tracefs is not mounted");
-            var cpus = Environment.ProcessorCount;
+            var cpus = OnlineCpus();
             (string Source, string Point, Kind Kind)[] wanted = [
                 ("sched", "sched_process_fork", Kind.Fork),
                 ("sched", "sched_process_exec", Kind.Exec),
@@ -245,7 +245,7 @@ public sealed class LinuxKernelTracer : IDisposable {
                 var format = ParseFormat(File.ReadAllText(Path.Combine(directory, "format")));
                 // perf_event_open with pid -1 and one CPU watches every process on that CPU, so
                 // each tracepoint needs one ring per processor.
-                for (var cpu = 0; cpu < cpus; cpu++) rings.Add(Ring.Open(tracepoint, cpu, kind, format));
+                foreach (var cpu in cpus) rings.Add(Ring.Open(tracepoint, cpu, kind, format));
             }
             if (rings.Count == 0) throw new InvalidOperationException("none of the tracepoints exist on this kernel");
 
@@ -265,6 +265,22 @@ public sealed class LinuxKernelTracer : IDisposable {
             State = "unavailable: " + error.Message;
             return false;
         }
+    }
+
+    // Every online CPU of the host, not only those this process may run on, since events are
+    // raised on all of them. Falls back to the processor count when the list cannot be read.
+    private static IReadOnlyList<int> OnlineCpus() {
+        try {
+            var ids = new List<int>();
+            foreach (var part in File.ReadAllText("/sys/devices/system/cpu/online").Trim().Split(',', StringSplitOptions.RemoveEmptyEntries)) {
+                var bounds = part.Split('-');
+                var first = int.Parse(bounds[0], CultureInfo.InvariantCulture);
+                var last = bounds.Length > 1 ? int.Parse(bounds[1], CultureInfo.InvariantCulture) : first;
+                for (var id = first; id <= last; id++) ids.Add(id);
+            }
+            if (ids.Count > 0) return ids;
+        } catch (Exception error) when (error is IOException or UnauthorizedAccessException or FormatException or OverflowException) { }
+        return Enumerable.Range(0, Environment.ProcessorCount).ToList();
     }
 
     [SupportedOSPlatform("linux")]
