@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using LansaVio.Core.Correlation;
@@ -47,6 +49,16 @@ public sealed class CorrelationListenerTests
             threatLists: (name, body, peer) => { lock (seen) seen.Add(name + " from " + peer); return 200; },
             accepted: (payload, agent) => { lock (seen) seen.Add(payload.SensorId + " via " + agent); });
         listener.Start();
+        // A peer without a certificate from the mesh CA is a TLS error, counted, and the listener goes on serving.
+        using (var stranger = new TcpClient())
+        {
+            await stranger.ConnectAsync(IPAddress.Loopback, port);
+            using var ssl = new SslStream(stranger.GetStream(), false, (_, _, _, _) => true);
+            try { await ssl.AuthenticateAsClientAsync("b"); await ssl.ReadAsync(new byte[1]); }
+            catch (Exception ex) when (ex is IOException or AuthenticationException) { }
+        }
+        for (int i = 0; i < 50 && listener.Metrics.AsDictionary()["tls_errors"] == 0; i++) await Task.Delay(100);
+        Assert.Equal(1, listener.Metrics.AsDictionary()["tls_errors"]);
         await using var publisher = new CorrelationPublisher(sending, tlsA, "test-agent/1");
         publisher.Start();
         Assert.True(publisher.Publish(CorrelationEnvelope.FromDetection("a", new Detection("auth.failure", Severity.High, "x"), "127.0.0.1")));

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -231,6 +232,7 @@ public sealed class CorrelationListener : IAsyncDisposable
 				deadline.CancelAfter(CorrelationPublisher.IoTimeout);
 				await HandleAsync(client, deadline).ConfigureAwait(false);
 			}
+			catch (AuthenticationException) { Metrics.TlsError(); }
 			catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or CorrelationException or ObjectDisposedException) { }
 			// Close with an orderly shutdown rather than the abort Dispose gives on close.
 			// The answer has already gone out, so this cannot be heard as a refusal.
