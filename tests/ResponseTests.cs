@@ -170,6 +170,9 @@ public sealed class ResponseTests
             Assert.Throws<FormatException>(() => FirewallHelperRequest.Parse(Encoding.UTF8.GetBytes(bad)));
 
         Assert.Equal(new FirewallHelperReply(false, "refused"), FirewallHelperReply.Parse(new FirewallHelperReply(false, "refused").ToLine()));
+        // A detail that JSON escaping grows past MaxBytes is cut until the line can be read back.
+        var quoted = new FirewallHelperReply(true, new string('"', 3000));
+        Assert.StartsWith(FirewallHelperReply.Parse(quoted.ToLine()).Detail, quoted.Detail);
         foreach (var bad in new[] { "{\"ok\":true}", "{\"ok\":\"yes\",\"detail\":\"x\"}", "{\"ok\":true,\"detail\":\"x\",\"why\":\"y\"}",
                      "{\"detail\":\"" + new string('a', 5000) + "\",\"ok\":true}" })
             Assert.Throws<FormatException>(() => FirewallHelperReply.Parse(Encoding.UTF8.GetBytes(bad)));

@@ -19,10 +19,9 @@ public sealed record FirewallHelperReply(bool Ok, string Detail)
     /// <summary>The wire form: one canonical JSON object with a trailing newline.</summary>
     public byte[] ToLine()
     {
-        // Detail is cut to 3000 chars so the whole line stays under MaxBytes even when JSON
-        // escaping grows it; a non-ASCII char can take up to 3 UTF-8 bytes, so this bound is
-        // loose, not exact.
-        var detail = Detail.Length <= 3000 ? Detail : Detail[..3000];
+        // Detail is cut to 3000 chars, then cut further until the whole line stays under
+        // MaxBytes, since JSON escaping can grow one char to six bytes.
+        var detail = Cut(Detail, 3000);
         // Ordinal sorted keys make the object come out in one fixed order, "detail" before "ok",
         // so equal replies are byte-identical.
         var fields = new SortedDictionary<string, object?>(StringComparer.Ordinal)
@@ -31,7 +30,21 @@ public sealed record FirewallHelperReply(bool Ok, string Detail)
             ["detail"] = detail,
         };
         // The newline frames the reply, so the reader can stop at the first line.
-        return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields) + "\n");
+        var line = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields) + "\n");
+        while (line.Length > MaxBytes && detail.Length > 0)
+        {
+            detail = Cut(detail, Math.Max(0, (int)((long)detail.Length * MaxBytes / line.Length) - 1));
+            fields["detail"] = detail;
+            line = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields) + "\n");
+        }
+        return line;
+    }
+
+    private static string Cut(string s, int n)
+    {
+        if (s.Length <= n) return s;
+        if (n > 0 && char.IsHighSurrogate(s[n - 1])) n--;
+        return s[..n];
     }
 
     /// <summary>
