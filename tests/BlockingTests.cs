@@ -125,6 +125,11 @@ public sealed class BlockingTests
         Assert.Contains("policy drop", table);
         Assert.Contains("ip6 daddr 2001:db8::10 accept", table);
         new QuarantineState(DateTimeOffset.UtcNow.AddHours(1), "test", "hand").Save(Path.Combine(space.Folder, "state"));
+        // An nft that refuses for another reason than a missing table leaves the quarantine in force and says so.
+        var refusing = Path.Combine(space.Folder, "refusing-nft");
+        File.WriteAllText(refusing, "#!/bin/sh\necho 'Error: Could not process rule: Operation not permitted' >&2\nexit 1\n");
+        File.SetUnixFileMode(refusing, (UnixFileMode)0b111_101_101);
+        await Assert.ThrowsAsync<BlockExecutorException>(() => new NftablesQuarantineExecutor(ProcessCommandRunner.Default, refusing).ReleaseAsync(default));
 
         Assert.Equal((0, "quarantine lifted (table inet lansavio_quarantine deleted)"),
             (space.Run(Agent, "quarantine", "release", "--config", config) is var (code, output) ? (code, output.Split('\n')[^2]) : default));

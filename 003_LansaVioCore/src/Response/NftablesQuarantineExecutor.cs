@@ -77,13 +77,17 @@ public sealed class NftablesQuarantineExecutor(ICommandRunner runner, string pro
     /// <inheritdoc />
     public async Task<string> ReleaseAsync(CancellationToken token)
     {
-        // Any nonzero exit is read as "no table", so this never throws on a missing table, and the
-        // quarantine can call it before loading unconditionally.
+        // A nonzero exit is read as "no table" only when nft reports the table absent, so this
+        // never throws on a missing table, and the quarantine can call it before loading
+        // unconditionally.
         var deletion = await runner.RunAsync(program, ["delete", "table", "inet", Table], null, token)
             .ConfigureAwait(false);
         // Deleting an absent table is the same desired state; the release is idempotent.
-        return deletion.ExitCode is 0
-            ? $"quarantine lifted (table inet {Table} deleted)"
-            : "no quarantine table";
+        if (deletion.ExitCode is 0)
+            return $"quarantine lifted (table inet {Table} deleted)";
+        if (!NftablesExecutor.ReportsAbsence(deletion))
+            throw new BlockExecutorException(
+                $"nft could not delete the quarantine table ({deletion.Describe()})");
+        return "no quarantine table";
     }
 }
