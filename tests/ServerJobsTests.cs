@@ -142,6 +142,12 @@ public sealed class ServerJobsTests : IAsyncLifetime
         Assert.Equal(("enrolled", "server"), ((string)status["enrollment"]!["state"]!, (string)status["mode"]!));
         Assert.True(File.Exists(Path.Combine(root, "s2", "state", "enrolled-correlation.json")));
         Assert.Contains("\"sensor_id\":\"s2\"", File.ReadAllText(Path.Combine(root, "server", "correlation.jsonl")));
+
+        // An existing configuration that leaves state_dir to its default is deferred too.
+        Directory.CreateDirectory(Path.Combine(root, "s3"));
+        File.WriteAllText(Path.Combine(root, "s3", "agent.json"), """{"sensor_id": "s3", "host_ip": "127.0.0.1"}""");
+        (code, _, error) = Enroll("s3", server.NewCode(), server.Fingerprint, "--defer");
+        Assert.True(code == 0, error);
     }
 
     [Fact]

@@ -197,7 +197,9 @@ public sealed partial class DeferredEnrollment
         }
         // state_dir is read from the raw JSON, before loading, so that a link left by an earlier
         // service enrollment can refuse the request.
-        var enrolledAlready = Text(node["state_dir"]) ?? throw new ArgumentException("state_dir must be a non-empty string");
+        var enrolledAlready = node["state_dir"] is null
+            ? DefaultStateDirectory(path)
+            : Text(node["state_dir"]) ?? throw new ArgumentException("state_dir must be a non-empty string");
         if (!Path.IsPathFullyQualified(enrolledAlready))
         {
             throw new ArgumentException("state_dir must be an absolute path");
