@@ -24,5 +24,9 @@ public sealed class FindingsChainTests
 
         File.WriteAllLines(file, [lines[0], lines[2]]);
         Assert.Contains("line 2 (seq 3)", FindingsChain.Verify([file], out _));
+        // A seq that is no whole number is named as a bad line, and the chain does not resume from it.
+        File.WriteAllLines(file, [lines[0].Replace("\"seq\":1}", "\"seq\":1.5}")]);
+        Assert.Equal("findings.jsonl line 1: not a valid finding line", FindingsChain.Verify([file], out _));
+        Assert.Null(FindingsChain.Head(file));
     }
 }

@@ -71,7 +71,7 @@ public static class FindingsChain
             return (document.RootElement.GetProperty("seq").GetInt64(),
                     document.RootElement.GetProperty("hash").GetString()!);
         }
-        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return null;
         }
@@ -132,7 +132,7 @@ public static class FindingsChain
                         }
                     }
                 }
-                catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
+                catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
                 {
                     return name + ": not a valid finding line";
                 }
