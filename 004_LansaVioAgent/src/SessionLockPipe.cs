@@ -115,6 +115,14 @@ public sealed class SessionLockPipe
                 pipe ??= Create(firstInstance: false);
                 try { await pipe.WaitForConnectionAsync(token).ConfigureAwait(false); }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
+                catch (IOException)
+                {
+                    // The client left before the connection completed; this instance is replaced
+                    // at the top of the loop.
+                    await pipe.DisposeAsync();
+                    pipe = null;
+                    continue;
+                }
                 // Keep a serving instance whatever happens next (story 040): without
                 // this spare a window with no instance between creation and the
                 // connect let a client race straight into ERROR_FILE_NOT_FOUND.
