@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace LansaVio.Platform.Linux;
 
 /// <summary>
-/// The /64 networks that have completed a login in this installation (issue #45), stored independently of the protected event log. A network
+/// The /64 networks that have completed a login in this installation, stored independently of the protected event log. A network
 /// seen before is not reported as new; a fresh installation knows none, so the first login after it is reported once and then learned.
 /// </summary>
 public sealed class KnownLoginSources

@@ -8,12 +8,12 @@ namespace LansaVio.Platform.Linux;
 public sealed record ProgramOutput(int ExitCode, string Output);
 
 /// <summary>
-/// Whether the host is waiting for a restart after installed updates (issue #52 §5). Four mechanisms, in order of reliability:
+/// Whether the host is waiting for a restart after installed updates. Four mechanisms, in order of reliability:
 ///
 /// - <b>Flag files</b> (Debian and Ubuntu): /run/reboot-required exists once a restart is needed; its companion .pkgs file names the packages.
 /// - <b>needs-restarting -r</b> (RHEL, Rocky, Alma, Fedora): reads the restartdir transaction tracking the package manager keeps anyway.
 /// - <b>kernel</b>: the running release against the newest installed one. Only for distributions whose transactions expose no usable restartdir.
-/// - <b>reboot-needed</b> (SUSE): a flag file as well (#126); needs-restarting on SUSE is the SUSE policy tool and does not honour the exit code.
+/// - <b>reboot-needed</b> (SUSE): a flag file as well; needs-restarting on SUSE is the SUSE policy tool and does not honour the exit code.
 ///
 /// The parsing is pure; the effects are the flag files under the host root and one program invocation.
 /// </summary>
@@ -22,7 +22,7 @@ public static class LinuxRestartCheck
     /// <summary>The flag file Debian's update notifier creates after an update that needs a restart.</summary>
     public static IReadOnlyList<string> DebianFlags { get; } = ["/run/reboot-required", "/var/run/reboot-required"];
 
-    /// <summary>openSUSE's restart flag file (#126): same channel as Debian; needs-restarting on SUSE is the SUSE policy tool and is not consulted.</summary>
+    /// <summary>openSUSE's restart flag file: same channel as Debian; needs-restarting on SUSE is the SUSE policy tool and is not consulted.</summary>
     public static IReadOnlyList<string> SuseFlags { get; } = ["/run/reboot-needed", "/var/run/reboot-needed"];
 
     /// <summary>The method names under which this check reports.</summary>

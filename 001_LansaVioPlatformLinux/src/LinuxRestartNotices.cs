@@ -3,7 +3,7 @@ using LansaVio.Core.Model;
 namespace LansaVio.Platform.Linux;
 
 /// <summary>
-/// Reports once per episode that a restart is waiting for packages already installed (issue #52 §5). An episode is one unbroken stretch in
+/// Reports once per episode that a restart is waiting for packages already installed. An episode is one unbroken stretch in
 /// which the host wants a restart; it begins the first time the flag is seen and ends only when a check sees the restart no longer pending,
 /// and only then may a new episode be reported again. The current state rides in the restart check's own state file.
 /// </summary>

@@ -1,8 +1,7 @@
 namespace LansaVio.Platform.Linux;
 
 /// <summary>
-/// Withholds repeats of one dedupe key inside a time window, so a flood of identical findings is printed once instead of in full
-/// (issue #52 §8).
+/// Withholds repeats of one dedupe key inside a time window, so a flood of identical findings is printed once instead of in full.
 /// </summary>
 public sealed class RepeatFilter
 {

@@ -79,11 +79,11 @@ public sealed class SensorSessionControl : ISessionControl
 
     public async Task<string?> LockConsoleAsync(int sessionId, CancellationToken token)
     {
-        // The tray of the session makes the call (story 040).
+        // The tray of the session makes the call.
         if (!await broker.RequestLockAsync(sessionId, token).ConfigureAwait(false))
             throw new InvalidOperationException(
                 $"the tray of session {sessionId} did not lock it (is lansavio-tray running?)");
-        // Publish-with-receipt (§5.9.14): the tray said so, and Windows agrees.
+        // Publish-with-receipt: the tray said so, and Windows agrees.
         var until = DateTimeOffset.UtcNow + LockConfirmLimit;
         // This polls every 250 ms for up to 20 seconds, so about 80 reads of the session list, and
         // returns on the first one that shows the session locked.
@@ -109,7 +109,7 @@ public sealed class SensorSessionControl : ISessionControl
     public bool VerifyCredentials(string user, string password, int sessionId)
     {
         // A backslash names the domain, an at-sign is a user principal name;
-        // a bare name is a local account (§5.9.13).
+        // a bare name is a local account.
         (string? domain, string name) = user.Contains('\\', StringComparison.Ordinal)
             ? (user[..user.IndexOf('\\', StringComparison.Ordinal)], user[(user.IndexOf('\\', StringComparison.Ordinal) + 1)..])
             : user.Contains('@', StringComparison.Ordinal) ? (null, user) : (".", user);
@@ -120,7 +120,7 @@ public sealed class SensorSessionControl : ISessionControl
         using (var identity = new WindowsIdentity(token.DangerousGetHandle()))
         {
             // An administrator's credentials pass. Anyone else must resolve to the
-            // same SID as the account signed in to the session (§5.9.13).
+            // same SID as the account signed in to the session.
             if (new WindowsPrincipal(identity).IsInRole(
                 new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null))) return true;
             // An unknown session or one with no account rejects every non-administrator.

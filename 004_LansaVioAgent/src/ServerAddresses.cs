@@ -26,7 +26,7 @@ public sealed class ServerAddresses
     /// server list of thousands of entries must not flood the response queue.</summary>
     public const int RequestsPerPass = 50;
 
-    /// <summary>time.md §4: how long the response engine waits after a refusal
+    /// <summary>How long the response engine waits after a refusal
     /// before trying an address of the server list again.</summary>
     public static readonly TimeSpan RetryAfter = TimeSpan.FromMinutes(10);
 
@@ -217,7 +217,7 @@ public sealed class ServerAddresses
     /// engine refuses for good are not tried again for the same list version, and
     /// a block the application admitted for an address the list no longer holds
     /// is given back. Blocks are requested again shortly before they run out, so a
-    /// listed address stays blocked (time.md §4.4).</summary>
+    /// listed address stays blocked.</summary>
     public async Task ApplyAsync(ResponseEngine response, DateTimeOffset now, CancellationToken token)
     {
         ArgumentNullException.ThrowIfNull(response);
@@ -252,7 +252,7 @@ public sealed class ServerAddresses
         var active = Number(status, "active") + Number(status, "pending") + Number(status, "would_block");
         // max_active is the most addresses the agent itself keeps blocked at once:
         // an entry the agent blocks adds one, so new blocks stop as soon as the
-        // count reaches the limit (sensor.max_active, time.md §4.3). Blocks the
+        // count reaches the limit (sensor.max_active). Blocks the
         // application already holds are renewals and keep coming.
         var cap = Number(status, "max_active");
         long version;
@@ -380,7 +380,7 @@ public sealed class ServerAddresses
     }
 
     /// <summary>The fields the identity endpoint and the heartbeat report for the
-    /// server's list (response behaviour §9.2).</summary>
+    /// server's list.</summary>
     public static IReadOnlyList<KeyValuePair<string, string?>> HeartbeatFields(
         CorrelationSettings? correlation, ResponseEngine? response, ServerAddresses? addresses)
     {

@@ -1,6 +1,6 @@
 namespace LansaVio.Agent;
 
-/// <summary>The authored component settings for one server to watch (§5.1.9).</summary>
+/// <summary>The authored component settings for one server to watch.</summary>
 public sealed record ServerWatchSettings(
     string Name,
     string WatcherName,

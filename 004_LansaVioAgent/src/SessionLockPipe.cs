@@ -10,7 +10,7 @@ using LansaVio.Core.Response;
 namespace LansaVio.Agent;
 
 /// <summary>
-/// The LocalSystem end of the pipe the tray of each session talks to (§5.9.11, story 040).
+/// The LocalSystem end of the pipe the tray of each session talks to.
 /// The DACL grants the creator, SYSTEM, administrators and the interactive users, and only
 /// gates who may talk. The session a request speaks for is the client's session as the
 /// kernel reports it (GetNamedPipeClientSessionId), never what the client claims.
@@ -88,7 +88,7 @@ public sealed class SessionLockPipe
                 catch (OperationCanceledException) { return; }
             }
         }
-        // Several instances, so locks from several sessions need not wait on each other (story 040).
+        // Several instances, so locks from several sessions need not wait on each other.
         await Task.WhenAll(Enumerable.Range(0, Instances)
             .Select(index => Task.Run(() => ServeLoopAsync(index == 0 ? first : null, token)))).ConfigureAwait(false);
     }
@@ -123,7 +123,7 @@ public sealed class SessionLockPipe
                     pipe = null;
                     continue;
                 }
-                // Keep a serving instance whatever happens next (story 040): without
+                // Keep a serving instance whatever happens next: without
                 // this spare a window with no instance between creation and the
                 // connect let a client race straight into ERROR_FILE_NOT_FOUND.
                 NamedPipeServerStream? spare = null;

@@ -4,7 +4,7 @@ using LansaVio.Core.Protocol;
 namespace LansaVio.Core.Correlation;
 
 /// <summary>
-/// One admitted response (harvester 1.8.0, build-prompt §7 with §18's
+/// One admitted response (with its
 /// response exemption): two independently bounded replay lanes so severity-
 /// exempt response summaries replay regardless of interleaving under flood,
 /// both counted apart from detection entries by ReceiverMetrics, which also

@@ -35,7 +35,7 @@ public sealed class CorrelationTls : IDisposable
     public X509Certificate2 Certificate => Volatile.Read(ref certificate);
 
     /// <summary>
-    /// Atomically installs a newly signed local certificate (build-prompt §15.4):
+    /// Atomically installs a newly signed local certificate:
     /// new handshakes use it at once while the old one stays usable for
     /// handshakes already in flight. A certificate that does not chain to both
     /// local TLS roles under the configured CA or carries another identity is

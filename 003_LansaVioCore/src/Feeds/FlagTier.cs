@@ -5,7 +5,7 @@ using LansaVio.Core.Protocol;
 namespace LansaVio.Core.Feeds;
 
 /// <summary>
-/// The second, deliberately quieter meaning of the intelligence feed (0.13.0 §10.7).
+/// The second, deliberately quieter meaning of the intelligence feed.
 /// The tier ships as a reserved category + rule: the category admits only the
 /// <c>block</c> and <c>flag</c> actions, and the lists are named in the
 /// <c>reputation.*</c> namespace. The lists are indicators, not facts.
@@ -36,7 +36,7 @@ public static class FlagTier
     }
 
     /// <summary>
-    /// Name the flag in an inbound detection's summary (0.14.0 §7) when its address
+    /// Name the flag in an inbound detection's summary when its address
     /// is on a flag list. Nothing else changes: the category, the severity, and the
     /// decision all stand, because the feed remains indicator tier.
     /// </summary>

@@ -5,7 +5,7 @@ namespace LansaVio.Core.Feeds;
 
 /// <summary>
 /// How one public page is fetched and stored. A broken download changes
-/// nothing (0.13.0 §10.7): the file that has passed the checks is never
+/// nothing: the file that has passed the checks is never
 /// replaced by a page that does not.
 /// </summary>
 public sealed class PublicListDownloads
@@ -120,7 +120,7 @@ public sealed class PublicListDownloads
     /// <summary>
     /// Ensure the public lists are reasonably fresh. A list written less than
     /// <see cref="FreshFor"/> ago is skipped, and an individual success or
-    /// failure never stops the other lists (0.13.0 §10.7, M51). Returns the
+    /// failure never stops the other lists. Returns the
     /// joined error strings when any list failed, otherwise <see langword="null"/>.
     /// </summary>
     public async Task<string?> RefreshAsync(CancellationToken token)
@@ -191,7 +191,7 @@ public sealed class PublicListDownloads
 
 /// <summary>
 /// One named threat list and the URL it downloads from. Minimum and Maximum
-/// bound the entry count (0.13.0 §10.7, M51): a download outside them keeps
+/// bound the entry count: a download outside them keeps
 /// the previous file.
 /// </summary>
 public sealed record ThreatListSource(
@@ -234,7 +234,7 @@ public static class PublicThreatLists
         new("tor-exits", "Tor exit relays (Tor Project)", "https://check.torproject.org/torbulkexitlist", 200, 20000, ThreatListTier.Flag, "a Tor exit relay (Tor Project list)"),
     ];
 
-    /// <summary>The decision a list's category allows (0.13.0 §10.7): a list is
+    /// <summary>The decision a list's category allows: a list is
     /// <c>block</c> or <c>flag</c>, and nothing else.</summary>
     public static string TierName(ThreatListTier tier) => tier is ThreatListTier.Flag ? "flag" : "block";
 
@@ -243,7 +243,7 @@ public static class PublicThreatLists
 
     /// <summary>
     /// The first thirty-two hexadecimal digits of the SHA-256 of the text's
-    /// UTF-8 bytes (0.14.0 §11).
+    /// UTF-8 bytes.
     /// </summary>
     public static string Version(string text)
     {

@@ -6,7 +6,7 @@ namespace LansaVio.Core.Protocol;
 
 /// <summary>
 /// Pure definitions of the operator heartbeat event: an authenticated peer
-/// saying it is running, carrying no sensitive material (DESIGN.md §3.C).
+/// saying it is running, carrying no sensitive material.
 /// </summary>
 public static class SensorHeartbeat
 {
@@ -22,7 +22,7 @@ public static class SensorHeartbeat
     public const string StateField = "state";
     public const string Stopping = "stopping";
 
-    // Closed schemas (DESIGN.md §3.B.1): this is a wire parser, so the shape
+    // Closed schemas: this is a wire parser, so the shape
     // is part of its contract.  Keys are lowercase with underscores; values
     // are matched token fragments ("2.8.7", maintenance window "23-06").
     private static readonly Regex Key = new(@"\A[a-z][a-z_]{0,31}\z", RegexOptions.CultureInvariant);

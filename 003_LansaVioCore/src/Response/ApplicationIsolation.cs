@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace LansaVio.Core.Response;
 
-/// <summary>Application isolation policy (TDR-0012 D2/D7); TDR-0022 extends, never shrinks. The policy file is owned by admins; the agent acts only on isolated. Versioned, bounded and strict where humans edit it: an unreadable policy blocks nothing instead of blocking by mistake.</summary>
+/// <summary>Application isolation policy. The policy file is owned by admins; the agent acts only on isolated. Versioned, bounded and strict where humans edit it: an unreadable policy blocks nothing instead of blocking by mistake.</summary>
 /// <remarks>Java: ApplicationIsolationPolicy + ApplicationIsolatedProgram (policy file reader).</remarks>
 public sealed record ApplicationIsolationPolicy(IReadOnlyList<IsolatedApplication> Applications)
 {
@@ -145,7 +145,7 @@ public static class IsolatedProgramPath
 {
     public const int MaxLength = 260;     // MAX_PATH
 
-    /// <summary>Programs shared by every application (TDR-0012 D7 recommendation): isolating one denies all of them at once.</summary>
+    /// <summary>Programs shared by every application: isolating one denies all of them at once.</summary>
     public static readonly IReadOnlySet<string> SharedPrograms = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         "python.exe", "pythonw.exe", "py.exe", "pyw.exe", "node.exe", "java.exe", "javaw.exe",
@@ -154,7 +154,7 @@ public static class IsolatedProgramPath
         "firefox.exe", "ssh.exe", "git.exe", "curl.exe", "lansavio-agent.exe", "lansavio-tray.exe"
     };
 
-    /// <summary>Why the path cannot be a program to isolate by its own shape, or <c>null</c>: absolute on a drive, canonical and no redirect element (TDR-0012 D7).</summary>
+    /// <summary>Why the path cannot be a program to isolate by its own shape, or <c>null</c>: absolute on a drive, canonical and no redirect element.</summary>
     public static string? SyntaxRefusal(string? program)
     {
         if (string.IsNullOrEmpty(program)) return "the program path is missing";
@@ -192,7 +192,7 @@ public static class IsolatedProgramPath
         return null;
     }
 
-    /// <summary>Full check as the agent runs it (TDR-0012 D7): syntax, existing plain file, no link under it. Probes are injected so the rule stands without a disk.</summary>
+    /// <summary>Full check as the agent runs it: syntax, existing plain file, no link under it. Probes are injected so the rule stands without a disk.</summary>
     public static string? Refusal(string? program, Func<string, FileAttributes?> attributes, string? windowsDirectory)
     {
         ArgumentNullException.ThrowIfNull(attributes);

@@ -4,9 +4,9 @@ using LansaVio.Core.Model;
 namespace LansaVio.Core.Response;
 
 /// <summary>
-/// The narrow policy of the firewall helper (decisions15). Every agent it will obey is refused
+/// The narrow policy of the firewall helper. Every agent it will obey is refused
 /// <i>here</i>, against the on-disk configuration the helper re-reads — real address only, never
-/// hostname, port, or subject (D1). Pure functions, so the actuator is testable with no socket and
+/// hostname, port, or subject. Pure functions, so the actuator is testable with no socket and
 /// none of these refusals can be reached by a caller that asked politely enough.
 /// </summary>
 public static class FirewallHelperPolicy
@@ -36,7 +36,7 @@ public static class FirewallHelperPolicy
         {
             return "the console session is never signed off";
         }
-        // The rule the helper re-derives rather than trusts (D1): the address must be the one the
+        // The rule the helper re-derives rather than trusts: the address must be the one the
         // session's client actually connects from, so an agent that obeys the helper's own answer
         // still needs that proof before a whole user session is taken.
         var literal = address.ToString();
@@ -56,7 +56,7 @@ public static class FirewallHelperPolicy
             return $"another session also connects from {literal}";
         }
         // Only the standing has to hold: the count of address blocks is the one thing a sign-off is
-        // not subject to (D1).
+        // not subject to.
         return Refusal(settings, stopPresent, address, local, 0);
     }
 
@@ -64,7 +64,7 @@ public static class FirewallHelperPolicy
     /// Why blocking <paramref name="address"/> is refused, or <c>null</c> when it is allowed. The
     /// order is the agent's own guard order — switch, then STOP, then the configuration's statement
     /// of what must never be contained — and it is re-derived here against the helper's own reading
-    /// of the configuration (D1): a missing or unreadable configuration is "blocking is off".
+    /// of the configuration: a missing or unreadable configuration is "blocking is off".
     /// </summary>
     /// <param name="applied">How many blocks the helper already holds, for the per-machine ceiling.</param>
     /// <param name="local">The machine's own current addresses.</param>
@@ -78,7 +78,7 @@ public static class FirewallHelperPolicy
 
         // The root-owned configuration is the switch and the ceiling. It is missing until setup
         // enables blocking, and an unreadable one is caught upstream with a refusal of its own
-        // (D6) — here it could only mean the configuration was removed after an agent connected.
+        // — here it could only mean the configuration was removed after an agent connected.
         if (settings is null)
         {
             // A null settings means blocking is off, so a missing configuration never allows a
@@ -129,7 +129,7 @@ public static class FirewallHelperPolicy
         }
         // The ceiling counts the helper's own list, so there is one figure: the helper's ability to
         // block is more limited than the agent's, never more, and the agent's own cap is still the
-        // cap the operator reads about (D1).
+        // cap the operator reads about.
         if (applied >= settings.MaxActive)
         {
             return $"the most blocks at once (response.max_active, {settings.MaxActive}) are in force";

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace LansaVio.Core.Response;
 
 /// <summary>
-/// One reply from the firewall helper, with a <b>closed</b> vocabulary (decisions15 D1). The
+/// One reply from the firewall helper, with a <b>closed</b> vocabulary. The
 /// deliberate narrowness is the point of this type: it is the only thing the agent ever reads off
 /// the helper's socket, and a refusal — or anything we did not expect — is the same
 /// <c>(Ok=false, Detail=reason)</c> to the agent, so a compromised agent can lose the whole feature

@@ -4,14 +4,14 @@ using LansaVio.Core.Model;
 namespace LansaVio.Core.Response;
 
 /// <summary>
-/// The sessions answer of the firewall helper (decisions17 P1): the local sessions it can see, and
+/// The sessions answer of the firewall helper: the local sessions it can see, and
 /// which of them is on the far end of its own guard connection. This is <b>reading</b>, not
 /// actuating, so nothing here is gated behind the helper's switch, its STOP file, or changing the
-/// firewall (D3) — it is still socket-mediated so the agent never reads <c>logind</c>'s state itself.
+/// firewall — it is still socket-mediated so the agent never reads <c>logind</c>'s state itself.
 /// </summary>
 public static class FirewallHelperSessions
 {
-    /// <summary>The helper's own limit on how many sessions it answers with (D1). What it buys is
+    /// <summary>The helper's own limit on how many sessions it answers with. What it buys is
     /// that an answer is always small enough to fit
     /// <see cref="FirewallHelperReply.MaxBytes"/>.</summary>
     public const int MaxSessions = 12;

@@ -7,9 +7,9 @@ using LansaVio.Core.Model;
 namespace LansaVio.Core.Response;
 
 /// <summary>
-/// The remote-session addresses the admin tool may read (decisions17 P4): the addresses of the
+/// The remote-session addresses the admin tool may read: the addresses of the
 /// sign-in sessions on this host, from <c>/run/utmp</c>. The read sits behind the firewall helper's
-/// <c>sessions</c> op and nothing here runs in the admin tool directly (P1).
+/// <c>sessions</c> op and nothing here runs in the admin tool directly.
 /// </summary>
 public static class HostAddresses
 {
@@ -94,7 +94,7 @@ public static class HostAddresses
 
     /// <summary>
     /// Every address this host answers on, in the same unmapped canonical form the hosts are kept
-    /// in (decisions17 P4). Blocking one of these would lock its use out of everywhere, so a
+    /// in. Blocking one of these would lock its use out of everywhere, so a
     /// block of a local address is refused rather than applied.
     /// </summary>
     public static IReadOnlyCollection<string> Local()

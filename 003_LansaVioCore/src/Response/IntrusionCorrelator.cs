@@ -6,7 +6,7 @@ using LansaVio.Core.Model;
 namespace LansaVio.Core.Response;
 
 /// <summary>
-/// Recognizes the highest-confidence remote culprit (decisions18 P3): a sign-in from an address
+/// Recognizes the highest-confidence remote culprit: a sign-in from an address
 /// never before seen, followed quickly by an account-and-group-changing alert, or failed sign-ins
 /// from one address followed by a successful one and then a group change. A wrong answer cancels an
 /// address that somebody needed, so an ordinary, unremarkable sign-in <i>never</i> produces the
@@ -26,7 +26,7 @@ public sealed class IntrusionCorrelator
     /// successful sign-in after them.</summary>
     public static readonly TimeSpan PrivilegeWindow = TimeSpan.FromMinutes(30);
     /// <summary>How long after install an address the machine has never seen is still just "new", not
-    /// the administrator signing in remotely for the first time (D4).</summary>
+    /// the administrator signing in remotely for the first time.</summary>
     public static readonly TimeSpan LearningTime = TimeSpan.FromHours(24);
     /// <summary>Failed sign-ins from one address that mark it worth watching for a success.</summary>
     public const int FailuresBefore = 3;
@@ -72,7 +72,7 @@ public sealed class IntrusionCorrelator
     }
 
     /// <summary>Whether the correlator is still learning, so an address with no record in
-    /// <see cref="Known"/> does not count as new yet (D4).</summary>
+    /// <see cref="Known"/> does not count as new yet.</summary>
     public bool Learning(DateTimeOffset now) => now - stored.StartedUtc < LearningTime;
 
     public int Known => stored.Sources.Count;
