@@ -45,8 +45,8 @@ namespace LansaVio.Platform.Linux
             // fails the whole section instead of silently taking its default.
             foreach (var key in value.EnumerateObject())
                 if (!Keys.Contains(key.Name)) throw new ArgumentException("linux." + key.Name + " is not a known setting");
-            var d = Default;
-            var logs = d.Logs;
+            var defaults = Default;
+            var logs = defaults.Logs;
             // true means Auto and false means Off, so a plain boolean can switch log reading on or
             // off.
             if (value.TryGetProperty("logs", out var mode))
@@ -54,7 +54,7 @@ namespace LansaVio.Platform.Linux
                 {
                     JsonValueKind.True => LinuxLogMode.Auto,
                     JsonValueKind.False => LinuxLogMode.Off,
-                    JsonValueKind.String => (string?)mode.GetString() switch
+                    JsonValueKind.String => mode.GetString() switch
                     {
                         "auto" => LinuxLogMode.Auto,
                         "journal" => LinuxLogMode.Journal,
@@ -67,33 +67,33 @@ namespace LansaVio.Platform.Linux
             // Unlike the other settings, journalctl has no default from Default and stays null
             // when the key is absent.
             string? journalctl = null;
-            if (value.TryGetProperty("journalctl", out var inUnit)) journalctl = AbsolutePath(inUnit, "linux.journalctl");
-            var auth = d.AuthLogs;
-            if (value.TryGetProperty("auth_logs", out var inN))
+            if (value.TryGetProperty("journalctl", out var journalctlValue)) journalctl = AbsolutePath(journalctlValue, "linux.journalctl");
+            var auth = defaults.AuthLogs;
+            if (value.TryGetProperty("auth_logs", out var authLogsValue))
             {
                 // The list must hold 1 to 8 entries; an empty array is rejected rather than
                 // turning auth logs off.
-                if (inN.ValueKind != JsonValueKind.Array || inN.GetArrayLength() > 8 || inN.GetArrayLength() == 0)
+                if (authLogsValue.ValueKind != JsonValueKind.Array || authLogsValue.GetArrayLength() > 8 || authLogsValue.GetArrayLength() == 0)
                     throw new ArgumentException("linux.auth_logs must list 1 to 8 absolute paths");
-                auth = inN.EnumerateArray().Select(item => AbsolutePath(item, "linux.auth_logs")).ToArray();
+                auth = authLogsValue.EnumerateArray().Select(item => AbsolutePath(item, "linux.auth_logs")).ToArray();
             }
-            var root = value.TryGetProperty("root", out var ing) ? AbsolutePath(ing, "linux.root") : d.Root;
+            var root = value.TryGetProperty("root", out var rootValue) ? AbsolutePath(rootValue, "linux.root") : defaults.Root;
             return new LinuxSourceSettings(logs, journalctl, auth,
-                Integer(value, "ssh_failures", 3, 10000, d.SshFailures),
-                TimeSpan.FromMinutes(Integer(value, "ssh_window_minutes", 1, 60, (int)d.SshWindow.TotalMinutes)),
-                Boolean(value, "ssh_new_sources", d.SshNewSources),
-                Boolean(value, "file_scans", d.FileScans),
-                TimeSpan.FromSeconds(Integer(value, "scan_every_seconds", 30, 86400, (int)d.ScanEvery.TotalSeconds)),
-                Boolean(value, "network", d.Network),
-                Boolean(value, "listening_ports", d.ListeningPorts),
-                Boolean(value, "loopback_listeners", d.LoopbackListeners),
-                Boolean(value, "kernel_modules", d.KernelModules),
-                Boolean(value, "reboot_required", d.RebootRequired),
+                Integer(value, "ssh_failures", 3, 10000, defaults.SshFailures),
+                TimeSpan.FromMinutes(Integer(value, "ssh_window_minutes", 1, 60, (int)defaults.SshWindow.TotalMinutes)),
+                Boolean(value, "ssh_new_sources", defaults.SshNewSources),
+                Boolean(value, "file_scans", defaults.FileScans),
+                TimeSpan.FromSeconds(Integer(value, "scan_every_seconds", 30, 86400, (int)defaults.ScanEvery.TotalSeconds)),
+                Boolean(value, "network", defaults.Network),
+                Boolean(value, "listening_ports", defaults.ListeningPorts),
+                Boolean(value, "loopback_listeners", defaults.LoopbackListeners),
+                Boolean(value, "kernel_modules", defaults.KernelModules),
+                Boolean(value, "reboot_required", defaults.RebootRequired),
                 root,
-                Integer(value, "max_entries_per_cycle", 100, 100000, d.MaxEntriesPerCycle))
-            { WatchChanges = Boolean(value, "watch_changes", d.WatchChanges),
-              SshProbes = value.TryGetProperty("ssh_probes", out var ip) && ip.ValueKind == JsonValueKind.Number && ip.TryGetInt32(out var probes) && probes == 0 ? 0 : Integer(value, "ssh_probes", 3, 10000, d.SshProbes),
-              DnsLookups = Boolean(value, "dns_lookups", d.DnsLookups) };
+                Integer(value, "max_entries_per_cycle", 100, 100000, defaults.MaxEntriesPerCycle))
+            { WatchChanges = Boolean(value, "watch_changes", defaults.WatchChanges),
+              SshProbes = value.TryGetProperty("ssh_probes", out var probesValue) && probesValue.ValueKind == JsonValueKind.Number && probesValue.TryGetInt32(out var probes) && probes == 0 ? 0 : Integer(value, "ssh_probes", 3, 10000, defaults.SshProbes),
+              DnsLookups = Boolean(value, "dns_lookups", defaults.DnsLookups) };
         }
 
         /// <summary>The path a Linux-side path really has inside <see cref="Root"/>.</summary>
