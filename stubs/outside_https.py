@@ -177,19 +177,19 @@ class Inside(BaseHTTPRequestHandler):
             with self.server.lock:
                 lines = open(store, encoding="utf-8").read().splitlines() if os.path.exists(store) else []
             return self.answer(200, {"messages": [json.loads(line) for line in lines]})
-        field = {name: self.form.get(name, [""])[0] for name in ("To", "From", "Body")}
+        fields = {name: self.form.get(name, [""])[0] for name in ("To", "From", "Body")}
         refusal = (
-            (21604, "A 'To' phone number is required.") if not field["To"] else
-            (21603, "A 'From' phone number is required.") if not field["From"] else
-            (21602, "Message body is required.") if not field["Body"] else
-            (21211, f"Invalid 'To' Phone Number: {field['To']}") if not field["To"].startswith("+") else
+            (21604, "A 'To' phone number is required.") if not fields["To"] else
+            (21603, "A 'From' phone number is required.") if not fields["From"] else
+            (21602, "Message body is required.") if not fields["Body"] else
+            (21211, f"Invalid 'To' Phone Number: {fields['To']}") if not fields["To"].startswith("+") else
             (21606, "The From phone number is not a valid, SMS-capable inbound phone number for your account.")
-            if field["From"] != account["from"] else
-            (21610, "Attempt to send to unsubscribed recipient") if field["To"] in self.server.args.stopped else None)
+            if fields["From"] != account["from"] else
+            (21610, "Attempt to send to unsubscribed recipient") if fields["To"] in self.server.args.stopped else None)
         if refusal:
             return self.answer(400, {"code": refusal[0], "message": refusal[1], "status": 400})
-        message = {"sid": "SM" + secrets.token_hex(16), "account_sid": parts[3], "to": field["To"],
-                   "from": field["From"], "body": field["Body"], "status": "queued", "api_version": "2010-04-01",
+        message = {"sid": "SM" + secrets.token_hex(16), "account_sid": parts[3], "to": fields["To"],
+                   "from": fields["From"], "body": fields["Body"], "status": "queued", "api_version": "2010-04-01",
                    "date_created": datetime.datetime.now(datetime.timezone.utc).strftime("%a, %d %b %Y %H:%M:%S +0000")}
         with self.server.lock:
             with open(store, "a", encoding="utf-8") as f:

@@ -136,7 +136,7 @@ public sealed class LinuxDnsWatch : IDisposable
                 if (value is > 0x20 and < 0x7f and not (byte)'.' and not (byte)'\\')
                     name.Append((char)value);
                 else
-                    name.Append('\\').Append(((int)value).ToString("D3", System.Globalization.CultureInfo.InvariantCulture));
+                    name.Append('\\').Append(value.ToString("D3", System.Globalization.CultureInfo.InvariantCulture));
             }
             at += length;
         }

@@ -166,22 +166,22 @@ public static class LinuxFileRules
             return [];
         }
 
-        // Despite its name, this list holds scripts and configuration files alike; everything else
+        // This list holds scripts and configuration files alike; everything else
         // lands in loose.
-        var configs = added.Where(path => LinuxFileScan.IsWebScript(path) || LinuxFileScan.IsWebConfig(path)).ToList();
-        var loose = added.Except(configs, StringComparer.Ordinal).ToList();
+        var webFiles = added.Where(path => LinuxFileScan.IsWebScript(path) || LinuxFileScan.IsWebConfig(path)).ToList();
+        var loose = added.Except(webFiles, StringComparer.Ordinal).ToList();
         var findings = new List<LinuxFinding>();
         // Above WebBurst, for example 21 new scripts, one Medium finding stands for them all; at
         // exactly 20 each still gets its own High finding.
-        if (configs.Count > WebBurst)
+        if (webFiles.Count > WebBurst)
         {
             findings.Add(Finding("web_script_many", "host.web_file_added", Severity.Medium,
-                $"Web folders: {configs.Count} new script files appeared at once, the first {LinuxText.PathText(configs[0])}. That many at once is usually a site update; if nobody updated the site, look at them.",
-                "web", at, new Dictionary<string, object>(StringComparer.Ordinal) { ["added"] = configs.Count }));
+                $"Web folders: {webFiles.Count} new script files appeared at once, the first {LinuxText.PathText(webFiles[0])}. That many at once is usually a site update; if nobody updated the site, look at them.",
+                "web", at, new Dictionary<string, object>(StringComparer.Ordinal) { ["added"] = webFiles.Count }));
         }
         else
         {
-            findings.AddRange(configs.Select(path => LinuxFileScan.IsWebConfig(path)
+            findings.AddRange(webFiles.Select(path => LinuxFileScan.IsWebConfig(path)
                 ? Finding("web_config", "host.web_file_added", Severity.High,
                     $"Web folders: a new server configuration file {LinuxText.PathText(path)} appeared. It can change which files the web server runs as programs: with it, a picture can be a web shell. Expected only when the site was just updated.", path, at)
                 : Finding("web_script", "host.web_file_added", Severity.High,
@@ -238,12 +238,12 @@ public static class LinuxFileRules
         };
         // Only paths ending in one of ProfileNames name an account; cutting the name off leaves
         // the home folder, for example "/home/ann" from "/home/ann/.bashrc".
-        var account = ProfileNames.FirstOrDefault(name => path.EndsWith(name, StringComparison.Ordinal));
+        var profileName = ProfileNames.FirstOrDefault(name => path.EndsWith(name, StringComparison.Ordinal));
         // For a path outside any home, the note stays empty and the summary names no account.
-        var accountNote = account == null ? "" : $" (account {ownerOf(path[..^account.Length])})";
+        var profileNote = profileName == null ? "" : $" (account {ownerOf(path[..^profileName.Length])})";
         var summary = previous == null
-            ? $"Start-up: {where}{accountNote} {appeared}; what it holds is run or loaded {effect}, {Persistence}."
-            : $"Start-up: {where}{accountNote} {appeared}; what it holds is run or loaded {effect}.";
+            ? $"Start-up: {where}{profileNote} {appeared}; what it holds is run or loaded {effect}, {Persistence}."
+            : $"Start-up: {where}{profileNote} {appeared}; what it holds is run or loaded {effect}.";
         return Finding(area, category, severity, summary, path, at);
     }
 

@@ -59,10 +59,10 @@ public sealed class LinuxFileScan(LinuxSourceSettings settings)
     public IReadOnlyList<LinuxAccount> Accounts()
     {
         string? text = this.ReadText("/etc/passwd");
-        List<LinuxAccount> raw = [];
+        List<LinuxAccount> accounts = [];
         if (text == null)
         {
-            return raw;
+            return accounts;
         }
 
         // 'name:password:uid:gid:gecos:home:shell' is the entire format.
@@ -71,14 +71,14 @@ public sealed class LinuxFileScan(LinuxSourceSettings settings)
             string[] fields = line.Trim().Split(':');
             // Lines with fewer than seven fields and commented lines are dropped, and past
             // MaxAccounts the rest of the file is read but ignored.
-            if (fields.Length >= 7 && fields[0].Length > 0 && !fields[0].StartsWith('#') && raw.Count < MaxAccounts)
+            if (fields.Length >= 7 && fields[0].Length > 0 && !fields[0].StartsWith('#') && accounts.Count < MaxAccounts)
             {
                 // Keeps name, UID and home; password, GID, GECOS and shell are not kept.
-                raw.Add(new(fields[0], fields[2], fields[5]));
+                accounts.Add(new(fields[0], fields[2], fields[5]));
             }
         }
 
-        return raw;
+        return accounts;
     }
 
     /// <summary>Members of each privileged group in <c>/etc/group</c>.</summary>
@@ -548,11 +548,11 @@ public sealed class LinuxFileScan(LinuxSourceSettings settings)
                 continue;
             }
 
-            string so_far = "/" + string.Join('/', stack.Append(part));
+            string soFar = "/" + string.Join('/', stack.Append(part));
             string? link = null;
             try
             {
-                link = new DirectoryInfo(this.settings.HostPath(so_far)).LinkTarget;
+                link = new DirectoryInfo(this.settings.HostPath(soFar)).LinkTarget;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

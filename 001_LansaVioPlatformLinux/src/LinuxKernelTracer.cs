@@ -144,13 +144,13 @@ public sealed class LinuxKernelTracer : IDisposable {
             // A head behind the tail, or more than one ring's worth ahead of it, means the
             // position cannot be trusted, so everything unread is skipped rather than decoding
             // overwritten bytes.
-            if (headOffset < tailOffset || headOffset - tailOffset > (long)dataSize) tailOffset = headOffset;
+            if (headOffset < tailOffset || headOffset - tailOffset > dataSize) tailOffset = headOffset;
             // At most 4096 records per call, so one busy ring cannot starve the other rings in the
             // same pass; the rest stays in the ring for the next pass.
             while (tailOffset < headOffset && results.Count < 4096) {
-                var head = Copy(tailOffset, 8);
-                var size = BitConverter.ToUInt32(head, 0);
-                var recordLength = BitConverter.ToUInt16(head, 6);
+                var header = Copy(tailOffset, 8);
+                var recordType = BitConverter.ToUInt32(header, 0);
+                var recordLength = BitConverter.ToUInt16(header, 6);
                 // A length below the 8-byte header, or one running past the head, cannot be
                 // walked, so reading stops and the remainder is dropped.
                 if (recordLength < 8 || tailOffset + recordLength > headOffset) { tailOffset = headOffset; break; }
@@ -158,14 +158,14 @@ public sealed class LinuxKernelTracer : IDisposable {
                 tailOffset += recordLength;
                 // A lost record's body is the 8-byte id followed by the 8-byte count of records
                 // the kernel dropped.
-                if (size == RecordLost && body.Length >= 16) lost += BitConverter.ToInt64(body, 8);
-                else if (size == RecordSample && body.Length >= 28) {
+                if (recordType == RecordLost && body.Length >= 16) lost += BitConverter.ToInt64(body, 8);
+                else if (recordType == RecordSample && body.Length >= 28) {
                     var process = BitConverter.ToInt32(body, 0);
                     var time = BitConverter.ToUInt64(body, 8);
-                    var raw = BitConverter.ToInt32(body, 24);
+                    var rawSize = BitConverter.ToInt32(body, 24);
                     // A raw size that is negative or runs past the body is discarded rather than
                     // truncated.
-                    if (raw >= 0 && raw <= body.Length - 28) results.Add((process, time, body.AsSpan(28, raw).ToArray()));
+                    if (rawSize >= 0 && rawSize <= body.Length - 28) results.Add((process, time, body.AsSpan(28, rawSize).ToArray()));
                 }
             }
             // The tail is published only after every record up to it has been copied; once the
@@ -227,7 +227,7 @@ public sealed class LinuxKernelTracer : IDisposable {
         try {
             // The modern tracefs mount is preferred; the debugfs path covers kernels that only
             // expose it there.
-            var base_ = new[] { "/sys/kernel/tracing", "/sys/kernel/debug/tracing" }.FirstOrDefault(Directory.Exists)
+            var tracingRoot = new[] { "/sys/kernel/tracing", "/sys/kernel/debug/tracing" }.FirstOrDefault(Directory.Exists)
                 ?? throw new InvalidOperationException("tracefs is not mounted");
             var cpus = OnlineCpus();
             (string Source, string Point, Kind Kind)[] wanted = [
@@ -237,7 +237,7 @@ public sealed class LinuxKernelTracer : IDisposable {
                 ("syscalls", "sys_enter_ptrace", Kind.Ptrace),
             ];
             foreach (var (source, point, kind) in wanted) {
-                var directory = Path.Combine(base_, "events", source, point);
+                var directory = Path.Combine(tracingRoot, "events", source, point);
                 // A missing tracepoint just removes that kind of event; startup fails only when
                 // none exist.
                 if (!Directory.Exists(directory)) continue;
@@ -360,24 +360,24 @@ public sealed class LinuxKernelTracer : IDisposable {
             }
             case Kind.Exec: {
                 var image = DataLocString(raw, fields, "filename");
-                var pendingParent = (int)Integer(raw, fields, "pid");
+                var execPid = (int)Integer(raw, fields, "pid");
                 int parent; string parentImage;
                 // A fork recorded since the tracer started is consumed here, so each child pid is
                 // resolved at most once through the fork table.
-                if (parents.TryRemove(pendingParent, out parent)) parentImage = Program(parent, out parent);
-                else if (images.TryGetValue(pendingParent, out var previous)) { parent = pendingParent; parentImage = previous; }
+                if (parents.TryRemove(execPid, out parent)) parentImage = Program(parent, out parent);
+                else if (images.TryGetValue(execPid, out var previous)) { parent = execPid; parentImage = previous; }
                 else {
                     // A process that existed before the tracer started has no table entry and
                     // no exec record to inherit, so the parent pid is read from procfs, but only
                     // when kernel and procfs provably share a pid namespace.
-                    parent = procMatchesKernel ? Parent(pendingParent) : 0;
+                    parent = procMatchesKernel ? Parent(execPid) : 0;
                     parentImage = parent > 0 ? Program(parent, out parent) : "";
                 }
                 // Recorded before the size check, so the table can be emptied right after this
                 // entry is added.
-                images[pendingParent] = image;
+                images[execPid] = image;
                 if (images.Count > 65536) images.Clear();
-                return new KernelEvent(KernelEventKind.ProcessStart, now, pendingParent, image) { ParentPid = parent, ParentImage = parentImage };
+                return new KernelEvent(KernelEventKind.ProcessStart, now, execPid, image) { ParentPid = parent, ParentImage = parentImage };
             }
             case Kind.SockState: {
                 // Only one old state, one new state and one protocol value produce an event; every

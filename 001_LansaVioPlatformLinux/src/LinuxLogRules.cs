@@ -519,15 +519,15 @@ public sealed class LinuxLogRules
             // entry. At most 10 go into evidence and 5 into the summary, ranked by most holds,
             // with ties broken by address.
             var holders = slotHolds
-                .Select(pair => (User: pair.Key, Held: pair.Value.Count(at => at > entry.At - SlotHoldWindow)))
+                .Select(pair => (Address: pair.Key, Held: pair.Value.Count(at => at > entry.At - SlotHoldWindow)))
                 .Where(pair => pair.Held > 0)
                 .OrderByDescending(pair => pair.Held)
-                .ThenBy(pair => pair.User, StringComparer.Ordinal)
+                .ThenBy(pair => pair.Address, StringComparer.Ordinal)
                 .Take(10)
                 .ToList();
             var who = holders.Count == 0
                 ? "no address has held a slot until timeout yet"
-                : "holding slots: " + string.Join(", ", holders.Take(5).Select(pair => $"{pair.User} ({pair.Held.ToString(CultureInfo.InvariantCulture)})"));
+                : "holding slots: " + string.Join(", ", holders.Take(5).Select(pair => $"{pair.Address} ({pair.Held.ToString(CultureInfo.InvariantCulture)})"));
             return (true, new LinuxFinding(
                 SlotExhaustionRule,
                 "auth.ssh_slot_exhaustion",
@@ -538,7 +538,7 @@ public sealed class LinuxLogRules
                 Evidence = new Dictionary<string, object?>(StringComparer.Ordinal)
                 {
                     ["connections_dropped"] = count,
-                    ["slot_holders"] = holders.Select(pair => $"{pair.User}:{pair.Held.ToString(CultureInfo.InvariantCulture)}").ToArray(),
+                    ["slot_holders"] = holders.Select(pair => $"{pair.Address}:{pair.Held.ToString(CultureInfo.InvariantCulture)}").ToArray(),
                     ["slot_hold_window_seconds"] = (int)SlotHoldWindow.TotalSeconds,
                 },
             });

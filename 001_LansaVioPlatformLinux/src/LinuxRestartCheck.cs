@@ -130,9 +130,9 @@ public static class LinuxRestartCheck
             {
                 // Leading zeros are dropped and then length decides first, so "010" equals "10"
                 // and "1000" beats "999" without parsing, with no overflow for long digit runs.
-                var na = a.TrimStart('0');
-                var nb = b.TrimStart('0');
-                order = na.Length != nb.Length ? na.Length.CompareTo(nb.Length) : string.CompareOrdinal(na, nb);
+                var leftDigits = a.TrimStart('0');
+                var rightDigits = b.TrimStart('0');
+                order = leftDigits.Length != rightDigits.Length ? leftDigits.Length.CompareTo(rightDigits.Length) : string.CompareOrdinal(leftDigits, rightDigits);
             }
             else
             {
@@ -192,8 +192,8 @@ public static class LinuxRestartCheck
             {
                 return null;
             }
-            using var handle = new StreamReader(path, Encoding.UTF8);
-            var value = handle.ReadLine()?.Trim();
+            using var reader = new StreamReader(path, Encoding.UTF8);
+            var value = reader.ReadLine()?.Trim();
             // The same shape rule as installed releases, so a value read from /proc can be
             // compared with directory names.
             return value is { Length: > 0 and <= 128 } && IsRelease(value) ? value : null;

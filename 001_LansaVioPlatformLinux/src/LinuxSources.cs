@@ -308,24 +308,24 @@ public sealed class LinuxSources : IDisposable
         }
         foreach (var set in LinuxFileScan.Sets)
         {
-            var now2 = current[set];
+            var currentFiles = current[set];
             // A file that could not be read this cycle keeps the entry
             // it had last time: left out of the scan it would read as
             // one that was removed.
             if (baseline.Files.TryGetValue(set, out var before))
             {
                 foreach (var (path, file) in before)
-                    if (!now2.ContainsKey(path) && scanner.Unreadable.Any(hidden => path == hidden || path.StartsWith(hidden + "/", StringComparison.Ordinal)))
-                        now2[path] = file;
+                    if (!currentFiles.ContainsKey(path) && scanner.Unreadable.Any(hidden => path == hidden || path.StartsWith(hidden + "/", StringComparison.Ordinal)))
+                        currentFiles[path] = file;
                 // When a set has no baseline yet, nothing is compared: the first scan only
                 // records, so a fresh install reports no files as new.
-                findings.AddRange(LinuxFileRules.Compare(set, before, now2, now, owner));
+                findings.AddRange(LinuxFileRules.Compare(set, before, currentFiles, now, owner));
                 // Between two scans the observer can see a change and
                 // the entry that undid it.
                 foreach (var change in captured.Where(change => change.Set == set))
                 {
                     before.TryGetValue(change.Path, out var existed);
-                    now2.TryGetValue(change.Path, out var returned);
+                    currentFiles.TryGetValue(change.Path, out var returned);
                     // Reported only when the scan shows the path as it was before, yet the
                     // observer saw it different in between; a change that persisted is already
                     // reported by the comparison above.
@@ -362,7 +362,7 @@ public sealed class LinuxSources : IDisposable
             }
             // The set's baseline is replaced whether or not a comparison ran, including the
             // carried-over entries of unreadable files.
-            baseline.Files[set] = now2;
+            baseline.Files[set] = currentFiles;
         }
         preload = !current["preload"].TryGetValue("/etc/ld.so.preload", out var preloaded) ? "absent" : preloaded.Entries > 0 ? "in use" : "empty";
         // An empty account list is taken as a failed read, not as every account removed, so the
@@ -425,8 +425,7 @@ public sealed class LinuxSources : IDisposable
             if (File.Exists(path))
                 sockets.AddRange(ProcNet.Parse(ReadSmall(path), family, BitConverter.IsLittleEndian));
         }
-        // State 10 is LISTEN and 1 is ESTABLISHED in the kernel's TCP state numbering.
-        listening = sockets.Count(socket => socket.State == 10);
+        listening = sockets.Count(socket => socket.State == ProcNet.Listen);
         if (settings.ListeningPorts)
         {
             findings.AddRange(network.NewListeners(sockets, now, ProgramOf, AccountOf));
@@ -436,7 +435,7 @@ public sealed class LinuxSources : IDisposable
         }
         if (settings.Network)
         {
-            established = sockets.Count(socket => socket.State == 1);
+            established = sockets.Count(socket => socket.State == ProcNet.Established);
             findings.AddRange(network.ListedDestinations(sockets, Indicators, now, ProgramOf, AccountOf, Flagged));
         }
     }
@@ -448,9 +447,9 @@ public sealed class LinuxSources : IDisposable
             return;
         var loaded = LinuxFileRules.ParseModules(ReadSmall(path));
         modulesLoaded = loaded.Count;
-        var uptime = settings.HostPath("/proc/uptime");
+        var uptimePath = settings.HostPath("/proc/uptime");
         // With no readable uptime, TimeSpan.MaxValue is passed below.
-        var since = File.Exists(uptime) ? LinuxFileRules.ParseUptime(ReadSmall(uptime)) : null;
+        var uptime = File.Exists(uptimePath) ? LinuxFileRules.ParseUptime(ReadSmall(uptimePath)) : null;
         // With no stored module list, everything loaded now is learned without a report, so the
         // first cycle does not list every module.
         if (baseline.Modules is null)
@@ -463,7 +462,7 @@ public sealed class LinuxSources : IDisposable
             // a host that installs kernel-adjacent software all day
             // would bury everything else.
             if (modulesSeen.Count > 4096) { modulesSeen.Clear(); modulesSeen.UnionWith(loaded); }
-            findings.AddRange(LinuxFileRules.CompareModules(modulesSeen, loaded, since ?? TimeSpan.MaxValue, now));
+            findings.AddRange(LinuxFileRules.CompareModules(modulesSeen, loaded, uptime ?? TimeSpan.MaxValue, now));
         }
         baseline.Modules = [.. modulesSeen.Order(StringComparer.Ordinal)];
     }
@@ -506,10 +505,10 @@ public sealed class LinuxSources : IDisposable
             // A null parse is an unrecognised answer, not a no: it falls through to the kernel
             // comparison with a note saying so.
             if (needsRestartingOutput is { } answer
-                && LinuxRestartCheck.ParseNeedsRestarting(answer.Output) is { } paused)
+                && LinuxRestartCheck.ParseNeedsRestarting(answer.Output) is { } restartNeeded)
             {
                 restartCheck = "needs-restarting";
-                return restart.Evaluate(paused, LinuxRestartCheck.NeedsRestartingPackages(answer.Output), now, restartCheck);
+                return restart.Evaluate(restartNeeded, LinuxRestartCheck.NeedsRestartingPackages(answer.Output), now, restartCheck);
             }
             restartNote = needsRestartingOutput is null
                 ? "needs-restarting could not be started; the running kernel is compared with the installed ones instead"

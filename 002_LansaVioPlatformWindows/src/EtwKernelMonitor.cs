@@ -244,17 +244,17 @@ public sealed class EtwKernelMonitor : IDisposable
     /// <summary>One named field of the event, as the provider's manifest lays it out.</summary>
     private static byte[]? Property(IntPtr record, string name)
     {
-        var text = Marshal.StringToHGlobalUni(name);
+        var namePointer = Marshal.StringToHGlobalUni(name);
         try
         {
-            var descriptor = new PropertyDataDescriptor { PropertyName = (ulong)text.ToInt64(), ArrayIndex = uint.MaxValue };
+            var descriptor = new PropertyDataDescriptor { PropertyName = (ulong)namePointer.ToInt64(), ArrayIndex = uint.MaxValue };
             if (TdhGetPropertySize(record, 0, IntPtr.Zero, 1, ref descriptor, out var size) != 0 || size is 0 or > 4096) return null;
             var buffer = new byte[size];
             return TdhGetProperty(record, 0, IntPtr.Zero, 1, ref descriptor, size, buffer) == 0 ? buffer : null;
         }
         finally
         {
-            Marshal.FreeHGlobal(text);
+            Marshal.FreeHGlobal(namePointer);
         }
     }
 

@@ -151,7 +151,7 @@ public sealed class LogonBursts
         3 => "network sign-in",
         7 => "unlocking the screen",
         8 => "network sign-in with a plain-text password",
-        10 => "Remote Desktop",
+        LogonSuccessEvents.RemoteInteractive => "Remote Desktop",
         11 => "cached sign-in",
         _ => "sign-in type " + logonType.ToString(System.Globalization.CultureInfo.InvariantCulture),
     };

@@ -81,8 +81,8 @@ public sealed class SysmonMonitor
             {
                 // Duration() makes the window symmetric, so a record older than the remembered one
                 // inside ten minutes is also held back; logs read out of order do not re-report.
-                if (reported.TryGetValue(finding.DedupeKey, out DateTimeOffset first) &&
-                    (record.CreatedUtc - first).Duration() < RepeatWindow)
+                if (reported.TryGetValue(finding.DedupeKey, out DateTimeOffset lastReported) &&
+                    (record.CreatedUtc - lastReported).Duration() < RepeatWindow)
                 {
                     RepeatsSuppressed++;
                     continue;
@@ -138,7 +138,7 @@ public sealed class SysmonMonitor
     /// </summary>
     private const int MaxRemembered = 4096;
 
-    // Findings already reported, by dedupe key, with the time each was first reported.
+    // Findings already reported, by dedupe key, with the time each was last reported.
     private readonly Dictionary<string, DateTimeOffset> reported = new(StringComparer.Ordinal);
     private readonly SortedDictionary<string, long> byRule = new(StringComparer.Ordinal);
     // The per-destination rate limit for flag-grade findings.

@@ -158,9 +158,9 @@ public static class SysmonRules
                 $"Sysmon: {parent} started {image}; an Office document launching a shell or script host is a common malware step.", null, parent + ">" + image);
         }
 
-        // True when a downloader's command line carries a fetch target, despite the name; the
+        // True when a downloader's command line carries a fetch target; the
         // lower-cased image selects the tool.
-        bool loaderMissingUrl = image.ToLowerInvariant() switch
+        bool fetchesRemoteCode = image.ToLowerInvariant() switch
         {
             // Downloaders and script hosts are abused to pull a second stage off the network, which is what makes them detectable at all.
             "certutil.exe" => (command.Contains("urlcache", StringComparison.OrdinalIgnoreCase) ||
@@ -173,7 +173,7 @@ public static class SysmonRules
             "regsvr32.exe" => command.Contains("/i:", StringComparison.OrdinalIgnoreCase) && RemoteCode.IsMatch(command),
             _ => false
         };
-        if (loaderMissingUrl)
+        if (fetchesRemoteCode)
         {
             return Finding("lolbin_remote_code", "host.suspicious_process", Severity.High,
                 $"Sysmon: the Windows tool {image} was used to fetch or run code from the network.", null, image);
@@ -207,13 +207,13 @@ public static class SysmonRules
         string? listed = indicators.MatchAddress(destination);
         if (listed is null)
         {
-            string? name = flagged?.MatchAddress(destination);
+            string? flagList = flagged?.MatchAddress(destination);
             // A flagged match whose address cannot be made canonical is dropped, so the throttle
             // key and indicator are always the canonical form.
-            if (name is not null && FlagTier.CanonicalAddress(destination) is string flaggedAddress)
+            if (flagList is not null && FlagTier.CanonicalAddress(destination) is string flaggedAddress)
             {
                 return Finding("flagged_destination", "reputation.flagged", Severity.Low,
-                    $"Sysmon: {Name(fields, "Image")} connected to {flaggedAddress}, {name}; recorded only, never blocked.", flaggedAddress, flaggedAddress);
+                    $"Sysmon: {Name(fields, "Image")} connected to {flaggedAddress}, {flagList}; recorded only, never blocked.", flaggedAddress, flaggedAddress);
             }
             return null;
         }
@@ -323,14 +323,14 @@ public static class SysmonRules
         {
             return false;
         }
-        string[] modules = Field(fields, "CallTrace").Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] frames = Field(fields, "CallTrace").Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // An empty or missing call trace fails, so the exception cannot be earned without evidence
         // of the call path.
-        if (modules.Length == 0)
+        if (frames.Length == 0)
         {
             return false;
         }
-        foreach (string frame in modules)
+        foreach (string frame in frames)
         {
             int split = frame.LastIndexOf('+');
             // Frames look like "path+offset"; the last '+' separates them, and a frame without one

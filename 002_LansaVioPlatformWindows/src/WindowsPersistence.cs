@@ -179,12 +179,12 @@ public sealed partial class WindowsPersistence
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon");
-            foreach (var value in new[] { "Shell", "Userinit", "Taskman", "AppSetup" })
+            foreach (var valueName in new[] { "Shell", "Userinit", "Taskman", "AppSetup" })
             {
-                var data = key?.GetValue(value, null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString();
-                if (data is not null)
-                    result.Add(new PersistenceEntry("winlogon", value, Clip(data),
-                        Hash(Encoding.UTF8.GetBytes(data)), false));
+                var value = key?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString();
+                if (value is not null)
+                    result.Add(new PersistenceEntry("winlogon", valueName, Clip(value),
+                        Hash(Encoding.UTF8.GetBytes(value)), false));
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -337,8 +337,8 @@ public sealed partial class WindowsPersistence
     }
 
     /// <summary>A value as text: strings as they are, string arrays joined with "; ", anything else null.</summary>
-    internal static string? ValueText(RegistryKey? key, string value) =>
-        key?.GetValue(value, null, RegistryValueOptions.DoNotExpandEnvironmentNames) switch
+    internal static string? ValueText(RegistryKey? key, string valueName) =>
+        key?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) switch
         {
             string text => text,
             string[] lines => string.Join("; ", lines.Where(line => line.Length > 0)),

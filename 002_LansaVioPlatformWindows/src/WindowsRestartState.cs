@@ -80,8 +80,8 @@ public static class WindowsRestartState
         int? start = null, end = null;
         using (var settings = machine.OpenSubKey(ActiveHoursKey))
         {
-            if (settings?.GetValue("ActiveHoursStart") is int raw) start = raw;
-            if (settings?.GetValue("ActiveHoursEnd") is int raw2) end = raw2;
+            if (settings?.GetValue("ActiveHoursStart") is int startValue) start = startValue;
+            if (settings?.GetValue("ActiveHoursEnd") is int endValue) end = endValue;
         }
         return RestartState.FromValues(Exists(UpdateFlagKey), Exists(ServicingFlagKey), start, end);
     }

@@ -261,14 +261,14 @@ public sealed class StandInServer : IAsyncDisposable
     {
         try { PeerIdentity.SensorIdFromCertificate(client); }
         catch (PeerIdentityException exception) { return SensorSyncAnswer.Refused(403, exception.Message); }
-        if (!SensorSyncRequest.TryParse(query, out var have, out var error)) return SensorSyncAnswer.Refused(400, error);
+        if (!SensorSyncRequest.TryParse(query, out var request, out var error)) return SensorSyncAnswer.Refused(400, error);
         ServerAddressDocument? list = null;
         if (File.Exists(FilePath("addresses.txt"))
             && !ServerAddressListFormat.TryParse(File.ReadAllText(FilePath("addresses.txt")), out list, out var rejected))
             return SensorSyncAnswer.Refused(503, "addresses.txt: " + rejected);
-        var current = list is not null && have.ListVersion == list.Version && have.ListId == list.ListId;
+        var current = list is not null && request.ListVersion == list.Version && request.ListId == list.ListId;
         List<byte[]>? relayed = null;
-        if (have.PublicLists is { } held)
+        if (request.PublicLists is { } held)
         {
             relayed = [];
             var lists = FilePath("public-lists");
@@ -282,7 +282,7 @@ public sealed class StandInServer : IAsyncDisposable
             }
         }
         return new SensorSyncAnswer(200, SensorSync.Answer(DateTimeOffset.UtcNow, ServerId, list?.Version ?? 0, list?.ListId,
-            have.WantsList && list is not null && !current ? SensorSync.ListJson(list) : null, have.WantsList && current,
+            request.WantsList && list is not null && !current ? SensorSync.ListJson(list) : null, request.WantsList && current,
             licenseId: null, license: null, licenseNotModified: false, relayed));
     }
 
@@ -344,9 +344,9 @@ public sealed class StandInServer : IAsyncDisposable
             .FirstOrDefault();
         if (length is < 0 or > 64 * 1024) throw new InvalidDataException("the body is too large");
         var body = new byte[length];
-        var have = Math.Min(filled - end - 4, length);
-        buffer.AsSpan(end + 4, have).CopyTo(body);
-        await stream.ReadExactlyAsync(body.AsMemory(have), token).ConfigureAwait(false);
+        var buffered = Math.Min(filled - end - 4, length);
+        buffer.AsSpan(end + 4, buffered).CopyTo(body);
+        await stream.ReadExactlyAsync(body.AsMemory(buffered), token).ConfigureAwait(false);
         return (start[0], start[1], body);
     }
 
