@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 namespace LansaVio.Core.Response;
 
 /// <summary>Application isolation policy. The policy file is owned by admins; the agent acts only on isolated. Versioned, bounded and strict where humans edit it: an unreadable policy blocks nothing instead of blocking by mistake.</summary>
-/// <remarks>Java: ApplicationIsolationPolicy + ApplicationIsolatedProgram (policy file reader).</remarks>
 public sealed record ApplicationIsolationPolicy(IReadOnlyList<IsolatedApplication> Applications)
 {
     public const int CurrentVersion = 1;
@@ -139,8 +138,7 @@ public sealed record ApplicationIsolationPolicy(IReadOnlyList<IsolatedApplicatio
     }
 }
 
-/// <summary>Lexical rules for a program that may be isolated. The file is re-checked at use (C2 move and swap, F4); this is the floor.</summary>
-/// <remarks>Java: ApplicationIsolatedProgram.</remarks>
+/// <summary>Lexical rules for a program that may be isolated. The file is re-checked at use; this is the floor.</summary>
 public static class IsolatedProgramPath
 {
     public const int MaxLength = 260;     // MAX_PATH
@@ -196,8 +194,8 @@ public static class IsolatedProgramPath
     public static string? Refusal(string? program, Func<string, FileAttributes?> attributes, string? windowsDirectory)
     {
         ArgumentNullException.ThrowIfNull(attributes);
-        string? synt = SyntaxRefusal(program);
-        if (synt != null) return synt;
+        string? syntaxRefusal = SyntaxRefusal(program);
+        if (syntaxRefusal != null) return syntaxRefusal;
         // The trailing backslash is added so C:\WindowsApps does not match a Windows directory of
         // C:\Windows.
         if (!string.IsNullOrEmpty(windowsDirectory) && program!.StartsWith(windowsDirectory.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))

@@ -15,7 +15,7 @@ public static class FirewallHelperPolicy
     /// Why a <b>sign-off</b> of <paramref name="sessionId"/> is refused, or <c>null</c> when it is
     /// allowed. Signing off ends the user's session and loses their work, so the bar is higher than
     /// for an address block: the root config must allow blocking, the session must be the one the
-    /// client behind <paramref name="address"/> holds, and that must be unambiguous (D3a).
+    /// client behind <paramref name="address"/> holds, and that must be unambiguous.
     /// </summary>
     public static string? SignOffRefusal(ResponseSettings? settings, bool stopPresent, int sessionId,
         IPAddress address, IReadOnlyList<UserSession> sessions, IReadOnlyCollection<string> local)
@@ -47,7 +47,7 @@ public static class FirewallHelperPolicy
         {
             return $"session {sessionId} does not connect from {literal}";
         }
-        // Two sessions over one address is ambiguous about whose session is the intruder's (D3a).
+        // Two sessions over one address is ambiguous about whose session is the intruder's.
         if (sessions.Any(item => item.Id != sessionId
             && ResponseAddress.Canonical(item.ClientAddress, out _)?.ToString() == literal))
         {
@@ -77,8 +77,8 @@ public static class FirewallHelperPolicy
         ArgumentNullException.ThrowIfNull(local);
 
         // The root-owned configuration is the switch and the ceiling. It is missing until setup
-        // enables blocking, and an unreadable one is caught upstream with a refusal of its own
-        // — here it could only mean the configuration was removed after an agent connected.
+        // enables blocking, and an unreadable one is caught upstream with a refusal of its own;
+        // here it could only mean the configuration was removed after an agent connected.
         if (settings is null)
         {
             // A null settings means blocking is off, so a missing configuration never allows a

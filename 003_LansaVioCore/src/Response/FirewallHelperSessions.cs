@@ -57,7 +57,7 @@ public static class FirewallHelperSessions
             foreach (var item in root.GetProperty("sessions").EnumerateArray().Take(MaxSessions))
             {
                 // A session shapes what the console shows (and, for a remote one, whether a sign-off
-                // of it is even offered — D3a), so its address is read through the same
+                // of it is even offered), so its address is read through the same
                 // ResponseAddress form by which the helper re-derives "the session the client is behind".
                 var address = item.GetProperty("address").ValueKind == JsonValueKind.String
                     ? item.GetProperty("address").GetString()
@@ -70,11 +70,11 @@ public static class FirewallHelperSessions
                     TimeSpan.FromMilliseconds(Math.Max(0, item.GetProperty("idle_ms").GetInt64())),
                     item.GetProperty("locked").GetBoolean()));
             }
-            var pid = root.GetProperty("pid_session");
+            var pidSession = root.GetProperty("pid_session");
             // Any value but a number, such as null, reads as no pid session.
-            return (sessions, pid.ValueKind == JsonValueKind.Number ? pid.GetInt32() : null);
+            return (sessions, pidSession.ValueKind == JsonValueKind.Number ? pidSession.GetInt32() : null);
         }
-        catch (Exception ok) when (ok is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             // Every expected parse failure becomes one FormatException, so a caller never takes a
             // malformed answer as an empty list; other exception types are not caught here.

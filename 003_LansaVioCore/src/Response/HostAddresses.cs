@@ -59,7 +59,7 @@ public static class HostAddresses
                 stream.ReadExactly(content);
                 return FromUtmp(content);
             }
-            catch (Exception ok) when (ok is IOException or UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
             }
         }
@@ -105,7 +105,7 @@ public static class HostAddresses
             // dropped. That keeps the text equal to the literal compared in FirewallHelperPolicy.
             return NetworkInterface.GetAllNetworkInterfaces().SelectMany(item => item.GetIPProperties().UnicastAddresses).Select(item => new IPAddress(ResponseAddress.Unmap(item.Address).GetAddressBytes()).ToString()).ToHashSet(StringComparer.Ordinal);
         }
-        catch (Exception ok) when (ok is NetworkInformationException or PlatformNotSupportedException or InvalidOperationException)
+        catch (Exception e) when (e is NetworkInformationException or PlatformNotSupportedException or InvalidOperationException)
         {
             return [];
         }

@@ -222,7 +222,7 @@ public sealed class IntrusionCorrelator
             File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(stored, StateJson));
             File.Move(temporary, path, overwrite: true);
         }
-        catch (Exception ok) when (ok is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // Losing this memory merely delays a trigger; it is recovered from the next sign-in.
         }
@@ -245,7 +245,7 @@ public sealed class IntrusionCorrelator
                 }
             }
         }
-        catch (Exception ok) when (ok is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
         }
         return new Stored { StartedUtc = now };

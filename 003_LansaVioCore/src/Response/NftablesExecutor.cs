@@ -88,14 +88,14 @@ public sealed class NftablesExecutor : IBlockExecutor, IBlockExecutorFeatures
             throw new ArgumentOutOfRangeException(nameof(seconds), "the timeout must be between 1 second and 30 days");
         }
         string set = SetFor(canonical);
-        string text = seconds.ToString(CultureInfo.InvariantCulture);
+        string timeoutText = seconds.ToString(CultureInfo.InvariantCulture);
         // The first add uses a one second timeout only so the delete always finds an element. The
         // final add then starts a fresh timeout even when the address was already blocked with a
         // longer or shorter one.
         return
             "add element inet " + Table + " " + set + " { " + canonical + " timeout 1s }\n" +
             "delete element inet " + Table + " " + set + " { " + canonical + " }\n" +
-            "add element inet " + Table + " " + set + " { " + canonical + " timeout " + text + "s }\n";
+            "add element inet " + Table + " " + set + " { " + canonical + " timeout " + timeoutText + "s }\n";
     }
 
     /// <summary>Makes nft read its script from standard input.</summary>

@@ -38,7 +38,7 @@ public sealed class NftablesQuarantineExecutor(ICommandRunner runner, string pro
         body.Append("table inet ").Append(Table).Append(" {\n");
         // Each tuple is chain name, hook and address field: input matches the source of incoming
         // packets, output matches the destination of outgoing ones.
-        foreach (var (chain, hook, map) in new[] { ("input", "input", "saddr"), ("output", "output", "daddr") })
+        foreach (var (chain, hook, addressField) in new[] { ("input", "input", "saddr"), ("output", "output", "daddr") })
         {
             // policy drop: the addresses in the list are allowed and everything else drops.
             body.Append("  chain ").Append(chain).Append(" {\n")
@@ -48,10 +48,10 @@ public sealed class NftablesQuarantineExecutor(ICommandRunner runner, string pro
             // An empty family gets no set line at all, because nft rejects an empty anonymous set;
             // with no addresses only loopback passes.
             if (v4.Count > 0)
-                body.Append("    ip ").Append(map).Append(" { ")
+                body.Append("    ip ").Append(addressField).Append(" { ")
                     .Append(string.Join(", ", v4)).Append(" } accept\n");
             if (v6.Count > 0)
-                body.Append("    ip6 ").Append(map).Append(" { ")
+                body.Append("    ip6 ").Append(addressField).Append(" { ")
                     .Append(string.Join(", ", v6)).Append(" } accept\n");
             body.Append("  }\n");
         }

@@ -42,12 +42,12 @@ public static class ProcessFreezer
         }
         if (OperatingSystem.IsWindows())
         {
-            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             // The trailing backslash keeps a sibling folder whose name merely starts with the
             // Windows folder name from matching. An empty folder path skips the check instead of
             // matching every program.
-            if (windows.Length > 0 &&
-                program.StartsWith(windows + "\\", StringComparison.OrdinalIgnoreCase))
+            if (windowsDirectory.Length > 0 &&
+                program.StartsWith(windowsDirectory + "\\", StringComparison.OrdinalIgnoreCase))
             {
                 return "a program of Windows itself";
             }
@@ -101,7 +101,7 @@ public static class ProcessFreezer
     }
 
     /// <summary>Signal 19 stops a process on Linux, 18 lets it continue.</summary>
-    private static string Signal(int pid, int signal, string done)
+    private static string Signal(int pid, int signal, string outcome)
     {
         // kill returns nonzero on failure and sets errno, which SetLastError makes readable
         // through GetLastWin32Error.
@@ -109,7 +109,7 @@ public static class ProcessFreezer
         {
             throw new InvalidOperationException("process " + pid.ToString() + " could not be signalled (errno " + Marshal.GetLastWin32Error().ToString() + ")");
         }
-        return "process " + pid.ToString() + " " + done;
+        return "process " + pid.ToString() + " " + outcome;
     }
 
     [DllImport("kernel32.dll", SetLastError = true)]

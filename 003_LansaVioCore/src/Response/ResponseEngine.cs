@@ -74,11 +74,11 @@ public sealed partial class ResponseEngine : IDisposable
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentException.ThrowIfNullOrEmpty(stateDirectory);
         ArgumentNullException.ThrowIfNull(executor);
-        // 43200 minutes is 30 days, the largest max_duration accepted.
-        if (settings.MaxActive is < 1 or > 10000 ||
+        // ResponseSettings.LongestMinutes (43200 minutes) is 30 days, the largest max_duration accepted.
+        if (settings.MaxActive is < 1 or > ResponseSettings.MaxActiveLimit ||
             settings.DefaultDuration <= TimeSpan.Zero ||
             settings.MaxDuration < settings.DefaultDuration ||
-            settings.MaxDuration > TimeSpan.FromMinutes(43200))
+            settings.MaxDuration > TimeSpan.FromMinutes(ResponseSettings.LongestMinutes))
         {
             throw new ArgumentException(
                 "response settings out of range: max_active 1 to 10000, durations up to 30 days",
@@ -93,7 +93,7 @@ public sealed partial class ResponseEngine : IDisposable
         Directory.CreateDirectory(directory);
         statePath = Path.Combine(directory, "blocks.json");
         StopFile = settings.StopFile ?? Path.Combine(directory, "STOP");
-        audit = new ResponseAudit(directory, 4L * 1024 * 1024);
+        audit = new ResponseAudit(directory, ResponseAudit.MaxBytes);
         (state, stateDamaged) = Load(statePath);
         // Status reads this snapshot without taking the gate, so it is rebuilt after every
         // operation that holds the gate.
@@ -110,7 +110,7 @@ public sealed partial class ResponseEngine : IDisposable
     public bool StopPresent => File.Exists(StopFile) || Directory.Exists(StopFile);
 
     /// <summary>stop_file (the STOP file is present), on, dry_run (enabled but
-    /// DryResponse) or off (responding to nothing).</summary>
+    /// dry_run) or off (responding to nothing).</summary>
     public string Blocking => StopPresent ? "stop_file" : !settings.Enabled ? "off" : settings.DryRun ? "dry_run" : "on";
 
     /// <summary>
@@ -124,10 +124,10 @@ public sealed partial class ResponseEngine : IDisposable
             return new ResponseDecision(false, "disabled", "blocking is turned off (response.enabled is false)");
         if (StopPresent)
             return new ResponseDecision(false, "stop_file", $"the STOP file is present ({StopFile})");
-        IPAddress? canonical = ResponseAddress.Canonical(address, out string? shape);
+        IPAddress? canonical = ResponseAddress.Canonical(address, out string? error);
         if (canonical is null)
         {
-            return new ResponseDecision(false, shape == "too_wide" ? "too_wide" : "invalid",
+            return new ResponseDecision(false, error == "too_wide" ? "too_wide" : "invalid",
                 $"not a single IPv4 or IPv6 address: {Printable(address, 64)}");
         }
         if (!ResponseAddress.IsUnicast(canonical))
@@ -139,10 +139,10 @@ public sealed partial class ResponseEngine : IDisposable
             if (ending is not null)
                 sessions = sessions.Where(item => item != ending).ToHashSet(StringComparer.Ordinal);
         }
-        (string Code, string Reason)? by = Exemption(canonical, sessions, Local());
-        return by is null
+        (string Code, string Reason)? exemption = Exemption(canonical, sessions, Local());
+        return exemption is null
             ? null
-            : new ResponseDecision(false, by.Value.Code, by.Value.Reason) { Address = canonical.ToString() };
+            : new ResponseDecision(false, exemption.Value.Code, exemption.Value.Reason) { Address = canonical.ToString() };
     }
 
     public bool DryRun => settings.DryRun;
@@ -158,12 +158,12 @@ public sealed partial class ResponseEngine : IDisposable
         ArgumentNullException.ThrowIfNull(detection);
         if (FlagTier.IsFlagCategory(detection.Category) || detection.ResponseExempt
             || !detection.ResponseAuthorized || detection.Source is null
-            || !settings.Categories.TryGetValue(detection.Category, out string? graded))
+            || !settings.Categories.TryGetValue(detection.Category, out string? direction))
         {
             return null;
         }
         return new BlockRequest(detection.Source, $"{detection.Category}: {detection.Summary}",
-            TimeSpan.Zero, graded) { Category = detection.Category };
+            TimeSpan.Zero, direction) { Category = detection.Category };
     }
 
     /// <summary>
@@ -280,10 +280,10 @@ public sealed partial class ResponseEngine : IDisposable
             return Refuse(now, request.Address, "stop_file",
                 $"the STOP file is present ({StopFile}): nothing new is blocked");
         }
-        IPAddress? canonical = ResponseAddress.Canonical(request.Address, out string? shape);
+        IPAddress? canonical = ResponseAddress.Canonical(request.Address, out string? error);
         if (canonical is null)
         {
-            return shape == "too_wide"
+            return error == "too_wide"
                 ? Refuse(now, request.Address, "too_wide",
                     $"only single addresses are blocked (a /32 or /128), not {Printable(request.Address, 64)}")
                 : Refuse(now, request.Address, "invalid",
@@ -302,9 +302,9 @@ public sealed partial class ResponseEngine : IDisposable
             return Refuse(now, addressText, "not_unicast",
                 $"{addressText} is not a unicast address (unspecified, multicast or broadcast)");
         }
-        (string Code, string Reason)? exempt = Exemption(canonical, Sessions(), Local());
-        if (exempt is not null)
-            return Refuse(now, addressText, exempt.Value.Code, exempt.Value.Reason);
+        (string Code, string Reason)? exemption = Exemption(canonical, Sessions(), Local());
+        if (exemption is not null)
+            return Refuse(now, addressText, exemption.Value.Code, exemption.Value.Reason);
 
         PruneOffenders(now);
         // The offender count is read before this request is counted, so a first offence escalates
@@ -504,9 +504,9 @@ public sealed partial class ResponseEngine : IDisposable
             // Addresses in the state file were canonical when stored, so Parse is expected to
             // succeed; a hand-edited file can make it throw.
             IPAddress address = IPAddress.Parse(item.Address);
-            if (Exemption(address, sessions, local) is { } by)
+            if (Exemption(address, sessions, local) is { } exemption)
             {
-                await RemoveAsync(item, $"now_exempt: {by.Reason}", now, token).ConfigureAwait(false);
+                await RemoveAsync(item, $"now_exempt: {exemption.Reason}", now, token).ConfigureAwait(false);
                 continue;
             }
             await ApplyAsync(item, "restored", now, token).ConfigureAwait(false);
@@ -578,11 +578,11 @@ public sealed partial class ResponseEngine : IDisposable
             IPAddress address = IPAddress.Parse(item.Address);
             // Only conditions that can change at run time lift a block here; an allowlist or
             // management address could only be blocked before the settings changed.
-            if (Exemption(address, sessions, local) is { } exempt
-                && exempt.Code is "admin_session" or "local_address" or "fleet_address")
+            if (Exemption(address, sessions, local) is { } exemption
+                && exemption.Code is "admin_session" or "local_address" or "fleet_address")
             // Allowlisted networks and management addresses are not lifted here.
             {
-                await RemoveAsync(item, $"now_exempt: {exempt.Reason}", now, token).ConfigureAwait(false);
+                await RemoveAsync(item, $"now_exempt: {exemption.Reason}", now, token).ConfigureAwait(false);
             }
             else if (!item.Applied && !settings.DryRun && reapply)
             {

@@ -171,37 +171,37 @@ public sealed record ResponseSettings
             }
 
         // Leaving enabled out means off.
-        var enabled = value.TryGetProperty("enabled", out var e) && Boolean(e, "response.enabled");
+        var enabled = value.TryGetProperty("enabled", out var enabledValue) && Boolean(enabledValue, "response.enabled");
         // Leaving dry_run out keeps dry run on, and only an explicit false turns it off. Any value
         // that is not a boolean is refused.
-        var dryRun = !value.TryGetProperty("dry_run", out var d) || Boolean(d, "response.dry_run");
-        var blockPrivate = value.TryGetProperty("block_private", out var bp) && Boolean(bp, "response.block_private");
-        var allowlist = value.TryGetProperty("allowlist", out var a) ? Networks(a, "response.allowlist") : new List<IpNetwork>();
-        var managementAddresses = value.TryGetProperty("management_addresses", out var ma) ? Networks(ma, "response.management_addresses") : new List<IpNetwork>();
+        var dryRun = !value.TryGetProperty("dry_run", out var dryRunValue) || Boolean(dryRunValue, "response.dry_run");
+        var blockPrivate = value.TryGetProperty("block_private", out var blockPrivateValue) && Boolean(blockPrivateValue, "response.block_private");
+        var allowlist = value.TryGetProperty("allowlist", out var allowlistValue) ? Networks(allowlistValue, "response.allowlist") : new List<IpNetwork>();
+        var managementAddresses = value.TryGetProperty("management_addresses", out var managementValue) ? Networks(managementValue, "response.management_addresses") : new List<IpNetwork>();
 
-        var maxActive = value.TryGetProperty("max_active", out var ma2) ? Integer(ma2, "response.max_active", 1, MaxActiveLimit) : DefaultMaxActive;
-        var defaultDuration = value.TryGetProperty("default_duration_minutes", out var dd) ? Integer(dd, "response.default_duration_minutes", 1, LongestMinutes) : (int)DefaultDefaultDuration.TotalMinutes;
+        var maxActive = value.TryGetProperty("max_active", out var maxActiveValue) ? Integer(maxActiveValue, "response.max_active", 1, MaxActiveLimit) : DefaultMaxActive;
+        var defaultDuration = value.TryGetProperty("default_duration_minutes", out var defaultDurationValue) ? Integer(defaultDurationValue, "response.default_duration_minutes", 1, LongestMinutes) : (int)DefaultDefaultDuration.TotalMinutes;
         // When only the default is given, the ceiling falls back to the larger of a week and that
         // default. So default_duration_minutes = 20000 alone gives a ceiling of 20000 and passes
         // the check below.
-        var maxDuration = value.TryGetProperty("max_duration_minutes", out var md) ? Integer(md, "response.max_duration_minutes", 1, LongestMinutes) : Math.Max((int)DefaultMaxDuration.TotalMinutes, defaultDuration);
+        var maxDuration = value.TryGetProperty("max_duration_minutes", out var maxDurationValue) ? Integer(maxDurationValue, "response.max_duration_minutes", 1, LongestMinutes) : Math.Max((int)DefaultMaxDuration.TotalMinutes, defaultDuration);
         // An explicit ceiling below the default is refused rather than lowered.
         if (maxDuration < defaultDuration)
             throw new ArgumentException("response.max_duration_minutes must be at least response.default_duration_minutes");
 
         string? stopFile = null;
-        if (value.TryGetProperty("stop_file", out var sf))
+        if (value.TryGetProperty("stop_file", out var stopFileValue))
         {
             // A stop_file that is present but not a string, null included, becomes null here and
             // is then refused. Presence therefore always demands an absolute path.
-            stopFile = sf.ValueKind == JsonValueKind.String ? sf.GetString() : null;
+            stopFile = stopFileValue.ValueKind == JsonValueKind.String ? stopFileValue.GetString() : null;
             if (string.IsNullOrWhiteSpace(stopFile) || !Path.IsPathFullyQualified(stopFile))
                 throw new ArgumentException("response.stop_file must be an absolute path");
         }
 
         // A categories map replaces the defaults outright rather than merging with them. Any
         // category it leaves out does not act.
-        var categories = value.TryGetProperty("categories", out var c) ? CategoryMap(c) : DefaultCategories;
+        var categories = value.TryGetProperty("categories", out var categoriesValue) ? CategoryMap(categoriesValue) : DefaultCategories;
         // A document that turns response on and the private exclusion off without saying which address the owner
         // reaches this machine on would lock the owner out of every connection they already have the moment the
         // next change is decided. Refusing the document is the only safe behaviour; quietly adding a default
@@ -210,7 +210,7 @@ public sealed record ResponseSettings
             throw new ArgumentException("response.management_addresses must list how the owner reaches this machine when response.block_private is true");
 
         // Escalation is read against the ceiling set above.
-        var escalation = value.TryGetProperty("escalation", out var esc) ? EscalationSettings.FromJson(esc, maxDuration) : EscalationSettings.Default;
+        var escalation = value.TryGetProperty("escalation", out var escalationValue) ? EscalationSettings.FromJson(escalationValue, maxDuration) : EscalationSettings.Default;
 
         // The object initializer runs after the constructor, so these three values replace the
         // constructor's defaults.
@@ -219,8 +219,8 @@ public sealed record ResponseSettings
             TimeSpan.FromMinutes(defaultDuration), TimeSpan.FromMinutes(maxDuration), stopFile, categories)
             {
                 Escalation = escalation,
-                Quarantine = value.TryGetProperty("quarantine", out var q) ? QuarantineSettings.FromJson(q) : QuarantineSettings.Off,
-                FreezeProcesses = value.TryGetProperty("freeze_processes", out var fp) && Boolean(fp, "response.freeze_processes"),
+                Quarantine = value.TryGetProperty("quarantine", out var quarantineValue) ? QuarantineSettings.FromJson(quarantineValue) : QuarantineSettings.Off,
+                FreezeProcesses = value.TryGetProperty("freeze_processes", out var freezeProcessesValue) && Boolean(freezeProcessesValue, "response.freeze_processes"),
             };
     }
 

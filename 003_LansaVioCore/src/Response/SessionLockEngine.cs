@@ -58,7 +58,7 @@ public sealed partial class SessionLockEngine : IDisposable
         var directory = Path.Combine(stateDirectory, "response");
         Directory.CreateDirectory(directory);
         // The audit file is handed a 4 MiB size, 4 * 1024 * 1024 = 4,194,304 bytes.
-        audit = new ResponseAudit(directory, 4L * 1024 * 1024);
+        audit = new ResponseAudit(directory, ResponseAudit.MaxBytes);
         statePath = Path.Combine(directory, "session-lock.json");
         state = Load(statePath);
     }
@@ -194,7 +194,7 @@ public sealed partial class SessionLockEngine : IDisposable
             ["refusals"] = refusals,
             ["report_failures"] = reportFailures,
             ["last_code"] = lastCode,
-            ["last_unlock_utc"] = state.LastUnlockUtc is DateTimeOffset attained ? Stamp(attained) : null,
+            ["last_unlock_utc"] = state.LastUnlockUtc is DateTimeOffset lastUnlock ? Stamp(lastUnlock) : null,
             // The number of consoles LansaVio has locked and not seen unlocked since.
             ["locked_by_lansavio"] = state.Locked.Count
         };
@@ -207,8 +207,8 @@ public sealed partial class SessionLockEngine : IDisposable
 
     private async Task<SessionLockDecision> RemoteAsync(SessionLockTrigger trigger, UserSession session, IReadOnlyList<UserSession> current, DateTimeOffset now, CancellationToken token)
     {
-        var raw = session.ClientAddress;
-        if (raw is null || ResponseAddress.Canonical(raw, out _) is not { } address)
+        var clientAddress = session.ClientAddress;
+        if (clientAddress is null || ResponseAddress.Canonical(clientAddress, out _) is not { } address)
         {
             return Refuse(now, "no_session", "the remote session has no client address to block", trigger, session);
         }
@@ -224,10 +224,10 @@ public sealed partial class SessionLockEngine : IDisposable
 
         // The block is checked before the sign-off, so a session is never ended when its address
         // could not be blocked afterwards.
-        var why = response.Preflight(text, text);
-        if (why is not null)
+        var refusal = response.Preflight(text, text);
+        if (refusal is not null)
         {
-            return Refuse(now, why.Code, "a block of " + text + " would be refused, so the session is not ended: " + why.Reason, trigger, session);
+            return Refuse(now, refusal.Code, "a block of " + text + " would be refused, so the session is not ended: " + refusal.Reason, trigger, session);
         }
 
         // A dry run stops only after the shared-address and preflight checks, so its
@@ -303,12 +303,12 @@ public sealed partial class SessionLockEngine : IDisposable
 
         try
         {
-            var how = await sessions.LockConsoleAsync(session.Id, token).ConfigureAwait(false);
+            var lockDetail = await sessions.LockConsoleAsync(session.Id, token).ConfigureAwait(false);
             // This is recorded only after LockConsoleAsync returns, so a failed lock never leaves
             // an entry that Observe would later report as an unlock. Done saves the state because
             // acted is true.
             state.Locked[session.Id.ToString(CultureInfo.InvariantCulture)] = now;
-            return Done(now, "locked", "locked", "locked the console with the Windows lock (" + Printable(how, 120) + ")", trigger, session, true);
+            return Done(now, "locked", "locked", "locked the console with the Windows lock (" + Printable(lockDetail, 120) + ")", trigger, session, true);
         }
         catch (Exception exception) when (IsFailure(exception, token))
         {
@@ -331,13 +331,13 @@ public sealed partial class SessionLockEngine : IDisposable
             // matches it.
             matches = current.Where(item => item.Remote && item.ClientAddress is { } client && ResponseAddress.Canonical(client, out _)?.ToString() == text).ToList();
         }
-        else if (trigger.ProcessId is > 0 and var pid && sessions.SessionOf(pid) is { } owner)
+        else if (trigger.ProcessId is > 0 and var pid && sessions.SessionOf(pid) is { } ownerSessionId)
         {
-            matches = current.Where(item => item.Id == owner).ToList();
+            matches = current.Where(item => item.Id == ownerSessionId).ToList();
         }
-        else if (trigger.Account is { } named)
+        else if (trigger.Account is { } account)
         {
-            var wanted = DecoyAccounts.Normalize(named);
+            var wanted = DecoyAccounts.Normalize(account);
             matches = current.Where(item => DecoyAccounts.Normalize(item.Account) == wanted).ToList();
         }
         else
@@ -364,7 +364,7 @@ public sealed partial class SessionLockEngine : IDisposable
             state.Acted[session.Id.ToString(CultureInfo.InvariantCulture)] = now;
             // Entries older than one day are pruned each time a session is acted on, which keeps
             // the state file from growing without bound.
-            foreach (var stale in state.Acted.Where(pair => now - pair.Value > TimeSpan.FromDays(1)).Select(pair => pair.Key).ToList())
+            foreach (var stale in state.Acted.Where(pair => now - pair.Value > ActedWindow).Select(pair => pair.Key).ToList())
             {
                 state.Acted.Remove(stale);
             }

@@ -65,15 +65,15 @@ public sealed record SessionLockPolicy
     {
         if (element.ValueKind != JsonValueKind.Object)
             throw new ArgumentException("session_lock must be an object");
-        var enabled = element.TryGetProperty("enabled", out var e) && Boolean(e, "session_lock.enabled");
-        var standDown = element.TryGetProperty("stand_down", out var s) && Boolean(s, "session_lock.stand_down");
+        var enabled = element.TryGetProperty("enabled", out var enabledValue) && Boolean(enabledValue, "session_lock.enabled");
+        var standDown = element.TryGetProperty("stand_down", out var standDownValue) && Boolean(standDownValue, "session_lock.stand_down");
 
         var neverLock = new HashSet<string>(StringComparer.Ordinal);
-        if (element.TryGetProperty("never_lock", out var n) && n.ValueKind != JsonValueKind.Null)
+        if (element.TryGetProperty("never_lock", out var neverLockValue) && neverLockValue.ValueKind != JsonValueKind.Null)
         {
-            if (n.ValueKind != JsonValueKind.Array || n.GetArrayLength() > 256)
+            if (neverLockValue.ValueKind != JsonValueKind.Array || neverLockValue.GetArrayLength() > 256)
                 throw new ArgumentException("session_lock.never_lock must be a list of at most 256 account names");
-            foreach (var item in n.EnumerateArray())
+            foreach (var item in neverLockValue.EnumerateArray())
             {
                 if (item.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(item.GetString()))
                     throw new ArgumentException("session_lock.never_lock holds something that is not an account name");
@@ -82,17 +82,17 @@ public sealed record SessionLockPolicy
         }
 
         string? pinHash = null;
-        if (element.TryGetProperty("cancel_pin_hash", out var p) && p.ValueKind != JsonValueKind.Null)
+        if (element.TryGetProperty("cancel_pin_hash", out var cancelPinHashValue) && cancelPinHashValue.ValueKind != JsonValueKind.Null)
         {
-            pinHash = p.ValueKind == JsonValueKind.String ? p.GetString() : null;
+            pinHash = cancelPinHashValue.ValueKind == JsonValueKind.String ? cancelPinHashValue.GetString() : null;
             if (pinHash is null || ReadPinHash(pinHash) is null)
                 throw new ArgumentException("session_lock.cancel_pin_hash must be " + PinHashScheme + ":<iterations>:<salt>:<hash> in hex");
         }
 
         var idleAfter = DefaultIdleAfter;
-        if (element.TryGetProperty("idle_after_seconds", out var i))
+        if (element.TryGetProperty("idle_after_seconds", out var idleValue))
         {
-            if (i.ValueKind != JsonValueKind.Number || !i.TryGetInt32(out var seconds) || seconds is < 0 or > 86400)
+            if (idleValue.ValueKind != JsonValueKind.Number || !idleValue.TryGetInt32(out var seconds) || seconds is < 0 or > 86400)
                 throw new ArgumentException("session_lock.idle_after_seconds must be a whole number from 0 to 86400");
             idleAfter = TimeSpan.FromSeconds(seconds);
         }

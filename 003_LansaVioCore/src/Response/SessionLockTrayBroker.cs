@@ -21,7 +21,7 @@ public sealed class SessionLockTrayBroker
 
     /// <summary>How long a sensor may take to collect a waiting message.</summary>
     public TimeSpan PickupLimit { get; }
-    /// <summary>How long after the bring is collected the sensor may take to show it.</summary>
+    /// <summary>How long after the message is collected the sensor may take to show it.</summary>
     public TimeSpan ShowLimit { get; }
 
     public SessionLockTrayBroker(
@@ -146,10 +146,10 @@ public sealed class SessionLockTrayBroker
                     // Tries count before the check, so the sixth answer and later are refused
                     // whether they are right or not.
                     if (++item.Tries > MaxTries) return Result(false, "too many tries; the computer will lock");
-                    var typed = request.Op == SessionLockTrayRequest.PinOp
+                    var accepted = request.Op == SessionLockTrayRequest.PinOp
                         ? item.VerifyPin(request.Pin)
                         : verifyCredentials(request.User!, request.Password!, clientSession);
-                    if (!typed) return Result(false, request.Op == SessionLockTrayRequest.PinOp ? "wrong PIN" : "those credentials are not accepted here");
+                    if (!accepted) return Result(false, request.Op == SessionLockTrayRequest.PinOp ? "wrong PIN" : "those credentials are not accepted here");
                     // The text the waiting caller gets is "pin" for a PIN, or the user name given
                     // in the credentials.
                     item.Cancelled.TrySetResult(request.Op == SessionLockTrayRequest.PinOp ? "pin" : request.User!);

@@ -163,7 +163,7 @@ public sealed record SessionLockTrayReply(
                     Get("message") ?? "", root.TryGetProperty("seconds", out var s) && s.TryGetInt32(out var n) && n is > 0 and <= 120 ? n : 30),
                 Lock   => new SessionLockTrayReply(Lock, Get("id") ?? throw new FormatException("a lock has an id")),
                 Result => new SessionLockTrayReply(Result, null, null, 0,
-                    root.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True, Get("detail")),
+                    root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True, Get("detail")),
                 _ => throw new FormatException("not an answer the sensor gives"),
             };
         }

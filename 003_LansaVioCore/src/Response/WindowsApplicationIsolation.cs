@@ -263,7 +263,7 @@ public sealed class WindowsApplicationIsolation
             // Profile problems are copied into every program's list, so one disabled profile makes
             // every program not enforced.
             List<string> problems = new(general);
-            foreach ((string direction, string shown) in new[] { ("out", "Outbound"), ("in", "Inbound") })
+            foreach ((string direction, string reportedDirection) in new[] { ("out", "Outbound"), ("in", "Inbound") })
             {
                 string name = RuleName(application.Id, direction);
                 ObservedRule[] matching = observation.Rules.Where(rule => rule.Name == name).ToArray();
@@ -283,9 +283,9 @@ public sealed class WindowsApplicationIsolation
                 {
                     problems.Add(name + " is disabled");
                 }
-                if (rule.Action != "Block" || rule.Direction != shown)
+                if (rule.Action != "Block" || rule.Direction != reportedDirection)
                 {
-                    problems.Add(name + " is not an " + shown.ToLowerInvariant() + " block");
+                    problems.Add(name + " is not an " + reportedDirection.ToLowerInvariant() + " block");
                 }
                 if (rule.Profile != "Any")
                 {
