@@ -39,7 +39,7 @@ public sealed record AlertMessage(string Kind, Severity Severity, string Title, 
     /// </summary>
     /// <param name="detection">The finding.</param>
     /// <param name="host">The host the alert is about. Required.</param>
-    /// <param name="kind">The route it is on, from <see cref="NotificationSemantics.FindingKind"/>.
+    /// <param name="kind">The route it is on: the agent's alert kind for a finding.
     /// Required rather than defaulted.</param>
     public static AlertMessage FromDetection(Detection detection, string host, string kind)
     {
@@ -52,7 +52,7 @@ public sealed record AlertMessage(string Kind, Severity Severity, string Title, 
         var summary = AlertText.OneLine(detection.Summary);
         var name = NotificationSemantics.Title(detection.Category, summary.Length > 0 ? summary : detection.Category);
         // The title is capped at 200 characters after the host prefix is added.
-        var title = AlertText.Clip(host.Trim() + ": " + name, 200);
+        var title = AlertText.Clip(host.Trim() + ": " + name, AlertText.TitleLimit);
 
         var body = new System.Text.StringBuilder();
         body.Append(detection.Summary.Trim());

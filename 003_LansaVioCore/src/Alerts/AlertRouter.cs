@@ -244,7 +244,7 @@ public sealed class AlertRouter
                     return;
                 }
 
-                List<PendingAlert>? batch = Take(channel.Name, rules, now, out int noted);
+                List<PendingAlert>? batch = Take(channel.Name, rules, now, out int unreportedCapDrops);
                 if (batch is null)
                 {
                     continue;
@@ -252,19 +252,19 @@ public sealed class AlertRouter
 
                 // Routine messages are split off here and summarized below, so a channel receives
                 // one combined message per pass.
-                List<AlertMessage> documents = batch.Select(entry => entry.Message.ToMessage()).ToList();
-                List<AlertMessage> real = documents.Where(message => message.Disposition is not NotificationDisposition.Routine).ToList();
+                List<AlertMessage> messages = batch.Select(entry => entry.Message.ToMessage()).ToList();
+                List<AlertMessage> outgoing = messages.Where(message => message.Disposition is not NotificationDisposition.Routine).ToList();
 
                 // A held response is summarized instead of minute-by-minute repeated: one outcome per
                 // host/category when nearby responses would only bury the real alert.
-                foreach (IGrouping<(string Host, string Category), AlertMessage> group in documents
+                foreach (IGrouping<(string Host, string Category), AlertMessage> group in messages
                     .Where(message => message.Disposition is NotificationDisposition.Routine)
                     .GroupBy(message => (message.Host, message.Category)))
                 {
                     List<AlertMessage> members = group.ToList();
                     // The group's key is a hash of its members' keys. If the same set of entries
                     // is retried, the summary keeps the same key.
-                    real.Add(new AlertMessage("finding", members.Max(item => item.Severity),
+                    outgoing.Add(new AlertMessage("finding", members.Max(item => item.Severity),
                         group.Key.Host + ": " + members.Count.ToString(CultureInfo.InvariantCulture)
                             + " routine protection outcome(s)",
                         "Temporary responses applied at their recorded times; they may have expired. "
@@ -279,14 +279,14 @@ public sealed class AlertRouter
                     });
                 }
 
-                // noted counts cap drops that have not yet been reported. The notice goes out with
-                // the next batch that gets through.
-                if (noted > 0)
+                // unreportedCapDrops counts cap drops that have not yet been reported. The notice goes
+                // out with the next batch that gets through.
+                if (unreportedCapDrops > 0)
                 {
-                    real.Add(CapNotice(noted, now));
+                    outgoing.Add(CapNotice(unreportedCapDrops, now));
                 }
 
-                AlertMessage message = real.Count == 1 ? real[0] : AlertMessage.Combine(real);
+                AlertMessage message = outgoing.Count == 1 ? outgoing[0] : AlertMessage.Combine(outgoing);
                 AlertResult result;
                 try
                 {
@@ -306,7 +306,7 @@ public sealed class AlertRouter
 
                 // If a channel returns null instead of a result, the batch is retried rather than
                 // taken as sent.
-                Settle(channel.Name, batch, noted, result ?? AlertResult.Retry("NO_RESULT"), now);
+                Settle(channel.Name, batch, unreportedCapDrops, result ?? AlertResult.Retry("NO_RESULT"), now);
             }
         }
         finally
@@ -374,7 +374,7 @@ public sealed class AlertRouter
     /// what was delivered recently. Returns null (and counts what was
     /// dropped) when there is nothing to send.
     /// </summary>
-    private List<PendingAlert>? Take(string name, AlertRules rules, DateTimeOffset now, out int noted)
+    private List<PendingAlert>? Take(string name, AlertRules rules, DateTimeOffset now, out int unreportedCapDrops)
     {
         lock (gate)
         {
@@ -413,7 +413,7 @@ public sealed class AlertRouter
                 // FirstDue is set the first time an entry becomes eligible to send. The give-up
                 // clock therefore does not run while the entry is held by quiet hours or the
                 // digest schedule.
-                if (entry.FirstDue is { } given && now - given > settings.GiveUpAfter)
+                if (entry.FirstDue is { } firstDue && now - firstDue > settings.GiveUpAfter)
                 {
                     state.Pending.Remove(entry);
                     record.GivenUp++;
@@ -423,7 +423,7 @@ public sealed class AlertRouter
                     changed = true;
                     continue;
                 }
-                if (entry.NextAttempt is { } due2 && due2 > now)
+                if (entry.NextAttempt is { } nextAttempt && nextAttempt > now)
                 {
                     continue;
                 }
@@ -490,12 +490,12 @@ public sealed class AlertRouter
             }
             // The full unreported count is passed on. Settle subtracts it only after a successful
             // send, so the notice repeats until it gets through.
-            noted = record.DroppedByCap;
+            unreportedCapDrops = record.DroppedByCap;
             return batch.Count == 0 ? null : batch;
         }
     }
 
-    private void Settle(string name, List<PendingAlert> batch, int noted, AlertResult result, DateTimeOffset now)
+    private void Settle(string name, List<PendingAlert> batch, int unreportedCapDrops, AlertResult result, DateTimeOffset now)
     {
         lock (gate)
         {
@@ -526,7 +526,7 @@ public sealed class AlertRouter
                     record.LastSent = now;
                     record.Delivered += batch.Count;
                     // Clamped at zero because drops may have been added between Take and Settle.
-                    record.DroppedByCap = Math.Max(0, record.DroppedByCap - noted);
+                    record.DroppedByCap = Math.Max(0, record.DroppedByCap - unreportedCapDrops);
                     if (result.Detail is not null)
                     {
                         // Sent, with a note from the channel.
@@ -597,13 +597,13 @@ public sealed class AlertRouter
 
         // Sent stamps and keys share the same window, so caps and repeat detection expire
         // together.
-        int before = record.Sent.RemoveAll(stamp => Stale(now, stamp));
+        int removed = record.Sent.RemoveAll(stamp => Stale(now, stamp));
         foreach (string key in record.Keys.Where(pair => Stale(now, pair.Value)).Select(pair => pair.Key).ToList())
         {
             record.Keys.Remove(key);
-            before++;
+            removed++;
         }
-        return before > 0;
+        return removed > 0;
     }
 
     private static AlertMessage CapNotice(int count, DateTimeOffset now) => new(
@@ -616,9 +616,9 @@ public sealed class AlertRouter
     {
         string kind = AlertText.OneLine(message.Kind).ToLowerInvariant();
         kind = kind.Length == 0 ? "finding" : AlertText.Clip(kind, 40);
-        string title = AlertText.Clip(AlertText.OneLine(message.Title), 200);
+        string title = AlertText.Clip(AlertText.OneLine(message.Title), AlertText.TitleLimit);
         string body = AlertText.CleanBody(message.Body);
-        string host = AlertText.Clip(AlertText.OneLine(message.Host), 100);
+        string host = AlertText.Clip(AlertText.OneLine(message.Host), AlertText.HostLimit);
         // An undefined enum value from a caller or from the file becomes Medium rather than
         // passing through unchecked.
         Severity severity = Enum.IsDefined(message.Severity) ? message.Severity : Severity.Medium;
@@ -631,7 +631,7 @@ public sealed class AlertRouter
             key = "auto:" + Hash(kind + "\n" + title + "\n" + body + "\n" + host
                 + "\n" + at.UtcTicks.ToString(CultureInfo.InvariantCulture));
         }
-        else if (key.Length > 200)
+        else if (key.Length > AlertText.KeyLimit)
         {
             // Keys over 200 characters are replaced by a fixed-length hash, which keeps the stored
             // memory bounded per key.

@@ -77,9 +77,9 @@ public sealed class SmtpChannel : IAlertChannel
         };
         // Each address is parsed when it is added, so a malformed entry throws here instead of
         // turning into a delivery result.
-        foreach (string id in settings.To)
+        foreach (string recipient in settings.To)
         {
-            mail.To.Add(id);
+            mail.To.Add(recipient);
         }
         // Tells every well-behaved auto-responder to stay silent.
         mail.Headers.Add("Auto-Submitted", "auto-generated");

@@ -123,17 +123,17 @@ public sealed class TwilioChannel : IAlertChannel
         var outcomes = new List<(string Number, AlertResult Result)>();
         foreach (string number in settings.To)
         {
-            bool badNumber;
+            bool isStopped;
             bool already;
             lock (gate)
             {
                 // Both sets are read under the lock and then released, so the lock is never held
                 // across the network await.
-                badNumber = stopped.Contains(number);
+                isStopped = stopped.Contains(number);
                 already = reached.TryGetValue(message.Key, out HashSet<string>? set)
                     && set.Contains(number);
             }
-            if (badNumber)
+            if (isStopped)
             {
                 // A stopped number reports the same detail as a fresh opt-out but is never
                 // contacted again.
@@ -340,8 +340,8 @@ public sealed class TwilioChannel : IAlertChannel
             using JsonDocument document = JsonDocument.Parse(bytes);
             JsonElement root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object
-                || !root.TryGetProperty("fingerprint", out JsonElement print)
-                || print.ValueKind != JsonValueKind.String || print.GetString() != fingerprint
+                || !root.TryGetProperty("fingerprint", out JsonElement storedFingerprint)
+                || storedFingerprint.ValueKind != JsonValueKind.String || storedFingerprint.GetString() != fingerprint
                 || !root.TryGetProperty("stopped", out JsonElement list)
                 || list.ValueKind != JsonValueKind.Array)
             {

@@ -394,7 +394,7 @@ public sealed class CorrelationListener : IAsyncDisposable
 		var lengths = head.Values("Content-Length");
 		if (lengths.Count != 1) return LansaVio.Core.Enrollment.CertificateRenewalAnswer.Refused(400, "exactly one Content-Length is required");
 		// The renewal body is limited to 32 KiB, with the same whitespace rule as the threat list.
-		if (!int.TryParse(lengths[0], System.Globalization.NumberStyles.AllowLeadingWhite | System.Globalization.NumberStyles.AllowTrailingWhite, System.Globalization.CultureInfo.InvariantCulture, out var length) || length < 1 || length > 32 * 1024) return LansaVio.Core.Enrollment.CertificateRenewalAnswer.Refused(413, "the body must be 1 to 32768 bytes");
+		if (!int.TryParse(lengths[0], System.Globalization.NumberStyles.AllowLeadingWhite | System.Globalization.NumberStyles.AllowTrailingWhite, System.Globalization.CultureInfo.InvariantCulture, out var length) || length < 1 || length > LansaVio.Core.Enrollment.CertificateRenewal.MaxRequestBytes) return LansaVio.Core.Enrollment.CertificateRenewalAnswer.Refused(413, "the body must be 1 to 32768 bytes");
 		var remote = ssl.RemoteCertificate;
 		if (remote is null) return LansaVio.Core.Enrollment.CertificateRenewalAnswer.Refused(403, "a client certificate is required");
 		var body = await HttpWire.ReadUpToAsync(ssl, head.Leftover, length, token).ConfigureAwait(false);
@@ -411,14 +411,14 @@ public sealed class CorrelationListener : IAsyncDisposable
 		// read their request.
 		if (!(head.Values("Transfer-Encoding").Count == 0 && (!head.Values("Content-Length").Any() || head.Values("Content-Length") is [{ } length] && length.Trim() == "0")))
 			return LansaVio.Core.Enrollment.SensorSyncAnswer.Refused(400, "a sync request has no body");
-		var query = target.Split('?', 2);
-		var q = query.Length == 2 ? query[1] : "";
+		var targetParts = target.Split('?', 2);
+		var query = targetParts.Length == 2 ? targetParts[1] : "";
 		// A query of exactly 1024 characters is still accepted; the limit applies to the text
 		// after the first '?'.
-		if (q.Length > 1024) return LansaVio.Core.Enrollment.SensorSyncAnswer.Refused(400, "the query is longer than " + 1024 + " characters");
+		if (query.Length > LansaVio.Core.Enrollment.SensorSync.MaxQueryLength) return LansaVio.Core.Enrollment.SensorSyncAnswer.Refused(400, "the query is longer than " + LansaVio.Core.Enrollment.SensorSync.MaxQueryLength + " characters");
 		var remote = ssl.RemoteCertificate;
 		if (remote is null) return LansaVio.Core.Enrollment.SensorSyncAnswer.Refused(403, "a client certificate is required");
-		try { return Syncs!(CorrelationTls.AsCertificate2(remote), q, address); }
+		try { return Syncs!(CorrelationTls.AsCertificate2(remote), query, address); }
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			return LansaVio.Core.Enrollment.SensorSyncAnswer.Refused(503, "the server could not answer the sync; try again later");

@@ -250,22 +250,22 @@ public sealed class CorrelationPublisher : IAsyncDisposable
                 }
                 continue;
             }
-            var value = item.Value;
+            var delivery = item.Value;
             // This index stays valid because items are only created with 0 or a value taken modulo
             // Endpoints.Count, and Publish enqueues nothing when the list is empty.
-            var current = settings.Endpoints[value.next];
+            var current = settings.Endpoints[delivery.next];
             try
             {
                 var authenticatedPeerId =
-                    await SendAsync(current, value.body, current.SensorId, stopping.Token).ConfigureAwait(false);
-                Metrics.SentOk(value.exempt);
+                    await SendAsync(current, delivery.body, current.SensorId, stopping.Token).ConfigureAwait(false);
+                Metrics.SentOk(delivery.exempt);
                 lock (gate)
                 {
-                    if (value.exempt) pendingExempt--; else pendingResponseable--;
+                    if (delivery.exempt) pendingExempt--; else pendingResponseable--;
                     peerIdentities[current.Url] = authenticatedPeerId;
-                    if (value.track is not null)
+                    if (delivery.track is not null)
                     {
-                        confirmed.Enqueue(value.track);
+                        confirmed.Enqueue(delivery.track);
                         // A bounded FIFO keeps confirmations from growing without limit
                         // when they are not drained.
                         while (confirmed.Count > MaxConfirmed)
@@ -282,10 +282,10 @@ public sealed class CorrelationPublisher : IAsyncDisposable
             {
                 // The peer refused this payload itself; retrying the same bytes cannot
                 // succeed, so drop it.
-                Metrics.DroppedRejected(value.exempt);
+                Metrics.DroppedRejected(delivery.exempt);
                 lock (gate)
                 {
-                    if (value.exempt) pendingExempt--; else pendingResponseable--;
+                    if (delivery.exempt) pendingExempt--; else pendingResponseable--;
                 }
                 continue;
             }
@@ -295,26 +295,26 @@ public sealed class CorrelationPublisher : IAsyncDisposable
             }
             catch (Exception)
             {
-                Metrics.Failed(value.exempt);
+                Metrics.Failed(delivery.exempt);
                 lock (gate)
                 {
                     // Retrying is only worth it while more than one second of the window remains;
                     // otherwise the payload is counted as parked and dropped.
-                    var remaining = value.expiresAt - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+                    var remaining = delivery.expiresAt - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
                     if (!stopping.IsCancellationRequested && remaining > 1.0)
                     {
-                        var queue = value.exempt ? exempt : responseable;
+                        var queue = delivery.exempt ? exempt : responseable;
                         // On retry the payload moves on to the next peer, so attempts are spread
                         // evenly across peers. With 3 peers the order is 0, 1, 2, 0 and so on.
-                        queue.Enqueue((value.body, (value.next + 1) % settings.Endpoints.Count, value.expiresAt, value.track, true));
+                        queue.Enqueue((delivery.body, (delivery.next + 1) % settings.Endpoints.Count, delivery.expiresAt, delivery.track, true));
                     }
                     else
                     {
-                        Metrics.DroppedParked(value.exempt);
-                        if (value.exempt) pendingExempt--; else pendingResponseable--;
+                        Metrics.DroppedParked(delivery.exempt);
+                        if (delivery.exempt) pendingExempt--; else pendingResponseable--;
                     }
                     // The failing peer is held off for 30 seconds, measured in Stopwatch ticks.
-                    backoffUntil[current.Url] = Stopwatch.GetTimestamp() + (long)(30 * Stopwatch.Frequency);
+                    backoffUntil[current.Url] = Stopwatch.GetTimestamp() + 30 * Stopwatch.Frequency;
                 }
             }
         }
@@ -325,9 +325,9 @@ public sealed class CorrelationPublisher : IAsyncDisposable
         TimeSpan? wait) NextDelivery(long now, double wallNow)
     {
         TimeSpan? wait = null;
-        foreach (var value in preferExempt ? new[] { true, false } : new[] { false, true })
+        foreach (var exemptLane in preferExempt ? new[] { true, false } : new[] { false, true })
         {
-            var queue = value ? exempt : responseable;
+            var queue = exemptLane ? exempt : responseable;
             var count = queue.Count;
             // Exactly count items are visited, so items put back in the same pass are not looked
             // at twice; the ones put back keep their relative order at the tail.
@@ -336,8 +336,8 @@ public sealed class CorrelationPublisher : IAsyncDisposable
                 var item = queue.Dequeue();
                 if (wallNow > item.expiresAt)
                 {
-                    if (value) pendingExempt--; else pendingResponseable--;
-                    Metrics.DroppedStale(value);
+                    if (exemptLane) pendingExempt--; else pendingResponseable--;
+                    Metrics.DroppedStale(exemptLane);
                     continue;
                 }
                 var until = backoffUntil.GetValueOrDefault(settings.Endpoints[item.next].Url);
@@ -345,8 +345,8 @@ public sealed class CorrelationPublisher : IAsyncDisposable
                 {
                     // Whichever lane served this time, the other lane is tried first on the next
                     // call.
-                    preferExempt = !value;
-                    return ((item.body, item.next, value, item.expiresAt, item.track, item.requeued), null);
+                    preferExempt = !exemptLane;
+                    return ((item.body, item.next, exemptLane, item.expiresAt, item.track, item.requeued), null);
                 }
                 queue.Enqueue(item);
                 // For example, 2.5 s worth of ticks still left on a back-off gives a candidate

@@ -113,9 +113,9 @@ public sealed class CorrelationReceiver
             }
             // A summary is judged by its interval end for the future check and its interval start
             // for the window check; an event uses ObservedAt for both.
-            double envelopeTime = summary?.IntervalEnd ?? envelope!.ObservedAt;
-            double envelopeStart = summary?.IntervalStart ?? envelope!.ObservedAt;
-            if (envelopeTime > now + settings.ClockSkewSeconds)
+            double latestTime = summary?.IntervalEnd ?? envelope!.ObservedAt;
+            double earliestTime = summary?.IntervalStart ?? envelope!.ObservedAt;
+            if (latestTime > now + settings.ClockSkewSeconds)
             {
                 Metrics.RejectedSkew();
                 throw new CorrelationRejectedException(
@@ -125,7 +125,7 @@ public sealed class CorrelationReceiver
             }
             // Example: with a 300 s window and 5 s skew at now = 1000, a start earlier than 695 is
             // rejected.
-            if (envelopeStart < now - settings.WindowSeconds - settings.ClockSkewSeconds)
+            if (earliestTime < now - settings.WindowSeconds - settings.ClockSkewSeconds)
             {
                 Metrics.RejectedSkew();
                 throw new CorrelationRejectedException(
@@ -177,7 +177,7 @@ public sealed class CorrelationReceiver
                 Metrics.ReplayEviction(payload.ResponseExempt);
             }
             lane.Add(key, expiry, intervalKey,
-                Math.Min(expiry, envelopeTime + settings.WindowSeconds + settings.ClockSkewSeconds));
+                Math.Min(expiry, latestTime + settings.WindowSeconds + settings.ClockSkewSeconds));
             Metrics.Accepted(summary != null, payload.ResponseExempt);
         }
     }

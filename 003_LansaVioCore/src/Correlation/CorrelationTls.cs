@@ -8,8 +8,8 @@ using LansaVio.Core.Upgrade;
 namespace LansaVio.Core.Correlation;
 
 /// <summary>
-/// The pinned mutual-TLS posture and a sensor's own certificate/CA set
-/// (harvester 1.8.0): TLS >= 1.2 with both certificate chains built to the
+/// The pinned mutual-TLS posture and a sensor's own certificate/CA set:
+/// TLS >= 1.2 with both certificate chains built to the
 /// configured CA; the peer's SAN identity is enforced separately.
 /// </summary>
 public sealed class CorrelationTls : IDisposable

@@ -6,7 +6,7 @@ namespace LansaVio.Core.Correlation;
 
 /// <summary>
 /// Bounded HTTP/1.1 head handling shared by the mTLS listener and the agent
-/// client (harvester 1.8.0): the listener reads one short content-length
+/// client: the listener reads one short content-length
 /// request, the client one connection-close response. Both reject oversized
 /// heads and header lines with leading or embedded whitespace.
 /// </summary>

@@ -61,7 +61,7 @@ public static class ThreatListPushClient
         {
             throw new ArgumentException("a list name is 1 to 32 lower-case letters, digits and dashes", nameof(name));
         }
-        if (body.Length is 0 or > 8 * 1024 * 1024)
+        if (body.Length is 0 or > CorrelationListener.MaxThreatListBytes)
         {
             throw new ArgumentException("a list is 1 byte to 8 MiB", nameof(body));
         }

@@ -274,9 +274,9 @@ public sealed class DecoyPorts : IDisposable
 
 	/// <summary>Whether a touch is the use of the planted login: something was said on the
 	/// credential port, and the source is this machine or not on the internet.</summary>
-	public static bool IsCredentialUse(bool credentialPort, string? source, string? hello)
+	public static bool IsCredentialUse(bool onCredentialPort, string? source, string? hello)
 	{
-		if (!credentialPort || hello is null)
+		if (!onCredentialPort || hello is null)
 		{
 			return false;
 		}
@@ -317,13 +317,13 @@ public sealed class DecoyPorts : IDisposable
 			evidence["client_hello"] = hello;
 		}
 
-		var where = port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+		var portText = port.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		if (source is null)
 		{
 			return new Detection(
 				Category,
 				Severity.Medium,
-				"A program on this machine connected to decoy port " + where + ". Nothing real" +
+				"A program on this machine connected to decoy port " + portText + ". Nothing real" +
 				" listens there, so something here is scanning ports.",
 				evidence: evidence,
 				observedAt: Detection.FormatTimestamp(at));
@@ -333,9 +333,9 @@ public sealed class DecoyPorts : IDisposable
 		// port scanner. On localnet the same address is a device on your network, so it says
 		// different things at each scope.
 		var text = scope == "internet"
-			? $"Decoy port {where} was connected to from {source}. Nothing real listens there, so that"
+			? $"Decoy port {portText} was connected to from {source}. Nothing real listens there, so that"
 				+ " address is scanning this machine."
-			: $"Decoy port {where} was connected to from {source} on your own network. Nothing real"
+			: $"Decoy port {portText} was connected to from {source} on your own network. Nothing real"
 				+ " listens there: that device is scanning this machine, which can mean it is infected.";
 		// A scan from inside your own network ranks higher than one from the internet.
 		var severity = scope == "internet" ? Severity.High : Severity.Critical;
@@ -365,13 +365,13 @@ public sealed class DecoyPorts : IDisposable
 			evidence["client_hello"] = hello;
 		}
 
-		var where = port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+		var portText = port.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		if (source is null)
 		{
 			return new Detection(
 				"deception.honey_credential",
 				Severity.Critical,
-				"A fake saved login planted on this machine was used (port " + where + "): a program"
+				"A fake saved login planted on this machine was used (port " + portText + "): a program"
 					+ " here read the saved logins and tried one. Nothing legitimate knows that login"
 					+ " exists, so treat this machine as compromised.",
 				evidence: evidence,
@@ -381,7 +381,7 @@ public sealed class DecoyPorts : IDisposable
 		return new Detection(
 			"deception.honey_credential",
 			Severity.Critical,
-			$"A fake saved login planted on this machine was used from {source} (port {where}). Someone"
+			$"A fake saved login planted on this machine was used from {source} (port {portText}). Someone"
 				+ " copied the saved logins from this " + "machine and is trying them: treat this machine as compromised and check " + source + ".",
 			source: source,
 			evidence: evidence,
@@ -427,12 +427,12 @@ public sealed class DecoyPorts : IDisposable
 		// otherwise IPv4 only.
 		if (this.bindAddress is not null)
 		{
-			var ipv4 = new TcpListener(this.bindAddress, port);
-			Exclusive(ipv4);
+			var listener = new TcpListener(this.bindAddress, port);
+			Exclusive(listener);
 			// Backlog 16: a scan bursting past this may see refusals, which is accepted for a
 			// decoy.
-			ipv4.Start(16);
-			return ipv4;
+			listener.Start(16);
+			return listener;
 		}
 
 		try
@@ -510,10 +510,10 @@ public sealed class DecoyPorts : IDisposable
 			// A slot is taken with Wait(0), never blocking the accept loop; once all MaxTalking
 			// are busy the connection is handled as a plain touch. Converse releases the slot.
 			if (this.banners.TryGetValue(port, out var kind)
-				&& client.RemoteEndPoint is IPEndPoint taking
+				&& client.RemoteEndPoint is IPEndPoint remote
 				&& this.talking.Wait(0))
 			{
-				_ = this.Converse(client, port, kind, taking.Address, token);
+				_ = this.Converse(client, port, kind, remote.Address, token);
 				continue;
 			}
 
@@ -521,12 +521,12 @@ public sealed class DecoyPorts : IDisposable
 			// reading from it.
 			using (client)
 			{
-				var evidence = client.RemoteEndPoint as IPEndPoint;
+				var remoteEndPoint = client.RemoteEndPoint as IPEndPoint;
 				// Count and Enqueue are not atomic, so under concurrent accepts the queue can go
 				// slightly past MaxQueued; it stays roughly bounded.
-				if (evidence is not null && this.touches.Count < MaxQueued)
+				if (remoteEndPoint is not null && this.touches.Count < MaxQueued)
 				{
-					this.touches.Enqueue((port, evidence.Address, DateTimeOffset.UtcNow, null));
+					this.touches.Enqueue((port, remoteEndPoint.Address, DateTimeOffset.UtcNow, null));
 				}
 				else
 				{

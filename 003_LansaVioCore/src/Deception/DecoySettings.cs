@@ -98,51 +98,51 @@ public sealed record DecoySettings(bool Accounts, IReadOnlyList<string> AccountN
         }
         // Accounts default to on and files to off: a missing "accounts" keeps the one trap Default
         // turns on.
-        bool accounts = !value.TryGetProperty("accounts", out var a) || Boolean(a, "decoys.accounts");
+        bool accounts = !value.TryGetProperty("accounts", out var accountsElement) || Boolean(accountsElement, "decoys.accounts");
         // Which account names to decoy: the well-known bait when the setup names none.
-        IReadOnlyList<string> accountNames = value.TryGetProperty("account_names", out var an)
-            ? AccountNameList(an) : DefaultAccountNames;
-        bool files = value.TryGetProperty("files", out var f) && Boolean(f, "decoys.files");
+        IReadOnlyList<string> accountNames = value.TryGetProperty("account_names", out var accountNamesElement)
+            ? AccountNameList(accountNamesElement) : DefaultAccountNames;
+        bool files = value.TryGetProperty("files", out var filesElement) && Boolean(filesElement, "decoys.files");
         string? folder = null;
-        if (value.TryGetProperty("file_directory", out var d)) {
+        if (value.TryGetProperty("file_directory", out var directoryElement)) {
             // A non-string value becomes null here so it falls into the same error as an empty or
             // relative path.
-            folder = d.ValueKind == JsonValueKind.String ? d.GetString() : null;
+            folder = directoryElement.ValueKind == JsonValueKind.String ? directoryElement.GetString() : null;
             if (string.IsNullOrWhiteSpace(folder) || !Path.IsPathFullyQualified(folder) || folder.Length > 200)
                 throw new ArgumentException("decoys.file_directory must be an absolute path (at most 200 characters)");
             // Trimming the last separator keeps "/srv/bait/" and "/srv/bait" the same folder, but
             // a root like "C:\" is left as it is.
             folder = Path.TrimEndingDirectorySeparator(folder);
         }
-        var ignore = value.TryGetProperty("ignore_programs", out var ip) ? IgnoreList(ip) : Array.Empty<string>();
+        var ignore = value.TryGetProperty("ignore_programs", out var ignoreElement) ? IgnoreList(ignoreElement) : Array.Empty<string>();
         // Ports are read before banners and credentials because both are checked against this
         // sorted, de-duplicated list.
-        var ports = value.TryGetProperty("ports", out var p) ? PortList(p) : Array.Empty<int>();
+        var ports = value.TryGetProperty("ports", out var portsElement) ? PortList(portsElement) : Array.Empty<int>();
         var banners = new SortedDictionary<int, string>();
-        if (value.TryGetProperty("banners", out var bn)) {
-            if (bn.ValueKind != JsonValueKind.Object)
+        if (value.TryGetProperty("banners", out var bannersElement)) {
+            if (bannersElement.ValueKind != JsonValueKind.Object)
                 throw new ArgumentException("decoys.banners must map decoy ports to a greeting, like {\"2222\": \"ssh\"}");
-            foreach (var property in bn.EnumerateObject()) {
+            foreach (var property in bannersElement.EnumerateObject()) {
                 // A non-string greeting becomes "" so it fails the kind check below with the kind
                 // message rather than crashing.
                 string kind = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString()! : "";
                 // NumberStyles.None refuses signs, spaces and leading "+", so " 2222" or "+2222"
                 // is not taken as port 2222.
-                if (!int.TryParse(property.Name, NumberStyles.None, CultureInfo.InvariantCulture, out int banned)
-                    || !ports.Contains(banned))
+                if (!int.TryParse(property.Name, NumberStyles.None, CultureInfo.InvariantCulture, out int bannerPort)
+                    || !ports.Contains(bannerPort))
                     throw new ArgumentException($"decoys.banners.{Printable(property.Name)} must be one of the ports in decoys.ports");
                 if (!BannerKinds.Contains(kind, StringComparer.Ordinal))
-                    throw new ArgumentException($"decoys.banners.{banned} must be \"ssh\", \"ftp\", \"smtp\" or \"telnet\"");
+                    throw new ArgumentException($"decoys.banners.{bannerPort} must be \"ssh\", \"ftp\", \"smtp\" or \"telnet\"");
                 // JSON object keys may repeat; the last greeting for a port wins.
-                banners[banned] = kind;
+                banners[bannerPort] = kind;
             }
         }
         // A share name: 1 to 40 letters, digits, '-' or '_'.
         string? share = null;
         // false and null both mean no share, so a setup can switch the share off without deleting
         // the key.
-        if (value.TryGetProperty("share", out var sh) && sh.ValueKind is not (JsonValueKind.False or JsonValueKind.Null)) {
-            share = sh.ValueKind == JsonValueKind.String ? sh.GetString() : null;
+        if (value.TryGetProperty("share", out var shareElement) && shareElement.ValueKind is not (JsonValueKind.False or JsonValueKind.Null)) {
+            share = shareElement.ValueKind == JsonValueKind.String ? shareElement.GetString() : null;
             if (share is null || share.Length is < 1 or > 40 || !share.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_'))
                 throw new ArgumentException("decoys.share must be a share name of 1 to 40 letters, digits, '-' or '_' (or false)");
             // Checked after the name so a malformed name is reported first, even when files is
@@ -151,21 +151,21 @@ public sealed record DecoySettings(bool Accounts, IReadOnlyList<string> AccountN
                 throw new ArgumentException("decoys.share needs decoys.files: the share is the bait folder");
         }
         int? credentialPort = null;
-        if (value.TryGetProperty("credentials", out var cs) && cs.ValueKind is not (JsonValueKind.False or JsonValueKind.Null)) {
+        if (value.TryGetProperty("credentials", out var credentialsElement) && credentialsElement.ValueKind is not (JsonValueKind.False or JsonValueKind.Null)) {
             // TryGetInt32 refuses 22.5 or values past int range; the port must also be one of the
             // decoy ports so the login leads to a listener.
-            if (cs.ValueKind != JsonValueKind.Object || !cs.TryGetProperty("port", out var port)
-                || port.ValueKind != JsonValueKind.Number || !port.TryGetInt32(out int credential) || !ports.Contains(credential))
+            if (credentialsElement.ValueKind != JsonValueKind.Object || !credentialsElement.TryGetProperty("port", out var port)
+                || port.ValueKind != JsonValueKind.Number || !port.TryGetInt32(out int portNumber) || !ports.Contains(portNumber))
                 throw new ArgumentException("decoys.credentials must be {\"port\": N} with N one of the ports in decoys.ports");
             // Extra keys are checked only after the port is known valid, so a missing port gives
             // the port message.
-            foreach (var property in cs.EnumerateObject())
+            foreach (var property in credentialsElement.EnumerateObject())
                 if (property.Name is not ("_comment" or "port"))
                     throw new ArgumentException($"decoys.credentials.{property.Name} is not a known setting");
-            credentialPort = credential;
+            credentialPort = portNumber;
             // TryAdd keeps a greeting the setup chose for that port and only fills in ssh when
             // none was named; e.g. banners {"2222":"ftp"} stays ftp.
-            banners.TryAdd(credential, "ssh"); // the fake saved login points at an SSH listener
+            banners.TryAdd(portNumber, "ssh"); // the fake saved login points at an SSH listener
         }
         return new DecoySettings(accounts, accountNames, files, folder, ignore, ports) {
             Banners = banners, Share = share, CredentialPort = credentialPort,

@@ -92,13 +92,13 @@ public static class HoneyCredentials {
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(directory!, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
-        string next = path + ".lansavio-tmp";
+        string temporaryPath = path + ".lansavio-tmp";
         // The mode is narrowed after the temporary file is written and before the move, so the
         // file at the config path is only ever owner-readable.
-        File.WriteAllText(next, merged);
+        File.WriteAllText(temporaryPath, merged);
         if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(next, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-        File.Move(next, path, overwrite: true);
+            File.SetUnixFileMode(temporaryPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        File.Move(temporaryPath, path, overwrite: true);
         return block is not null? "fake saved SSH login written to " + path : "fake saved SSH login removed";
     }
 }

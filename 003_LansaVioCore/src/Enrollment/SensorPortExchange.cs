@@ -36,7 +36,7 @@ internal static class SensorPortExchange
 		string userAgent,
 		int maxAnswerBytes,
 		TimeSpan timeout,
-		string what,
+		string purpose,
 		CancellationToken stoppingToken)
 	{
 		using var deadline = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
@@ -86,7 +86,7 @@ internal static class SensorPortExchange
 			if (body.Length > maxAnswerBytes)
 			{
 				throw new CorrelationException(
-					"the " + what + " answer exceeds its byte cap");
+					"the " + purpose + " answer exceeds its byte cap");
 			}
 			// A Retry-After holding one non-negative integer is returned parsed.
 			var retryValues = head.Values("Retry-After");
@@ -103,7 +103,7 @@ internal static class SensorPortExchange
 		}
 		catch (OperationCanceledException) when (!stoppingToken.IsCancellationRequested)
 		{
-			throw new TimeoutException("the " + what + " exchange exceeded its deadline");
+			throw new TimeoutException("the " + purpose + " exchange exceeded its deadline");
 		}
 	}
 

@@ -93,15 +93,15 @@ public static class SensorSync
     /// Throws <see cref="SensorSyncException"/> when a peer refuses, the answer is malformed, or no peer answers the service.
     /// </summary>
     public static async Task<SensorSyncResult> SyncAsync(
-        CorrelationSettings settings, CorrelationTls tls, SensorSyncRequest have, string userAgent, CancellationToken token)
+        CorrelationSettings settings, CorrelationTls tls, SensorSyncRequest request, string userAgent, CancellationToken token)
     {
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentNullException.ThrowIfNull(tls);
-        ArgumentNullException.ThrowIfNull(have);
+        ArgumentNullException.ThrowIfNull(request);
         ArgumentException.ThrowIfNullOrEmpty(userAgent);
         settings.Validate();
 
-        var query = have.ToQuery();
+        var query = request.ToQuery();
         // An empty query sends the bare path with no trailing "?".
         var target = query.Length == 0 ? Path : Path + "?" + query;
 
@@ -483,9 +483,9 @@ public static class SensorSync
     private static List<RelayedList> ParsePublicLists(JsonElement lists)
     {
         // More than 32 relayed lists refuses the whole answer.
-        if (lists.ValueKind != JsonValueKind.Array || lists.GetArrayLength() > 32)
+        if (lists.ValueKind != JsonValueKind.Array || lists.GetArrayLength() > PublicThreatLists.MaxLists)
             throw new InvalidDataException(
-                "public_lists is not a list of at most " + 32.ToString(CultureInfo.InvariantCulture));
+                "public_lists is not a list of at most " + PublicThreatLists.MaxLists.ToString(CultureInfo.InvariantCulture));
         var result = new List<RelayedList>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var element in lists.EnumerateArray())

@@ -72,7 +72,7 @@ public sealed record SensorSyncRequest
 			// and capped at 32, the same limit TryPublicLists enforces.
 			List<string> held = lists.Where(static pair => PublicThreatLists.IsName(pair.Key) && PublicThreatLists.IsVersion(pair.Value))
 				.OrderBy(static pair => pair.Key, StringComparer.Ordinal)
-				.Take(32)
+				.Take(PublicThreatLists.MaxLists)
 				.Select(static pair => pair.Key + ":" + pair.Value)
 				.ToList();
 			// When a dictionary is given but nothing in it survives, "on" is sent so the public
@@ -101,19 +101,19 @@ public sealed record SensorSyncRequest
 
 		// The length cap is checked on the raw, still-escaped text, so escapes count toward the
 		// 1024.
-		if (query.Length > 1024)
+		if (query.Length > SensorSync.MaxQueryLength)
 		{
-			error = "the query is longer than " + 1024.ToString(CultureInfo.InvariantCulture) + " characters";
+			error = "the query is longer than " + SensorSync.MaxQueryLength.ToString(CultureInfo.InvariantCulture) + " characters";
 			return false;
 		}
 
 		HashSet<string> seen = new(StringComparer.Ordinal);
-		bool list = true;
+		bool wantsList = true;
 		long? version = null;
-		string? known = null;
+		string? listId = null;
 		string? signed = null;
 		DateTimeOffset? issued = null;
-		IReadOnlyDictionary<string, string>? held = null;
+		IReadOnlyDictionary<string, string>? publicLists = null;
 		// Empty segments such as "a=1&&b=2" or a trailing '&' are dropped rather than rejected.
 		foreach (string pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
 		{
@@ -156,7 +156,7 @@ public sealed record SensorSyncRequest
 						case "list":
 							if (value is "off" or "on")
 							{
-								list = value == "on";
+								wantsList = value == "on";
 								break;
 							}
 							error = name + " is not well formed";
@@ -175,7 +175,7 @@ public sealed record SensorSyncRequest
 						case "list_id":
 							if (ServerAddressListFormat.IsListId(value))
 							{
-								known = value;
+								listId = value;
 								break;
 							}
 							error = name + " is not well formed";
@@ -199,7 +199,7 @@ public sealed record SensorSyncRequest
 						case "public_lists":
 							if (TryPublicLists(value, out IReadOnlyDictionary<string, string> lists))
 							{
-								held = lists;
+								publicLists = lists;
 								break;
 							}
 							error = name + " is not well formed";
@@ -211,12 +211,12 @@ public sealed record SensorSyncRequest
 
 		request = new SensorSyncRequest
 		{
-			WantsList = list,
+			WantsList = wantsList,
 			ListVersion = version,
-			ListId = known,
+			ListId = listId,
 			LicenseId = signed,
 			LicenseIssued = issued,
-			PublicLists = held,
+			PublicLists = publicLists,
 		};
 		return true;
 	}
@@ -237,7 +237,7 @@ public sealed record SensorSyncRequest
 
 		string[] pairs = value.Split(',');
 		// More than 32 pairs is refused outright, not trimmed.
-		if (pairs.Length > 32)
+		if (pairs.Length > PublicThreatLists.MaxLists)
 		{
 			return false;
 		}

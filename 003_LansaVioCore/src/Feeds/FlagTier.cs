@@ -31,8 +31,8 @@ public static class FlagTier
         {
             return null;
         }
-        var address4 = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
-        return address4.ToString();
+        var unmapped = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
+        return unmapped.ToString();
     }
 
     /// <summary>

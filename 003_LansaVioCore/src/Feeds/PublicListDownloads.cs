@@ -15,10 +15,10 @@ public sealed class PublicListDownloads
     /// </summary>
     public const int MaxBytes = 4 * 1024 * 1024;
 
-    /// <summary>One public feed's own clock (0.13.0 M60).</summary>
+    /// <summary>One public feed's own clock.</summary>
     public static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(24);
     /// <summary>A random part spread over each refresh, so a hundred installations
-    /// do not fetch at the same second (M60).</summary>
+    /// do not fetch at the same second.</summary>
     public static readonly TimeSpan RefreshSpread = TimeSpan.FromHours(1);
     /// <summary>How long a downloaded list counts as fresh: the refresh interval
     /// less its spread.</summary>
@@ -42,7 +42,7 @@ public sealed class PublicListDownloads
         this.time = time ?? TimeProvider.System;
         System.IO.Directory.CreateDirectory(directory);
 
-        // The due date survives a restart (0.13.0 M62): when every list is on
+        // The due date survives a restart: when every list is on
         // disk, the next refresh is a refresh interval after the oldest one was
         // written, so a daemon that restarts often still downloads once a day.
         var files = PublicThreatLists.Sources.Select(source => new FileInfo(PathOf(source))).ToList();
@@ -172,7 +172,7 @@ public sealed class PublicListDownloads
         var error = errors.Count == 0 ? null : string.Join("; ", errors);
 
         // The next refresh is twenty-four hours and a random part away, so every
-        // installation draws a different moment. A pass with a failure is tried again in an hour (M60).
+        // installation draws a different moment. A pass with a failure is tried again in an hour.
         var previous = Volatile.Read(in schedule);
         // The jitter is drawn in whole seconds, from 0 up to 3599 for a one-hour spread.
         var jitter = TimeSpan.FromSeconds(Random.Shared.Next(0, (int)RefreshSpread.TotalSeconds));
@@ -252,8 +252,8 @@ public static class PublicThreatLists
     }
 
     /// <summary>
-    /// Check one list's text against the one parser and the only two refusals
-    /// (0.13.0 M54): more than a hundredth of the lines are unparsable, or the
+    /// Check one list's text against the one parser and the only two refusals:
+    /// more than a hundredth of the lines are unparsable, or the
     /// accepted count sits outside the expected range.
     /// </summary>
     public static ListValidation Check(ThreatListSource source, string text)

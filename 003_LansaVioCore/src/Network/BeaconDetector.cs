@@ -30,7 +30,7 @@ public sealed class BeaconDetector
     /// <summary>
     /// At most 24 open times are kept per key; only the newest six are used for timing.
     /// </summary>
-    private const int Window = 24;
+    private const int MaxOpensKept = 24;
     private readonly Dictionary<string, List<DateTimeOffset>> seen = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> reported = new(StringComparer.Ordinal);
     private readonly Func<string, bool> excluded;
@@ -87,7 +87,7 @@ public sealed class BeaconDetector
             return null;
         }
         opens.Add(at);
-        if (opens.Count > Window)
+        if (opens.Count > MaxOpensKept)
         {
             opens.RemoveAt(0);
         }
@@ -136,11 +136,11 @@ public sealed class BeaconDetector
         var text = interval.TotalMinutes >= 1
             ? Math.Round(interval.TotalMinutes, 1).ToString(CultureInfo.InvariantCulture) + " minutes"
             : interval.TotalSeconds.ToString(CultureInfo.InvariantCulture) + " seconds";
-        var who = Path.GetFileName(program);
+        var programName = Path.GetFileName(program);
         return new Detection(
             Category,
             Severity.Medium,
-            $"{who} keeps connecting to {address} port {remotePort} on a timer (about every {text}, {MinimumConnections} times in a row). "
+            $"{programName} keeps connecting to {address} port {remotePort} on a timer (about every {text}, {MinimumConnections} times in a row). "
             + "Malware checks in with its controller this way; if you do not know why this program talks to that address, look into it.",
             evidence: new Dictionary<string, object?>(StringComparer.Ordinal)
             {

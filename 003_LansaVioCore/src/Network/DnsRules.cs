@@ -9,8 +9,9 @@ namespace LansaVio.Core.Network;
 /// Under one registrable parent, a machine that starts looking up a stream of
 /// labels that are long and written like hex or base64, each one different, has
 /// nothing to ask: the names are how the answer gets back. The names themselves
-/// do not say which process asked - that is resolvelog.py's half - but whichever
-/// process asks, the behaviour is the same one this product reports.
+/// do not say which process asked - nor does LinuxDnsWatch, which supplies
+/// them - but whichever process asks, the behaviour is the same one this
+/// product reports.
 ///
 /// The rules do not know the suffix list, so a parent is the last two labels,
 /// and a name needs at least three labels before anyone may complain.
@@ -60,7 +61,7 @@ public sealed class DnsRules
     /// Look at one name a process asked for at a point in time, and say what it means.
     /// The caller supplies the time: the same replay gives the same alerts.
     /// </summary>
-    /// <param name="name">the name as resolvelog.py wrote it</param>
+    /// <param name="name">the name as LinuxDnsWatch saw it</param>
     public DnsFinding? Evaluate(string name, DateTimeOffset at)
     {
         ArgumentNullException.ThrowIfNull(name);
@@ -82,15 +83,15 @@ public sealed class DnsRules
         string parent = labels[^2] + "." + labels[^1];
         // The part before the parent is the one the data travels in; leading
         // underscores are protocol noise (_acme-challenge, _dmarc, _sip).
-        List<string> labelled = labels[..^2].Where(label => label.Length > 0 && label[0] != '_' && !label.StartsWith("xn--", StringComparison.Ordinal)).ToList();
+        List<string> dataLabels = labels[..^2].Where(label => label.Length > 0 && label[0] != '_' && !label.StartsWith("xn--", StringComparison.Ordinal)).ToList();
         // Empty labels (from ".." in the name) and punycode labels are already gone, so "longest"
         // and the encoded checks only see parts that could carry data.
-        int longest = labelled.Count == 0 ? 0 : labelled.Max(label => label.Length);
-        List<string> encoded = labelled.Where(IsEncoded).ToList();
-        bool thick = labelled.Any(IsLong) || lower.Length >= LongName;
+        int longest = dataLabels.Count == 0 ? 0 : dataLabels.Max(label => label.Length);
+        List<string> encoded = dataLabels.Where(IsEncoded).ToList();
+        bool tooLong = dataLabels.Any(IsLong) || lower.Length >= LongName;
         // Most names leave here without touching any state, so ordinary lookups never create an
         // entry under their parent.
-        if (encoded.Count == 0 && !thick) return null;
+        if (encoded.Count == 0 && !tooLong) return null;
 
         if (!encodedUnder.TryGetValue(parent, out Dictionary<string, DateTimeOffset>? seen))
         {
@@ -99,7 +100,7 @@ public sealed class DnsRules
         }
         // A long label is remembered even when it is not encoded-looking, so long plain parts also
         // count towards the tunnel burst.
-        List<string> remember = encoded.Concat(labelled.Where(IsLong)).Distinct(StringComparer.Ordinal).ToList();
+        List<string> remember = encoded.Concat(dataLabels.Where(IsLong)).Distinct(StringComparer.Ordinal).ToList();
         // Worked out before the timestamps are refreshed. Otherwise a name would always look like
         // one already seen, and it would never count as new.
         bool repeat = remember.Count > 0 && remember.All(seen.ContainsKey);
@@ -116,7 +117,7 @@ public sealed class DnsRules
         {
             return new DnsFinding("dns_tunnel", Severity.Medium, $"DNS: {seen.Count} lookups under {parent} within five minutes, each with a different encoded name. That is how data is carried out of a machine through DNS (DNS tunnelling), piece by piece.", parent, Evidence(parent, longest, seen.Count));
         }
-        if (thick && Once("long:" + parent, at))
+        if (tooLong && Once("long:" + parent, at))
         {
             return new DnsFinding("dns_long", Severity.Medium, $"DNS: this machine looked up a name under {parent} with a part of {longest} characters ({lower.Length} in all). Names that long are how data is carried out through DNS.", parent, Evidence(parent, longest, seen.Count));
         }
@@ -163,9 +164,9 @@ public sealed class DnsRules
         return label.Length >= LongLabel && label.All(char.IsAsciiLetterOrDigit);
     }
 
-    private static Dictionary<string, object> Evidence(string parent, int length, int different)
+    private static Dictionary<string, object> Evidence(string parent, int length, int distinctEncoded)
     {
-        return new(StringComparer.Ordinal) { ["domain"] = parent, ["longest_part"] = length, ["different_encoded_names"] = different, ["source"] = "dns" };
+        return new(StringComparer.Ordinal) { ["domain"] = parent, ["longest_part"] = length, ["different_encoded_names"] = distinctEncoded, ["source"] = "dns" };
     }
 
     private bool Once(string key, DateTimeOffset at)

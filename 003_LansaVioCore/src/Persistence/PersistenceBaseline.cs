@@ -74,8 +74,8 @@ public sealed class PersistenceBaseline
         {
             // Per-person places come and go with user accounts; their entries are
             // only compared once an earlier scan already held that place.
-            var trusted = previous.Values.Select(Place).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var provenPlaces = current.Values.Where(entry => entry.Kind == Marker).Select(entry => entry.Name).ToHashSet(StringComparer.Ordinal);
+            var knownPlaces = previous.Values.Select(Place).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var openedPlaces = current.Values.Where(entry => entry.Kind == Marker).Select(entry => entry.Name).ToHashSet(StringComparer.Ordinal);
             // Ordinal key order keeps the findings in the same order from run to run.
             foreach (var (key, entry) in current.OrderBy(pair => pair.Key, StringComparer.Ordinal))
             {
@@ -86,7 +86,7 @@ public sealed class PersistenceBaseline
                 // The marker key is built here by hand as "_scanned:" + place; it has to match
                 // Marker plus the ":" separator, or every marked place counts as newly opened on
                 // every scan.
-                if (provenPlaces.Contains(Place(entry)) && !previous.ContainsKey("_scanned:" + Place(entry)))
+                if (openedPlaces.Contains(Place(entry)) && !previous.ContainsKey("_scanned:" + Place(entry)))
                 {
                     // A place scanned now that the last scan could not open: its
                     // entries were already there, not added.
@@ -94,7 +94,7 @@ public sealed class PersistenceBaseline
                 }
                 // An account-bound entry in a place no earlier entry came from, such as a user
                 // profile first seen, is skipped rather than reported.
-                if (!trusted.Contains(Place(entry)) && AccountDependent(entry))
+                if (!knownPlaces.Contains(Place(entry)) && AccountDependent(entry))
                 {
                     continue;
                 }
@@ -164,7 +164,7 @@ public sealed class PersistenceBaseline
     public static Detection Finding(PersistenceEntry entry, PersistenceEntry? previous, DateTimeOffset at)
     {
         ArgumentNullException.ThrowIfNull(entry);
-        var (what, reference) = entry.Kind switch
+        var (what, technique) = entry.Kind switch
         {
             "task" => ("scheduled task", "T1053.005"),
             "service" => ("service", "T1543.003"),
@@ -208,7 +208,7 @@ public sealed class PersistenceBaseline
             ["kind"] = entry.Kind,
             ["name"] = entry.Name,
             ["command"] = entry.Command,
-            ["mitre_technique"] = reference,
+            ["mitre_technique"] = technique,
             ["vendor"] = entry.Vendor,
         };
         return new Detection(previous is null ? NewCategory : ChangedCategory, severity, summary,

@@ -192,26 +192,26 @@ public static class TextRules
         var raw = Math.Abs(value).ToString("R", CultureInfo.InvariantCulture);
         var exponent = 0;
         var mantissa = raw;
-        int e = raw.IndexOf('E', StringComparison.Ordinal);
-        if (e >= 0)
+        int exponentIndex = raw.IndexOf('E', StringComparison.Ordinal);
+        if (exponentIndex >= 0)
         {
-            mantissa = raw[..e];
-            exponent = int.Parse(raw[(e + 1)..], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            mantissa = raw[..exponentIndex];
+            exponent = int.Parse(raw[(exponentIndex + 1)..], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
         }
         int dot = mantissa.IndexOf('.', StringComparison.Ordinal);
         var whole = dot < 0 ? mantissa : mantissa[..dot];
         var fraction = dot < 0 ? string.Empty : mantissa[(dot + 1)..];
         var digits = whole + fraction;
-        // decimal_ is the count of digits before the point; for "1.5E-05" whole is "1", so
-        // decimal_ is -4.
-        var decimal_ = whole.Length + exponent;
+        // pointPosition is the count of digits before the point; for "1.5E-05" whole is "1", so
+        // pointPosition is -4.
+        var pointPosition = whole.Length + exponent;
         var leading = 0;
         while (leading < digits.Length && digits[leading] == '0')
         {
             leading++;
         }
         digits = digits[leading..];
-        decimal_ -= leading;
+        pointPosition -= leading;
         digits = digits.TrimEnd('0');
         var sign = negative ? "-" : string.Empty;
         if (digits.Length == 0)
@@ -221,23 +221,23 @@ public static class TextRules
         string body;
         // Below -4 or above 16 it switches to an exponent of at least two digits; for example
         // 1.5e-5 gives "1.5e-05".
-        if (decimal_ <= -4 || decimal_ > 16)
+        if (pointPosition <= -4 || pointPosition > 16)
         {
-            var mantissaExponent = decimal_ - 1;
+            var mantissaExponent = pointPosition - 1;
             body = digits[..1] + (digits.Length > 1 ? "." + digits[1..] : string.Empty) + "e" +
                 (mantissaExponent < 0 ? "-" : "+") + Math.Abs(mantissaExponent).ToString(CultureInfo.InvariantCulture).PadLeft(2, '0');
         }
-        else if (decimal_ <= 0)
+        else if (pointPosition <= 0)
         {
-            body = "0." + new string('0', -decimal_) + digits;
+            body = "0." + new string('0', -pointPosition) + digits;
         }
-        else if (decimal_ >= digits.Length)
+        else if (pointPosition >= digits.Length)
         {
-            body = digits + new string('0', decimal_ - digits.Length) + ".0";
+            body = digits + new string('0', pointPosition - digits.Length) + ".0";
         }
         else
         {
-            body = digits[..decimal_] + "." + digits[decimal_..];
+            body = digits[..pointPosition] + "." + digits[pointPosition..];
         }
         return sign + body;
     }

@@ -44,12 +44,12 @@ public static class FindingNotices
         var since = lastSeen ?? now - FirstLook;
         // Findings are sorted newest first, so this is the newest time the preview covers,
         // returned even when nothing is new so the caller can move lastSeen forward.
-        var wasCovered = findings[0].Utc;
+        var newestListed = findings[0].Utc;
 
         var notable = findings
             .Where(finding => finding.Utc > since && Rank(finding.Severity) >= Rank("medium"))
             .ToList();
-        if (notable.Count == 0) return new FindingNotice(0, false, "", "", wasCovered);
+        if (notable.Count == 0) return new FindingNotice(0, false, "", "", newestListed);
 
         // Severity wins first, then recency: a two-hour-old critical outranks a fresh high.
         var serious = notable.OrderByDescending(finding => Rank(finding.Severity))
@@ -57,7 +57,7 @@ public static class FindingNotices
         // AtLeast looks at every listed finding, not just notable ones: 20 listed, all newer than
         // `since`, means older unseen ones may have dropped out of the preview.
         var allNew = findings.Count >= ListedLimit && findings.All(finding => finding.Utc > since);
-        return new FindingNotice(notable.Count, allNew, serious.Severity, serious.Summary, wasCovered);
+        return new FindingNotice(notable.Count, allNew, serious.Severity, serious.Summary, newestListed);
     }
 
     // The balloon text: one line, at most 250 characters.

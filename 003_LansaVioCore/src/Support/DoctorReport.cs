@@ -22,10 +22,10 @@ public sealed record DoctorCheck(string Id, DoctorStatus Status, string Message,
     {
         // Ids up to 18 characters line the messages up in one column; a longer id pushes its
         // message right.
-        string position = Id.PadRight(18);
+        string paddedId = Id.PadRight(18);
         // The fix is shown only for warnings and failures; a fix on a pass or skip stays in the
         // JSON alone.
-        return Wire(Status) + "  " + position + " " + Message + (Fix is not null && Fix.Length > 0 && Status is DoctorStatus.Warn or DoctorStatus.Fail ? " Fix: " + Fix : "");
+        return Wire(Status) + "  " + paddedId + " " + Message + (Fix is not null && Fix.Length > 0 && Status is DoctorStatus.Warn or DoctorStatus.Fail ? " Fix: " + Fix : "");
     }
 }
 

@@ -20,7 +20,7 @@ namespace LansaVio.Core.Support;
 /// </remarks>
 public static class SecretRedactor
 {
-    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
 
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
@@ -30,40 +30,40 @@ public static class SecretRedactor
 
     // A whole private key block; an unterminated one runs to the end of the text.
     private static readonly Regex PrivateKey = new(
-        @"-----BEGIN ([A-Z0-9 ]*)PRIVATE KEY-----[\s\S]*?(?:-----END \1PRIVATE KEY-----|\z)", Options, Limit);
+        @"-----BEGIN ([A-Z0-9 ]*)PRIVATE KEY-----[\s\S]*?(?:-----END \1PRIVATE KEY-----|\z)", Options, MatchTimeout);
 
     // The secret part of a webhook address: what follows the provider's fixed prefix.
     private static readonly Regex WebhookPath = new(
         @"((?:hooks\.slack\.com/services|discord(?:app)?\.com/api/webhooks|\.webhook\.office\.com/webhookb2)/)([^\s""'<>]+)",
-        Options, Limit);
+        Options, MatchTimeout);
 
     // The password in scheme://user:password@host.
-    private static readonly Regex UrlPassword = new(@"(\b[a-z][a-z0-9+.\-]*://[^/\s:@""']+:)([^@\s/""']+)(?=@)", Options, Limit);
+    private static readonly Regex UrlPassword = new(@"(\b[a-z][a-z0-9+.\-]*://[^/\s:@""']+:)([^@\s/""']+)(?=@)", Options, MatchTimeout);
 
     // An Authorization header's value, with the scheme word kept.
     private static readonly Regex AuthorizationValue = new(
         @"(\b(?:proxy-)?authorization""?\s*[:=]\s*""?(?:(?:bearer|basic|digest|negotiate|ntlm|token)\s+)?)([^\s""'][^\r\n""']*)",
-        Options, Limit);
+        Options, MatchTimeout);
 
     // A scheme's credential anywhere: a token68 of eight or more characters with a digit or a
     // symbol in it, so "Basic authentication" is left alone.
     private static readonly Regex SchemeCredential = new(
-        @"(\b(?:bearer|basic|digest|negotiate|ntlm)\s+)((?=[a-z0-9\-._~+/]*[0-9\-._~+/])[a-z0-9\-._~+/]{8,}=*)", Options, Limit);
+        @"(\b(?:bearer|basic|digest|negotiate|ntlm)\s+)((?=[a-z0-9\-._~+/]*[0-9\-._~+/])[a-z0-9\-._~+/]{8,}=*)", Options, MatchTimeout);
 
     private static readonly Regex JsonWebToken = new(
-        @"\beyJ[a-z0-9_\-]{5,}\.eyJ[a-z0-9_\-]{5,}\.[a-z0-9_\-]{5,}", Options, Limit);
+        @"\beyJ[a-z0-9_\-]{5,}\.eyJ[a-z0-9_\-]{5,}\.[a-z0-9_\-]{5,}", Options, MatchTimeout);
 
     // A Telegram bot token (digits, a colon, then the secret), in a bot URL or alone.
-    private static readonly Regex TelegramToken = new(@"(\b(?:bot)?)(\d{6,12}:[a-z0-9_\-]{30,})", Options, Limit);
+    private static readonly Regex TelegramToken = new(@"(\b(?:bot)?)(\d{6,12}:[a-z0-9_\-]{30,})", Options, MatchTimeout);
 
     // name=value, name: value, "name": "value" inside a line.
     private static readonly Regex InlineSetting = new(
-        "(\"?(" + SecretNamePattern + ")\"?\\s*[:=]\\s*)(\"[^\"]*\"|'[^']*'|[^\\s,;&\"'}\\]]+)", Options, Limit);
+        "(\"?(" + SecretNamePattern + ")\"?\\s*[:=]\\s*)(\"[^\"]*\"|'[^']*'|[^\\s,;&\"'}\\]]+)", Options, MatchTimeout);
 
     // A line that is one setting: the whole rest of the line is its value, spaces included.
     private static readonly Regex SettingLine = new(
         "^([ \\t]*\"?(" + SecretNamePattern + ")\"?[ \\t]*[:=][ \\t]*)(\\S.*?)[ \\t]*\\r?$",
-        Options | RegexOptions.Multiline, Limit);
+        Options | RegexOptions.Multiline, MatchTimeout);
 
     private static readonly JsonReaderOptions ReaderOptions =
         new() { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
@@ -128,7 +128,7 @@ public static class SecretRedactor
         byte[] utf8 = Encoding.UTF8.GetBytes(text);
         var reader = new Utf8JsonReader(utf8, ReaderOptions);
         var edits = new List<(int Start, int End, string Value)>();
-        bool named = false;
+        bool underSecretName = false;
         int secretDepth = -1;
         int count = 0;
         while (reader.Read())
@@ -137,11 +137,11 @@ public static class SecretRedactor
             {
                 case JsonTokenType.PropertyName:
                     // Inside a secret object or list every leaf is secret; names there decide nothing.
-                    named = secretDepth < 0 && IsSecretName(reader.GetString()!);
+                    underSecretName = secretDepth < 0 && IsSecretName(reader.GetString()!);
                     break;
                 case JsonTokenType.StartObject or JsonTokenType.StartArray:
-                    if (named) secretDepth = reader.CurrentDepth;
-                    named = false;
+                    if (underSecretName) secretDepth = reader.CurrentDepth;
+                    underSecretName = false;
                     break;
                 case JsonTokenType.EndObject or JsonTokenType.EndArray:
                     if (secretDepth == reader.CurrentDepth) secretDepth = -1;
@@ -150,8 +150,8 @@ public static class SecretRedactor
                     string value = reader.TokenType == JsonTokenType.String
                         ? reader.GetString()!
                         : Encoding.UTF8.GetString(reader.ValueSpan);
-                    bool secret = named || secretDepth >= 0;
-                    named = false;
+                    bool secret = underSecretName || secretDepth >= 0;
+                    underSecretName = false;
                     // A number under a secret name becomes the marker's string; any other number
                     // stays as it was, since no shape is a bare number.
                     string replaced = secret ? Marker(value.Length) : RedactShapes(value);
@@ -164,7 +164,7 @@ public static class SecretRedactor
 
                     break;
                 default:
-                    named = false;
+                    underSecretName = false;
                     break;
             }
         }
@@ -185,7 +185,7 @@ public static class SecretRedactor
     }
 
     private static bool IsSecretName(string name) =>
-        Regex.IsMatch(name, "^" + SecretNamePattern + "$", Options, Limit) && !Keep(name);
+        Regex.IsMatch(name, "^" + SecretNamePattern + "$", Options, MatchTimeout) && !Keep(name);
 
     // password_file, tls_key_path, secrets_dir: where a secret is kept, not the secret.
     private static bool Keep(string name) =>

@@ -34,15 +34,15 @@ public static class TlsProbe
         TimeSpan timeout, CancellationToken token)
     {
         ArgumentException.ThrowIfNullOrEmpty(host);
-        using var probe = CancellationTokenSource.CreateLinkedTokenSource(token);
-        probe.CancelAfter(timeout);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+        deadline.CancelAfter(timeout);
         using var client = new TcpClient();
 
         try
         {
             // Brackets are stripped so an IPv6 literal written as "[::1]" connects and is sent as
             // a bare address.
-            await client.ConnectAsync(host.Trim('[', ']'), port, probe.Token).ConfigureAwait(false);
+            await client.ConnectAsync(host.Trim('[', ']'), port, deadline.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
@@ -103,7 +103,7 @@ public static class TlsProbe
 
                 // The same linked token bounds the handshake, so the timeout covers connect and
                 // handshake together rather than each separately.
-                await ssl.AuthenticateAsClientAsync(options, probe.Token).ConfigureAwait(false);
+                await ssl.AuthenticateAsClientAsync(options, deadline.Token).ConfigureAwait(false);
 
                 return new TlsProbeResult
                 {

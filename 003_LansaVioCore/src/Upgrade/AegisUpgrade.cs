@@ -567,7 +567,7 @@ public static class AegisUpgrade {
             bool changedRules = false;
             // Only explicit rules are read (inherited excluded), so rules a child inherits from
             // the root change once, at the root.
-            foreach (FileSystemAccessRule rule in security.GetAccessRules(true, false, typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>())
+            foreach (FileSystemAccessRule rule in security.GetAccessRules(true, false, typeof(SecurityIdentifier)))
             {
                 if (rule.IdentityReference is SecurityIdentifier sid && sid.Equals(from))
                 {
@@ -819,7 +819,7 @@ public static class AegisUpgrade {
             int width;
             if (lead == '\\')
             {
-                width = index + 1 < raw.Length && raw[index + 1] == (byte)'u' ? "\\uXXXX".Length : 2;
+                width = index + 1 < raw.Length && raw[index + 1] == 'u' ? "\\uXXXX".Length : 2;
             }
             else if (lead < 0x80)
             {
@@ -851,7 +851,7 @@ public static class AegisUpgrade {
             }
 
             // Both halves of a surrogate pair start at the same raw byte.
-            for (int index2 = 0; index2 < produced; index2++)
+            for (int half = 0; half < produced; half++)
             {
                 offsets[characters++] = index;
             }
