@@ -93,7 +93,7 @@ public sealed class AgentConfiguration
                     throw new ArgumentException($"{property.Name} is not a known setting");
 
             // A disabled correlation section is a local-only sensor, like no section at all.
-            var section = root.TryGetProperty("correlation", out var c) ? CorrelationSettings.FromJson(c) : null;
+            var section = root.TryGetProperty("correlation", out var correlationJson) ? CorrelationSettings.FromJson(correlationJson) : null;
             var stateDirectory = Text(root, "state_dir") ?? DeferredEnrollment.DefaultStateDirectory(fullPath);
             if (!System.IO.Path.IsPathFullyQualified(stateDirectory))
                 throw new ArgumentException("state_dir must be an absolute path");
@@ -122,12 +122,12 @@ public sealed class AgentConfiguration
                 ThreatFeeds = Feeds(root),
                 LocalFindings = Boolean(root, "local_findings", false),
                 KernelTelemetry = Boolean(root, "kernel_telemetry", true),
-                Linux = root.TryGetProperty("linux", out var l) ? LinuxSourceSettings.FromJson(l) : null,
+                Linux = root.TryGetProperty("linux", out var linuxJson) ? LinuxSourceSettings.FromJson(linuxJson) : null,
                 Correlation = correlation,
-                Response = root.TryGetProperty("response", out var r) ? ResponseSettings.FromJson(r) : null,
-                Alerts = root.TryGetProperty("alerts", out var a) ? AlertSettings.FromJson(a) : null,
-                Decoys = root.TryGetProperty("decoys", out var d) ? DecoySettings.FromJson(d) : DecoySettings.Default,
-                ServerWatch = root.TryGetProperty("server_watch", out var w) ? Watch(w, sensorId) : null,
+                Response = root.TryGetProperty("response", out var responseJson) ? ResponseSettings.FromJson(responseJson) : null,
+                Alerts = root.TryGetProperty("alerts", out var alertsJson) ? AlertSettings.FromJson(alertsJson) : null,
+                Decoys = root.TryGetProperty("decoys", out var decoysJson) ? DecoySettings.FromJson(decoysJson) : DecoySettings.Default,
+                ServerWatch = root.TryGetProperty("server_watch", out var serverWatchJson) ? Watch(serverWatchJson, sensorId) : null,
                 SshCommand = sshCommand,
                 TunnelLocalPort = tunnelPort,
                 HeartbeatCommand = Command(root, "heartbeat_command"),

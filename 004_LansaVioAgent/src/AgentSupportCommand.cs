@@ -196,16 +196,16 @@ internal static class AgentSupportCommand
         "                          --include-findings, since they can name users and addresses)",
     ];
 
-    private static int ParseSnapshotLimit(string value)
+    private static int ParseFindingsLimit(string value)
     {
         // NumberStyles.None refuses signs, spaces and separators, so "+5" or " 5" are rejected
         // rather than read as 5.
-        if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var count) && count >= 1 && count <= 10000)
+        if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var count) && count >= 1 && count <= SensorSupportBundle.MaxFindings)
         {
             return count;
         }
         throw new ArgumentException(
-            $"--include-findings must be a number from 1 to {10000.ToString(CultureInfo.InvariantCulture)}");
+            $"--include-findings must be a number from 1 to {SensorSupportBundle.MaxFindings.ToString(CultureInfo.InvariantCulture)}");
     }
 
     /// <returns>The exit code doctor computed; otherwise 0 with everything written.</returns>
@@ -262,14 +262,14 @@ internal static class AgentSupportCommand
         }
         // Zero means the bundle holds no findings; a positive count comes only from the bounded
         // parse.
-        var snapshot = 0;
-        if (options.TryGetValue("--include-findings", out var rawSnapshot))
+        var includeFindings = 0;
+        if (options.TryGetValue("--include-findings", out var rawIncludeFindings))
         {
-            snapshot = ParseSnapshotLimit(rawSnapshot);
+            includeFindings = ParseFindingsLimit(rawIncludeFindings);
         }
         // The bundle uses the default options, so it never pins a fingerprint, even though doctor
         // can.
-        var bundle = await SensorSupportBundle.BuildAsync(layout, new SensorSupportOptions(), snapshot, CancellationToken.None).ConfigureAwait(false);
+        var bundle = await SensorSupportBundle.BuildAsync(layout, new SensorSupportOptions(), includeFindings, CancellationToken.None).ConfigureAwait(false);
         var zipPath = bundle.Save(options.GetValueOrDefault("--out") ?? SupportBundle.DefaultPath("lansavio-agent", bundle.Created));
         await output.WriteAsync(bundle.Describe(zipPath)).ConfigureAwait(false);
         return 0;

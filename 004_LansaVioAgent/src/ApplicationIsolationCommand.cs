@@ -192,12 +192,12 @@ public static class ApplicationIsolationCommand
         // This reparses the shared status document so that "enforced" and "problems" can be
         // overwritten. The stored form judges only the statuses. Here, load errors, an unknown id
         // and --program/--sha256 mismatches also make the answer not enforced.
-        var json = JsonSerializer.Deserialize<System.Collections.Generic.SortedDictionary<string, JsonElement>>(
+        var statusDocument = JsonSerializer.Deserialize<System.Collections.Generic.SortedDictionary<string, JsonElement>>(
             ApplicationIsolationStore.StatusJson(shown, enforced ? "enforced" : "NOT enforced", DateTimeOffset.UtcNow));
-        json!["enforced"] = JsonSerializer.SerializeToElement(enforced);
-        json["problems"] = JsonSerializer.SerializeToElement(problems);
-        json["checkedBy"] = JsonSerializer.SerializeToElement("lansavio-agent " + Program.Version + " isolation status");
-        output.WriteLine(JsonSerializer.Serialize(json, new JsonSerializerOptions { WriteIndented = true }));
+        statusDocument!["enforced"] = JsonSerializer.SerializeToElement(enforced);
+        statusDocument["problems"] = JsonSerializer.SerializeToElement(problems);
+        statusDocument["checkedBy"] = JsonSerializer.SerializeToElement("lansavio-agent " + Program.Version + " isolation status");
+        output.WriteLine(JsonSerializer.Serialize(statusDocument, new JsonSerializerOptions { WriteIndented = true }));
         return enforced ? 0 : NotEnforced;
     }
 

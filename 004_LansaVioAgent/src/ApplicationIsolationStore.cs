@@ -39,11 +39,11 @@ public sealed class ApplicationIsolationStore
         FileSystemRights.WriteAttributes | FileSystemRights.Delete |
         FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
 
-    readonly Func<ApplicationIsolationStore, string?> trust;
+    readonly Func<ApplicationIsolationStore, string?> refusalOf;
     readonly bool protect;
     public ApplicationIsolationStore(
         string? directory = null,
-        Func<ApplicationIsolationStore, string?>? trust = null,
+        Func<ApplicationIsolationStore, string?>? refusalOf = null,
         bool protect = true)
     {
         this.protect = protect;
@@ -52,7 +52,7 @@ public sealed class ApplicationIsolationStore
         Directory = directory ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "LansaVio", "isolation");
-        this.trust = trust ?? AclRefusal;
+        this.refusalOf = refusalOf ?? AclRefusal;
     }
 
     public string Directory { get; }
@@ -70,7 +70,7 @@ public sealed class ApplicationIsolationStore
             return ApplicationIsolationPolicy.Empty;
         }
         // Trust is checked before any byte is read, so a file others could change is never parsed.
-        var refusal = trust(this);
+        var refusal = refusalOf(this);
         if (refusal is not null)
         {
             throw new BlockExecutorException(refusal + ", so it is not trusted");

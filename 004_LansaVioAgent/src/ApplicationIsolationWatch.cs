@@ -21,7 +21,7 @@ public sealed class ApplicationIsolationWatch
     /// Volatile because the query task writes this and the timer thread reads it.
     /// </summary>
     private volatile IsolationReport? current;
-    private string? reported;
+    private string? lastState;
 
     public ApplicationIsolationWatch(Func<CancellationToken, Task<IsolationReport>> query, TimeSpan? every = null)
     {
@@ -73,7 +73,7 @@ public sealed class ApplicationIsolationWatch
     public Detection? TakeFinding()
     {
         var report = this.current;
-        // An unknown answer leaves reported unchanged, so a loss seen before and after an unknown
+        // An unknown answer leaves lastState unchanged, so a loss seen before and after an unknown
         // spell is said only once.
         if (report is null || report.State == "unknown")
         {
@@ -82,16 +82,16 @@ public sealed class ApplicationIsolationWatch
 
         if (report.State != "not_enforced")
         {
-            this.reported = report.State;    // seen enforced (or disabled on purpose): the next loss is new and reported
+            this.lastState = report.State;    // seen enforced (or disabled on purpose): the next loss is new and reported
             return null;
         }
 
-        if (this.reported == "not_enforced")
+        if (this.lastState == "not_enforced")
         {
             return null;
         }
 
-        this.reported = "not_enforced";
+        this.lastState = "not_enforced";
         // The detail is clipped to its first 300 characters.
         var detail = report.Detail.Length <= 300 ? report.Detail : report.Detail[..300];
         return new Detection(

@@ -188,10 +188,10 @@ public sealed partial class CertificateRenewer
         // configured gets 30 days, but a 30-day certificate gets 10. When notAfter is not after
         // notBefore, the window is zero or negative, so the certificate is due only from its
         // expiry on.
-        var most = (notAfter - notBefore) / 3;
-        if (window > most)
+        var thirdOfValidity = (notAfter - notBefore) / 3;
+        if (window > thirdOfValidity)
         {
-            window = most;
+            window = thirdOfValidity;
         }
     
         // The boundary itself counts as due. An expired certificate gives a negative remainder and
@@ -204,15 +204,15 @@ public sealed partial class CertificateRenewer
     {
         // FirstBackoff times 2^(failures-1): 1 failure waits 5 min, 3 wait 20, 7 wait 320. From 8
         // on it is capped at 6 h. Zero or negative failures also give 5 min.
-        var d = FirstBackoff;
+        var wait = FirstBackoff;
         // The loop stops once the cap is reached, so a huge failure count neither loops long nor
         // overflows.
-        for (var i = 1; i < failures && d < MaxBackoff; i++)
+        for (var i = 1; i < failures && wait < MaxBackoff; i++)
         {
-            d += d;
+            wait += wait;
         }
 
-        return d < MaxBackoff ? d : MaxBackoff;
+        return wait < MaxBackoff ? wait : MaxBackoff;
     }
 
     /// <summary>
@@ -240,13 +240,13 @@ public sealed partial class CertificateRenewer
         var holdsSince = new DateTimeOffset(current.NotBefore.ToUniversalTime(), TimeSpan.Zero);
         var holdsUntil = new DateTimeOffset(current.NotAfter.ToUniversalTime(), TimeSpan.Zero);
         // A certificate with upgrade identity is due at once, whatever its dates.
-        var built = AegisUpgrade.CarriesAegisIdentity(current);
+        var carriesUpgradeIdentity = AegisUpgrade.CarriesAegisIdentity(current);
         lock (this.gate)
         {
             this.notBefore = holdsSince;
             this.notAfter = holdsUntil;
-            this.upgradePending = built;
-            if (!built && !IsDue(holdsSince, holdsUntil, now, this.RenewBeforeDays))
+            this.upgradePending = carriesUpgradeIdentity;
+            if (!carriesUpgradeIdentity && !IsDue(holdsSince, holdsUntil, now, this.RenewBeforeDays))
             {
                 return;
             }
@@ -342,9 +342,9 @@ public sealed partial class CertificateRenewer
 
         // The whole document goes to a .tmp file first and is then moved over the state file. A
         // failure while writing touches only the .tmp.
-        var swap = this.statePath + ".tmp";
-        File.WriteAllBytes(swap, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(document, Compact));
-        File.Move(swap, this.statePath, overwrite: true);
+        var temporaryPath = this.statePath + ".tmp";
+        File.WriteAllBytes(temporaryPath, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(document, Compact));
+        File.Move(temporaryPath, this.statePath, overwrite: true);
     }
 
     private static DateTimeOffset? Time(System.Text.Json.JsonElement root, string name)
@@ -388,7 +388,7 @@ public sealed partial class CertificateRenewer
             {
                 state = this.upgradePending
                     ? "due"
-                    : this.notBefore is { } start && this.notAfter is { } end2 && IsDue(start, end2, now, this.RenewBeforeDays)
+                    : this.notBefore is { } start && this.notAfter is { } expiry && IsDue(start, expiry, now, this.RenewBeforeDays)
                         ? "due"
                         : "ok";
             }

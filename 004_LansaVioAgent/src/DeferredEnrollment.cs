@@ -197,17 +197,17 @@ public sealed partial class DeferredEnrollment
         }
         // state_dir is read from the raw JSON, before loading, so that a link left by an earlier
         // service enrollment can refuse the request.
-        var enrolledAlready = node["state_dir"] is null
+        var stateDirectory = node["state_dir"] is null
             ? DefaultStateDirectory(path)
             : Text(node["state_dir"]) ?? throw new ArgumentException("state_dir must be a non-empty string");
-        if (!Path.IsPathFullyQualified(enrolledAlready))
+        if (!Path.IsPathFullyQualified(stateDirectory))
         {
             throw new ArgumentException("state_dir must be an absolute path");
         }
-        if (File.Exists(Path.Combine(enrolledAlready, EnrolledFileName)))
+        if (File.Exists(Path.Combine(stateDirectory, EnrolledFileName)))
         {
             throw new ArgumentException("this sensor was enrolled by its service already (" +
-                Path.Combine(enrolledAlready, EnrolledFileName) + "); to enroll it again, run lansavio-agent enroll without --defer");
+                Path.Combine(stateDirectory, EnrolledFileName) + "); to enroll it again, run lansavio-agent enroll without --defer");
         }
         var existing = Text(node["sensor_id"]);
         var sensorId = request.SensorId ?? existing ??
@@ -231,12 +231,12 @@ public sealed partial class DeferredEnrollment
             }
             File.WriteAllText(path, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
-        AgentConfiguration checked_;
+        AgentConfiguration loadedConfiguration;
         try
         {
             // Loading the rewritten file checks the whole configuration, not just the sensor id;
             // the request is written only if it passes.
-            checked_ = AgentConfiguration.Load(path);
+            loadedConfiguration = AgentConfiguration.Load(path);
         }
         catch (Exception exception) when (exception is ArgumentException or JsonException or IOException)
         {
@@ -246,9 +246,9 @@ public sealed partial class DeferredEnrollment
             else if (sensorChanged) File.Delete(path);
             throw;
         }
-        Directory.CreateDirectory(checked_.StateDirectory);
+        Directory.CreateDirectory(loadedConfiguration.StateDirectory);
         PrivateFiles.CreateDirectory(PrivateDirectory(path));
-        var requestPath = Path.Combine(checked_.StateDirectory, PendingFileName);
+        var requestPath = Path.Combine(loadedConfiguration.StateDirectory, PendingFileName);
         // The random id ties the status file to this request, and created_utc lets the service
         // tell whether a saved link answers this request or an earlier one.
         var record = new SortedDictionary<string, object?>(StringComparer.Ordinal)
@@ -264,7 +264,7 @@ public sealed partial class DeferredEnrollment
         PrivateFiles.WriteAtomic(requestPath, JsonSerializer.SerializeToUtf8Bytes(record, Compact));
         // These are removed only after the new request is on disk: an old failed request or status
         // would otherwise make the service report a failure for this new request.
-        foreach (var stale in new[] { requestPath + FailedSuffix, Path.Combine(checked_.StateDirectory, StatusFileName) })
+        foreach (var stale in new[] { requestPath + FailedSuffix, Path.Combine(loadedConfiguration.StateDirectory, StatusFileName) })
         {
             if (File.Exists(stale)) File.Delete(stale);
         }

@@ -167,6 +167,6 @@ public static class FindingsChain
     /// Chain head shown on the heartbeat: "seq-hash16" (the first 16 characters
     /// of the hash, or the whole hash when shorter).
     /// </summary>
-    public static string? HeartbeatValue(long seq, string head) =>
-        seq.ToString(System.Globalization.CultureInfo.InvariantCulture) + "-" + (head.Length >= 16 ? head[..16] : head);
+    public static string? HeartbeatValue(long seq, string hash) =>
+        seq.ToString(System.Globalization.CultureInfo.InvariantCulture) + "-" + (hash.Length >= 16 ? hash[..16] : hash);
 }

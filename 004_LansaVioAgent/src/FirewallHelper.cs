@@ -196,11 +196,11 @@ public sealed class FirewallHelperClient : IBlockExecutor, IBlockExecutorFeature
         {
             return FirewallHelperSessions.Parse(detail);
         }
-        catch (FormatException bad)
+        catch (FormatException ex)
         {
             // Parse errors are rethrown as BlockExecutorException so that callers catch one
             // exception type for every helper failure.
-            throw new BlockExecutorException(bad.Message);
+            throw new BlockExecutorException(ex.Message);
         }
     }
 
@@ -282,13 +282,13 @@ public sealed class FirewallHelperClient : IBlockExecutor, IBlockExecutorFeature
             owner = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier))
                 as SecurityIdentifier;
         }
-        catch (Exception fault) when (fault is UnauthorizedAccessException
+        catch (Exception ex) when (ex is UnauthorizedAccessException
             or IOException or InvalidOperationException)
         {
             // A pipe that cannot be checked is not a pipe to read from.
             throw new BlockExecutorException(
                 "the firewall helper's pipe cannot be checked ("
-                + fault.GetType().Name + "): not used");
+                + ex.GetType().Name + "): not used");
         }
         // A null owner is rejected. So is any owner outside trustedOwners, including an empty
         // collection passed in by the caller.
@@ -347,14 +347,14 @@ public sealed class FirewallHelperClient : IBlockExecutor, IBlockExecutorFeature
                 "the firewall helper did not answer within "
                 + AnswerLimit.TotalSeconds + " seconds");
         }
-        catch (FormatException bad)
+        catch (FormatException ex)
         {
-            throw new BlockExecutorException(bad.Message);
+            throw new BlockExecutorException(ex.Message);
         }
-        catch (IOException broken)
+        catch (IOException ex)
         {
             throw new BlockExecutorException(
-                "the link to the firewall helper broke: " + broken.Message);
+                "the link to the firewall helper broke: " + ex.Message);
         }
     }
 }

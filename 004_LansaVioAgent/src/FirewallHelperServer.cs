@@ -406,9 +406,9 @@ public sealed class FirewallHelperServer
 
                     // Address holds a comma-separated list of addresses kept reachable during
                     // quarantine; a malformed entry throws FormatException out of AnswerAsync.
-                    var protect = request.Address!.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                    var allowed = request.Address!.Split(',', StringSplitOptions.RemoveEmptyEntries)
                         .Select(System.Net.IPAddress.Parse).ToList();
-                    var done = await quarantine.QuarantineAsync(protect, token).ConfigureAwait(false);
+                    var done = await quarantine.QuarantineAsync(allowed, token).ConfigureAwait(false);
                     return Done(request, done);
                 }
 
@@ -466,7 +466,7 @@ public sealed class FirewallHelperServer
                         {
                         }
 
-                        var blocked = settings is null
+                        var refusal = settings is null
                             ? "the configuration cannot be read"
                             : !settings.Enabled || settings.DryRun || stopped
                                 ? "blocking is off, a dry run, or stopped"
@@ -477,11 +477,11 @@ public sealed class FirewallHelperServer
                                         OperatingSystem.IsWindows()
                                             ? LansaVio.Platform.Windows.AuthenticodeSignature.IsMicrosoft
                                             : null);
-                        if (blocked is not null)
+                        if (refusal is not null)
                         {
                             Refused++;
-                            log.Write($"refused to freeze process {pid}: {blocked}");
-                            return new(false, "the firewall helper refused: " + blocked);
+                            log.Write($"refused to freeze process {pid}: {refusal}");
+                            return new(false, "the firewall helper refused: " + refusal);
                         }
                     }
 
@@ -664,10 +664,10 @@ public sealed class FirewallHelperServer
     /// </summary>
     void Reload()
     {
-        DateTime write;
+        DateTime lastWrite;
         try
         {
-            write = File.GetLastWriteTimeUtc(configurationPath);
+            lastWrite = File.GetLastWriteTimeUtc(configurationPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -680,14 +680,14 @@ public sealed class FirewallHelperServer
         // The file is loaded again only when its write time moves or the last load failed;
         // settings being null forces a retry, so one failed read does not leave the helper
         // refusing after the file is fixed.
-        if (write == configurationWritten && settings is not null)
+        if (lastWrite == configurationWritten && settings is not null)
         {
             return;
         }
 
         // The time is recorded before loading, so a load that throws still leaves settings null
         // and the next request tries again.
-        configurationWritten = write;
+        configurationWritten = lastWrite;
         try
         {
             var configuration = AgentConfiguration.Load(configurationPath);

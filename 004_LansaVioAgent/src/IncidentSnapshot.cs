@@ -178,15 +178,15 @@ public sealed class IncidentSnapshot
         {
             // Only numeric directory names are processes; the 8000 cap bounds the walk even when
             // many entries are skipped.
-            foreach (var directory in System.IO.Directory.EnumerateDirectories("/proc").Take(8000))
+            foreach (var processDirectory in System.IO.Directory.EnumerateDirectories("/proc").Take(8000))
             {
-                if (!int.TryParse(Path.GetFileName(directory), NumberStyles.None, CultureInfo.InvariantCulture, out var pid))
+                if (!int.TryParse(Path.GetFileName(processDirectory), NumberStyles.None, CultureInfo.InvariantCulture, out var pid))
                 {
                     continue;
                 }
                 try
                 {
-                    var stat = File.ReadAllText(Path.Combine(directory, "stat"));
+                    var stat = File.ReadAllText(Path.Combine(processDirectory, "stat"));
                     // The name is in parentheses and can itself contain spaces or ')', so the last
                     // ')' marks its end and fields are split only after it.
                     var open = stat.IndexOf('(');
@@ -197,7 +197,7 @@ public sealed class IncidentSnapshot
                     string? path = null;
                     try
                     {
-                        path = new FileInfo(Path.Combine(directory, "exe")).LinkTarget;
+                        path = new FileInfo(Path.Combine(processDirectory, "exe")).LinkTarget;
                     }
                     catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
                     {
@@ -388,13 +388,13 @@ public sealed class IncidentSnapshot
     private static Dictionary<string, int> LinuxSocketOwners()
     {
         var map = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var directory in System.IO.Directory.EnumerateDirectories("/proc"))
+        foreach (var processDirectory in System.IO.Directory.EnumerateDirectories("/proc"))
         {
-            if (!int.TryParse(Path.GetFileName(directory), NumberStyles.None,
+            if (!int.TryParse(Path.GetFileName(processDirectory), NumberStyles.None,
                 CultureInfo.InvariantCulture, out var pid)) continue;
             try
             {
-                foreach (var fd in System.IO.Directory.EnumerateFiles(Path.Combine(directory, "fd")))
+                foreach (var fd in System.IO.Directory.EnumerateFiles(Path.Combine(processDirectory, "fd")))
                 {
                     var link = new FileInfo(fd).LinkTarget;
                     if (link is not null && link.StartsWith("socket:[", StringComparison.Ordinal))

@@ -14,19 +14,19 @@ public static class InstallerDefaults
     public static string Configuration(string machineName, string stateDirectory, string hostAddress,
         string threatFeeds = "on")
     {
-        var value = new string((machineName ?? "").ToLowerInvariant()
+        var cleanedName = new string((machineName ?? "").ToLowerInvariant()
             .Select(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '.' or '_' ? character : '-')
             .ToArray()).Trim('-', '_', '.');
         // The name is lowered, other characters become '-', and edges are trimmed; e.g. "Ann's PC"
         // becomes "ann-s-pc". An empty result or one not starting with a letter or digit falls
         // back to windows-pc, and it is cut to 64 characters.
-        var sensor = value.Length > 0 && char.IsAsciiLetterOrDigit(value[0]) ? value[..Math.Min(value.Length, 64)] : "windows-pc";
+        var sensorId = cleanedName.Length > 0 && char.IsAsciiLetterOrDigit(cleanedName[0]) ? cleanedName[..Math.Min(cleanedName.Length, 64)] : "windows-pc";
         return JsonSerializer.Serialize(new SortedDictionary<string, object?>(StringComparer.Ordinal)
         {
             ["_comment"] = "Written by the LansaVio installer: this PC watches itself and keeps its "
                 + "findings here (local-only). Add a server, alerts, a server watch or blocking later; "
                 + "see the LansaVio documentation.",
-            ["sensor_id"] = sensor,
+            ["sensor_id"] = sensorId,
             ["state_dir"] = stateDirectory,
             ["host_ip"] = hostAddress,
             ["local_findings"] = true,

@@ -69,7 +69,7 @@ public sealed class KernelHost : IDisposable
                     ["summary"] = hit.Summary.Length <= 450 ? hit.Summary : hit.Summary[..447] + "...",
                     ["observed_at"] = hit.ObservedAt,
                     ["evidence"] = hit.Evidence.Where(pair => pair.Value is string or int or long or bool)
-                        .ToDictionary(pair => pair.Key, pair => pair.Value is string text && text.Length > 160 ? (object)text[..160] : pair.Value),
+                        .ToDictionary(pair => pair.Key, pair => pair.Value is string text && text.Length > 160 ? text[..160] : pair.Value),
                 });
             }
             return JsonSerializer.Serialize(new SortedDictionary<string, object>(StringComparer.Ordinal)

@@ -148,9 +148,9 @@ public static class PrivateFiles
         }
 
         // The account doing the writing, unless it is LocalSystem, which already has its rule.
-        using (var taken = WindowsIdentity.GetCurrent())
+        using (var current = WindowsIdentity.GetCurrent())
         {
-            var sid = taken.User;
+            var sid = current.User;
             // Skipping LocalSystem avoids a duplicate rule, since it already has full control
             // above.
             if (sid is not null && !sid.Equals(localSystem))

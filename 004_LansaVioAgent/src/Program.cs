@@ -100,12 +100,12 @@ internal static class Program
             // bare word "release" as an unexpected argument.
             if (args.Length < 2 || args[1] != "release")
                 throw new ArgumentException("usage: lansavio-agent quarantine release --config <file>");
-            AgentConfiguration configurationFile = AgentConfiguration.Load(
+            AgentConfiguration configuration = AgentConfiguration.Load(
                 Required(Options(args[1..]), "--config"));
-            Containment releaser = new(configurationFile.Response ?? ResponseSettings.Off,
-                configurationFile.StateDirectory, new AgentLog(configurationFile.StateDirectory, Console.Out),
+            Containment containment = new(configuration.Response ?? ResponseSettings.Off,
+                configuration.StateDirectory, new AgentLog(configuration.StateDirectory, Console.Out),
                 Array.Empty<PeerEndpoint>(), () => false);
-            Console.WriteLine(await releaser.ReleaseAsync("released by hand", CancellationToken.None)
+            Console.WriteLine(await containment.ReleaseAsync("released by hand", CancellationToken.None)
                 .ConfigureAwait(false));
             return 0;
         }
@@ -114,15 +114,15 @@ internal static class Program
             // NumberStyles.None accepts digits only, with no sign, whitespace or separators. A
             // negative or padded pid therefore raises a FormatException, which Main reports as a
             // usage error with exit code 1.
-            int frozen = int.Parse(Required(Options(args), "--pid"),
+            int pid = int.Parse(Required(Options(args), "--pid"),
                 NumberStyles.None, CultureInfo.InvariantCulture);
             // On Windows, when this process may not change the firewall itself, the request goes
             // through the firewall helper service instead. Otherwise the freezer resumes the
             // process directly.
             string resumeResult = OperatingSystem.IsWindows() && !FirewallHelperClient.MayChangeFirewall()
-                ? await new FirewallHelperClient().ResumeAsync(frozen, CancellationToken.None)
+                ? await new FirewallHelperClient().ResumeAsync(pid, CancellationToken.None)
                     .ConfigureAwait(false)
-                : ProcessFreezer.Resume(frozen);
+                : ProcessFreezer.Resume(pid);
             Console.WriteLine(resumeResult);
             return 0;
         }
@@ -222,8 +222,8 @@ internal static class Program
                 return Enroll(Required(options, "--sensor-id"), Required(options, "--dir"));
             case "verify-log":
             {
-                AgentConfiguration configurationFile = AgentConfiguration.Load(Required(options, "--config"));
-                string findingsDirectory = Path.Combine(configurationFile.StateDirectory, "findings");
+                AgentConfiguration configuration = AgentConfiguration.Load(Required(options, "--config"));
+                string findingsDirectory = Path.Combine(configuration.StateDirectory, "findings");
                 // The rotated file comes first so the chain is verified oldest to newest. The
                 // result is null when the chain is intact, and otherwise names the first broken
                 // point.
@@ -354,13 +354,13 @@ internal static class Program
             }
             case "text-test":
             {
-                ServerWatchSettings? loopWatch = AgentConfiguration.Load(Required(options, "--config")).ServerWatch;
-                if (loopWatch?.TextCredentials is null || loopWatch.TextTo is null)
+                ServerWatchSettings? serverWatch = AgentConfiguration.Load(Required(options, "--config")).ServerWatch;
+                if (serverWatch?.TextCredentials is null || serverWatch.TextTo is null)
                     throw new ArgumentException(
                         "text-test needs server_watch.text in the configuration");
-                string textResult = await new TwilioTexts(loopWatch.TextCredentials,
-                    loopWatch.TextTo).SendAsync(
-                    $"LansaVio: test text from {loopWatch.WatcherName}. If the server goes down, this PC texts you directly.",
+                string textResult = await new TwilioTexts(serverWatch.TextCredentials,
+                    serverWatch.TextTo).SendAsync(
+                    $"LansaVio: test text from {serverWatch.WatcherName}. If the server goes down, this PC texts you directly.",
                     CancellationToken.None).ConfigureAwait(false);
                 Console.WriteLine($"text-test: {textResult}");
                 // Only the exact result "sent" counts as success. Any other reply text exits with
@@ -471,7 +471,7 @@ internal static class Program
         long delivered = sent["delivered"] + sent["response_exempt_delivered"];
         Console.WriteLine(JsonSerializer.Serialize(new SortedDictionary<string, object?>(StringComparer.Ordinal)
         {
-            ["expected_deliveries"] = (long)expected,
+            ["expected_deliveries"] = expected,
             ["delivered"] = delivered,
             ["publisher"] = publisher.Status(),
             ["listener"] = listener.Status(),

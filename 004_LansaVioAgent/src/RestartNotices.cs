@@ -159,7 +159,7 @@ public sealed class RestartNotices
             }
             // This flag only chooses the wording of the message; the phase logic does not depend
             // on it.
-            bool windowsInterrupted = state.Flags.Contains("windows-update");
+            bool fromWindowsUpdate = state.Flags.Contains("windows-update");
             string openingHour = Hour(state.WindowStartHour);
             string closingHour = Hour(state.WindowEndHour);
             if (state.InWindow(local))
@@ -172,7 +172,7 @@ public sealed class RestartNotices
                 {
                     Add(new Detection(
                         WindowCategory, Severity.Low,
-                        windowsInterrupted
+                        fromWindowsUpdate
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window ({state.Window}) is open until {closingHour}. An automatic restart may occur, but no scheduled restart time was confirmed. Save your work and check Windows Update.")
                             : string.Create(CultureInfo.InvariantCulture,
@@ -205,7 +205,7 @@ public sealed class RestartNotices
                 {
                     Add(new Detection(
                         SoonCategory, Severity.Low,
-                        windowsInterrupted
+                        fromWindowsUpdate
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window opens at {openingHour} (in about {minutesToOpening} minutes; {state.Window}). An automatic restart may occur, but no scheduled restart time was confirmed. Save your work or choose a restart time.")
                             : string.Create(CultureInfo.InvariantCulture,
@@ -224,7 +224,7 @@ public sealed class RestartNotices
                 {
                     Add(new Detection(
                         PendingCategory, Severity.Low,
-                        windowsInterrupted
+                        fromWindowsUpdate
                             ? string.Create(CultureInfo.InvariantCulture,
                                 $"Windows Update reports a restart is required. The outside-active-hours window is {openingHour} to {closingHour}. An automatic restart may occur, but no scheduled restart time was confirmed. Save your work or choose a restart time.")
                             : string.Create(CultureInfo.InvariantCulture,

@@ -277,29 +277,29 @@ public static class SensorDoctor
 
     private static void Permissions(DoctorReport report, SensorLayout layout)
     {
-        var serious = new List<string>();
-        var wishes = new List<string>();
+        var exposedKeyPaths = new List<string>();
+        var broadlyReadablePaths = new List<string>();
         try
         {
             // Key folders and each file directly in them count as serious when any broad reader is
             // listed. Subfolders are not walked.
-            foreach (string secret in layout.PrivateDirectories.Where(Directory.Exists).Cast<string>())
+            foreach (string secret in layout.PrivateDirectories.Where(Directory.Exists))
             {
-                Collect(serious, secret, PrivateFile.BroadReaders(secret));
+                Collect(exposedKeyPaths, secret, PrivateFile.BroadReaders(secret));
                 foreach (string file in Directory.EnumerateFiles(secret))
                 {
-                    Collect(serious, file, PrivateFile.BroadReaders(file));
+                    Collect(exposedKeyPaths, file, PrivateFile.BroadReaders(file));
                 }
             }
             if (File.Exists(layout.ConfigPath))
             {
                 // The configuration and the state folder go through Broad, so on Unix only
                 // "others" counts for them.
-                Collect(wishes, layout.ConfigPath, Broad(PrivateFile.BroadReaders(layout.ConfigPath)));
+                Collect(broadlyReadablePaths, layout.ConfigPath, Broad(PrivateFile.BroadReaders(layout.ConfigPath)));
             }
             if (Directory.Exists(layout.StateDirectory))
             {
-                Collect(wishes, layout.StateDirectory, Broad(PrivateFile.BroadReaders(layout.StateDirectory)));
+                Collect(broadlyReadablePaths, layout.StateDirectory, Broad(PrivateFile.BroadReaders(layout.StateDirectory)));
             }
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or PlatformNotSupportedException)
@@ -312,20 +312,20 @@ public static class SensorDoctor
             ? "Run the installer again (it resets the access lists), or remove the entries with icacls."
             : "chmod 700 the key folder and chmod 600 the files in it; chmod o-rwx the configuration and state.";
         // Serious findings win and hide the lesser ones, and each list shows at most four entries.
-        if (serious.Count > 0)
+        if (exposedKeyPaths.Count > 0)
         {
             report.Fail("permissions", "Keys or credentials can be read by other users: "
-                + string.Join("; ", serious.Take(4)) + ".", fix);
+                + string.Join("; ", exposedKeyPaths.Take(4)) + ".", fix);
             return;
         }
-        if (wishes.Count > 0)
+        if (broadlyReadablePaths.Count > 0)
         {
-            report.Warn("permissions", "Readable by other users: " + string.Join("; ", wishes.Take(4)) + ".", fix);
+            report.Warn("permissions", "Readable by other users: " + string.Join("; ", broadlyReadablePaths.Take(4)) + ".", fix);
             return;
         }
         // The key folders are enumerated again here only to name the ones that exist in the pass
         // message.
-        List<string> present = layout.PrivateDirectories.Where(Directory.Exists).Cast<string>().ToList();
+        List<string> present = layout.PrivateDirectories.Where(Directory.Exists).ToList();
         report.Pass("permissions", (present.Count == 0
             ? "The configuration and the state"
             : "The configuration, the state and the key folder (" + string.Join(", ", present) + ")")
@@ -502,22 +502,22 @@ public static class SensorDoctor
                         + " is open from this host to it (firewalls on both sides).");
                 return;
             }
-            X509Certificate2? server = probe.ServerCertificate;
-            if (server is null)
+            X509Certificate2? serverCertificate = probe.ServerCertificate;
+            if (serverCertificate is null)
             {
                 report.Fail("server", where + " answers but the TLS handshake failed: "
                     + (probe.HandshakeError ?? "no certificate") + ".",
                     "Check that " + where + " is the LansaVio server's sensor port (9443 by default), not its console port or another service.");
                 return;
             }
-            string fingerprint = EnrollmentClient.Fingerprint(server);
+            string fingerprint = EnrollmentClient.Fingerprint(serverCertificate);
             string? peerId = null;
             // A certificate without a sensor identity throws. That case is left as null and
             // reported by the identity check below, after the pin and CA checks have had their
             // turn.
             try
             {
-                peerId = PeerIdentity.SensorIdFromCertificate(server);
+                peerId = PeerIdentity.SensorIdFromCertificate(serverCertificate);
             }
             catch (CorrelationException)
             {
@@ -535,7 +535,7 @@ public static class SensorDoctor
                     "Another machine answers at this address, or the server's certificate was renewed; compare with lansavio-server fingerprint on the server.");
                 return;
             }
-            if (!tls.Trusts(server, false))
+            if (!tls.Trusts(serverCertificate, false))
             {
                 report.Fail("server", where + " presents a certificate (" + fingerprint
                     + ") that the CA this sensor enrolled with (" + settings.TlsCaFile
@@ -569,7 +569,7 @@ public static class SensorDoctor
                     "The host may be revoked or enrolled again elsewhere; enroll again with a new code.");
                 return;
             }
-            DateTimeOffset serverExpiry = new(server.NotAfter.ToUniversalTime(), TimeSpan.Zero);
+            DateTimeOffset serverExpiry = new(serverCertificate.NotAfter.ToUniversalTime(), TimeSpan.Zero);
             // Only TLS 1.3 and 1.2 get readable names; any other protocol is printed as the enum's
             // own text.
             string protocol = probe.Protocol == System.Security.Authentication.SslProtocols.Tls13
@@ -624,9 +624,9 @@ public static class SensorDoctor
         // for the staleness tolerance; the messages show the value as reported. For example, a
         // reported 90 is judged as 60 but printed as 90.
         int interval = sync.TryGetProperty("interval_minutes", out JsonElement configured)
-            && JsonNumbers.TryInt32(configured, out int n) ? n : 5;
+            && JsonNumbers.TryInt32(configured, out int n) ? n : ServerSync.DefaultMinutes;
         TimeSpan tolerance = ServerSync.StaleAfterFor(
-            TimeSpan.FromMinutes(Math.Clamp(interval, 1, 60)));
+            TimeSpan.FromMinutes(Math.Clamp(interval, ServerSync.MinMinutes, ServerSync.MaxMinutes)));
         string? text = StringAt("last_ok_utc");
         DateTimeOffset? lastOk = text is not null
             && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture,
@@ -705,7 +705,7 @@ public static class SensorDoctor
         if (decoys.Files && reported.TryGetProperty("files", out JsonElement files)
             && files.ValueKind == JsonValueKind.Object)
         {
-            bool selfProof = files.TryGetProperty("verified", out JsonElement verified)
+            bool selfTestConfirmed = files.TryGetProperty("verified", out JsonElement verified)
                 && verified.ValueKind == JsonValueKind.True;
             string? utcText = files.TryGetProperty("self_test_utc", out JsonElement testTime)
                 && testTime.ValueKind == JsonValueKind.String ? testTime.GetString() : null;
@@ -720,7 +720,7 @@ public static class SensorDoctor
             // A confirmed self-test read passes. An unconfirmed test started under three minutes
             // ago still counts as working. Anything older, or with no test time at all, is a
             // problem.
-            if (selfProof)
+            if (selfTestConfirmed)
             {
                 working.Add("bait files in " + directory + " (the sensor's own test read was reported)");
             }
@@ -1151,9 +1151,9 @@ public static class SensorDoctor
         {
             try
             {
-                string name = await new FirewallHelperClient().PingAsync(token).ConfigureAwait(false);
+                string reply = await new FirewallHelperClient().PingAsync(token).ConfigureAwait(false);
                 report.Pass("firewall-helper", "The firewall helper runs as LocalSystem and answers on its pipe: "
-                    + DoctorReport.Outside(name) + ".");
+                    + DoctorReport.Outside(reply) + ".");
             }
             catch (BlockExecutorException ex)
             {

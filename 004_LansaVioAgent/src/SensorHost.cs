@@ -222,14 +222,14 @@ public sealed class EnrollmentRequest
             var fromFile = FromEnvironmentFile(path, warnings);
             // The file's values are validated again through Create with the new sensor id, which
             // replaces any LANSAVIO_SENSOR_ID from the file.
-            return options.TryGetValue("--sensor-id", out var wanted)
-                ? Create(fromFile.Server.ToString(), fromFile.Code, fromFile.Fingerprint, wanted)
+            return options.TryGetValue("--sensor-id", out var newSensorId)
+                ? Create(fromFile.Server.ToString(), fromFile.Code, fromFile.Fingerprint, newSensorId)
                 : fromFile;
         }
         // Without --from-file all three direct options must be present; a missing one throws
         // "--name is required" before any value is checked.
         return Create(Value(options, "--server"), Value(options, "--code"), Value(options, "--fingerprint"),
-            options.TryGetValue("--sensor-id", out var sensor) ? sensor : null);
+            options.TryGetValue("--sensor-id", out var sensorId) ? sensorId : null);
     }
 
     /// <summary>
@@ -306,16 +306,16 @@ public sealed class EnrollmentRequest
             {
                 line = line["export ".Length..].TrimStart();
             }
-            int assign = line.IndexOf('=', StringComparison.Ordinal);
+            int equalsIndex = line.IndexOf('=', StringComparison.Ordinal);
             string where = path + " line " + lineNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // A line starting with '=' has an empty name and is refused along with lines that have
             // no '='.
-            if (assign <= 0)
+            if (equalsIndex <= 0)
             {
                 throw new ArgumentException(where + " is not NAME=value");
             }
-            string name = line[..assign].Trim();
-            string value = line[(assign + 1)..].Trim();
+            string name = line[..equalsIndex].Trim();
+            string value = line[(equalsIndex + 1)..].Trim();
             // Only one matching outer pair is removed; a value with just an opening quote keeps
             // it.
             if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[^1] == value[0])

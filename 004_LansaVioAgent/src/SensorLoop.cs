@@ -124,7 +124,7 @@ public sealed partial class SensorLoop
         }
         // The local findings log is capped at 4 MiB (4 * 1024 * 1024 = 4,194,304 bytes).
         LocalFindingsLog? local = configuration.LocalFindings
-            ? new LocalFindingsLog(configuration.StateDirectory, configuration.SensorId, log, eventLogWriter, 4 * 1024 * 1024)
+            ? new LocalFindingsLog(configuration.StateDirectory, configuration.SensorId, log, eventLogWriter, LocalFindingsLog.DefaultMaxBytes)
             : null;
 
         CorrelationTls? tls = null;
@@ -203,7 +203,7 @@ public sealed partial class SensorLoop
                 + (local is null ? "" : " local_findings=" + local.FilePath));
             // The null-forgiving local! is sound here only because the ?. call has already skipped
             // the whole argument when local is null.
-            local?.Note(900,
+            local?.Note(LocalFindingsLog.StartedEventId,
                 $"LansaVio sensor {configuration.SensorId} {Program.Version} started. "
                 + (correlation is null
                     ? $"Local only: findings are kept on this PC, in this log and in {local!.FilePath}, and nothing is sent anywhere."
@@ -237,7 +237,7 @@ public sealed partial class SensorLoop
             var restartNotices = configuration.RestartWarnings
                 ? new RestartNotices(configuration.StateDirectory, configuration.RestartWarningMinutes)
                 : null;
-            RestartState? restartActive = null;
+            RestartState? restartState = null;
             string? restartError = null;
             // Without a heartbeat command, server-down alerts and the server watch's freshness
             // probe are both turned off.
@@ -250,8 +250,8 @@ public sealed partial class SensorLoop
             var serverWatchSettings = configuration.ServerWatch;
             var serverWatch = serverWatchSettings is null ? null : new ServerWatch(
                 serverWatchSettings, configuration.StateDirectory, new ServerWatch.HttpProbe(),
-                serverWatchSettings.TextCredentials is { } text1 && serverWatchSettings.TextTo is { } text2
-                    ? new TwilioTexts(text1, text2) : null,
+                serverWatchSettings.TextCredentials is { } textCredentials && serverWatchSettings.TextTo is { } textTo
+                    ? new TwilioTexts(textCredentials, textTo) : null,
                 // The sensor's own idea of whether the server answers; null without a heartbeat.
                 () => heartbeat is null ? null : (DateTimeOffset.UtcNow - heartbeat.LastOk) < heartbeatFresh);
             // Licence revocations are kept current off the loop.
@@ -363,7 +363,7 @@ public sealed partial class SensorLoop
                                      || (OperatingSystem.IsLinux() && linuxKernelTracer is { } tracer && tracer.State.StartsWith("perf_event", StringComparison.Ordinal));
                 // Shared by the helper path and the in-process path, so a stopped kernel session
                 // is reported at most once per sensor run.
-                var killReported = false;
+                var kernelStopReported = false;
                 long kernelEvents = 0;
                 // Session lock: armed only on Windows with the server link and its TLS identity.
                 SessionLockEngine? sessionLock = null;
@@ -473,7 +473,7 @@ public sealed partial class SensorLoop
                     ports = new DecoyPorts(decoys.Ports, decoys.Banners, decoys.CredentialPort, null, HostAddresses.Local);
                     ports.Start();
                     // A port that cannot be opened is logged, and the remaining ports still run.
-                    foreach (var (port1, exception1) in ports.Failed) log.Write($"decoy port {port1} not opened: {exception1}");
+                    foreach (var (port, error) in ports.Failed) log.Write($"decoy port {port} not opened: {error}");
                 }
                 // A fake saved login that points at the credential decoy port.
                 var credentialTarget = decoys.CredentialPort is null ? null : HoneyCredentials.PrimaryAddress();
@@ -716,7 +716,7 @@ public sealed partial class SensorLoop
                         {
                             try
                             {
-                                restartActive = WindowsRestartState.Read();
+                                restartState = WindowsRestartState.Read();
                                 // Confirmations the publisher took for restart tracks are applied
                                 // before new notices are evaluated, so a delivered notice is not
                                 // raised again.
@@ -724,7 +724,7 @@ public sealed partial class SensorLoop
                                     restartNotices.Confirm(confirmed);
                                 // Both UTC and local time are passed; restart windows are given in
                                 // local hours.
-                                foreach (var (detection, tracked) in restartNotices.EvaluateTracked(restartActive, DateTimeOffset.UtcNow, DateTime.Now))
+                                foreach (var (detection, tracked) in restartNotices.EvaluateTracked(restartState, DateTimeOffset.UtcNow, DateTime.Now))
                                 {
                                     if (Record(detection, tracked)) eventsReported++;
                                     // A notice is confirmed locally only when it reached the local
@@ -823,9 +823,9 @@ public sealed partial class SensorLoop
                     }
                     // At most 5000 kernel events are taken per cycle; the rest wait for the next
                     // cycle.
-                    IReadOnlyList<KernelEvent>? monitoring = OperatingSystem.IsWindows() ? kernelMonitor?.Drain(5000)
+                    IReadOnlyList<KernelEvent>? kernelBatch = OperatingSystem.IsWindows() ? kernelMonitor?.Drain(5000)
                         : OperatingSystem.IsLinux() ? linuxKernelTracer?.Drain(5000) : null;
-                    foreach (var telemetry in monitoring ?? Array.Empty<KernelEvent>())
+                    foreach (var telemetry in kernelBatch ?? Array.Empty<KernelEvent>())
                     {
                         // Outbound connections feed the beacon scoring, everything else the kernel rules.
                         var detection = telemetry.Kind == KernelEventKind.Connect && telemetry.RemoteAddress is { } remoteAddress
@@ -840,23 +840,23 @@ public sealed partial class SensorLoop
                         {
                             // A new helper client is created on each call. Its failures are caught
                             // below and set kernelState, which the next cycle overwrites.
-                            var (state2, after, batch) = KernelHost.Parse(await new FirewallHelperClient().KernelAsync(token).ConfigureAwait(false));
+                            var (helperState, helperEventTotal, helperFindings) = KernelHost.Parse(await new FirewallHelperClient().KernelAsync(token).ConfigureAwait(false));
                             // A stop is reported only after the helper has once reported "etw", so
                             // a session that never started is not reported as stopped.
-                            if (kernelState == "etw" && state2.StartsWith("stopped", StringComparison.Ordinal) && !killReported)
+                            if (kernelState == "etw" && helperState.StartsWith("stopped", StringComparison.Ordinal) && !kernelStopReported)
                             {
-                                killReported = true;
+                                kernelStopReported = true;
                                 // The return value is not counted in eventsReported here, unlike
                                 // the in-process path below.
                                 Record(new Detection(
                                     "sensor.kernel_telemetry_stopped", Severity.High,
-                                    $"LansaVio's kernel event session stopped while the sensor was running ({state2}). Someone with administrator rights may have stopped it to hide what they do; restart the LansaVioFirewall service to start it again."));
+                                    $"LansaVio's kernel event session stopped while the sensor was running ({helperState}). Someone with administrator rights may have stopped it to hide what they do; restart the LansaVioFirewall service to start it again."));
                             }
-                            kernelState = state2;
+                            kernelState = helperState;
                             // The event count comes from the helper as a running total; it is
                             // replaced each cycle, not added to.
-                            kernelEvents = after;
-                            foreach (var detection in batch) if (Record(detection)) eventsReported++;
+                            kernelEvents = helperEventTotal;
+                            foreach (var detection in helperFindings) if (Record(detection)) eventsReported++;
                         }
                         catch (Exception exception) when (exception is BlockExecutorException or System.Text.Json.JsonException
                             or KeyNotFoundException or InvalidOperationException or FormatException)
@@ -865,10 +865,10 @@ public sealed partial class SensorLoop
                         }
                     }
                     // A kernel session this process opened that stopped while the sensor runs is reported once.
-                    if (kernelAttached && !killReported && OperatingSystem.IsWindows()
+                    if (kernelAttached && !kernelStopReported && OperatingSystem.IsWindows()
                         && kernelMonitor is not null && kernelMonitor.State.StartsWith("stopped", StringComparison.Ordinal))
                     {
-                        killReported = true;
+                        kernelStopReported = true;
                         if (Record(new Detection(
                             "sensor.kernel_telemetry_stopped", Severity.High,
                             $"LansaVio's kernel event session stopped while the sensor was running ({kernelMonitor.State}). Someone with administrator rights may have stopped it to hide what they do; restart the sensor to start it again."))) eventsReported++;
@@ -906,8 +906,8 @@ public sealed partial class SensorLoop
                             "sensor.heartbeat", Severity.Info,
                             SensorHeartbeat.Summary(
                                 Program.Version, configuration.Mode, ready,
-                                restartActive?.Pending ?? linux?.RestartPending,
-                                restartActive?.WindowStartHour, restartActive?.WindowEndHour,
+                                restartState?.Pending ?? linux?.RestartPending,
+                                restartState?.WindowStartHour, restartState?.WindowEndHour,
                                 ServerAddresses.HeartbeatFields(correlation, response, serverAddresses)
                                     .Concat(isolationWatch?.Current?.HeartbeatFields() ?? Array.Empty<KeyValuePair<string, string>>())
                                     .Concat(local is null
@@ -992,9 +992,9 @@ public sealed partial class SensorLoop
                         ["server_addresses"] = serverAddresses?.Status(),
                         ["restart"] = restartNotices is null ? null : new SortedDictionary<string, object?>(StringComparer.Ordinal)
                         {
-                            ["pending"] = restartActive?.Pending,
-                            ["flags"] = restartActive?.Flags,
-                            ["window"] = restartActive?.Window,
+                            ["pending"] = restartState?.Pending,
+                            ["flags"] = restartState?.Flags,
+                            ["window"] = restartState?.Window,
                             ["pending_since"] = restartNotices.PendingSince?.ToString("o"),
                             ["error"] = restartError,
                         },
@@ -1061,8 +1061,8 @@ public sealed partial class SensorLoop
                         ["sysmon"] = sysmonState,
                         ["sysmon_findings"] = sysmonMonitor.FindingsReported,
                         ["threat_list_entries"] = feeds is null ? null : feeds.Current.NetworkCount + feeds.Current.DomainCount,
-                        ["restart_pending"] = restartActive?.Pending ?? linux?.RestartPending,
-                        ["restart_window"] = restartActive?.Window,
+                        ["restart_pending"] = restartState?.Pending ?? linux?.RestartPending,
+                        ["restart_window"] = restartState?.Window,
                         ["honey_credential"] = OperatingSystem.IsWindows() && credentialTarget is not null
                             ? new SortedDictionary<string, object?>(StringComparer.Ordinal)
                             {
@@ -1088,8 +1088,8 @@ public sealed partial class SensorLoop
                     if (heartbeat is not null && heartbeat.Due(DateTimeOffset.UtcNow))
                     {
                         // Copies for the serializer lambda, which may run after later cycles have
-                        // changed restartActive and ready.
-                        var restartNow = restartActive;
+                        // changed restartState and ready.
+                        var restartStateNow = restartState;
                         var readyNow = ready;
                         // The heartbeat calls this with its queued notices, so the restart
                         // findings queued by Record go out in this payload.
@@ -1101,7 +1101,7 @@ public sealed partial class SensorLoop
                             ["version"] = Program.Version,
                             ["mode"] = configuration.Mode,
                             ["ready"] = readyNow,
-                            ["restart"] = restartNow is null
+                            ["restart"] = restartStateNow is null
                                 ? linux is null ? null : new SortedDictionary<string, object?>(StringComparer.Ordinal)
                                 {
                                     ["pending"] = linux.RestartPending,
@@ -1111,9 +1111,9 @@ public sealed partial class SensorLoop
                                 }
                                 : new SortedDictionary<string, object?>(StringComparer.Ordinal)
                                 {
-                                    ["pending"] = restartNow.Pending,
-                                    ["flags"] = restartNow.Flags,
-                                    ["window"] = restartNow.Window,
+                                    ["pending"] = restartStateNow.Pending,
+                                    ["flags"] = restartStateNow.Flags,
+                                    ["window"] = restartStateNow.Window,
                                     ["pending_since"] = restartNotices?.PendingSince?.ToString("o"),
                                 },
                             ["findings_logged"] = local?.Logged,
@@ -1189,11 +1189,11 @@ public sealed partial class SensorLoop
                         if (frozen is not null && Record(frozen)) eventsReported++;
                     }
                     pendingDecoyAccesses.Clear();
-                    foreach (var burst in containmentFindings.ToList())
+                    foreach (var candidate in containmentFindings.ToList())
                     {
                         // Each queued finding may start a quarantine; any finding that results is
                         // recorded.
-                        if (await containment.OnFindingAsync(burst, DateTimeOffset.UtcNow, token).ConfigureAwait(false) is { } finding
+                        if (await containment.OnFindingAsync(candidate, DateTimeOffset.UtcNow, token).ConfigureAwait(false) is { } finding
                             && Record(finding)) eventsReported++;
                     }
                     containmentFindings.Clear();
@@ -1300,7 +1300,7 @@ public sealed partial class SensorLoop
                         : "could not tell the LansaVio server this sensor is stopping (it will report the sensor silent)");
                 }
                 log.Write($"stopping after {cycles} cycles, {eventsReported} events reported");
-                local?.Note(901, $"LansaVio sensor {configuration.SensorId} stopped after {cycles} cycles.");
+                local?.Note(LocalFindingsLog.StoppedEventId, $"LansaVio sensor {configuration.SensorId} stopped after {cycles} cycles.");
             }
             finally
             {

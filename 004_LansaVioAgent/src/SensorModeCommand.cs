@@ -290,8 +290,8 @@ internal sealed class WindowsSensorServices : ISensorServices
 {
     public bool SensorRunning()
     {
-        using var services = new ServiceController("LansaVio");
-        return services.Status == ServiceControllerStatus.Running;
+        using var service = new ServiceController("LansaVio");
+        return service.Status == ServiceControllerStatus.Running;
     }
 
     public void RestartSensor(TimeSpan wait)
@@ -308,21 +308,21 @@ internal sealed class WindowsSensorServices : ISensorServices
 
     private static void Start(string name, TimeSpan wait)
     {
-        using var services = new ServiceController(name);
+        using var service = new ServiceController(name);
         // A service that is already starting is only waited on, since starting it again would
         // throw.
-        if (services.Status == ServiceControllerStatus.Running) return;
-        if (services.Status != ServiceControllerStatus.StartPending) services.Start();
-        services.WaitForStatus(ServiceControllerStatus.Running, wait);
+        if (service.Status == ServiceControllerStatus.Running) return;
+        if (service.Status != ServiceControllerStatus.StartPending) service.Start();
+        service.WaitForStatus(ServiceControllerStatus.Running, wait);
     }
 
     private static void Stop(string name, TimeSpan wait)
     {
-        using var services = new ServiceController(name);
-        if (services.Status == ServiceControllerStatus.Stopped) return;
+        using var service = new ServiceController(name);
+        if (service.Status == ServiceControllerStatus.Stopped) return;
         // Likewise a service already stopping is only waited on.
-        if (services.Status != ServiceControllerStatus.StopPending) services.Stop();
-        services.WaitForStatus(ServiceControllerStatus.Stopped, wait);
+        if (service.Status != ServiceControllerStatus.StopPending) service.Stop();
+        service.WaitForStatus(ServiceControllerStatus.Stopped, wait);
     }
 }
 

@@ -31,7 +31,7 @@ public sealed class SensorSessionControl : ISessionControl
 
     private readonly SessionLockTrayBroker broker;
     private readonly FirewallHelperClient? helper;
-    private readonly WindowsSessionControl windows = new();
+    private readonly WindowsSessionControl inProcessSessions = new();
 
     public SensorSessionControl(SessionLockTrayBroker broker, FirewallHelperClient? helper)
     {
@@ -52,7 +52,7 @@ public sealed class SensorSessionControl : ISessionControl
     {
         // Without the helper, the process-to-session lookup falls back to the in-process Windows
         // session control.
-        if (helper is null) return windows.SessionOf(processId);
+        if (helper is null) return inProcessSessions.SessionOf(processId);
         // A helper failure means the session is unknown, so it returns null instead of throwing.
         try { return helper.SessionsAsync(processId, CancellationToken.None).GetAwaiter().GetResult().Reached; }
         catch (BlockExecutorException) { return null; }
@@ -61,7 +61,7 @@ public sealed class SensorSessionControl : ISessionControl
     private IReadOnlyList<UserSession> Raw()
     {
         // Raw sessions carry no tray idle times; Sessions() overlays those.
-        if (helper is null) return windows.Sessions();
+        if (helper is null) return inProcessSessions.Sessions();
         try { return helper.SessionsAsync(null, CancellationToken.None).GetAwaiter().GetResult().Sessions; }
         catch (BlockExecutorException e) { throw new InvalidOperationException($"the firewall helper could not read the sessions: {e.Message}", e); }
     }
@@ -70,7 +70,7 @@ public sealed class SensorSessionControl : ISessionControl
     {
         // Through the helper, sign-off needs the session's client address, so a session that is
         // gone or has none throws instead of signing off the wrong one.
-        if (helper is null) return await windows.SignOffAsync(sessionId, token).ConfigureAwait(false);
+        if (helper is null) return await inProcessSessions.SignOffAsync(sessionId, token).ConfigureAwait(false);
         var address = Raw()
             .FirstOrDefault(session => session.Id == sessionId)?.ClientAddress
             ?? throw new InvalidOperationException($"session {sessionId} has no client address");

@@ -28,8 +28,8 @@ public static class SensorSupportBundle
 
         var now = options.Time.GetUtcNow();
         var bundle = new SupportBundle("LansaVio Sensor", "lansavio-agent", Program.Version, now);
-        var state = layout.StateDirectory;
-        bundle.Note($"configuration: {layout.ConfigPath}; state: {state}");
+        var stateDirectory = layout.StateDirectory;
+        bundle.Note($"configuration: {layout.ConfigPath}; state: {stateDirectory}");
         // A configuration that does not load is noted, not thrown, so the bundle can still be
         // built for a broken sensor.
         var configurationProblem = layout.ConfigurationError;
@@ -47,16 +47,16 @@ public static class SensorSupportBundle
         // The copy kept before enrollment helps compare what enrollment changed.
         bundle.AddRedactedJsonFile(layout.ConfigPath + ".before-enroll", "config/agent.json.before-enroll",
             "the configuration as it was before enrollment (secrets redacted)");
-        bundle.AddRedactedJsonFile(Path.Combine(state, "certificate-renewal.json"),
+        bundle.AddRedactedJsonFile(Path.Combine(stateDirectory, "certificate-renewal.json"),
             "state/certificate-renewal.json", "the certificate renewal state (secrets redacted)");
-        bundle.AddRedactedJsonFile(Path.Combine(state, "response", "blocks.json"), "state/response-blocks.json",
+        bundle.AddRedactedJsonFile(Path.Combine(stateDirectory, "response", "blocks.json"), "state/response-blocks.json",
             "the blocks LansaVio has in force (secrets redacted)");
-        bundle.AddLogTail(Path.Combine(state, "agent.log"), "logs/agent.log",
+        bundle.AddLogTail(Path.Combine(stateDirectory, "agent.log"), "logs/agent.log",
             "the sensor's operational log: starts, stops and errors");
-        bundle.AddLogTail(Path.Combine(state, "agent.log.1"), "logs/agent.log.1", "the previous operational log");
-        bundle.AddLogTail(Path.Combine(state, "response", "audit.jsonl"), "logs/response-audit.jsonl",
+        bundle.AddLogTail(Path.Combine(stateDirectory, "agent.log.1"), "logs/agent.log.1", "the previous operational log");
+        bundle.AddLogTail(Path.Combine(stateDirectory, "response", "audit.jsonl"), "logs/response-audit.jsonl",
             "every blocking decision (addresses, reasons)");
-        bundle.AddLogTail(Path.Combine(state, "response", "audit.1.jsonl"), "logs/response-audit.1.jsonl",
+        bundle.AddLogTail(Path.Combine(stateDirectory, "response", "audit.1.jsonl"), "logs/response-audit.1.jsonl",
             "the previous blocking decisions");
         if (OperatingSystem.IsLinux()) await bundle.AddJournalAsync(options.Runner, "lansavio-sensor", token)
             .ConfigureAwait(false);
@@ -70,11 +70,11 @@ public static class SensorSupportBundle
         {
             bundle.AddService(await SupportFacts.WindowsServiceAsync(options.Runner, "LansaVioFirewall", token)
                 .ConfigureAwait(false), "system/firewall-helper-service.txt");
-            bundle.AddLogTail(Path.Combine(state, "firewall-helper", "agent.log"), "logs/firewall-helper.log",
+            bundle.AddLogTail(Path.Combine(stateDirectory, "firewall-helper", "agent.log"), "logs/firewall-helper.log",
                 "the firewall helper's log: every block, removal and refusal it handled");
         }
 
-        bundle.AddJson("system/disk.json", SupportFacts.Disk(state).ToJson(),
+        bundle.AddJson("system/disk.json", SupportFacts.Disk(stateDirectory).ToJson(),
             "free space on the volume that holds the state");
         var (status, rules) = await SupportFacts.FirewallRulesAsync(options.Runner, token).ConfigureAwait(false);
         bundle.AddFirewall(status, rules);
@@ -83,15 +83,15 @@ public static class SensorSupportBundle
         bundle.AddJson("certificates.json", Certificates(layout, now),
             "certificate summaries: subject, issuer, validity, SHA-256 (never a key)");
         // The summary counts only the last seven days, dated by each line's logged_utc.
-        var window = new FindingCounts(now.AddDays(-7), now);
+        var lastWeekCounts = new FindingCounts(now.AddDays(-7), now);
         // Both the current and the rotated findings files are read, newest lines first.
-        foreach (var line in SupportFacts.ReadLinesNewestFirst(FindingFiles(state))) window.Add(line, "logged_utc");
-        bundle.AddJson("findings-summary.json", window.ToJson(),
+        foreach (var line in SupportFacts.ReadLinesNewestFirst(FindingFiles(stateDirectory))) lastWeekCounts.Add(line, "logged_utc");
+        bundle.AddJson("findings-summary.json", lastWeekCounts.ToJson(),
             "how many findings of each kind in the last 7 days (counts only)");
         if (includeFindings > 0)
         {
             // only the newest includeFindings lines are taken, and they are redacted
-            var findings = SupportFacts.ReadLinesNewestFirst(FindingFiles(state)).Take(includeFindings).ToList();
+            var findings = SupportFacts.ReadLinesNewestFirst(FindingFiles(stateDirectory)).Take(includeFindings).ToList();
             bundle.AddRedactedJsonLines("findings/latest.jsonl", findings,
                 $"the newest {findings.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)} findings, newest first (asked for with --include-findings; they can name users and addresses)");
         }

@@ -41,7 +41,7 @@ public sealed class ServerAddresses
     // The longest duration a request carries: a list entry without an expiry is
     // held for the longest duration the agent sends, until the next version of
     // the list takes it off.
-    private static readonly TimeSpan Longest = TimeSpan.FromMinutes(43200);
+    private static readonly TimeSpan Longest = TimeSpan.FromMinutes(ResponseSettings.LongestMinutes);
 
     // Refused in a way no later pass can change: the agent would say no to its own
     // address or management address, and an entry that is no address of one
@@ -56,7 +56,7 @@ public sealed class ServerAddresses
     // The system the heartbeat names, read once per process: the operating system
     // name (linux, windows, macos, other) and its version — on Linux the ID /
     // VERSION_ID of /etc/os-release, so the server can word its fix advice for the
-    // platform that is actually there (docs/firewall-control.html).
+    // platform that is actually there.
     private static readonly Lazy<(string System, string Version)> HostSystem = new(ReadSystem);
 
     /// <param name="stateDirectory">The agent's StateDirectory, the same tree the
@@ -384,7 +384,7 @@ public sealed class ServerAddresses
     public static IReadOnlyList<KeyValuePair<string, string?>> HeartbeatFields(
         CorrelationSettings? correlation, ResponseEngine? response, ServerAddresses? addresses)
     {
-        // The operating system the sensor runs on (docs/firewall-control.html):
+        // The operating system the sensor runs on:
         // the name and the version let the dashboard word its fix advice for the
         // platform without the operator saying where the sensor runs.
         var (system, version) = HostSystem.Value;

@@ -266,10 +266,10 @@ public sealed partial class ServerSync
         var clock = result.ServerTimeUtc is { } received
             ? (DateTimeOffset?)received
             : null;
-        var watch = PublicLists;
-        if (watch is not null)
+        var publicLists = PublicLists;
+        if (publicLists is not null)
             foreach (var wire in result.PublicLists)
-                switch (watch.ApplyServer(wire, time.GetUtcNow()))
+                switch (publicLists.ApplyServer(wire, time.GetUtcNow()))
                 {
                     case ThreatFeedResult.Applied applied:
                         log?.Write($"{PublicThreatLists.TierName(applied.Kind)} list {applied.Version} from the LansaVio server (sync)");
@@ -411,13 +411,13 @@ public sealed partial class ServerSync
         // The message is capped at 300 characters of safe text before it is stored, logged or
         // saved.
         var message = TextRules.SafeText(exception.Message, 300);
-        var firstAfterWorking = false;
+        var messageChanged = false;
         TimeSpan wait;
         lock (gate)
         {
             // Comparing with the last stored error means a repeat of the same message is not
             // logged again.
-            firstAfterWorking = !string.Equals(lastError, message, StringComparison.Ordinal);
+            messageChanged = !string.Equals(lastError, message, StringComparison.Ordinal);
             failures++;
             lastError = message;
             notOffered = exception is SensorSyncException { Status: 404 };
@@ -433,7 +433,7 @@ public sealed partial class ServerSync
         if (exception is SensorSyncException { Status: 404 })
             PublicLists?.ApplyRelay(null);
         // Logs once when the failure changes, not on every failed sync.
-        if (firstAfterWorking)
+        if (messageChanged)
             log?.Write("sync with the LansaVio server failed (next try " + Iso(NextAttemptUtc) + "): " + message);
     }
 

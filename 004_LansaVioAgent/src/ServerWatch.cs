@@ -155,11 +155,11 @@ public sealed class ServerWatch
         var allDown = settings.Targets.Count > 0
             && observation.Failures.Count == settings.Targets.Count
             && observation.LinkOk != true;
-        (string Kind, string? Target, string Id)[] active = allDown
+        (string Kind, string? Target, string Detail)[] active = allDown
             ? [("unreachable", null, observation.Failures.Values.First())]
             : observation.Failures.Select(pair => ("site", (string?)pair.Key, pair.Value)).ToArray();
 
-        foreach (var (kind, target, id) in active)
+        foreach (var (kind, target, detail) in active)
         {
             var episode = state.Episodes.FirstOrDefault(item => item.Kind == kind && item.Target == target);
             if (episode is null)
@@ -167,7 +167,7 @@ public sealed class ServerWatch
                 episode = new Episode { Kind = kind, Target = target, Since = observation.At, SinceLocal = observation.Local };
                 state.Episodes.Add(episode);
             }
-            episode.Detail = id;
+            episode.Detail = detail;
             episode.OkStreak = 0;
             // Example: with AlertAfter at 5 minutes and a first failure at 10:00, the alert goes
             // out on the first observation at or after 10:05, and only once per episode.

@@ -161,7 +161,7 @@ public sealed class SessionLockPipe
         limit.CancelAfter(TimeSpan.FromSeconds(5));
         // That is 2049 bytes. A request line without its newline gets at most this much before
         // parsing fails.
-        var buffer = new byte[2049];
+        var buffer = new byte[SessionLockTrayRequest.MaxBytes + 1];
         int length = 0;
         // Reading stops at the first newline, when the buffer is full, or at end of stream;
         // anything after the newline is ignored.

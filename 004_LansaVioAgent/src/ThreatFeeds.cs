@@ -185,12 +185,12 @@ public sealed class ThreatFeeds
             SortedDictionary<string, int> entries = new(StringComparer.Ordinal);
 
             // With downloads off, no published list is read, even if copies remain on disk.
-            IReadOnlyList<ThreatListSource> readOnCycle = this.Downloads
+            IReadOnlyList<ThreatListSource> publishedSources = this.Downloads
                 ? Sources
                 : Array.Empty<ThreatListSource>();
 
             // Every cycle reads the publishers' lists already fetched.
-            foreach (ThreatListSource source in readOnCycle)
+            foreach (ThreatListSource source in publishedSources)
             {
                 string? text = this.downloads.Read(source);
                 if (text is null)
@@ -249,13 +249,13 @@ public sealed class ThreatFeeds
         SortedDictionary<string, object> lists = new(StringComparer.Ordinal);
         foreach (ThreatListSource source in Sources)
         {
-            string? err = null;
+            string? lastError = null;
             if (this.Downloads)
-                err = relaying
+                lastError = relaying
                     ? relayed.GetValueOrDefault(source.Name)
                     : fetchErrors.GetValueOrDefault(source.Name);
 
-            bool hasEntries = snapshot.Entries.TryGetValue(source.Name, out int ledgerEntries);
+            bool hasEntries = snapshot.Entries.TryGetValue(source.Name, out int entryCount);
             string state = !this.Downloads
                 ? "off"
                 : hasEntries ? "loaded" : "not received yet";
@@ -266,13 +266,13 @@ public sealed class ThreatFeeds
                 ["tier"] = source.TierName,
                 ["url"] = source.Url,
                 ["state"] = state,
-                ["entries"] = hasEntries ? ledgerEntries : 0,
+                ["entries"] = hasEntries ? entryCount : 0,
                 ["refreshed_utc"] = this.Downloads && this.downloads.Written(source) is { } written
                     ? written.ToString("o", CultureInfo.InvariantCulture)
                     : null,
                 // The relay's error while the server relays, else our own
                 // download's.
-                ["last_error"] = err
+                ["last_error"] = lastError
             };
         }
 
@@ -431,11 +431,11 @@ public sealed class ThreatFeeds
             error = await this.downloads.RefreshAsync(token).ConfigureAwait(false);
             this.Load();
         }
-        catch (Exception error0) when (!token.IsCancellationRequested)
+        catch (Exception exception) when (!token.IsCancellationRequested)
         {
             // Only the exception type is logged. A cancellation propagates instead of being logged
             // as a failure.
-            error = "load: " + error0.GetType().Name;
+            error = "load: " + exception.GetType().Name;
         }
 
         this.log.Write(

@@ -143,9 +143,9 @@ public sealed class TwilioTexts : ServerWatch.ITexts
             string code = "HTTP_" + status.ToString(CultureInfo.InvariantCulture);
             try
             {
-                using JsonDocument body2 = JsonDocument.Parse(
+                using JsonDocument errorDocument = JsonDocument.Parse(
                     await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
-                if (body2.RootElement.TryGetProperty("code", out JsonElement twilioCode)
+                if (errorDocument.RootElement.TryGetProperty("code", out JsonElement twilioCode)
                     && twilioCode.ValueKind == JsonValueKind.Number)
                 {
                     // A numeric "code" in the response body replaces the HTTP status in the

@@ -14,7 +14,7 @@ public sealed class WindowsEventLog : IDisposable
     /// <summary>The most characters Windows takes in one event's text.</summary>
     private const int MaxMessageLength = 31839;
 
-    private readonly EventLog events;
+    private readonly EventLog eventLog;
 
     /// <summary>Opens the log; a log that is not registered throws, so the caller keeps findings in the file only.</summary>
     public WindowsEventLog()
@@ -26,7 +26,7 @@ public sealed class WindowsEventLog : IDisposable
                 "the " + LocalFindingsLog.EventLogName + " event log is not registered (lansavio-agent install registers it)");
         }
 
-        events = new EventLog(LocalFindingsLog.EventLogName, ".", LocalFindingsLog.EventLogName);
+        eventLog = new EventLog(LocalFindingsLog.EventLogName, ".", LocalFindingsLog.EventLogName);
     }
 
     /// <summary>Writes one event: Information up to low, Warning for medium, Error from high on.</summary>
@@ -39,8 +39,8 @@ public sealed class WindowsEventLog : IDisposable
             Severity.Medium => EventLogEntryType.Warning,
             _ => EventLogEntryType.Information,
         };
-        events.WriteEntry(message.Length <= MaxMessageLength ? message : message[..MaxMessageLength], type, eventId);
+        eventLog.WriteEntry(message.Length <= MaxMessageLength ? message : message[..MaxMessageLength], type, eventId);
     }
 
-    public void Dispose() => events.Dispose();
+    public void Dispose() => eventLog.Dispose();
 }

@@ -75,8 +75,8 @@ public static class WindowsInstaller
         var runner = ProcessCommandRunner.Default;
         var token = CancellationToken.None;
         var steps = new List<string>();
-        var data = DataDirectory();
-        var configPath = Path.GetFullPath(config ?? Path.Combine(data, "agent.json"));
+        var dataDirectory = DataDirectory();
+        var configPath = Path.GetFullPath(config ?? Path.Combine(dataDirectory, "agent.json"));
         var programDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), FolderName);
 
         // The services are stopped first: the program files they run cannot be replaced while they run.
@@ -85,7 +85,7 @@ public static class WindowsInstaller
             StopServiceAsync(runner, service.Name, token).GetAwaiter().GetResult();
         }
 
-        UpgradeFromAegis(runner, data, steps, token);
+        UpgradeFromAegis(runner, dataDirectory, steps, token);
         CopyProgram(programDirectory, steps);
         var configuration = Configure(configPath, threatFeeds, steps);
         // The enrollment is checked and parked before the services are set up, so a refused one sets up nothing.
@@ -99,7 +99,7 @@ public static class WindowsInstaller
         var privateDirectory = Path.GetFullPath(privateDir ?? DeferredEnrollment.PrivateDirectory(configPath));
         // The configuration's folder is only locked down when it is the installer's own.
         ProtectFoldersAsync(runner,
-            string.Equals(Path.GetDirectoryName(configPath), data, StringComparison.OrdinalIgnoreCase) ? data : null,
+            string.Equals(Path.GetDirectoryName(configPath), dataDirectory, StringComparison.OrdinalIgnoreCase) ? dataDirectory : null,
             [configuration.StateDirectory, privateDirectory],
             Path.GetDirectoryName(SensorLoop.PublicStatusPath(configuration.StateDirectory))!, steps, token)
             .GetAwaiter().GetResult();
@@ -150,7 +150,7 @@ public static class WindowsInstaller
         var runner = ProcessCommandRunner.Default;
         var token = CancellationToken.None;
         var steps = new List<string>();
-        var data = DataDirectory();
+        var dataDirectory = DataDirectory();
         var programDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), FolderName);
         // While the account still exists, its name still resolves for the group.
         EventLogReaderAsync(runner, EventLogReadersName(), add: false, steps, token).GetAwaiter().GetResult();
@@ -164,11 +164,11 @@ public static class WindowsInstaller
                 steps.Add("removed the " + LocalFindingsLog.EventLogName + " event log");
             }
 
-            RemoveFolder(data, steps);
+            RemoveFolder(dataDirectory, steps);
         }
         else
         {
-            steps.Add("kept " + data + " and the " + LocalFindingsLog.EventLogName
+            steps.Add("kept " + dataDirectory + " and the " + LocalFindingsLog.EventLogName
                 + " event log (--remove-data removes them)");
         }
 
@@ -224,14 +224,14 @@ public static class WindowsInstaller
         string publicFolder, List<string> steps, CancellationToken token)
     {
         var icacls = SupportFacts.WindowsProgram("icacls.exe");
-        var service = "*" + WindowsServiceSid.For(AgentService.Name);
-        var all = folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var serviceSid = "*" + WindowsServiceSid.For(AgentService.Name);
+        var foldersToProtect = folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (dataFolder is not null)
         {
-            all.Insert(0, dataFolder);
+            foldersToProtect.Insert(0, dataFolder);
         }
 
-        foreach (var folder in all)
+        foreach (var folder in foldersToProtect)
         {
             Directory.CreateDirectory(folder);
             // The data folder's own entries keep their lists: only the grants reach what inherits.
@@ -242,7 +242,7 @@ public static class WindowsInstaller
 
             await RequireAsync(runner, icacls,
                 [folder, "/inheritance:r", "/grant:r", "*" + LocalSystemSid + ":(OI)(CI)F", "*" + AdministratorsSid + ":(OI)(CI)F",
-                 service + ":(OI)(CI)M", "/q"], token).ConfigureAwait(false);
+                 serviceSid + ":(OI)(CI)M", "/q"], token).ConfigureAwait(false);
             steps.Add("limited " + folder + " to SYSTEM, the Administrators and " + SensorAccount);
         }
 
@@ -472,7 +472,7 @@ public static class WindowsInstaller
     /// the paths inside rewritten and its account's rights given to LansaVio's, and its program files are removed.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private static void UpgradeFromAegis(ICommandRunner runner, string data, List<string> steps, CancellationToken token)
+    private static void UpgradeFromAegis(ICommandRunner runner, string dataDirectory, List<string> steps, CancellationToken token)
     {
         var sc = SupportFacts.WindowsProgram("sc.exe");
         foreach (var old in new[] { AegisUpgrade.SensorService, AegisUpgrade.FirewallHelperService })
@@ -484,7 +484,7 @@ public static class WindowsInstaller
             }
         }
 
-        var folder = AegisUpgrade.WindowsSensorFolder(Path.GetDirectoryName(data)!);
+        var folder = AegisUpgrade.WindowsSensorFolder(Path.GetDirectoryName(dataDirectory)!);
         var upgrade = AegisUpgrade.MoveAndRewrite([folder], windows: true);
         steps.AddRange(upgrade.Steps);
         if (upgrade.FoundAegis)
