@@ -61,6 +61,7 @@ public sealed partial class WindowsPersistence
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
+                    unreadable.Add(path);
                 }
             }
         }
